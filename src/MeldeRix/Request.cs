@@ -1,0 +1,20 @@
+using MeldeRix.Graphics.Scene;
+using MeldeRix.Util;
+using MeldeRix.Util.Math;
+
+namespace MeldeRix {
+    /// <summary>
+    /// The three indices are stored exactly as given, with no range or order check.
+    /// </summary>
+    class Request {
+        public Request(int opIdx, int fromMoveIdx, int toMoveIndxex) {
+            OperationIndex = opIdx;
+            FromMoveIndex = fromMoveIdx;
+            ToMoveIndex = toMoveIndxex;
+        }
+
+        public int OperationIndex { get; set; }
+        public int FromMoveIndex { get; set; }
+        public int ToMoveIndex { get; set; }
+    }
+}

@@ -1,0 +1,47 @@
+using MeldeRix;
+
+namespace UBVS.App {
+  /// <summary>
+  /// Derives from MarshalByRefObject so callers in another application domain get a proxy instead
+  /// of a copy.
+  /// </summary>
+  public class CrossAppDomainUbvsFacade : System.MarshalByRefObject, IUbvsFacade {
+    public IUbvsLauncher GetLauncher() {
+      return new CrossAppDomainUbvsLauncher(new StandardUbvsFacade().GetLauncher());
+    }
+  }
+  /// <summary>
+  /// Each call goes straight to the wrapped launcher. The MarshalByRefObject base keeps that
+  /// launcher in this domain while the host calls it across the boundary.
+  /// </summary>
+  internal class CrossAppDomainUbvsLauncher : System.MarshalByRefObject, IUbvsLauncher {
+    private IUbvsLauncher proxy;
+    public CrossAppDomainUbvsLauncher(IUbvsLauncher proxy) {
+      this.proxy = proxy;
+    }
+
+    public void Init(bool singleSession) {
+      proxy.Init(singleSession);
+    }
+
+    public void Close() {
+      proxy.Close();
+    }
+
+    public void CloseWindow() {
+      proxy.CloseWindow();
+    }
+
+    public void Activate() {
+      proxy.Activate();
+    }
+
+    public void SetEventListener(IWelrivikUbvsEventListener eventListener) {
+      proxy.SetEventListener(eventListener);
+    }
+
+    public void RegisterStartup(EventProxy evtProxy) {
+      proxy.RegisterStartup(evtProxy);
+    }
+  }
+}

@@ -1,0 +1,56 @@
+using System;
+using System.IO;
+using System.Windows;
+
+using MeldeRix;
+using UBVS.App.Standalone;
+using UbvsResources;
+using UBVS.ViewModels.Interfaces;
+using UBVS.Views;
+using System.Diagnostics;
+
+namespace UBVS.App.Standalone
+{
+	public class StandaloneProgram
+	{
+		/// <summary>
+		/// In quiet mode errors go to the console instead of a dialog. The full exception is only
+		/// traced, and the user sees a generic message.
+		/// </summary>
+		private static void HandleException(Exception ex, bool quietMode, bool missingDllHint)
+		{
+			IWindowService windowService;
+			if (quietMode)
+			{
+				windowService = new ConsoleOnlyWindowService();
+			}
+			else
+			{
+				windowService = new WindowService(null);
+			}
+
+			Trace.WriteLine(ex.ToString());
+			var msg = missingDllHint ? Dialogs.ErrorDependencyMissing_Message : Dialogs.ErrorUnexpected_Message;
+			windowService.ShowError(msg, Dialogs.ErrorDialogException_Title);
+		}
+
+		private static void WriteDefaultIniIfNotExist()
+		{
+			// The relative path resolves against the current directory. An existing file is never
+			// overwritten.
+			var iniFilePath = "UBVS.ini";
+			if (File.Exists(iniFilePath))
+			{
+				System.Console.WriteLine(string.Format("{0} already exists.", iniFilePath));
+				return;
+			}
+
+			using (var sw = File.CreateText(iniFilePath))
+			{
+				sw.WriteLine(UbvsIniParams.ToString());
+			}
+			System.Console.WriteLine("Created " + iniFilePath);
+		}
+
+	}
+}

@@ -1,0 +1,33 @@
+using System;
+using System.Linq;
+using UBVS.ViewModels;
+using UbvsResources;
+
+namespace UBVS.Model
+{
+    public static class OperationInfoCSVFormatter
+    {
+        public static string GetOperationInfoCSVHeader()
+        {
+            return String.Concat(
+                 MainWindowXaml.OperationInfoCSVFormatterOperationNumber_Name,",",
+                 MainWindowXaml.OperationInfoCSVFormatterOperationFeedLength_Name,",",
+                 MainWindowXaml.OperationInfoCSVFormatterOperationFeedTime_Name,",",
+                 MainWindowXaml.OperationInfoCSVFormatterOperationRapidLength_Name,",",
+                 MainWindowXaml.OperationInfoCSVFormatterOperationRapidTime_Name,"\n");
+
+        }
+
+        /// <summary>
+        /// Lengths use three decimals; values are not quoted, so a comma from a culture-specific
+        /// format would shift columns.
+        /// </summary>
+        public static string GetOperationInfoCSVLine(int operationIndex,
+            double FeedLength, TimeSpan FeedTime,
+            double RapidLength, TimeSpan RapidTime)
+        {
+            return String.Concat(
+                operationIndex.ToString(), ",", String.Format("{0:F3}",FeedLength),",",TypeToText.TimeToText(FeedTime),",",String.Format("{0:F3}",RapidLength),",",TypeToText.TimeToText(RapidTime), "\n");
+        }
+    }
+}
