@@ -1,3 +1,5 @@
+using VELDEREL.Model;
+
 namespace UBVS.Model
 {
 	/// <summary>

@@ -7,7 +7,7 @@ using System.Xml.Serialization;
 using MeldeRix;
 using MeldeRix.Util;
 
-namespace VELDEREL.Shared.Data
+namespace UBVS.Model
 {
     /// <summary>
     /// A wrapper of <see cref="Color"/> of System.Windows.Media.

@@ -1,0 +1,153 @@
+// Stand-in for the vendor kernel's (MeldeRix, MeldeRix.Util) utility types: colours, attributes,
+// stop watches and the expensive-computation notifications, with real behaviour.
+using System;
+using System.Diagnostics;
+using System.Xml;
+using System.Xml.Schema;
+using System.Xml.Serialization;
+
+namespace MeldeRix
+{
+    /// <summary>Marks a type to be cloned by serialization instead of reflection.</summary>
+    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct)]
+    public class StopReflectionAndCloneUsingSerializazionAttribute : Attribute
+    {
+        public StopReflectionAndCloneUsingSerializazionAttribute(bool stop)
+        {
+            Stop = stop;
+        }
+
+        public bool Stop { get; }
+    }
+
+    /// <summary>Sums the time spent in (possibly nested) scopes; only the outermost scope is timed.</summary>
+    public class ScopeStopWatchSummary
+    {
+        private readonly Stopwatch stopwatch = new Stopwatch();
+        private int depth;
+
+        public int ScopeCount { get; private set; }
+
+        public TimeSpan Elapsed => stopwatch.Elapsed;
+
+        public void StartScope()
+        {
+            if (depth++ == 0)
+                stopwatch.Start();
+            ScopeCount++;
+        }
+
+        public void StopScope()
+        {
+            if (--depth == 0)
+                stopwatch.Stop();
+        }
+    }
+
+    public enum ExpensiveComputationJobType
+    {
+        Stock,
+        Stock_Save,
+        Stock_Zoom,
+    }
+
+    public class ExpensiveComputationProgressEventArgs : EventArgs
+    {
+        public ExpensiveComputationJobType Job { get; set; }
+        public bool IsUIThread { get; set; }
+        public double Progress { get; set; }
+        public object Id { get; set; }
+    }
+
+    /// <summary>Leaves the expensive area once, on the first Dispose.</summary>
+    public abstract class ExpensiveAreaLeaveNotifier : IDisposable
+    {
+        private bool left;
+
+        protected abstract void DoLeaveExpensiveArea();
+
+        public void Dispose()
+        {
+            if (left)
+                return;
+            left = true;
+            DoLeaveExpensiveArea();
+        }
+    }
+
+    public interface IExpensiveComputationHandler
+    {
+        ExpensiveAreaLeaveNotifier EnterExpensiveArea(bool isUiThread);
+        ExpensiveAreaLeaveNotifier EnterExpensiveArea(bool isUiThread, ExpensiveComputationJobType job, object id);
+        event EventHandler<ExpensiveComputationProgressEventArgs> ProgressChanged;
+    }
+}
+
+namespace MeldeRix.Util
+{
+    /// <summary>A System.Drawing colour that serializes to XML by name or ARGB.</summary>
+    [Serializable]
+    public struct DrawingColorWrapper : IXmlSerializable, IEquatable<DrawingColorWrapper>
+    {
+        private System.Drawing.Color color;
+
+        public DrawingColorWrapper(System.Drawing.Color color)
+        {
+            this.color = color;
+        }
+
+        public byte A => color.A;
+        public byte R => color.R;
+        public byte G => color.G;
+        public byte B => color.B;
+
+        public static DrawingColorWrapper FromHtml(string html) => new DrawingColorWrapper(System.Drawing.ColorTranslator.FromHtml(html));
+
+        public static implicit operator DrawingColorWrapper(System.Drawing.Color color) => new DrawingColorWrapper(color);
+        public static implicit operator System.Drawing.Color(DrawingColorWrapper wrapper) => wrapper.color;
+
+        public XmlSchema GetSchema() => null;
+
+        public void ReadXml(XmlReader reader)
+        {
+            var text = reader.ReadElementContentAsString();
+            color = text.StartsWith("#") ? System.Drawing.Color.FromArgb(Convert.ToInt32(text.Substring(1), 16)) : System.Drawing.Color.FromName(text);
+        }
+
+        public void WriteXml(XmlWriter writer)
+        {
+            writer.WriteString(color.IsNamedColor ? color.Name : string.Format("#{0:X2}{1:X2}{2:X2}{3:X2}", color.A, color.R, color.G, color.B));
+        }
+
+        public bool Equals(DrawingColorWrapper other) => color.Equals(other.color);
+        public override bool Equals(object obj) => obj is DrawingColorWrapper other && Equals(other);
+        public override int GetHashCode() => color.GetHashCode();
+    }
+
+    /// <summary>Conversions between System.Drawing and WPF values.</summary>
+    public static class TypeConverter
+    {
+        public static System.Drawing.Color CastToDrawing(this System.Windows.Media.Color color) => System.Drawing.Color.FromArgb(color.A, color.R, color.G, color.B);
+    }
+}
+
+namespace MeldeRix.Util
+{
+    /// <summary>Debug output, written to the trace listeners.</summary>
+    public static class DebugWin
+    {
+        public static void WriteLine(string text) => System.Diagnostics.Trace.WriteLine(text);
+
+        public static void FormatLine(string format, params object[] args) => WriteLine(string.Format(format, args));
+    }
+
+    /// <summary>Member names from expressions.</summary>
+    public static class MemberName
+    {
+        public static string For<T>(System.Linq.Expressions.Expression<Func<T>> expression)
+        {
+            var body = expression.Body is System.Linq.Expressions.UnaryExpression unary ? unary.Operand : expression.Body;
+            return ((System.Linq.Expressions.MemberExpression)body).Member.Name;
+        }
+    }
+}

@@ -1,0 +1,59 @@
+using System.Collections.Generic;
+using System.Linq;
+using MeldeRix;
+using UBVS.Model;
+using UBVS.ViewModels;
+using UbvsResources;
+using Xunit;
+
+namespace UBVS.Tests.Model
+{
+    public class ReportItemCSVFormatterTests
+    {
+        [Fact]
+        public void ExportWritesHeaderAndOneLinePerItemOfEachKind()
+        {
+            var groups = new[]
+            {
+                new ReportItemGroup
+                {
+                    RangeFrom = 3, RangeTo = 5,
+                    Items = new List<ReportItem>
+                    {
+                        new CollisionReportItem(MachinePart.Holder, MachinePart.Stock),
+                        new ProximityAlertReportItem(MachinePart.Cutter, MachinePart.Fixture, 2.5),
+                    }
+                },
+                new ReportItemGroup
+                {
+                    RangeFrom = 7, RangeTo = 7,
+                    Items = new List<ReportItem>
+                    {
+                        new ToolOrientationReportItem("T1", "Spindle A"),
+                        new AxisOverrunReportItem("X", AxisLimitType.Upper),
+                    }
+                },
+            };
+
+            var header = ReportItemCSVFormatter.GetCSVHeader();
+            var lines = ReportItemCSVFormatter.GetCSVLines(groups).ToList();
+
+            Assert.Equal(7, header.TrimEnd('\n').Split(',').Length);
+            Assert.Equal(new[]
+            {
+                "3,5," + MainWindowXaml.CollisionReportCSVFormatterCollision_Name + "," + MainWindowXaml.MachinePartToCSVFormatHolder_Name + "," + MainWindowXaml.MachinePartToCSVFormatStock_Name,
+                "3,5," + MainWindowXaml.CollisionReportCSVFormatterProximityAlert_Name + "," + MainWindowXaml.MachinePartToCSVFormatFlute_Name + "," + MainWindowXaml.MachinePartToCSVFormatFixture_Name + ",," + 2.5,
+                "7,7," + MainWindowXaml.CollisionReportCSVFormatterToolOrientation_Name + "," + string.Format(MainWindowXaml.ToolWindowReportFilterToolOrientation_Template, "T1", "") + ",Spindle A",
+                "7,7," + MainWindowXaml.CollisionReportCSVFormatterAxisOverrun_Name + ",X,," + MainWindowXaml.AxisLimitTypeToCSVFormatUpperLimit_Name,
+            }, lines);
+        }
+
+        [Fact]
+        public void PartsWithoutAColumnNameGiveAnEmptyField()
+        {
+            var group = new ReportItemGroup { RangeFrom = 1, RangeTo = 1, Items = new List<ReportItem> { new CollisionReportItem(MachinePart.TailStock, MachinePart.Workpiece) } };
+
+            Assert.Equal("1,1," + MainWindowXaml.CollisionReportCSVFormatterCollision_Name + ",,", ReportItemCSVFormatter.GetCSVLine(group).Single());
+        }
+    }
+}
