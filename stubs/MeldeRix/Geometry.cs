@@ -1,21 +1,24 @@
 // Stand-in for the vendor kernel's (MeldeRix) vector, matrix and pair types: plain maths, real behaviour.
 using System;
+using System.Globalization;
+using System.Linq;
 
 namespace MeldeRix
 {
-    /// <summary>Three-component float vector.</summary>
+    /// <summary>Three-component float vector; equal when its components are.</summary>
     [Serializable]
-    public struct Vectorf : IEquatable<Vectorf>
+    public class Vectorf : Point3d<float>
     {
-        public float X;
-        public float Y;
-        public float Z;
-
-        public Vectorf(float x, float y, float z)
+        public Vectorf()
         {
-            X = x;
-            Y = y;
-            Z = z;
+        }
+
+        public Vectorf(float x, float y, float z) : base(x, y, z)
+        {
+        }
+
+        public Vectorf(Point3d<float> p) : base(p)
+        {
         }
 
         public static Vectorf UnitX => new Vectorf(1, 0, 0);
@@ -34,10 +37,11 @@ namespace MeldeRix
         /// <summary>Dot product.</summary>
         public static float operator *(Vectorf a, Vectorf b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
 
-        public bool Equals(Vectorf other) => X == other.X && Y == other.Y && Z == other.Z;
-        public override bool Equals(object obj) => obj is Vectorf v && Equals(v);
-        public override int GetHashCode() => X.GetHashCode() ^ (Y.GetHashCode() * 397) ^ (Z.GetHashCode() * 17);
-        public override string ToString() => string.Format("({0}, {1}, {2})", X, Y, Z);
+        /// <summary>Length.</summary>
+        public static float operator ~(Vectorf a) => a.Length;
+
+        /// <summary>The point transformed by m.</summary>
+        public Vectorf Transform(TransformationMatrixManaged m) => TransformationMatrixManaged.TransformPoint(m, this);
     }
 
     /// <summary>4x4 float transformation matrix, identity when created.</summary>
@@ -51,6 +55,35 @@ namespace MeldeRix
             for (int i = 0; i < 4; ++i)
                 m[i, i] = 1;
         }
+
+        public TransformationMatrixManaged(TransformationMatrixManaged other)
+        {
+            Array.Copy(other.m, m, 16);
+        }
+
+        public override bool Equals(object obj)
+        {
+            if (!(obj is TransformationMatrixManaged other))
+                return false;
+            for (int i = 0; i < 16; ++i)
+                if (m[i / 4, i % 4] != other.m[i / 4, i % 4])
+                    return false;
+            return true;
+        }
+
+        public override int GetHashCode() => m[0, 3].GetHashCode() ^ m[1, 3].GetHashCode() ^ m[2, 3].GetHashCode();
+
+        public static TransformationMatrixManaged operator *(TransformationMatrixManaged a, TransformationMatrixManaged b) => MatrixMath.Multiply(a, b);
+        public TransformationMatrixManaged InvertedAffine() => MatrixMath.InvertAffine(this);
+        public TransformationMatrixManaged Inverted() => MatrixMath.InvertAffine(this);
+
+        public static Vectorf TransformPoint(TransformationMatrixManaged m, Vectorf p)
+        {
+            MatrixMath.TransformPoint(m, p.X, p.Y, p.Z, out var x, out var y, out var z);
+            return new Vectorf(x, y, z);
+        }
+
+        public override string ToString() => string.Join("; ", Enumerable.Range(0, 4).Select(i => string.Join(" ", Enumerable.Range(0, 4).Select(j => m[i, j].ToString(CultureInfo.InvariantCulture)))));
 
         public float this[int row, int col]
         {
@@ -71,6 +104,32 @@ namespace MeldeRix
                 m[i, i] = 1;
         }
 
+        public TransformationMatrixManagedD(TransformationMatrixManagedD other)
+        {
+            Array.Copy(other.m, m, 16);
+        }
+
+        public override bool Equals(object obj)
+        {
+            if (!(obj is TransformationMatrixManagedD other))
+                return false;
+            for (int i = 0; i < 16; ++i)
+                if (m[i / 4, i % 4] != other.m[i / 4, i % 4])
+                    return false;
+            return true;
+        }
+
+        /// <summary>The matrix in float precision.</summary>
+        public TransformationMatrixManaged Cast()
+        {
+            var result = new TransformationMatrixManaged();
+            for (int i = 0; i < 16; ++i)
+                result[i / 4, i % 4] = (float)m[i / 4, i % 4];
+            return result;
+        }
+
+        public override int GetHashCode() => m[0, 3].GetHashCode() ^ m[1, 3].GetHashCode() ^ m[2, 3].GetHashCode();
+
         public double this[int row, int col]
         {
             get { return m[row, col]; }
@@ -82,13 +141,13 @@ namespace MeldeRix
     [Serializable]
     public class Pair<T1, T2>
     {
-        public Pair(T1 item1, T2 item2)
+        public Pair(T1 first, T2 second)
         {
-            Item1 = item1;
-            Item2 = item2;
+            First = first;
+            Second = second;
         }
 
-        public T1 Item1 { get; }
-        public T2 Item2 { get; }
+        public T1 First { get; }
+        public T2 Second { get; }
     }
 }

@@ -20,11 +20,6 @@ namespace MeldeRix
         public bool IsActive { get; }
         public DrawingColorWrapper Color { get; }
     }
-
-    /// <summary>Placeholder; the full type comes with the playback stand-in.</summary>
-    public class SimulationPosition
-    {
-    }
 }
 
 namespace MeldeRix.Simulations
@@ -44,21 +39,8 @@ namespace MeldeRix.Simulations
         public override bool Equals(object obj) => obj is StockId other && Equals(other);
         public override int GetHashCode() => Name?.GetHashCode() ?? 0;
         public override string ToString() => Name;
-    }
-}
 
-namespace MeldeRix.SimulationSettings
-{
-    /// <summary>Placeholder; the full type comes with the settings stand-in.</summary>
-    public class SimulationSettingsProvider
-    {
-    }
-}
-
-namespace MeldeRix.Streaming.Model.MachineTree
-{
-    /// <summary>Placeholder; the full machine tree comes with the stream stand-in.</summary>
-    public class MachineTree
-    {
+        public static bool operator ==(StockId a, StockId b) => a.Equals(b);
+        public static bool operator !=(StockId a, StockId b) => !a.Equals(b);
     }
 }

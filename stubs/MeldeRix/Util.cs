@@ -1,7 +1,9 @@
 // Stand-in for the vendor kernel's (MeldeRix, MeldeRix.Util) utility types: colours, attributes,
 // stop watches and the expensive-computation notifications, with real behaviour.
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
@@ -9,7 +11,7 @@ using System.Xml.Serialization;
 namespace MeldeRix
 {
     /// <summary>Marks a type to be cloned by serialization instead of reflection.</summary>
-    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct)]
+    [AttributeUsage(AttributeTargets.All)]
     public class StopReflectionAndCloneUsingSerializazionAttribute : Attribute
     {
         public StopReflectionAndCloneUsingSerializazionAttribute(bool stop)
@@ -136,9 +138,28 @@ namespace MeldeRix.Util
     /// <summary>Debug output, written to the trace listeners.</summary>
     public static class DebugWin
     {
-        public static void WriteLine(string text) => System.Diagnostics.Trace.WriteLine(text);
+        public delegate void WriteLineHandler(object sender, string message);
+
+        public static event WriteLineHandler OnWriteLine;
+
+        public static void WriteLine(string text) => WriteLine(null, text);
+
+        public static void WriteLine(object sender, string text)
+        {
+            System.Diagnostics.Trace.WriteLine(text);
+            OnWriteLine?.Invoke(sender, text);
+        }
 
         public static void FormatLine(string format, params object[] args) => WriteLine(string.Format(format, args));
+    }
+
+    public static class DisposeHelper
+    {
+        public static void DisposeAll<T>(this IEnumerable<T> items) where T : IDisposable
+        {
+            foreach (var item in items)
+                item?.Dispose();
+        }
     }
 
     /// <summary>Member names from expressions.</summary>
@@ -148,6 +169,61 @@ namespace MeldeRix.Util
         {
             var body = expression.Body is System.Linq.Expressions.UnaryExpression unary ? unary.Operand : expression.Body;
             return ((System.Linq.Expressions.MemberExpression)body).Member.Name;
+        }
+    }
+}
+
+namespace MeldeRix
+{
+    /// <summary>Crash test hook; the stand-in throws instead of corrupting memory.</summary>
+    public static class AccessViolationTest
+    {
+        public static void CauseAccessViolation() => throw new AccessViolationException("Simulated crash.");
+    }
+}
+
+namespace MeldeRix.Util.Profiling
+{
+    /// <summary>Counts how often and how long named scopes run.</summary>
+    public class InstalledProfiler
+    {
+        private static readonly InstalledProfiler instance = new InstalledProfiler();
+        private readonly Dictionary<string, (int Count, TimeSpan Time)> scopes = new Dictionary<string, (int, TimeSpan)>();
+
+        public static InstalledProfiler GetInstance() => instance;
+
+        public static IDisposable EnterScope(string name) => new Scope(name);
+
+        public void Reset()
+        {
+            lock (scopes)
+                scopes.Clear();
+        }
+
+        public string GetReport()
+        {
+            lock (scopes)
+                return string.Join(Environment.NewLine, scopes.Select(x => string.Format("{0}: {1} x, {2}", x.Key, x.Value.Count, x.Value.Time)));
+        }
+
+        private sealed class Scope : IDisposable
+        {
+            private readonly string name;
+            private readonly Stopwatch stopwatch = Stopwatch.StartNew();
+
+            public Scope(string name)
+            {
+                this.name = name;
+            }
+
+            public void Dispose()
+            {
+                lock (instance.scopes)
+                {
+                    instance.scopes.TryGetValue(name, out var entry);
+                    instance.scopes[name] = (entry.Count + 1, entry.Time + stopwatch.Elapsed);
+                }
+            }
         }
     }
 }

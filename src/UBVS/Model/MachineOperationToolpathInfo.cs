@@ -7,6 +7,7 @@ using MeldeRix;
 using MeldeRix.Streaming.Model.MachineTree;
 using MeldeRix.Util;
 using MeldeRix.Util.AsyncOperationWalker;
+using VELDEREL.Model;
 
 namespace UBVS.Model {
   /// <summary>
@@ -87,6 +88,7 @@ namespace UBVS.Model {
       public override void Complete() {
         TotalLength = FeedLength + RapidLength;
         TotalTime = FeedTime + RapidTime;
+        base.Complete();
       }
     }
 

@@ -26,12 +26,9 @@ using MeldeRix.Util.Extensions;
 
 using mw = MeldeRix;
 
-using UBVS.GUIManagement;
-using UBVS.UIModel;
-using UBVS.Presenter;
-using UBVS.Interaction;
 using UBVS.App;
-using UBVS.Exceptions;
+using VELDEREL.Model;
+using UBVS.Model.SimStreamData;
 
 namespace UBVS.Model
 {
@@ -2197,7 +2194,7 @@ namespace UBVS.Model
 
         private void InvalidateCacheForRemainingSession()
         {
-            multiSessionData.SetNewOperationsCache(Optional.None<OperationsCache>(), isAppendingStream: false);
+            multiSessionData.SetNewOperationsCache(Optional.None<OperationsCache>(), false);
         }
 
         private void SetRegularTool(MeldeRix.Streaming.Model.ToolInfo toolInfo, Serializable<Tool> tool, float toolCenterCompOffset)
@@ -2580,11 +2577,10 @@ namespace UBVS.Model
             var result = new List<OperationInfo>();
             // Walks backwards from maxVerifyOpIdx and stops at the first operation that was not
             // reused, so only the unbroken run of reused operations ending at that index is
-            // returned. Index 0 is never visited because the loop condition is i > 0. Example:
-            // with reused operations at indices 2, 3 and 4 and maxVerifyOpIdx 4, the result is the
-            // infos of 2, 3 and 4 in ascending order. If index 4 was not reused, the result is
-            // empty.
-            for (int i = maxVerifyOpIdx; i > 0; --i)
+            // returned. Example: with reused operations at indices 2, 3 and 4 and maxVerifyOpIdx
+            // 4, the result is the infos of 2, 3 and 4 in ascending order. If index 4 was not
+            // reused, the result is empty.
+            for (int i = maxVerifyOpIdx; i >= 0; --i)
             {
                 if (!reusedOperations.Contains(MwDataProvider.VerifyOperations[i]))
                 {

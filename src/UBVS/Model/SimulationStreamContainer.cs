@@ -7,6 +7,8 @@ using MeldeRix;
 using MeldeRix.Util;
 using MeldeRix.Util.Math;
 using MeldeRix.Util.Tree;
+using MeldeRix.Streaming.Model;
+using MachineTree = MeldeRix.Streaming.Model.MachineTree.MachineTree;
 
 namespace UBVS.Model {
     /// <summary>
@@ -159,7 +161,7 @@ namespace UBVS.Model {
             }
         }
 
-        public virtual void AddStock(int compType, Serializable<Meshf> mesh, Color color) {
+        public virtual void AddStock(LatheComponents compType, Serializable<Meshf> mesh, Color color) {
             lock (containerLock) {
                 foreach (var s in container) {
                     s.AddStock(compType, mesh, color);
@@ -167,7 +169,7 @@ namespace UBVS.Model {
             }
         }
 
-        public virtual void AddFixture(int compType, Serializable<Meshf> mesh, Color color) {
+        public virtual void AddFixture(LatheComponents compType, Serializable<Meshf> mesh, Color color) {
             lock (containerLock) {
                 foreach (var s in container) {
                     s.AddFixture(compType, mesh, color);
@@ -175,7 +177,7 @@ namespace UBVS.Model {
             }
         }
 
-        public virtual void AddWorkpiece(int compType, Serializable<Meshf> mesh, Color color) {
+        public virtual void AddWorkpiece(LatheComponents compType, Serializable<Meshf> mesh, Color color) {
             lock (containerLock) {
                 foreach (var s in container) {
                     s.AddWorkpiece(compType, mesh, color);
@@ -225,10 +227,10 @@ namespace UBVS.Model {
             }
         }
 
-        public virtual void SelectEngine(bool useDexelblock) {
+        public virtual void SelectEngine(bool useDexelblock, Optional<int> pIndex) {
             lock (containerLock) {
                 foreach (var s in container) {
-                    s.SelectEngine(useDexelblock);
+                    s.SelectEngine(useDexelblock, pIndex);
                 }
             }
         }
@@ -249,7 +251,7 @@ namespace UBVS.Model {
             }
         }
 
-        public virtual void SetToolpathDisplayAttributes(Dictionary<MoveType, MoveTypeAttributes> moveTypeAttrs) {
+        public virtual void SetToolpathDisplayAttributes(SerializableDictionary<MeldeRix.Streaming.Model.Enums.MoveType, MoveTypeAttributes> moveTypeAttrs) {
             lock (containerLock) {
                 foreach (var s in container) {
                     s.SetToolpathDisplayAttributes(moveTypeAttrs);
@@ -278,18 +280,18 @@ namespace UBVS.Model {
         /// This overload carries move flags. The next one carries the index of the original move
         /// instead.
         /// </summary>
-        public virtual void AddPostedMove(List<MachineMoveSegment> segments, MoveFlags flags, Optional<RtcpInfo> rtcpInfo, IOFMoveAttributes attributes) {
+        public virtual void AddPostedMove(List<MachineMoveSegment> segments, MeldeRix.Streaming.Model.Enums.MoveFlags flags, PostedMoveInfo postedMoveInfo, IOFMoveAttributes attributes, ExtMoveAttributes extMoveAttributes) {
             lock (containerLock) {
                 foreach (var s in container) {
-                    s.AddPostedMove(segments, flags, rtcpInfo, attributes);
+                    s.AddPostedMove(segments, flags, postedMoveInfo, attributes, extMoveAttributes);
                 }
             }
         }
 
-        public virtual void AddPostedMove(List<MachineMoveSegment> segments, int origMoveIdx, Optional<RtcpInfo> rtcpInfo, IOFMoveAttributes attributes) {
+        public virtual void AddPostedMove(List<MachineMoveSegment> segments, int originalMoveIdx, PostedMoveInfo postedMoveInfo, IOFMoveAttributes attributes, ExtMoveAttributes extMoveAttributes) {
             lock (containerLock) {
                 foreach (var s in container) {
-                    s.AddPostedMove(segments, origMoveIdx, rtcpInfo, attributes);
+                    s.AddPostedMove(segments, originalMoveIdx, postedMoveInfo, attributes, extMoveAttributes);
                 }
             }
         }
@@ -338,11 +340,11 @@ namespace UBVS.Model {
         /// Every listener is called, even after one has returned true. The result is true if at
         /// least one listener returned true, and false when none are registered.
         /// </summary>
-        public virtual bool AddOperation(OperationInfo operationInfo) {
+        public virtual bool AddOperation(OperationInfo operationInfo, Optional<IColumnId[]> moveListFormat) {
             lock (containerLock) {
                 bool anyReturnedTrue = false;
                 foreach (var s in container) {
-                    if (s.AddOperation(operationInfo) == true) {
+                    if (s.AddOperation(operationInfo, moveListFormat) == true) {
                         anyReturnedTrue = true;
                     }
                 }
@@ -350,7 +352,7 @@ namespace UBVS.Model {
             }
         }
 
-        public virtual void ModifyComponentPosition(int compType, Serializable<TransformationMatrixManagedD> rotationMatrix) {
+        public virtual void ModifyComponentPosition(LatheComponents compType, Serializable<TransformationMatrixManagedD> rotationMatrix) {
             lock (containerLock) {
                 foreach (var s in container) {
                     s.ModifyComponentPosition(compType, rotationMatrix);
@@ -366,7 +368,7 @@ namespace UBVS.Model {
             }
         }
 
-        public virtual void StockTransferToChuck(int targetCompType) {
+        public virtual void StockTransferToChuck(LatheComponents targetCompType) {
             lock (containerLock) {
                 foreach (var s in container) {
                     s.StockTransferToChuck(targetCompType);
@@ -374,10 +376,10 @@ namespace UBVS.Model {
             }
         }
 
-        public virtual void SetClampState(int compType, bool isClamping) {
+        public virtual void SetClampState(LatheComponents chuckComp, bool isClamping) {
             lock (containerLock) {
                 foreach (var s in container) {
-                    s.SetClampState(compType, isClamping);
+                    s.SetClampState(chuckComp, isClamping);
                 }
             }
         }
@@ -422,10 +424,10 @@ namespace UBVS.Model {
             }
         }
 
-        public virtual void SetOperationWCSMatrix(Serializable<TransformationMatrixManagedD> wcsMatrix) {
+        public virtual void SetOperationWCSMatrix(Serializable<TransformationMatrixManagedD> wcsMatrix, string transformViewName) {
             lock (containerLock) {
                 foreach (var s in container) {
-                    s.SetOperationWCSMatrix(wcsMatrix);
+                    s.SetOperationWCSMatrix(wcsMatrix, transformViewName);
                 }
             }
         }
@@ -438,10 +440,10 @@ namespace UBVS.Model {
             }
         }
 
-        public virtual void SetMachineSimulationOperation(OperationInfo op, List<ToolJobInfo> toolJobInfos, Dictionary<string, Serializable<Meshf>> meshReplacements) {
+        public virtual void SetMachineSimulationOperation(OperationId operationId, MeldeRix.Streaming.Model.Enums.MachType machType, List<string> moveCommentHeaders, List<ToolJobInfo> toolJobInfos, SerializableDictionary<string, Serializable<Meshf>> meshReplacements, Optional<IColumnId[]> moveListFormat) {
             lock (containerLock) {
                 foreach (var s in container) {
-                    s.SetMachineSimulationOperation(op, toolJobInfos, meshReplacements);
+                    s.SetMachineSimulationOperation(operationId, machType, moveCommentHeaders, toolJobInfos, meshReplacements, moveListFormat);
                 }
             }
         }
@@ -514,10 +516,10 @@ namespace UBVS.Model {
             }
         }
 
-        public virtual void SetTolerances(float poligonizationTolerance, float meshTolerance, string thirdTabMsg, bool isAllowedToLaunch) {
+        public virtual void SetTolerances(float poligonizationTolerance, float meshTolerance, string thirdTabMsg, bool isAllowedToLaunch, bool externalPost) {
             lock (containerLock) {
                 foreach (var s in container) {
-                    s.SetTolerances(poligonizationTolerance, meshTolerance, thirdTabMsg, isAllowedToLaunch);
+                    s.SetTolerances(poligonizationTolerance, meshTolerance, thirdTabMsg, isAllowedToLaunch, externalPost);
                 }
             }
         }
@@ -613,7 +615,7 @@ namespace UBVS.Model {
             }
         }
 
-        public virtual void SetIOFStocks(Dictionary<String, Serializable<Meshf>> stocks) {
+        public virtual void SetIOFStocks(SerializableDictionary<string, Serializable<Meshf>> stocks) {
             lock (containerLock) {
                 foreach (var s in container) {
                     s.SetIOFStocks(stocks);
@@ -621,7 +623,7 @@ namespace UBVS.Model {
             }
         }
 
-        public virtual void SetIOFToolpathExportTransforms(Dictionary<ArmOrTurretStockPair, Serializable<TransformationMatrixManaged>> transforms) {
+        public virtual void SetIOFToolpathExportTransforms(SerializableDictionary<ArmOrTurretStockPair, Serializable<TransformationMatrixManaged>> transforms) {
             lock (containerLock) {
                 foreach (var s in container) {
                     s.SetIOFToolpathExportTransforms(transforms);
@@ -629,7 +631,7 @@ namespace UBVS.Model {
             }
         }
 
-        public virtual void SetIOFWorkpieces(Dictionary<String, Serializable<Meshf>> workpieces) {
+        public virtual void SetIOFWorkpieces(SerializableDictionary<string, Serializable<Meshf>> workpieces) {
             lock (containerLock) {
                 foreach (var s in container) {
                     s.SetIOFWorkpieces(workpieces);
@@ -637,7 +639,7 @@ namespace UBVS.Model {
             }
         }
 
-        public virtual void SetIOFMounts(Dictionary<String, String> mounts) {
+        public virtual void SetIOFMounts(SerializableDictionary<string, string> mounts) {
             lock (containerLock) {
                 foreach (var s in container) {
                     s.SetIOFMounts(mounts);
@@ -645,7 +647,7 @@ namespace UBVS.Model {
             }
         }
 
-        public virtual void SetIOFTransforms(Dictionary<String, Serializable<TransformationMatrixManaged>> transforms) {
+        public virtual void SetIOFTransforms(SerializableDictionary<string, Serializable<TransformationMatrixManaged>> transforms) {
             lock (containerLock) {
                 foreach (var s in container) {
                     s.SetIOFTransforms(transforms);
@@ -653,7 +655,7 @@ namespace UBVS.Model {
             }
         }
 
-        public virtual void SetIOFSpindleModes(Dictionary<String, SpindleMode> spindleModes) {
+        public virtual void SetIOFSpindleModes(SerializableDictionary<string, MeldeRix.Streaming.Model.Enums.SpindleMode> spindleModes) {
             lock (containerLock) {
                 foreach (var s in container) {
                     s.SetIOFSpindleModes(spindleModes);
@@ -661,7 +663,7 @@ namespace UBVS.Model {
             }
         }
 
-        public virtual void SetIOFMeshReplacements(Dictionary<String, Serializable<Meshf>> meshReplacements) {
+        public virtual void SetIOFMeshReplacements(SerializableDictionary<string, Serializable<Meshf>> meshReplacements) {
             lock (containerLock) {
                 foreach (var s in container) {
                     s.SetIOFMeshReplacements(meshReplacements);
@@ -669,10 +671,10 @@ namespace UBVS.Model {
             }
         }
 
-        public virtual void AddIOFOperation(OperationInfo opInfo) {
+        public virtual void AddIOFOperation(OperationInfo opInfo, Optional<IColumnId[]> moveListFormat) {
             lock (containerLock) {
                 foreach (var s in container) {
-                    s.AddIOFOperation(opInfo);
+                    s.AddIOFOperation(opInfo, moveListFormat);
                 }
             }
         }
@@ -685,7 +687,7 @@ namespace UBVS.Model {
             }
         }
 
-        public virtual void SetIOFGlobalTransforms(Dictionary<String, Serializable<TransformationMatrixManaged>> transforms) {
+        public virtual void SetIOFGlobalTransforms(SerializableDictionary<string, Serializable<TransformationMatrixManaged>> transforms) {
             lock (containerLock) {
                 foreach (var s in container) {
                     s.SetIOFGlobalTransforms(transforms);
@@ -757,10 +759,114 @@ namespace UBVS.Model {
             }
         }
 
-        public virtual void SetStreamInfos(Dictionary<int, StreamInfo> streamInfos) {
+        public virtual void SetStreamInfos(SerializableDictionary<int, StreamInfo> streamInfos) {
             lock (containerLock) {
                 foreach (var s in container) {
                     s.SetStreamInfos(streamInfos);
+                }
+            }
+        }
+
+        public virtual void Set3dVisualTool(Serializable<Tool> tool) {
+            lock (containerLock) {
+                foreach (var s in container) {
+                    s.Set3dVisualTool(tool);
+                }
+            }
+        }
+
+        public virtual void SetIOF3dVisualTool(Serializable<Tool> tool, string toolNode) {
+            lock (containerLock) {
+                foreach (var s in container) {
+                    s.SetIOF3dVisualTool(tool, toolNode);
+                }
+            }
+        }
+
+        public virtual void SetIOF3dVisualGlobalTool(Serializable<Tool> tool, string toolNode) {
+            lock (containerLock) {
+                foreach (var s in container) {
+                    s.SetIOF3dVisualGlobalTool(tool, toolNode);
+                }
+            }
+        }
+
+        public virtual void FlushMoves(List<VerifyMoveData> moveDatas, List<MoveInfo> moveInfos) {
+            lock (containerLock) {
+                foreach (var s in container) {
+                    s.FlushMoves(moveDatas, moveInfos);
+                }
+            }
+        }
+
+        public virtual void SetIOFWCSOffset(Serializable<TransformationMatrixManagedD> iofWcsOffsetMatrix) {
+            lock (containerLock) {
+                foreach (var s in container) {
+                    s.SetIOFWCSOffset(iofWcsOffsetMatrix);
+                }
+            }
+        }
+
+        public virtual void SetClonings(SerializableDictionary<string, string> clonings) {
+            lock (containerLock) {
+                foreach (var s in container) {
+                    s.SetClonings(clonings);
+                }
+            }
+        }
+
+        public virtual void SetMachineSimulationStartAt(int operationIdx, int moveIdx) {
+            lock (containerLock) {
+                foreach (var s in container) {
+                    s.SetMachineSimulationStartAt(operationIdx, moveIdx);
+                }
+            }
+        }
+
+        public virtual void SetMachineSimulationStopAt(List<int> moveIdx) {
+            lock (containerLock) {
+                foreach (var s in container) {
+                    s.SetMachineSimulationStopAt(moveIdx);
+                }
+            }
+        }
+
+        public virtual void EnableMachineSimulationStart() {
+            lock (containerLock) {
+                foreach (var s in container) {
+                    s.EnableMachineSimulationStart();
+                }
+            }
+        }
+
+        public virtual void FlushAllPostedMoves(List<List<MachineMoveSegment>> segments, List<int> originalMoveIndex, List<PostedMoveInfo> postedMoveInfos, List<IOFMoveAttributes> attributes, List<ExtMoveAttributes> extMoveAttributes) {
+            lock (containerLock) {
+                foreach (var s in container) {
+                    s.FlushAllPostedMoves(segments, originalMoveIndex, postedMoveInfos, attributes, extMoveAttributes);
+                }
+            }
+        }
+
+        public virtual void FlushAllExtPostedMoves(List<List<MachineMoveSegment>> segments, List<MeldeRix.Streaming.Model.Enums.MoveFlags> moveFlags, List<PostedMoveInfo> postedMoveInfos, List<IOFMoveAttributes> attributes, List<ExtMoveAttributes> extMoveAttributes) {
+            lock (containerLock) {
+                foreach (var s in container) {
+                    s.FlushAllExtPostedMoves(segments, moveFlags, postedMoveInfos, attributes, extMoveAttributes);
+                }
+            }
+        }
+
+        public virtual void SetAdditiveSimulation(bool value) {
+            lock (containerLock) {
+                foreach (var s in container) {
+                    s.SetAdditiveSimulation(value);
+                }
+            }
+        }
+
+        public virtual void SetLegacyArcs(bool value) {
+            lock (containerLock) {
+                foreach (var s in container) {
+                    s.SetLegacyArcs(value);
                 }
             }
         }

@@ -50,7 +50,7 @@ namespace UBVS.Model
                 settings.RenderingSettings.WorkpieceVis = ComponentVisibility.Hidden;
             }
 
-            settings.ShowEdges = isIOFFlavour ? true : false;
+            settings.VerifySettings.ShowEdges = isIOFFlavour ? true : false;
 
             UpdateUnits(settings, unit);
 

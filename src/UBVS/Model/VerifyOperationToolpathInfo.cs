@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
+using VELDEREL.Model;
 
 namespace UBVS.Model
 {
@@ -74,6 +75,7 @@ namespace UBVS.Model
             public override void Complete()
             {
                 TotalBoundingBox = boundingBoxCalculator.BoundingBox;
+                base.Complete();
             }
 
             public override Task ProcessMoveAsync(VerifyOperation operation, int opIdx, VerifyMove move, int moveIdx, CancellationToken token)

@@ -1,4 +1,5 @@
 using MeldeRix.Graphics.Scene;
+using VELDEREL.Model;
 
 namespace UBVS.Model {
     /// <summary>

@@ -4,6 +4,7 @@ using System.Linq;
 using MeldeRix;
 using MeldeRix.Streaming.Model;
 using MeldeRix.Util;
+using UBVS.Model.SimStreamData;
 
 namespace UBVS.Model
 {

@@ -8,6 +8,7 @@ using MeldeRix.Measure.Tool;
 using MeldeRix.Streaming.Model;
 using MeldeRix.Streaming.Model.Enums;
 using MeldeRix.Util;
+using MachineTree = MeldeRix.Streaming.Model.MachineTree;
 
 namespace UBVS.Model
 {

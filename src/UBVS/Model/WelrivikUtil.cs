@@ -2,6 +2,7 @@ using MeldeRix;
 using MeldeRix.Streaming.Model;
 using MeldeRix.SimulationSettings;
 using System.Windows.Media.Animation;
+using UBVS.Model.SimStreamData;
 
 namespace UBVS.Model
 {

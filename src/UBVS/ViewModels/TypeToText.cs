@@ -144,25 +144,25 @@ namespace UBVS.ViewModels
                     sb.Append("\n" + x);
             };
             if ((stopCondition & SimulationConditions.WarnOperationChange) == SimulationConditions.WarnOperationChange)
-                addString(Dialogs.ViewerOverlayStopConditionOperationChange);
+                addString(UbvsResources.Dialogs.ViewerOverlayStopConditionOperationChange);
             if ((stopCondition & SimulationConditions.WarnToolChange) == SimulationConditions.WarnToolChange)
-                addString(Dialogs.ViewerOverlayStopConditionToolChange);
+                addString(UbvsResources.Dialogs.ViewerOverlayStopConditionToolChange);
             if ((stopCondition & SimulationConditions.WarnCollision) == SimulationConditions.WarnCollision)
-                addString(Dialogs.ViewerOverlayStopConditionCollision);
+                addString(UbvsResources.Dialogs.ViewerOverlayStopConditionCollision);
             if ((stopCondition & SimulationConditions.WarnProximity) == SimulationConditions.WarnProximity)
-                addString(Dialogs.ViewerOverlayStopConditionProximityAlert);
+                addString(UbvsResources.Dialogs.ViewerOverlayStopConditionProximityAlert);
             if ((stopCondition & SimulationConditions.WarnAxisOverrun) == SimulationConditions.WarnAxisOverrun)
-                addString(Dialogs.ViewerOverlayStopConditionAxisOverrun);
+                addString(UbvsResources.Dialogs.ViewerOverlayStopConditionAxisOverrun);
             if ((stopCondition & SimulationConditions.WarnToolAxisOrientationChange) == SimulationConditions.WarnToolAxisOrientationChange)
-                addString(Dialogs.ViewerOverlayStopConditionToolOrientation);
+                addString(UbvsResources.Dialogs.ViewerOverlayStopConditionToolOrientation);
             if ((stopCondition & SimulationConditions.WarnToolInspection) == SimulationConditions.WarnToolInspection)
-                addString(Dialogs.ViewerOverlayStopConditionToolInspection);
+                addString(UbvsResources.Dialogs.ViewerOverlayStopConditionToolInspection);
             // The X, Y and Z change flags share one message, so that message appears once however
             // many of them are set.
             if ((stopCondition & SimulationConditions.WarnXChange) == SimulationConditions.WarnXChange ||
                 (stopCondition & SimulationConditions.WarnYChange) == SimulationConditions.WarnYChange ||
                 (stopCondition & SimulationConditions.WarnZChange) == SimulationConditions.WarnZChange)
-                addString(Dialogs.ViewerOverlayStopConditionXYZChange);
+                addString(UbvsResources.Dialogs.ViewerOverlayStopConditionXYZChange);
             // Each of these value-match flags produces the same single message; no Z variant is
             // checked here.
             if ((stopCondition & SimulationConditions.WarnXEquals) == SimulationConditions.WarnXEquals ||
@@ -171,13 +171,13 @@ namespace UBVS.ViewModels
                 (stopCondition & SimulationConditions.WarnYEquals) == SimulationConditions.WarnYEquals ||
                 (stopCondition & SimulationConditions.WarnYEqualsUpper) == SimulationConditions.WarnYEqualsUpper ||
                 (stopCondition & SimulationConditions.WarnYEqualsLower) == SimulationConditions.WarnYEqualsLower)
-                addString(Dialogs.ViewerOverlayStopConditionAnyValueMatched);
+                addString(UbvsResources.Dialogs.ViewerOverlayStopConditionAnyValueMatched);
             if ((stopCondition & SimulationConditions.WarnXExceed) == SimulationConditions.WarnXExceed ||
                 (stopCondition & SimulationConditions.WarnYExceed) == SimulationConditions.WarnYExceed ||
                 (stopCondition & SimulationConditions.WarnZExceed) == SimulationConditions.WarnZExceed)
-                addString(Dialogs.ViewerOverlayStopConditionXYZValueExceeded);
+                addString(UbvsResources.Dialogs.ViewerOverlayStopConditionXYZValueExceeded);
             if ((stopCondition & SimulationConditions.WarnMoveBreakpoint) == SimulationConditions.WarnMoveBreakpoint)
-                addString(Dialogs.ViewerOverlayStopConditionMoveBreakpoint);
+                addString(UbvsResources.Dialogs.ViewerOverlayStopConditionMoveBreakpoint);
             return sb.ToString();
         }
     }

@@ -3,7 +3,9 @@ using System.Drawing;
 using MeldeRix;
 using MeldeRix.Simulations;
 using MeldeRix.Streaming.Model;
-using VELDEREL.Presenter.DataModel;
+using MeldeRix.Util;
+using UBVS;
+using UBVS.Model;
 
 namespace VELDEREL.Model
 {
@@ -64,7 +66,7 @@ namespace VELDEREL.Model
 			Vectorf normal;
 			Vectorf uVector;
 			#region MeshModel flavour
-			if (((VelderelStartupInfo)WelrivikUtil.GetWelrivikStartupInfo(dataProvider)).IOFFlavour)
+			if (((UbvsStartupInfo)WelrivikUtil.GetWelrivikStartupInfo(dataProvider)).IOFFlavour)
 			{
 				switch (key.SectionPlaneView)
 				{

@@ -1,6 +1,7 @@
 using MeldeRix;
 using System.IO;
-using VELDEREL.ViewModels.Interfaces;
+using UBVS.ViewModels.Interfaces;
+using UBVS.Model;
 
 namespace VELDEREL.Model
 {

@@ -2,6 +2,8 @@ using System.IO;
 using MeldeRix;
 using MeldeRix.Streaming;
 using MeldeRix.Streaming.Model;
+using UBVS.Model;
+using UBVS.Model.SimStreamData;
 
 namespace UBVS.App.Standalone
 {

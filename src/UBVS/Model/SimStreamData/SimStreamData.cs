@@ -15,7 +15,7 @@ namespace UBVS.Model.SimStreamData
 	}
 
 	[Serializable]
-	public class WelrivikMoveInfo : UBVS.MeldeRix.MoveInfo
+	public class WelrivikMoveInfo : MeldeRix.Streaming.Model.MoveInfo
 	{
 		public string moveLabel = "";
 
@@ -29,7 +29,7 @@ namespace UBVS.Model.SimStreamData
 
 		public double spindleSpeed;
 
-		public UBVS.MeldeRix.Vectord toolplaneCoordinates = new UBVS.MeldeRix.Vectord();
+		public MeldeRix.Vectord toolplaneCoordinates = new MeldeRix.Vectord();
 
 		public override string ToString()
 		{
@@ -42,7 +42,7 @@ namespace UBVS.Model.SimStreamData
 	}
 
 	[Serializable]
-	public class WelrivikOperationInfo : UBVS.MeldeRix.OperationInfo
+	public class WelrivikOperationInfo : MeldeRix.Streaming.Model.OperationInfo
 	{
 		public string OperationName = "";
 
@@ -63,7 +63,7 @@ namespace UBVS.Model.SimStreamData
 	{
 		public string PathToXmlSettings = ".";
 
-		public string MastercamInstallDirectory = ".";
+		public string DorririaInstallDirectory = ".";
 
 		/// <summary>
 		/// Relative default paths resolve against the process working directory, not against the
@@ -94,7 +94,7 @@ namespace UBVS.Model.SimStreamData
 	}
 
 	[Serializable]
-	public class WelrivikProgressInfo : UBVS.MeldeRix.ProgressInfo
+	public class WelrivikProgressInfo : MeldeRix.Streaming.Model.ProgressInfo
 	{
 		public long WelrivikListenerScopeTime;
 
@@ -109,7 +109,7 @@ namespace UBVS.Model.SimStreamData
 	}
 
 	[Serializable]
-	public class WelrivikStartupInfo : UBVS.MeldeRix.UbvsStartupInfo
+	public class WelrivikStartupInfo : MeldeRix.UbvsStartupInfo
 	{
 		public string WelrivikUserDirectory = ".";
 
@@ -133,13 +133,13 @@ namespace UBVS.Model.SimStreamData
 
 		public string LegalCopyright = "";
 
-		public UBVS.MeldeRix.EpeInfo epeInfo = new UBVS.MeldeRix.EpeInfo();
+		public MeldeRix.EpeInfo epeInfo = new MeldeRix.EpeInfo();
 
 		public WelrivikKeyBindings KeyBindings;
 
 		public WelrivikMouseBindings MouseMoveBindings;
 
-		public UBVS.MeldeRix.Vectord MotionControllerRotPoint = new UBVS.MeldeRix.Vectord();
+		public MeldeRix.Vectord MotionControllerRotPoint = new MeldeRix.Vectord();
 
 		public override string ToString()
 		{
@@ -152,13 +152,13 @@ namespace UBVS.Model.SimStreamData
 	}
 
 	[Serializable]
-	public class WelrivikToolInfo : UBVS.MeldeRix.ToolInfo
+	public class WelrivikToolInfo : MeldeRix.Streaming.Model.ToolInfo
 	{
 		public string ToolName = "";
 
 		public int ToolSlotNo;
 
-		public override bool IsTheSameTool(UBVS.MeldeRix.ToolInfo t1)
+		public override bool IsTheSameTool(MeldeRix.Streaming.Model.ToolInfo t1)
 		{
 			// A tool of any other ToolInfo type is never the same tool, even with equal base
 			// fields.
