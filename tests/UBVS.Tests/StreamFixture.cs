@@ -1,0 +1,61 @@
+using System;
+using System.Drawing;
+using MeldeRix;
+using MeldeRix.Streaming.Model;
+using MeldeRix.Util;
+using UBVS.App;
+using UBVS.Model;
+using UBVS.Model.SimStreamData;
+
+namespace UBVS.Tests
+{
+    /// <summary>Sends what a host sends for a small verify session, as the stream API takes it.</summary>
+    static class StreamFixture
+    {
+        public static readonly DateTime Modified = new DateTime(2026, 1, 2);
+
+        /// <summary>A stream with default settings, as a session makes it.</summary>
+        public static SimulationStream NewStream(IMultiSessionData multiSessionData)
+        {
+            var stream = new SimulationStream(new DataProvider(new NativeEngineAccessor()), multiSessionData);
+            stream.SetCustomSettings += (sender, args) =>
+            {
+                args.SettingsProvider.ExtraTypes.Add(typeof(UbvsCustomSettings));
+                args.SettingsProvider.Helper = new UbvsSimulationSettingsProviderHelper(false);
+                args.SettingsProvider.Instance = args.SettingsProvider.Helper.CreateDefaults(stream.MwDataProvider.Units);
+            };
+            return stream;
+        }
+
+        public static void Feed(ISimulationStream stream, int operations = 2, int moves = 3, bool end = true)
+        {
+            stream.StartSession(Unit.Millimeter, new WelrivikStartupInfo { PathInfo = new WelrivikPathInfo() });
+            stream.SetUsageMode(SimulationType.Verify, SimulationTypes.None);
+            stream.SetTolerances(0.01f, 0.01f, "", true, false);
+            var stock = new Meshf();
+            stock.AddVertex(0, 0, 0);
+            stock.AddVertex(100, 100, 50);
+            stream.AddStock(LatheComponents.Stock, stock, Color.Gray);
+            stream.PositionStock(new TransformationMatrixManagedD());
+            for (int op = 0; op < operations; ++op)
+            {
+                // A host skips an operation the viewer took from its cache.
+                if (!stream.AddOperation(new WelrivikOperationInfo { OperationNo = op + 1, OperationId = new OperationId(op + 1), OperationName = "Op" + (op + 1), lastModificationTime = Modified }, Optional.None<IColumnId[]>()))
+                    continue;
+                stream.SetToolChange(new ToolChangeInfo { ToolChangeState = true });
+                stream.SetTool(new WelrivikToolInfo { ToolNumber = op + 1, ToolSlotNo = op + 1, Diameter = 10 }, new Tool(), 0);
+                stream.SetOperationWCSMatrix(new TransformationMatrixManagedD(), "Top");
+                for (int m = 0; m < moves; ++m)
+                    stream.AddMove(Move(op * 100 + m * 10), new WelrivikMoveInfo { type = MeldeRix.Streaming.Model.Enums.MoveType.Line });
+            }
+            if (end)
+            {
+                stream.EndOfToolpath();
+                stream.EndOfWelrivikData();
+            }
+        }
+
+        public static VerifyMoveData Move(float x) =>
+            new VerifyMoveData { CNCData = new CNCData { Position = new Vectorf(x, 0, 10), FeedRate = 1000 } };
+    }
+}
