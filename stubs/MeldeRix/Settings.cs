@@ -189,7 +189,7 @@ namespace MeldeRix.SimulationSettings
         public WorkpieceRepresentation DataModel { get; set; } = WorkpieceRepresentation.Polycut;
         public ImplicitNullable<int> PrecisionIndex { get; set; } = 2;
         public ImplicitNullable<float> PrecisionFactor { get; set; } = 1f;
-        public ImplicitNullable<bool> AllowAutoAdjustPrecision { get; set; } = true;
+        public ImplicitNullable<bool> AllowAutoAdjustPrecision { get; set; } = false;
         public ImplicitNullable<bool> Force5Axis { get; set; } = false;
         public ImplicitNullable<bool> ShowEdges { get; set; } = false;
         public ImplicitNullable<bool> TrueThreadCutting { get; set; } = false;

@@ -1,0 +1,74 @@
+using System;
+using MeldeRix;
+using UBVS.App;
+using UBVS.Model;
+using UBVS.Model.SimStreamData;
+using Xunit;
+
+namespace UBVS.Tests.Model
+{
+    public class StreamOrderTests
+    {
+        [Fact]
+        public void CheckerWantsStartSessionFirstAndOnlyOnce()
+        {
+            var checker = new SimulationStreamCallingOrderChecker();
+            Assert.Throws<InvalidOperationException>(() => checker.AddMove(StreamFixture.Move(0), null));
+
+            checker.StartSession(Unit.Millimeter, new WelrivikStartupInfo());
+            checker.EndSession(null);
+            Assert.Throws<InvalidOperationException>(() => checker.StartSession(Unit.Millimeter, new WelrivikStartupInfo()));
+            Assert.Throws<InvalidOperationException>(() => checker.EndOfToolpath());
+        }
+
+        [Fact]
+        public void CheckerRefusesCallsAfterTheirEndAndBeforeTheirPrerequisites()
+        {
+            var checker = new SimulationStreamCallingOrderChecker();
+            checker.StartSession(Unit.Millimeter, new WelrivikStartupInfo());
+
+            Assert.Throws<InvalidOperationException>(() => checker.SetStockComplete(false));
+            checker.SetMaxMoveLength(1);
+            checker.SetMaxMoveAngle(1);
+            checker.SetStockComplete(false);
+            Assert.Throws<InvalidOperationException>(() => checker.AddStock(LatheComponents.Stock, new Meshf(), System.Drawing.Color.Gray));
+
+            checker.AddMove(StreamFixture.Move(0), null);
+            checker.EndOfToolpath();
+            Assert.Throws<InvalidOperationException>(() => checker.AddMove(StreamFixture.Move(0), null));
+        }
+
+        [Fact]
+        public void StreamLaunchesOnlyOnceUsageModeAndTolerancesAreSetAndLaunchIsAllowed()
+        {
+            using (var sessions = new MultiSessionData())
+            {
+                var stream = StreamFixture.NewStream(sessions);
+                int launches = 0;
+                stream.CanBeLaunched += (s, e) => launches++;
+                stream.StartSession(Unit.Millimeter, new WelrivikStartupInfo());
+                stream.SetTolerances(0.01f, 0.01f, "", false, false);
+                stream.SetUsageMode(SimulationType.Verify, SimulationTypes.None);
+                Assert.Equal(0, launches);
+
+                stream.SetTolerances(0.01f, 0.01f, "", true, false);
+                stream.SetTolerances(0.01f, 0.01f, "", true, false);
+                Assert.Equal(1, launches);
+            }
+        }
+
+        [Fact]
+        public void StreamRefusesDebugPlayModeTogetherWithPrecisionAdjustment()
+        {
+            using (var sessions = new MultiSessionData())
+            {
+                var stream = StreamFixture.NewStream(sessions);
+                stream.StartSession(Unit.Millimeter, new WelrivikStartupInfo());
+                stream.SetUpfrontData(false);
+                stream.EnableDebugPlayMode(true);
+
+                Assert.Throws<NotSupportedException>(() => stream.SetUpfrontData(true));
+            }
+        }
+    }
+}
