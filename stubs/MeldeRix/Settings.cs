@@ -340,7 +340,7 @@ namespace MeldeRix.SimulationSettings
                 Instance.AutoBookmarkConditions = defaults.AutoBookmarkConditions;
                 Instance.CustomSettings = defaults.CustomSettings;
             }
-            FireSimulationSettingsChanged(new UbvsSimulationSettingsChangedEventArgs { UpdateAllProperties = true });
+            FireSimulationSettingsChanged(EventArgs.Empty);
         }
     }
 }
@@ -369,16 +369,6 @@ namespace MeldeRix
         }
 
         public SettingsCategoryFlags Categories { get; }
-    }
-
-    /// <summary>Says what a settings change requires from the listeners.</summary>
-    public class UbvsSimulationSettingsChangedEventArgs : EventArgs
-    {
-        public static new readonly UbvsSimulationSettingsChangedEventArgs Empty = new UbvsSimulationSettingsChangedEventArgs();
-
-        public bool UpdateAllProperties { get; set; }
-        public bool ColorSchemeUpdateRequired { get; set; }
-        public bool ConditionsUpdated { get; set; }
     }
 
     /// <summary>Settings the host passes with the stream.</summary>

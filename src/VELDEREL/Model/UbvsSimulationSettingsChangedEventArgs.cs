@@ -2,7 +2,7 @@ using System;
 
 namespace VELDEREL.Model
 {
-    public class VelderelSimulationSettingsChangedEventArgs : EventArgs
+    public class UbvsSimulationSettingsChangedEventArgs : EventArgs
     {
         public bool ConditionsUpdated = false;
         public bool UpdateAllProperties = false;
@@ -16,6 +16,6 @@ namespace VELDEREL.Model
         /// Shared instance with all flags false; fields are public and mutable, so changing it
         /// affects every user.
         /// </summary>
-        public static VelderelSimulationSettingsChangedEventArgs Empty = new VelderelSimulationSettingsChangedEventArgs();
+        public static UbvsSimulationSettingsChangedEventArgs Empty = new UbvsSimulationSettingsChangedEventArgs();
     }
 }
