@@ -67,6 +67,9 @@ namespace MeldeRix.Util
 
         public TResult Match<TResult>(Func<T, TResult> some, Func<TResult> none) => hasValue ? some(value) : none();
 
+        /// <summary>True when there is a value and it satisfies the predicate.</summary>
+        public bool Has(Func<T, bool> predicate) => hasValue && predicate(value);
+
         public Optional<TResult> Select<TResult>(Func<T, TResult> selector) => hasValue ? new Optional<TResult>(selector(value)) : default(Optional<TResult>);
 
         /// <summary>Maps to another optional and flattens the result.</summary>

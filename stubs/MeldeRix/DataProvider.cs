@@ -525,6 +525,20 @@ namespace MeldeRix.Util
 
     public static class ExceptionUtils
     {
+        /// <summary>Runs the action; a cancellation (also inside an AggregateException) is swallowed and reported through wasCancelled.</summary>
+        public static void EatCancellation(Action action, out bool wasCancelled)
+        {
+            wasCancelled = false;
+            try
+            {
+                action();
+            }
+            catch (Exception e) when (e is OperationCanceledException || e is AggregateException a && a.Flatten().InnerExceptions.All(x => x is OperationCanceledException))
+            {
+                wasCancelled = true;
+            }
+        }
+
         /// <summary>Type, message and stack trace of the exception and of each inner exception, outermost first.</summary>
         public static string GetExtendedStackTrace(Exception exception)
         {

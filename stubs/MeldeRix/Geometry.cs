@@ -42,6 +42,8 @@ namespace MeldeRix
 
         /// <summary>The point transformed by m.</summary>
         public Vectorf Transform(TransformationMatrixManaged m) => TransformationMatrixManaged.TransformPoint(m, this);
+
+        public Vectorf TransformedPoint(TransformationMatrixManaged m) => Transform(m);
     }
 
     /// <summary>4x4 float transformation matrix, identity when created.</summary>

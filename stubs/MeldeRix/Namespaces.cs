@@ -15,13 +15,6 @@ namespace MeldeRix.UIIntegration
     }
 }
 
-namespace MeldeRix.Util.Extensions
-{
-    internal static class NamespaceMarker
-    {
-    }
-}
-
 namespace MeldeRix.Util.Maybe
 {
     internal static class NamespaceMarker
@@ -170,13 +163,6 @@ namespace MWManagedUtil.Simulation
 }
 
 namespace MeldeRixSFX
-{
-    internal static class NamespaceMarker
-    {
-    }
-}
-
-namespace MeldeRix.Simulations
 {
     internal static class NamespaceMarker
     {

@@ -591,6 +591,15 @@ namespace MeldeRix
         public double XValue { get; set; }
         public double YValue { get; set; }
         public double ZValue { get; set; }
+
+        /// <summary>The conditions asked for here that the step met (none without a position).</summary>
+        public SimulationConditions CheckStep(SimulationPosition position, Simulations.SimulationStepResult stepResult)
+        {
+            if (position == null || stepResult == null)
+                return SimulationConditions.None;
+            var met = stepResult.Conditions | (stepResult.IsInCollision ? SimulationConditions.WarnCollision : SimulationConditions.None);
+            return met & Conditions;
+        }
     }
 
     /// <summary>A measured point label.</summary>
@@ -650,6 +659,7 @@ namespace MeldeRix
         public static bool RealArcCutting_Enabled { get; set; }
         public static bool GpuOnly { get; set; }
         public static int AutoFlushPercent { get; set; }
+        public static double TimeBasedFPS { get; set; }
         public static double MinSpeedMovesPerSecond { get; set; }
         public static double MaxSpeedMovesPerSecond { get; set; }
         public static double MinSpeedTriangulationRate { get; set; }
@@ -687,6 +697,7 @@ namespace MeldeRix
             RealArcCutting_Enabled = true;
             GpuOnly = false;
             AutoFlushPercent = 10;
+            TimeBasedFPS = 30;
             MinSpeedMovesPerSecond = 1;
             MaxSpeedMovesPerSecond = 2000;
             MinSpeedTriangulationRate = 5;
@@ -717,34 +728,6 @@ namespace MeldeRix
 
         /// <summary>The parameters as ini text, one key=value line each.</summary>
         public static new string ToString() => IniText.Format(typeof(UbvsIniParams));
-    }
-
-    /// <summary>Switches read from VELDEREL.ini in the current folder, in the format of UBVS.ini.</summary>
-    public static class VelderelIniParams
-    {
-        public const string FileName = "VELDEREL.ini";
-
-        static VelderelIniParams()
-        {
-            Reload();
-        }
-
-        public static int AutoFlushPercent { get; set; }
-        public static double TimeBasedFPS { get; set; }
-
-        public static void ToDefault()
-        {
-            AutoFlushPercent = 10;
-            TimeBasedFPS = 30;
-        }
-
-        public static void Reload()
-        {
-            ToDefault();
-            IniText.Apply(typeof(VelderelIniParams), Path.Combine(Environment.CurrentDirectory, FileName));
-        }
-
-        public static new string ToString() => IniText.Format(typeof(VelderelIniParams));
     }
 
     /// <summary>Reads and writes the public static properties of a class as key=value lines.</summary>

@@ -1,6 +1,7 @@
 using System;
 using MeldeRix;
 using MeldeRix.Util;
+using VELDEREL.Model;
 
 namespace UBVS.Model
 {

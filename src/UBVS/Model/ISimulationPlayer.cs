@@ -5,6 +5,7 @@ using MeldeRix;
 using MeldeRix.Simulations;
 using MeldeRix.SimulationSettings;
 using MeldeRix.Util;
+using VELDEREL.Model;
 
 namespace UBVS.Model
 {

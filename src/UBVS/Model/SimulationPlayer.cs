@@ -9,6 +9,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Threading;
 using UbvsResources;
+using VELDEREL.Model;
 
 namespace UBVS.Model
 {
@@ -850,9 +851,9 @@ namespace UBVS.Model
                     {
                         nextPosition = Regulator.Regulate(
                             currentPosition,
-                            stepForwards: isFastForwardJob,
-                            takeWholeMove: Simulation.SimulationData.VerifyOperations.IsComplete,
-                            useGpu: useGPU);
+                            fastForward: isFastForwardJob,
+                            IsComplete: Simulation.SimulationData.VerifyOperations.IsComplete,
+                            gpuSim: useGPU);
 
                         // User told us not to go further than:
                         if (parameters.GoToPosition != null)
@@ -1090,7 +1091,7 @@ namespace UBVS.Model
             try
             {
                 SimulationStateChanged?.Invoke(this, new SimulationStateEventArgs(SimulationStateEventArgs.SimulationState.SimulationStarted));
-                using (expensiveComputationHandler.EnterExpensiveArea(isVerificationDialog: false))
+                using (expensiveComputationHandler.EnterExpensiveArea(isUiThread: false))
                 {
                     // A full reset forces stock and workpiece to reset, unlike the loop reset
                     // during play.
@@ -1127,7 +1128,7 @@ namespace UBVS.Model
         void SimulationThread_SaveStockAsStl(string filePath, StockId stock, float meshTolerance, TransformationMatrixManaged matrix)
         {
             SimulationStateChanged?.Invoke(this, new SimulationStateEventArgs(SimulationStateEventArgs.SimulationState.Busy));
-            using (expensiveComputationHandler.EnterExpensiveArea(isVerificationDialog: false, expensiveJobType: ExpensiveComputationJobType.Stock_Save, sender: this))
+            using (expensiveComputationHandler.EnterExpensiveArea(isUiThread: false, job: ExpensiveComputationJobType.Stock_Save, id: this))
             {
                 //Stock.SaveAsAsciiSTLFile is not thread-safe, therefore it is locked by a dedicated locking object.
                 lock (Simulation.SavingStockLock)
@@ -1148,7 +1149,7 @@ namespace UBVS.Model
             try
             {
                 SimulationStateChanged?.Invoke(this, new SimulationStateEventArgs(SimulationStateEventArgs.SimulationState.Busy));
-                using (expensiveComputationHandler.EnterExpensiveArea(isVerificationDialog: false, expensiveJobType: ExpensiveComputationJobType.Stock_Zoom, sender: this))
+                using (expensiveComputationHandler.EnterExpensiveArea(isUiThread: false, job: ExpensiveComputationJobType.Stock_Zoom, id: this))
                 {
                     Simulation.GetStock(stock).Zoom(boundingBox);
                 }

@@ -5,7 +5,6 @@ namespace UBVS.Model {
 	using MeldeRix.Util;
 	using UBVS.WpfUtils.Collections;
 	using System;
-	using UBVS.WpfUtils.ModelContext;
 
 	public class UbvsDataModel : IUbvsDataModel, IDisposable {
 

@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using MeldeRix;
 using MeldeRix.Streaming.Model.MachineTree;
 using MeldeRix.Util;
+using UBVS.Model;
 
 namespace VELDEREL.Model
 {
@@ -185,7 +186,7 @@ namespace VELDEREL.Model
             if (fastForward)
             {
                 movesInBuffer++;
-                int percent = VelderelIniParams.AutoFlushPercent;
+                int percent = UbvsIniParams.AutoFlushPercent;
                 if (gpuSim) percent = 100;
                 // Flushes once the buffered moves exceed the configured percent of all moves; GPU
                 // simulation uses 100, so it flushes only after more moves than the whole list.
@@ -243,7 +244,7 @@ namespace VELDEREL.Model
                     if (targetTime.TotalSeconds <= 0.0) return fullStep;
                     // Number of frames for the rest of the move. Example: 0.5 s at 30 FPS gives 15
                     // frames, each advancing 1/15 of the remaining factor.
-                    var totalMovePresentationsCount = _interpolation.CanInterpolate(fullStep.OperationIndex, fullStep.MoveIndex) ? (int)Math.Ceiling(targetTime.TotalSeconds * VelderelIniParams.TimeBasedFPS) : 1;
+                    var totalMovePresentationsCount = _interpolation.CanInterpolate(fullStep.OperationIndex, fullStep.MoveIndex) ? (int)Math.Ceiling(targetTime.TotalSeconds * UbvsIniParams.TimeBasedFPS) : 1;
                     if (totalMovePresentationsCount == 1) return fullStep;
 
                     // Continuing the same move starts from its current factor; a new move starts

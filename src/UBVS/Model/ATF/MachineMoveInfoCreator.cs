@@ -28,7 +28,7 @@ namespace UBVS.Model.ATF
         /// indexed command lists, then axis and RTCP info. Tests compare against this order and
         /// these key names, so renaming a property changes its key through nameof.
         /// </summary>
-        protected override IEnumerable<(string Key, object Value)> GetKeyValuePairs()
+        protected override IEnumerable<(string, object)> GetKeyValuePairs()
         {
             yield return new ValueTuple<string, object>(nameof(this.Move), this.Move);
             yield return new ValueTuple<string, object>(nameof(this.InterpolationFactor), this.InterpolationFactor);

@@ -38,7 +38,7 @@ namespace UBVS.Model.ATF
         /// Values are produced lazily in this order; properties are read only when enumeration
         /// reaches them.
         /// </summary>
-        protected override IEnumerable<(string key, object value)> GetKeyValuePairs()
+        protected override IEnumerable<(string, object)> GetKeyValuePairs()
         {
             yield return ("Move", Move);
             yield return ("FeedRate", FeedRate);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using MeldeRix;
 using MeldeRix.Simulations;
 using MeldeRix.Util;
+using UBVS.Model.ATF;
 
 namespace VELDEREL.Model.ATF
 {
