@@ -1,0 +1,156 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Threading;
+using MeldeRix;
+using MeldeRix.Simulations;
+using MeldeRix.SimulationSettings;
+using MeldeRix.Streaming.Model;
+using MeldeRix.Streaming.Model.Enums;
+using MeldeRix.Streaming.Model.MachineTree;
+using MeldeRix.Util;
+using UBVS.App;
+using UBVS.Model;
+using UBVS.Model.SimStreamData;
+using VELDEREL.Model;
+using Xunit;
+
+namespace UBVS.Tests.Model
+{
+    /// <summary>
+    /// A verify session streamed through the program's SimulationStream. When the stream can be
+    /// launched, the simulation and its player are composed as the composition root is to: a regulator
+    /// chosen by the RegulatorMode setting, the stream's events, an ExpensiveComputationHandler and
+    /// the global exception handler.
+    /// </summary>
+    internal sealed class PlaybackStream : IDisposable
+    {
+        public const int MovesPerOperation = 3;
+
+        public readonly DataProvider Data = new DataProvider(new NativeEngineAccessor());
+        public readonly SimulationStream Stream;
+        public readonly List<SimulationPosition> Steps = new List<SimulationPosition>();
+        public readonly List<Exception> Errors = new List<Exception>();
+        public WelrivikSimStreamParameterAdapter Parameters;
+        public VerificationSimulation Simulation;
+        public SimulationPlayer Player;
+
+        public PlaybackStream()
+        {
+            Stream = new SimulationStream(Data, new MultiSessionData());
+            Stream.SetCustomSettings += (s, e) => UseDefaultSettings(e.SettingsProvider);
+            Stream.CanBeLaunched += (s, e) => Compose();
+        }
+
+        public SimulationSettings Settings => Data.Settings.Instance;
+        public SimulationPosition Position => Simulation.CurrentPosition;
+        public SimulationPosition At(int index) => SimulationPosition.FromIndex(Data.VerifyOperations, index);
+
+        public static void UseDefaultSettings(SimulationSettingsProvider provider)
+        {
+            provider.ExtraTypes.Add(typeof(UbvsCustomSettings));
+            provider.Helper = new UbvsSimulationSettingsProviderHelper(false);
+            provider.Instance = provider.Helper.CreateDefaults(provider.Units);
+        }
+
+        public IRegulator CreateRegulator()
+        {
+            var interpolation = new VerifyMoveInterpolation(Data.VerifyOperations);
+            return WelrivikUtil.GetCustomSettings(Data).RegulatorMode == RegulatorModeType.Monitoring
+                ? (IRegulator)new MoveBasedRegulator(Parameters, Data.VerifyOperations, interpolation)
+                : new TimeBasedRegulator(Parameters, interpolation, new MoveLengthCalculator(Data.VerifyOperations), Data.Kinematics, Data.VerifyOperations);
+        }
+
+        private void Compose()
+        {
+            Parameters = new WelrivikSimStreamParameterAdapter(Data, false, true);
+            Simulation = new VerificationSimulation(Data, Parameters, SimulationType.Verify);
+            Player = new SimulationPlayer(Simulation, CreateRegulator(), Stream, new ExpensiveComputationHandler(null, () => false), ExceptionHandler.GlobalInstance);
+            Player.DidStep += (s, e) => Steps.Add(e.NewPosition);
+            Player.ExceptionHandling.ExceptionCaught += OnException;
+        }
+
+        private void OnException(object sender, Exception e)
+        {
+            lock (Errors)
+                Errors.Add(e);
+        }
+
+        /// <summary>
+        /// Streams a stock and two operations of three 10 mm moves along X, and waits for the
+        /// player's first step, which the first move starts.
+        /// </summary>
+        public PlaybackStream Feed()
+        {
+            Stream.StartSession(Unit.Millimeter, new WelrivikStartupInfo { PathInfo = new WelrivikPathInfo() });
+            Stream.SetUsageMode(SimulationType.Verify, SimulationTypes.Backplot);
+            Stream.SetTolerances(0.01f, 0.01f, null, true, false);
+            var stock = new Meshf(Unit.Millimeter);
+            stock.AddTriangle(new Vectorf(0, 0, 0), new Vectorf(100, 100, 0), new Vectorf(0, 0, 50));
+            Stream.AddStock(LatheComponents.Stock, stock, Color.Gray);
+            Stream.PositionStock(new TransformationMatrixManagedD());
+            for (int op = 0; op < 2; ++op)
+            {
+                Stream.AddOperation(new OperationInfo { OperationNo = op + 1, OperationId = new OperationId(op + 1) }, Optional.None<IColumnId[]>());
+                Stream.SetToolChange(new ToolChangeInfo { ToolChangeState = true });
+                Stream.SetTool(new ToolInfo { ToolNumber = op + 1, Diameter = 10 }, new Tool(Unit.Millimeter), 0);
+                Stream.SetOperationWCSMatrix(new TransformationMatrixManagedD(), "Top");
+                for (int move = 0; move < MovesPerOperation; ++move)
+                {
+                    var data = new VerifyMoveData { CNCData = new CNCData { Position = new Vectorf(10 * (op * MovesPerOperation + move), 0, 0), FeedRate = 1000 } };
+                    Stream.AddMove(data, new MoveInfo { type = MoveType.Line });
+                }
+            }
+            Stream.EndOfToolpath();
+            Stream.EndOfWelrivikData();
+            Do(player => { });
+            return this;
+        }
+
+        /// <summary>Queues the job and waits until the player has run it and everything before it.</summary>
+        public void Do(Action<SimulationPlayer> job)
+        {
+            job(Player);
+            using (var done = new ManualResetEventSlim())
+            {
+                Player.PerformAction(true, done.Set);
+                Assert.True(done.Wait(TimeSpan.FromSeconds(30)));
+            }
+        }
+
+        /// <summary>
+        /// A machine simulation's data: a machine with a linear X and a rotary B axis and one
+        /// operation whose moves go X 0 to 10, then B 0 to 3 degrees, then clamp.
+        /// </summary>
+        public static DataProvider MachineData()
+        {
+            var data = new DataProvider(new NativeEngineAccessor()) { Settings = new SimulationSettingsProvider(Unit.Millimeter) };
+            UseDefaultSettings(data.Settings);
+            var tree = new MeldeRix.Streaming.Model.MachineTree.MachineTree();
+            var x = new AxisNode("X");
+            tree.Root.AddChild(x);
+            x.AddChild(new RotationAxisNode("B"));
+            data.SetMachineTree(tree, null);
+            var operation = new MachineOperation(new OperationInfo { OperationNo = 1, OperationId = new OperationId(1) }, Optional.None<MachType>(), Optional.None<List<string>>(), new Dictionary<string, ToolJob>(), Optional.None<ToolChangeInfo>(), null);
+            foreach (var (xValue, bValue) in new[] { (0f, 0f), (10f, 0f), (10f, 3f), (10f, 3f) })
+            {
+                var segment = new MachineMoveSegment(new List<AxisValue> { new AxisValue("X", xValue), new AxisValue("B", bValue) }, TimeSpan.FromSeconds(1), 10);
+                operation.AddMove(MachineMove.CreateForIOF(new MoveInfo { type = MoveType.Line }, new List<MachineMoveSegment> { segment }, MoveFlags.None));
+            }
+            operation[3].ClampCommands.Add(new ClampCommand { SpindleSubtree = "B", State = ClampState.Closed });
+            data.MachineOperations.AddOperation(operation);
+            data.MachineOperations.Complete();
+            return data;
+        }
+
+        public void Dispose()
+        {
+            Player?.Dispose();
+            if (Player != null)
+                Player.ExceptionHandling.ExceptionCaught -= OnException;
+            Stream.Dispose();
+            Data.Dispose();
+            Assert.Empty(Errors);
+        }
+    }
+}
