@@ -19,9 +19,9 @@ namespace UBVS.Tests.Model
 {
     /// <summary>
     /// A verify session streamed through the program's SimulationStream. When the stream can be
-    /// launched, the simulation and its player are composed as the composition root is to: a regulator
-    /// chosen by the RegulatorMode setting, the stream's events, an ExpensiveComputationHandler and
-    /// the global exception handler.
+    /// launched, the simulation and its player are composed as the composition root is to: a
+    /// regulator chosen by the RegulatorMode setting, the stream's events, an
+    /// ExpensiveComputationHandler and the global exception handler.
     /// </summary>
     internal sealed class PlaybackStream : IDisposable
     {
