@@ -11,7 +11,7 @@ namespace UBVS.Tests.Model
     public class RegulatorTests
     {
         [Fact]
-        public void MoveBasedRegulatorAtAHigherSpeedGetsAtLeastAsFarInTheSameTime()
+        public async Task MoveBasedRegulatorAtAHigherSpeedGetsAtLeastAsFarInTheSameTime()
         {
             using (var session = new PlaybackStream().Feed())
             {
@@ -27,7 +27,7 @@ namespace UBVS.Tests.Model
                 Volatile.Write(ref stop, true);
 
                 Assert.Equal(session.At(5), fastEnd);
-                Assert.True(slowRun.Result < fastEnd);
+                Assert.True(await slowRun < fastEnd);
             }
         }
 
