@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using MeldeRix;
 using MeldeRix.Streaming.Model;
+using MeldeRix.SimulationSettings;
 using MeldeRix.Util;
 using UBVS.App;
 using UBVS.Model;
@@ -9,7 +10,10 @@ using UBVS.Model.SimStreamData;
 
 namespace UBVS.Tests
 {
-    /// <summary>Sends what a host sends for a small verify session, as the stream API takes it.</summary>
+    /// <summary>
+    /// Sends what a host sends for a small verify session, as the stream API takes it: a stock and
+    /// operations of 10 mm moves along X.
+    /// </summary>
     static class StreamFixture
     {
         public static readonly DateTime Modified = new DateTime(2026, 1, 2);
@@ -18,13 +22,15 @@ namespace UBVS.Tests
         public static SimulationStream NewStream(IMultiSessionData multiSessionData)
         {
             var stream = new SimulationStream(new DataProvider(new NativeEngineAccessor()), multiSessionData);
-            stream.SetCustomSettings += (sender, args) =>
-            {
-                args.SettingsProvider.ExtraTypes.Add(typeof(UbvsCustomSettings));
-                args.SettingsProvider.Helper = new UbvsSimulationSettingsProviderHelper(false);
-                args.SettingsProvider.Instance = args.SettingsProvider.Helper.CreateDefaults(stream.MwDataProvider.Units);
-            };
+            stream.SetCustomSettings += (sender, args) => UseDefaultSettings(args.SettingsProvider);
             return stream;
+        }
+
+        public static void UseDefaultSettings(SimulationSettingsProvider provider)
+        {
+            provider.ExtraTypes.Add(typeof(UbvsCustomSettings));
+            provider.Helper = new UbvsSimulationSettingsProviderHelper(false);
+            provider.Instance = provider.Helper.CreateDefaults(provider.Units);
         }
 
         public static void Feed(ISimulationStream stream, int operations = 2, int moves = 3, bool end = true)
@@ -46,7 +52,7 @@ namespace UBVS.Tests
                 stream.SetTool(new WelrivikToolInfo { ToolNumber = op + 1, ToolSlotNo = op + 1, Diameter = 10 }, new Tool(), 0);
                 stream.SetOperationWCSMatrix(new TransformationMatrixManagedD(), "Top");
                 for (int m = 0; m < moves; ++m)
-                    stream.AddMove(Move(op * 100 + m * 10), new WelrivikMoveInfo { type = MeldeRix.Streaming.Model.Enums.MoveType.Line });
+                    stream.AddMove(Move(10 * (op * moves + m)), new WelrivikMoveInfo { type = MeldeRix.Streaming.Model.Enums.MoveType.Line });
             }
             if (end)
             {

@@ -74,14 +74,6 @@ namespace UBVS.Model
         }
 
         /// <summary>
-        /// Implicitly converts from a color of System.Drawing
-        /// </summary>
-        public static implicit operator MediaColorWrapper(System.Drawing.Color src)
-        {
-            return new MediaColorWrapper( src );
-        }
-
-        /// <summary>
         /// Implicitly converts to a color of System.Drawing
         /// </summary>
         public static implicit operator DrawingColorWrapper(MediaColorWrapper src)

@@ -25,11 +25,11 @@ namespace UBVS.Model
 		/// Parameterless constructor required by XmlSerializer. It leaves col unset.
 		/// </summary>
 		public StockCompareColor() { }
-		public StockCompareColor(float startValue, MediaColorWrapper color)
+		public StockCompareColor(float startValue, Color color)
 		{
 			// The value given as startValue is stored as EndValue.
 			EndValue = startValue;
-			col = color;
+			col = (MediaColorWrapper)color;
 		}
 		#endregion
 

@@ -7,7 +7,6 @@ using MeldeRix;
 using MeldeRix.Measure.Tool;
 using MeldeRix.SimulationSettings;
 using MeldeRix.Util;
-using Colors = System.Drawing.Color;
 
 namespace UBVS.Model
 {

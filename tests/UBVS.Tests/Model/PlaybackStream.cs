@@ -38,20 +38,13 @@ namespace UBVS.Tests.Model
         public PlaybackStream()
         {
             Stream = new SimulationStream(Data, new MultiSessionData());
-            Stream.SetCustomSettings += (s, e) => UseDefaultSettings(e.SettingsProvider);
+            Stream.SetCustomSettings += (s, e) => StreamFixture.UseDefaultSettings(e.SettingsProvider);
             Stream.CanBeLaunched += (s, e) => Compose();
         }
 
         public SimulationSettings Settings => Data.Settings.Instance;
         public SimulationPosition Position => Simulation.CurrentPosition;
         public SimulationPosition At(int index) => SimulationPosition.FromIndex(Data.VerifyOperations, index);
-
-        public static void UseDefaultSettings(SimulationSettingsProvider provider)
-        {
-            provider.ExtraTypes.Add(typeof(UbvsCustomSettings));
-            provider.Helper = new UbvsSimulationSettingsProviderHelper(false);
-            provider.Instance = provider.Helper.CreateDefaults(provider.Units);
-        }
 
         public IRegulator CreateRegulator()
         {
@@ -82,27 +75,7 @@ namespace UBVS.Tests.Model
         /// </summary>
         public PlaybackStream Feed()
         {
-            Stream.StartSession(Unit.Millimeter, new WelrivikStartupInfo { PathInfo = new WelrivikPathInfo() });
-            Stream.SetUsageMode(SimulationType.Verify, SimulationTypes.Backplot);
-            Stream.SetTolerances(0.01f, 0.01f, null, true, false);
-            var stock = new Meshf(Unit.Millimeter);
-            stock.AddTriangle(new Vectorf(0, 0, 0), new Vectorf(100, 100, 0), new Vectorf(0, 0, 50));
-            Stream.AddStock(LatheComponents.Stock, stock, Color.Gray);
-            Stream.PositionStock(new TransformationMatrixManagedD());
-            for (int op = 0; op < 2; ++op)
-            {
-                Stream.AddOperation(new OperationInfo { OperationNo = op + 1, OperationId = new OperationId(op + 1) }, Optional.None<IColumnId[]>());
-                Stream.SetToolChange(new ToolChangeInfo { ToolChangeState = true });
-                Stream.SetTool(new ToolInfo { ToolNumber = op + 1, Diameter = 10 }, new Tool(Unit.Millimeter), 0);
-                Stream.SetOperationWCSMatrix(new TransformationMatrixManagedD(), "Top");
-                for (int move = 0; move < MovesPerOperation; ++move)
-                {
-                    var data = new VerifyMoveData { CNCData = new CNCData { Position = new Vectorf(10 * (op * MovesPerOperation + move), 0, 0), FeedRate = 1000 } };
-                    Stream.AddMove(data, new MoveInfo { type = MoveType.Line });
-                }
-            }
-            Stream.EndOfToolpath();
-            Stream.EndOfWelrivikData();
+            StreamFixture.Feed(Stream, 2, MovesPerOperation);
             Do(player => { });
             return this;
         }
@@ -125,7 +98,7 @@ namespace UBVS.Tests.Model
         public static DataProvider MachineData()
         {
             var data = new DataProvider(new NativeEngineAccessor()) { Settings = new SimulationSettingsProvider(Unit.Millimeter) };
-            UseDefaultSettings(data.Settings);
+            StreamFixture.UseDefaultSettings(data.Settings);
             var tree = new MeldeRix.Streaming.Model.MachineTree.MachineTree();
             var x = new AxisNode("X");
             tree.Root.AddChild(x);

@@ -32,7 +32,7 @@ namespace UBVS.Tests.Model
                 Assert.Equal(new[] { 3, 3 }, MovesPerOperation(data));
                 Assert.Equal(new[] { 1, 2 }, data.VerifyOperations.Select(op => op.OperationInfo.OperationNo));
                 Assert.Equal(new[] { 1, 2 }, data.VerifyOperations.Select(op => op.Tool.Value.ToolInfo.ToolNumber));
-                Assert.Equal(110f, data.VerifyOperations[1][1].MoveData.Value.CNCData.Position.X);
+                Assert.Equal(40f, data.VerifyOperations[1][1].MoveData.Value.CNCData.Position.X);
             }
         }
 
@@ -58,7 +58,7 @@ namespace UBVS.Tests.Model
                     ApiLogReader.Read(log, replay);
 
                     Assert.Equal(new[] { 3, 3 }, MovesPerOperation(data));
-                    Assert.Equal(120f, data.VerifyOperations[1][2].MoveData.Value.CNCData.Position.X);
+                    Assert.Equal(50f, data.VerifyOperations[1][2].MoveData.Value.CNCData.Position.X);
                 }
             }
             finally
