@@ -113,13 +113,6 @@ namespace MeldeRix.Graphics
     }
 }
 
-namespace MeldeRix.Graphics.OpenGL
-{
-    internal static class NamespaceMarker
-    {
-    }
-}
-
 namespace MeldeRix.Graphics.Scene
 {
     internal static class NamespaceMarker
