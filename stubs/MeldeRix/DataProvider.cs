@@ -525,6 +525,12 @@ namespace MeldeRix.Util
 
     public static class ExceptionUtils
     {
+        /// <summary>Keeps the exception's stack trace when it is thrown again (where the runtime supports it).</summary>
+        public static void PreserveStackTrace(Exception exception)
+        {
+            typeof(Exception).GetMethod("InternalPreserveStackTrace", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)?.Invoke(exception, null);
+        }
+
         /// <summary>Type, message and stack trace of the exception and of each inner exception, outermost first.</summary>
         public static string GetExtendedStackTrace(Exception exception)
         {
@@ -706,24 +712,5 @@ namespace MeldeRix.Exceptions
         }
 
         public string NodeName { get; }
-    }
-}
-
-namespace MeldeRix.Graphics.OpenGL
-{
-    /// <summary>Viewer control stand-in: a plain WinForms control that renders nothing.</summary>
-    public class OpenGLViewer : System.Windows.Forms.UserControl
-    {
-        /// <summary>Buttons, modifiers and keys that make up a mouse move binding.</summary>
-        public class MouseMoveInteraction
-        {
-            public bool LeftButtonPressed { get; set; }
-            public bool MiddleButtonPressed { get; set; }
-            public bool RightButtonPressed { get; set; }
-            public bool Alt { get; set; }
-            public bool Control { get; set; }
-            public bool Shift { get; set; }
-            public List<System.Windows.Forms.Keys> Keys { get; } = new List<System.Windows.Forms.Keys>();
-        }
     }
 }

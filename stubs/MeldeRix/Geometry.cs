@@ -27,6 +27,8 @@ namespace MeldeRix
 
         public float Length => (float)Math.Sqrt(X * X + Y * Y + Z * Z);
 
+        public float LengthSq => X * X + Y * Y + Z * Z;
+
         public static Vectorf operator +(Vectorf a, Vectorf b) => new Vectorf(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static Vectorf operator -(Vectorf a, Vectorf b) => new Vectorf(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Vectorf operator -(Vectorf a) => new Vectorf(-a.X, -a.Y, -a.Z);
@@ -42,6 +44,12 @@ namespace MeldeRix
 
         /// <summary>The point transformed by m.</summary>
         public Vectorf Transform(TransformationMatrixManaged m) => TransformationMatrixManaged.TransformPoint(m, this);
+
+        /// <summary>Transforms this point in place.</summary>
+        public void TransformPoint(TransformationMatrixManaged m)
+        {
+            MatrixMath.TransformPoint(m, X, Y, Z, out X, out Y, out Z);
+        }
     }
 
     /// <summary>4x4 float transformation matrix, identity when created.</summary>
@@ -82,6 +90,10 @@ namespace MeldeRix
             MatrixMath.TransformPoint(m, p.X, p.Y, p.Z, out var x, out var y, out var z);
             return new Vectorf(x, y, z);
         }
+
+        /// <summary>The direction transformed by m: rotation and scale, no translation.</summary>
+        public static Vectorf TransformVector(TransformationMatrixManaged m, Vectorf v) =>
+            new Vectorf(m[0, 0] * v.X + m[0, 1] * v.Y + m[0, 2] * v.Z, m[1, 0] * v.X + m[1, 1] * v.Y + m[1, 2] * v.Z, m[2, 0] * v.X + m[2, 1] * v.Y + m[2, 2] * v.Z);
 
         public override string ToString() => string.Join("; ", Enumerable.Range(0, 4).Select(i => string.Join(" ", Enumerable.Range(0, 4).Select(j => m[i, j].ToString(CultureInfo.InvariantCulture)))));
 
@@ -129,6 +141,35 @@ namespace MeldeRix
         }
 
         public override int GetHashCode() => m[0, 3].GetHashCode() ^ m[1, 3].GetHashCode() ^ m[2, 3].GetHashCode();
+
+        /// <summary>Inverse of the affine matrix (invertible 3x3 part plus a translation).</summary>
+        public TransformationMatrixManagedD Inverted()
+        {
+            double a = m[0, 0], b = m[0, 1], c = m[0, 2], d = m[1, 0], e = m[1, 1], f = m[1, 2], g = m[2, 0], h = m[2, 1], k = m[2, 2];
+            double det = a * (e * k - f * h) - b * (d * k - f * g) + c * (d * h - e * g);
+            if (det == 0)
+                throw new InvalidOperationException("The matrix cannot be inverted.");
+            var inv = new double[3, 3]
+            {
+                { (e * k - f * h) / det, (c * h - b * k) / det, (b * f - c * e) / det },
+                { (f * g - d * k) / det, (a * k - c * g) / det, (c * d - a * f) / det },
+                { (d * h - e * g) / det, (b * g - a * h) / det, (a * e - b * d) / det },
+            };
+            var result = new TransformationMatrixManagedD();
+            for (int i = 0; i < 3; ++i)
+            {
+                double t = 0;
+                for (int j = 0; j < 3; ++j)
+                {
+                    result[i, j] = inv[i, j];
+                    t -= inv[i, j] * m[j, 3];
+                }
+                result[i, 3] = t;
+            }
+            return result;
+        }
+
+        public override string ToString() => string.Join("; ", Enumerable.Range(0, 4).Select(i => string.Join(" ", Enumerable.Range(0, 4).Select(j => m[i, j].ToString(CultureInfo.InvariantCulture)))));
 
         public double this[int row, int col]
         {

@@ -79,12 +79,17 @@ namespace MeldeRix
         public static Vectord operator *(double f, Vectord a) => a * f;
     }
 
-    /// <summary>Axis-aligned box; a box made with no points is empty (zero corners, zero diagonal).</summary>
+    /// <summary>
+    /// Axis-aligned box; a box made with no points is empty (zero corners, zero diagonal). The
+    /// corners of a non-empty box are the stored vectors, so they can be transformed in place;
+    /// <see cref="Sort"/> then restores the min/max order.
+    /// </summary>
     [Serializable]
     public class BoundingBoxf
     {
-        private float minX = float.PositiveInfinity, minY = float.PositiveInfinity, minZ = float.PositiveInfinity;
-        private float maxX = float.NegativeInfinity, maxY = float.NegativeInfinity, maxZ = float.NegativeInfinity;
+        private readonly Vectorf lowerLeft = new Vectorf(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity);
+        private readonly Vectorf upperRight = new Vectorf(float.NegativeInfinity, float.NegativeInfinity, float.NegativeInfinity);
+        private bool empty = true;
 
         public BoundingBoxf()
         {
@@ -101,15 +106,15 @@ namespace MeldeRix
             Add(other);
         }
 
-        public bool IsEmpty => minX > maxX;
+        public bool IsEmpty => empty;
 
-        public Vectorf LowerLeft => IsEmpty ? new Vectorf(0, 0, 0) : new Vectorf(minX, minY, minZ);
+        public Vectorf LowerLeft => IsEmpty ? new Vectorf(0, 0, 0) : lowerLeft;
 
-        public Vectorf UpperRight => IsEmpty ? new Vectorf(0, 0, 0) : new Vectorf(maxX, maxY, maxZ);
+        public Vectorf UpperRight => IsEmpty ? new Vectorf(0, 0, 0) : upperRight;
 
-        public Vectorf Center => IsEmpty ? new Vectorf(0, 0, 0) : new Vectorf((minX + maxX) / 2, (minY + maxY) / 2, (minZ + maxZ) / 2);
+        public Vectorf Center => IsEmpty ? new Vectorf(0, 0, 0) : new Vectorf((lowerLeft.X + upperRight.X) / 2, (lowerLeft.Y + upperRight.Y) / 2, (lowerLeft.Z + upperRight.Z) / 2);
 
-        public Vectorf Size => IsEmpty ? new Vectorf(0, 0, 0) : new Vectorf(maxX - minX, maxY - minY, maxZ - minZ);
+        public Vectorf Size => IsEmpty ? new Vectorf(0, 0, 0) : new Vectorf(upperRight.X - lowerLeft.X, upperRight.Y - lowerLeft.Y, upperRight.Z - lowerLeft.Z);
 
         /// <summary>Length of the diagonal; infinite for unbounded boxes, 0 for an empty one.</summary>
         public float Diagonal
@@ -118,19 +123,21 @@ namespace MeldeRix
             {
                 if (IsEmpty)
                     return 0;
-                double dx = maxX - minX, dy = maxY - minY, dz = maxZ - minZ;
+                double dx = upperRight.X - lowerLeft.X, dy = upperRight.Y - lowerLeft.Y, dz = upperRight.Z - lowerLeft.Z;
                 return (float)Math.Sqrt(dx * dx + dy * dy + dz * dz);
             }
         }
 
         public void Add(float x, float y, float z)
         {
-            minX = Math.Min(minX, x);
-            minY = Math.Min(minY, y);
-            minZ = Math.Min(minZ, z);
-            maxX = Math.Max(maxX, x);
-            maxY = Math.Max(maxY, y);
-            maxZ = Math.Max(maxZ, z);
+            Sort();
+            lowerLeft.X = Math.Min(lowerLeft.X, x);
+            lowerLeft.Y = Math.Min(lowerLeft.Y, y);
+            lowerLeft.Z = Math.Min(lowerLeft.Z, z);
+            upperRight.X = Math.Max(upperRight.X, x);
+            upperRight.Y = Math.Max(upperRight.Y, y);
+            upperRight.Z = Math.Max(upperRight.Z, z);
+            empty = false;
         }
 
         public void Add(Vectorf point)
@@ -143,14 +150,29 @@ namespace MeldeRix
         {
             if (box == null || box.IsEmpty)
                 return;
-            Add(box.minX, box.minY, box.minZ);
-            Add(box.maxX, box.maxY, box.maxZ);
+            box.Sort();
+            Add(box.lowerLeft.X, box.lowerLeft.Y, box.lowerLeft.Z);
+            Add(box.upperRight.X, box.upperRight.Y, box.upperRight.Z);
+        }
+
+        /// <summary>Swaps corner components where the lower one is greater, e.g. after both corners were transformed.</summary>
+        public void Sort()
+        {
+            if (IsEmpty)
+                return;
+            if (lowerLeft.X > upperRight.X)
+                (lowerLeft.X, upperRight.X) = (upperRight.X, lowerLeft.X);
+            if (lowerLeft.Y > upperRight.Y)
+                (lowerLeft.Y, upperRight.Y) = (upperRight.Y, lowerLeft.Y);
+            if (lowerLeft.Z > upperRight.Z)
+                (lowerLeft.Z, upperRight.Z) = (upperRight.Z, lowerLeft.Z);
         }
 
         public bool Contains(Vectorf point)
         {
-            return !IsEmpty && point.X >= minX && point.X <= maxX && point.Y >= minY && point.Y <= maxY
-                && point.Z >= minZ && point.Z <= maxZ;
+            Sort();
+            return !IsEmpty && point.X >= lowerLeft.X && point.X <= upperRight.X && point.Y >= lowerLeft.Y && point.Y <= upperRight.Y
+                && point.Z >= lowerLeft.Z && point.Z <= upperRight.Z;
         }
 
         public override string ToString() => IsEmpty ? "(empty)" : LowerLeft + " - " + UpperRight;

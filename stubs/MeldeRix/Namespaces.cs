@@ -15,13 +15,6 @@ namespace MeldeRix.UIIntegration
     }
 }
 
-namespace MeldeRix.Util.Extensions
-{
-    internal static class NamespaceMarker
-    {
-    }
-}
-
 namespace MeldeRix.Util.Maybe
 {
     internal static class NamespaceMarker
@@ -85,13 +78,6 @@ namespace MeldeRix.Api
     }
 }
 
-namespace MeldeRix.CNCSimVisualization
-{
-    internal static class NamespaceMarker
-    {
-    }
-}
-
 namespace MeldeRix.Core
 {
     internal static class NamespaceMarker
@@ -106,20 +92,6 @@ namespace MeldeRix.Core.Graphics
     }
 }
 
-namespace MeldeRix.Graphics
-{
-    internal static class NamespaceMarker
-    {
-    }
-}
-
-namespace MeldeRix.Graphics.OpenGL
-{
-    internal static class NamespaceMarker
-    {
-    }
-}
-
 namespace MeldeRix.Graphics.Scene
 {
     internal static class NamespaceMarker
@@ -128,48 +100,6 @@ namespace MeldeRix.Graphics.Scene
 }
 
 namespace MeldeRix.Process
-{
-    internal static class NamespaceMarker
-    {
-    }
-}
-
-namespace MeldeRix.Rendering.Toolpath
-{
-    internal static class NamespaceMarker
-    {
-    }
-}
-
-namespace MeldeRix.Visualization
-{
-    internal static class NamespaceMarker
-    {
-    }
-}
-
-namespace MeldeRix.WrappingClasses
-{
-    internal static class NamespaceMarker
-    {
-    }
-}
-
-namespace MWManagedUtil
-{
-    internal static class NamespaceMarker
-    {
-    }
-}
-
-namespace MWManagedUtil.Simulation
-{
-    internal static class NamespaceMarker
-    {
-    }
-}
-
-namespace MeldeRixSFX
 {
     internal static class NamespaceMarker
     {

@@ -1669,6 +1669,48 @@ namespace MeldeRix
     /// <summary>The verifier behind a verification; the stand-in has no engine.</summary>
     public class NativeVerifier
     {
+        public VerifierExperimentalMethods ExperimentalMethods { get; } = new VerifierExperimentalMethods();
+    }
+
+    /// <summary>Time spent in one verifier scope, in seconds.</summary>
+    public class VerifierBenchmark
+    {
+        public VerifierBenchmark(string name, long callCount, double totalTime, double maxTime)
+        {
+            Name = name;
+            CallCount = callCount;
+            TotalTime = totalTime;
+            MaxTime = maxTime;
+        }
+
+        public string Name { get; }
+        public long CallCount { get; }
+        public double TotalTime { get; }
+        public double MaxTime { get; }
+    }
+
+    /// <summary>The verifier's benchmarks; the stand-in verifier runs no measured scopes, so there are none until added.</summary>
+    public class VerifierExperimentalMethods
+    {
+        private readonly List<VerifierBenchmark> benchmarks = new List<VerifierBenchmark>();
+
+        public void AddBenchmark(VerifierBenchmark benchmark)
+        {
+            lock (benchmarks)
+                benchmarks.Add(benchmark);
+        }
+
+        public List<VerifierBenchmark> GetBenchmarks()
+        {
+            lock (benchmarks)
+                return benchmarks.ToList();
+        }
+
+        public void ResetBenchmarks()
+        {
+            lock (benchmarks)
+                benchmarks.Clear();
+        }
     }
 
     /// <summary>Material verification of one stock. The stand-in does not cut, so it finds no gouges or excess.</summary>
@@ -1713,6 +1755,15 @@ namespace MeldeRix
         public void MakeGougeExcessLabels(bool show) => ShowGougeExcessLabels = show;
 
         public void ForceRedraw() => RedrawRequested = true;
+
+        /// <summary>The stock model the verifier works with.</summary>
+        public WorkpieceRepresentation DataModel { get; set; }
+
+        /// <summary>Writes the verifier's state (model, precision, thresholds, target mesh), serialized.</summary>
+        public void SaveStock(System.IO.Stream stream)
+        {
+            new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Serialize(stream, new object[] { DataModel, Precision, GougeThreshold, ExcessThreshold, Target });
+        }
     }
 }
 
@@ -1895,6 +1946,20 @@ namespace MeldeRix.Util.AsyncOperationWalker
             }
             catch (AggregateException)
             {
+            }
+        }
+
+        /// <summary>Waits up to the timeout for the current walk; true when it has ended.</summary>
+        public bool Wait(TimeSpan timeout)
+        {
+            var task = CollectingTask;
+            try
+            {
+                return task.Wait(timeout);
+            }
+            catch (AggregateException)
+            {
+                return true;
             }
         }
 

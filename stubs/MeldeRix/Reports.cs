@@ -25,10 +25,18 @@ namespace MeldeRix
         Upper,
     }
 
-    /// <summary>Something the simulation reports at a position.</summary>
-    public abstract class ReportItem
+    /// <summary>Something the simulation reports at a position; items order by kind, then by their text.</summary>
+    public abstract class ReportItem : IComparable<ReportItem>
     {
         public virtual string ToDebugString() => ToString();
+
+        public int CompareTo(ReportItem other)
+        {
+            if (other == null)
+                return 1;
+            int result = string.CompareOrdinal(GetType().Name, other.GetType().Name);
+            return result != 0 ? result : string.CompareOrdinal(ToDebugString(), other.ToDebugString());
+        }
     }
 
     public class CollisionReportItem : ReportItem

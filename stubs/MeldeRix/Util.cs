@@ -130,6 +130,11 @@ namespace MeldeRix.Util
     public static class TypeConverter
     {
         public static System.Drawing.Color CastToDrawing(this System.Windows.Media.Color color) => System.Drawing.Color.FromArgb(color.A, color.R, color.G, color.B);
+
+        /// <summary>The size in whole pixels (truncated).</summary>
+        public static System.Drawing.Size CastToDrawing(System.Windows.Size size) => new System.Drawing.Size((int)size.Width, (int)size.Height);
+
+        public static System.Windows.Size CastToWindows(System.Drawing.Size size) => new System.Windows.Size(size.Width, size.Height);
     }
 }
 
