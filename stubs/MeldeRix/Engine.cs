@@ -495,37 +495,10 @@ namespace MeldeRix
             Task.FromResult(selector(this));
     }
 
-    /// <summary>Selection modes of the viewer; ZoomArea and ZOOM_CALLBACK, Off and PanIn3DView are the same value.</summary>
-    public enum WelrivikUbvsSelectionMode
-    {
-        Off,
-        PanIn3DView = Off,
-        ZoomArea,
-        ZOOM_CALLBACK = ZoomArea,
-        PICK_CONTROLLER_POINT,
-        PICK_DYNAMIC_ROTATION_POINT,
-        ATT_EXCLUDE_ONE_AXIS,
-    }
-
-    public static class ManagedConverters
-    {
-        /// <summary>The pick modes pick on the verifier; the others select nothing there.</summary>
-        public static VerifierSelectionMode Convert(WelrivikUbvsSelectionMode mode) =>
-            mode == WelrivikUbvsSelectionMode.PICK_CONTROLLER_POINT || mode == WelrivikUbvsSelectionMode.PICK_DYNAMIC_ROTATION_POINT
-                ? VerifierSelectionMode.Pick
-                : VerifierSelectionMode.None;
-    }
 }
 
 namespace MeldeRix.Util
 {
-    /// <summary>Runs actions on the thread it stands for.</summary>
-    public interface IDispatcher
-    {
-        void InvokeIfRequired(Action action);
-        void InvokeIfRequired(Action<object> action, object param);
-    }
-
     /// <summary>A state that can be read from any thread; StateUpdated tells that it changed.</summary>
     public interface IThreadSafeStateProvider<T>
     {

@@ -43,27 +43,6 @@ namespace MeldeRix.Util.Tree
     }
 }
 
-namespace MeldeRix.Exceptions
-{
-    internal static class NamespaceMarker
-    {
-    }
-}
-
-namespace MeldeRix.Measure.Tool
-{
-    internal static class NamespaceMarker
-    {
-    }
-}
-
-namespace MeldeRix.Streaming
-{
-    internal static class NamespaceMarker
-    {
-    }
-}
-
 namespace MeldeRix.Streaming.Verification
 {
     internal static class NamespaceMarker
@@ -72,13 +51,6 @@ namespace MeldeRix.Streaming.Verification
 }
 
 namespace MeldeRix.Api
-{
-    internal static class NamespaceMarker
-    {
-    }
-}
-
-namespace MeldeRix.CNCSimVisualization
 {
     internal static class NamespaceMarker
     {
@@ -99,13 +71,6 @@ namespace MeldeRix.Core.Graphics
     }
 }
 
-namespace MeldeRix.Graphics
-{
-    internal static class NamespaceMarker
-    {
-    }
-}
-
 namespace MeldeRix.Graphics.Scene
 {
     internal static class NamespaceMarker
@@ -114,48 +79,6 @@ namespace MeldeRix.Graphics.Scene
 }
 
 namespace MeldeRix.Process
-{
-    internal static class NamespaceMarker
-    {
-    }
-}
-
-namespace MeldeRix.Rendering.Toolpath
-{
-    internal static class NamespaceMarker
-    {
-    }
-}
-
-namespace MeldeRix.Visualization
-{
-    internal static class NamespaceMarker
-    {
-    }
-}
-
-namespace MeldeRix.WrappingClasses
-{
-    internal static class NamespaceMarker
-    {
-    }
-}
-
-namespace MWManagedUtil
-{
-    internal static class NamespaceMarker
-    {
-    }
-}
-
-namespace MWManagedUtil.Simulation
-{
-    internal static class NamespaceMarker
-    {
-    }
-}
-
-namespace MeldeRixSFX
 {
     internal static class NamespaceMarker
     {
