@@ -14,7 +14,6 @@ using MeldeRixSFX;
 using UBVS.App;
 using UBVS.App.Standalone;
 using UBVS.Model;
-using UBVS.Resources;
 using UbvsResources;
 
 namespace UBVS.ViewModels

@@ -7,7 +7,6 @@ using UBVS.Model;
 using System.Windows.Input;
 using UBVS.WpfUtils;
 using System.Windows;
-using UBVS.Wrapper.Simulations;
 using System.Runtime;
 using System.ComponentModel;
 using MeldeRix;

@@ -12,7 +12,7 @@ namespace UBVS.ViewModels
         private readonly DataProvider dataProvider;
         private readonly string filePath;
 
-        public ExportSupportDataBackgroundProcess(MainViewModel mainViewModel, DataProvider dataProvider, string filePath)
+        public ExportSupportDataBackgroundProcess(IMainViewModel mainViewModel, DataProvider dataProvider, string filePath)
           : base(mainViewModel, MainWindowXaml.BottomBarExportSupportDataBackgroundProcess_Description)
         {
             this.dataProvider = dataProvider;

@@ -2,6 +2,7 @@ using System;
 using System.Windows.Input;
 using MeldeRix.Streaming.Model;
 using MeldeRix.Util;
+using UBVS.Model.SimStreamData;
 
 namespace UBVS.ViewModels
 {

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Input;
 using UBVS.WpfUtils;
-using UBVS.Events;
-using UBVS.Model.Commands;
 using MeldeRix;
 using MeldeRix.Util;
 using UBVS.Model.Rendering;

@@ -19,7 +19,7 @@ namespace UBVS.ViewModels
 {
     public class OptionsViewModel : SettingsViewModelBase
     {
-        public OptionsViewModel(MainViewModel mainViewModel, DataProvider dataProvider) : base(mainViewModel, dataProvider)
+        public OptionsViewModel(IMainViewModel mainViewModel, DataProvider dataProvider) : base(mainViewModel, dataProvider)
         {
             // The parameter is ignored unless it is a UBVSColorGradientType, so a wrong command
             // argument leaves the gradient unchanged.

@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Windows.Input;
 using MeldeRix.Streaming.Model;
-using UBVS.UI.UIViewModels;
 using UbvsResources;
 
 namespace UBVS.ViewModels

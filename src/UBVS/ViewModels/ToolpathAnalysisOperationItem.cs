@@ -1,5 +1,6 @@
 using MeldeRix.Streaming.Model;
 using UbvsResources;
+using UBVS.Model.SimStreamData;
 
 namespace UBVS.ViewModels
 {

@@ -2,8 +2,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using MeldeRix.Streaming.Model;
-using UBVS.UI.UIViewModels;
 using UbvsResources;
+using UBVS.Model.SimStreamData;
 
 namespace UBVS.ViewModels
 {

@@ -4,6 +4,7 @@ using System.Linq;
 using MeldeRix;
 using MeldeRix.Streaming.Model;
 using UbvsResources;
+using UBVS.Model.SimStreamData;
 
 namespace UBVS.ViewModels
 {

@@ -5,7 +5,7 @@ using System.Text;
 using MeldeRix;
 using MeldeRix.Simulations;
 using MeldeRix.Util;
-using VELDEREL.ViewModels;
+using UBVS.ViewModels;
 
 namespace VELDEREL.Model.ATF
 {

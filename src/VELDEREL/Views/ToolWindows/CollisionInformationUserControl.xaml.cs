@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using VELDEREL.ViewModels;
 
 namespace VELDEREL.Views.ToolWindows
 {
