@@ -103,9 +103,12 @@ namespace UBVS.ViewModels
             // Cleared even when nothing is written.
             IsDirty = false;
 
-            // A pair with both groups empty is left out of the XML entirely.
+            // A pair with both groups empty is left out of the XML entirely, but its groups still
+            // copy their (now empty) node Ids back into the model.
             if (!FirstCollisionObject.Nodes.Any() && !SecondCollisionObject.Nodes.Any())
             {
+                FirstCollisionObject.Save(writer);
+                SecondCollisionObject.Save(writer);
                 return;
             }
 

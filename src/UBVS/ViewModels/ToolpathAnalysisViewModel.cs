@@ -762,7 +762,7 @@ namespace UBVS.ViewModels
 				internalUpdate = true;
 				for (int i = 0; i < WCSMatrixes.Count; i++)
 				{
-					WCSMatrixes[i].Color = GetColorLoopItem(i);
+					WCSMatrixes[i].Color = GetColorLoopItem(WCSMatrixes[i].Index);
 				}
 			}
 			finally
