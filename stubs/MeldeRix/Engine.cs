@@ -32,6 +32,10 @@ namespace MeldeRix.Simulations
 
     public interface ISimulation : IDisposable
     {
+        event EventHandler Initialized;
+        event EventHandler<ReportEventArgs> Report;
+        event EventHandler ResetReport;
+        string GetCategory();
         DataProvider SimulationData { get; }
         IOperationList<IOperation<IMove>, IMove> Operations { get; }
         ISimStreamParameterAdapter SimulationParameters { get; }
@@ -163,7 +167,21 @@ namespace MeldeRix.Simulations
             get { lock (sync) return currentPosition != null && currentPosition >= maxPosition; }
         }
 
-        public void InitializeSimulation(bool reinitialize) => IsInitialized = true;
+        public event EventHandler Initialized;
+
+        /// <summary>Never raised: the stand-in finds no collisions to report.</summary>
+        public event EventHandler<ReportEventArgs> Report;
+
+        public event EventHandler ResetReport;
+
+        /// <summary>The name this kind of simulation is known by in events and messages.</summary>
+        public string GetCategory() => SimType.ToString();
+
+        public void InitializeSimulation(bool reinitialize)
+        {
+            IsInitialized = true;
+            Initialized?.Invoke(this, EventArgs.Empty);
+        }
 
         public void InitializeTargets()
         {
@@ -194,6 +212,7 @@ namespace MeldeRix.Simulations
             {
                 var previous = currentPosition;
                 currentPosition = null;
+                ResetReport?.Invoke(this, EventArgs.Empty);
                 return new SimulationStepResult(previous, null, SimulationConditions.None, null);
             }
         }
@@ -259,7 +278,22 @@ namespace MeldeRix.Simulations
     /// <summary>Selection mode of the verifiers of a verification simulation.</summary>
     public class Verifiers
     {
+        private readonly Dictionary<LatheComponents, WelrivikVerification> verifiers = new Dictionary<LatheComponents, WelrivikVerification>();
+
         public VerifierSelectionMode SelectionMode { get; set; }
+
+        /// <summary>The verifier of a stock, made when first asked for.</summary>
+        public WelrivikVerification this[LatheComponents stock]
+        {
+            get
+            {
+                if (!verifiers.TryGetValue(stock, out var verifier))
+                    verifiers[stock] = verifier = new WelrivikVerification();
+                return verifier;
+            }
+        }
+
+        public IEnumerable<WelrivikVerification> AllInstances => verifiers.Values;
     }
 
     /// <summary>Backplot or verification over the verify operations.</summary>
@@ -271,6 +305,9 @@ namespace MeldeRix.Simulations
         }
 
         public Verifiers Verifier { get; } = new Verifiers();
+
+        /// <summary>One stock per streamed lathe component stock.</summary>
+        public IEnumerable<StockId> StockIds => SimulationData.Kinematics.Stocks.Keys.Select(x => new StockId(x.ToString()));
 
         public bool FirstOperationIsWire() =>
             SimulationData.VerifyOperations.Count > 0 && SimulationData.VerifyOperations[0].Tool.Has(x => x.Type == UBVSToolType.Wire);
@@ -291,6 +328,15 @@ namespace MeldeRix.Simulations
 
         public IReadOnlyDictionary<string, float> AxisValues => axisValues;
 
+        public CNCSim.Simulator Simulator { get; } = new CNCSim.Simulator();
+
+        /// <summary>Writes the axis values the engine holds, one per line.</summary>
+        public void DumpEngine(System.IO.TextWriter writer)
+        {
+            foreach (var axis in axisValues)
+                writer.WriteLine("{0}={1}", axis.Key, axis.Value);
+        }
+
         public void UpdateAxisValue(string axisName, float value) => axisValues[axisName] = value;
     }
 
@@ -300,6 +346,16 @@ namespace MeldeRix.Simulations
         public MachineSimulation(DataProvider dataProvider, ISimStreamParameterAdapter parameters)
             : base(dataProvider, parameters, SimulationType.MachineSimulation, dataProvider.MachineOperations)
         {
+        }
+
+        /// <summary>The machine's stocks with the workpiece of the same component as target.</summary>
+        public IEnumerable<MachineStock> Stocks => SimulationData.Kinematics.Stocks.Select(x =>
+            new MachineStock(new StockId(x.Key.ToString()), x.Value, SimulationData.Kinematics.Workpieces.TryGetValue(x.Key, out var target) ? target : null));
+
+        /// <summary>Writes the tool jobs of the machine operations, one line per operation.</summary>
+        public void ExportJobSetup(string fileName)
+        {
+            System.IO.File.WriteAllLines(fileName, SimulationData.MachineOperations.Select(op => op.OperationInfo.OperationNo + ": " + string.Join(", ", op.Tools.Keys)));
         }
 
         public bool MachineSimulationHaveRTCPDataOnFirstMove() =>
@@ -314,6 +370,82 @@ namespace MeldeRix.Simulations
             : base(dataProvider, parameters, simType, dataProvider.IOFData.Operations)
         {
         }
+
+        /// <summary>The IOF stocks with the workpiece of the same name as target.</summary>
+        public IEnumerable<IOFStock> Stocks => SimulationData.IOFData.Stocks.Select((x, index) =>
+            new IOFStock(new StockId(x.Key), x.Value, SimulationData.IOFData.Workpieces.TryGetValue(x.Key, out var target) ? target : null, index));
+    }
+
+    /// <summary>A simulation that only checks for collisions.</summary>
+    public class CollisionCheckingSimulation : CNCSimSimulation
+    {
+        public CollisionCheckingSimulation(DataProvider dataProvider, ISimStreamParameterAdapter parameters)
+            : base(dataProvider, parameters, SimulationType.Collision, dataProvider.MachineOperations)
+        {
+        }
+    }
+
+    /// <summary>A machine stock and its compare target. Nothing is cut, so there are no gouges or excess.</summary>
+    public class MachineStock
+    {
+        public MachineStock(StockId id, Meshf mesh, Meshf target)
+        {
+            Id = id;
+            IsEmpty = mesh == null || mesh.VertexCount == 0;
+            Target = target;
+        }
+
+        public StockId Id { get; }
+        public Meshf Target { get; }
+        public bool IsEmpty { get; }
+        public float Precision { get; set; } = 0.01f;
+        public float GougeThreshold { get; set; }
+        public float ExcessThreshold { get; set; }
+
+        public Dictionary<int, List<CNCSim.GougeReport>> GetGougeList() => new Dictionary<int, List<CNCSim.GougeReport>>();
+        public Dictionary<int, List<CNCSim.GougeReport>> GetExcessList() => new Dictionary<int, List<CNCSim.GougeReport>>();
+    }
+
+    /// <summary>An IOF stock, its engine chunk and its compare target.</summary>
+    public class IOFStock
+    {
+        private readonly Meshf target;
+
+        public IOFStock(StockId id, Meshf mesh, Meshf target, int chunkId)
+        {
+            Id = id;
+            IsEmpty = mesh == null || mesh.VertexCount == 0;
+            this.target = target;
+            Node = new StockChunk(chunkId);
+        }
+
+        public StockId Id { get; }
+        public bool IsEmpty { get; }
+        public float StockPrecision { get; set; } = 0.01f;
+        public StockChunk Node { get; }
+
+        public Meshf GetTargetMesh() => target;
+    }
+
+    /// <summary>The engine's piece of a stock. Nothing is cut, so there are no gouges or excess.</summary>
+    public class StockChunk
+    {
+        public StockChunk(int id)
+        {
+            Id = id;
+        }
+
+        public int Id { get; }
+
+        public List<CNCSim.GougeReport> GetGougeList() => new List<CNCSim.GougeReport>();
+        public List<CNCSim.GougeReport> GetExcessList() => new List<CNCSim.GougeReport>();
+    }
+
+    public static class StockIdExtensions
+    {
+        public static string ToName(this StockId id) => id.Name;
+
+        public static LatheComponents ToLatheComponent(this StockId id) => (LatheComponents)Enum.Parse(typeof(LatheComponents), id.Name);
     }
 
     /// <summary>Position and orientation (a quaternion W, X, Y, Z) of a tool frame.</summary>

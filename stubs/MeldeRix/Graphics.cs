@@ -41,6 +41,9 @@ namespace MeldeRix
 
         /// <summary>In a picking pass: objects are drawn in their picking colours.</summary>
         public bool IdentifyObject { get; set; }
+
+        /// <summary>Device pixels per WPF unit of the view being drawn.</summary>
+        public float DIPScalingFactor { get; set; } = 1;
     }
 
     /// <summary>Base of the renderers. Render answers whether the frame is complete; a renderer that needs another frame raises RedrawRequired.</summary>
@@ -189,6 +192,11 @@ namespace MeldeRix
 
         /// <summary>The colouring last announced by the toolpath analysis; null until then.</summary>
         public ToolpathAnalysisOptions ToolpathAnalysis { get; private set; }
+
+        /// <summary>Draws the simulation's scene; the stand-in draws nothing.</summary>
+        public virtual void Draw(RenderingOptions options, ISimStreamParameterAdapter parameters)
+        {
+        }
 
         /// <summary>The focus frame of the view; identity, since nothing is focused.</summary>
         public virtual TransformationMatrixManaged GetFocusTransform() => new TransformationMatrixManaged();

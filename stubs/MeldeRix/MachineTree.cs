@@ -1146,6 +1146,18 @@ namespace MeldeRix.Streaming.Model.MachineTree
 
 namespace MeldeRix.CNCSim
 {
+    /// <summary>A gouge or excess found on a machine stock chunk when comparing it with its target.</summary>
+    public class GougeReport : IDisposable
+    {
+        public float GougeSize { get; set; }
+        public Vectorf Position { get; set; }
+        public int SimulationToolId { get; set; }
+
+        public void Dispose()
+        {
+        }
+    }
+
     /// <summary>
     /// What the simulation engine knows of a machine node: its name, local (base) and world
     /// matrices and whether it hangs in a simulator's machine. Every engine node is a machine tree

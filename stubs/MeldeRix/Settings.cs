@@ -422,10 +422,10 @@ namespace MeldeRix
         Hidden = 0,
         HIDDEN = Hidden,
         TRANSPARENT = 1,
+        ShownNoMesh = TRANSPARENT,
         Shaded = 2,
         COLORED = Shaded,
-        ShownNoMesh = 3,
-        ShownWithMesh = 4,
+        ShownWithMesh = Shaded,
     }
 
     public enum ComponentFocus

@@ -131,6 +131,8 @@ namespace MeldeRix.Util
     {
         public static System.Drawing.Color CastToDrawing(this System.Windows.Media.Color color) => System.Drawing.Color.FromArgb(color.A, color.R, color.G, color.B);
 
+        public static System.Windows.Media.Color CastToWindows(this System.Drawing.Color color) => System.Windows.Media.Color.FromArgb(color.A, color.R, color.G, color.B);
+
         /// <summary>The size in whole pixels (truncated).</summary>
         public static System.Drawing.Size CastToDrawing(System.Windows.Size size) => new System.Drawing.Size((int)size.Width, (int)size.Height);
 

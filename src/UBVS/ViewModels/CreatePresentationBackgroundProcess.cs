@@ -15,6 +15,8 @@ using UBVS.App;
 using UBVS.App.Standalone;
 using UBVS.Model;
 using UbvsResources;
+using UBVS.Model.SimStreamData;
+using VELDEREL.Model;
 
 namespace UBVS.ViewModels
 {
@@ -181,9 +183,9 @@ namespace UBVS.ViewModels
                     SelfExtractingArchiveMetaData metaData = new SelfExtractingArchiveMetaData
                                                              {
                                                                  DialogTitle =
-                                                                     Dialogs.DialogPresentationExtractionProgress_Title,
+                                                                     UbvsResources.Dialogs.DialogPresentationExtractionProgress_Title,
                                                                  DialogText =
-                                                                     Dialogs.DialogPresentationExtractionProgress_Message,
+                                                                     UbvsResources.Dialogs.DialogPresentationExtractionProgress_Message,
                                                                  PostExtractCommand = uBvsExecutableFile,
                                                                  PostExtractCommandArgs = new[] {apilogFile}
                                                              };
@@ -288,7 +290,7 @@ namespace UBVS.ViewModels
                         {
                             // Compile failures from the pack are turned into a user-facing
                             // message. Other exceptions pass through unchanged.
-                            throw new InvalidOperationException(Dialogs.ErrorCouldNotCreateSelfExtractingArchive_Message);
+                            throw new InvalidOperationException(UbvsResources.Dialogs.ErrorCouldNotCreateSelfExtractingArchive_Message);
                         }
 
                         // This overwrites an existing destination. It is reached only when every
@@ -368,11 +370,11 @@ namespace UBVS.ViewModels
                                                                                                     "Trace.WriteLine(ex.ToString());" +
                                                                                                     "Win32.MessageBox(IntPtr.Zero, " +
                                                                                                     "\"" +
-                                                                                                    Dialogs.
+                                                                                                    UbvsResources.Dialogs.
                                                                                                     ErrorUnexpected_Message +
                                                                                                     "\", " +
                                                                                                     "\"" +
-                                                                                                    Dialogs.
+                                                                                                    UbvsResources.Dialogs.
                                                                                                     ErrorDialogException_Title +
                                                                                                     "\", " +
                                                                                                     "Win32.MessageBoxButtons.MB_OK | Win32.MessageBoxIcon.MB_ICONERROR);" +
@@ -389,7 +391,7 @@ namespace UBVS.ViewModels
                     DebugWin.WriteLine(GetType().Name);
                     DebugWin.FormatLine("line {0} :: {1}", err.Line, err.ErrorText);
                     // This throws on the first reported error, so only that error gets logged.
-                    throw new InvalidOperationException(Dialogs.ErrorCouldNotCreatePresentation_Message);
+                    throw new InvalidOperationException(UbvsResources.Dialogs.ErrorCouldNotCreatePresentation_Message);
                 }
             }
         }

@@ -283,12 +283,12 @@ namespace UBVS.ViewModels
         {
             get
             {
-                CustomSimulationSettings u = WelrivikUtil.GetCustomSettings(MainViewModel.SimulationData);
+                UbvsCustomSettings u = WelrivikUtil.GetCustomSettings(MainViewModel.SimulationData);
                 return u.Viewports;
             }
             set
             {
-                CustomSimulationSettings u = WelrivikUtil.GetCustomSettings(MainViewModel.SimulationData);
+                UbvsCustomSettings u = WelrivikUtil.GetCustomSettings(MainViewModel.SimulationData);
                 u.Viewports = value;
                 OnPropertyChanged("ViewportMode");
             }
@@ -354,12 +354,12 @@ namespace UBVS.ViewModels
         {
             get
             {
-                CustomSimulationSettings u = WelrivikUtil.GetCustomSettings(MainViewModel.SimulationData);
+                UbvsCustomSettings u = WelrivikUtil.GetCustomSettings(MainViewModel.SimulationData);
                 return u.SyncViews;
             }
             set
             {
-                CustomSimulationSettings u = WelrivikUtil.GetCustomSettings(MainViewModel.SimulationData);
+                UbvsCustomSettings u = WelrivikUtil.GetCustomSettings(MainViewModel.SimulationData);
                 u.SyncViews = value;
                 OnPropertyChanged("SynchronizeViews");
             }

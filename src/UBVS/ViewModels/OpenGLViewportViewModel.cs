@@ -412,7 +412,7 @@ namespace UBVS.ViewModels
                         // A complete draw stops the pending notice and removes one already shown.
                         // Remove is a no-op when the text is absent.
                         drawDelayTimer.IsEnabled = false;
-                        dataModel.overlay.Remove(Dialogs.ViewerOverlayUpdatingAsynchronouslyText);
+                        dataModel.overlay.Remove(UbvsResources.Dialogs.ViewerOverlayUpdatingAsynchronouslyText);
                     }
                 });
             }
@@ -499,7 +499,7 @@ namespace UBVS.ViewModels
             // re-armed by the next incomplete draw.
             drawDelayTimer.IsEnabled = false;
             if (dataModel != null)
-                dataModel.overlay.Add(Dialogs.ViewerOverlayUpdatingAsynchronouslyText);
+                dataModel.overlay.Add(UbvsResources.Dialogs.ViewerOverlayUpdatingAsynchronouslyText);
         }
 
         /// <summary>

@@ -13,6 +13,7 @@ using System.ComponentModel;
 using MeldeRix.Util;
 using System.Resources;
 using UbvsResources;
+using VELDEREL.Model;
 using static UbvsResources.Dialogs;
 
 namespace UBVS.ViewModels

@@ -8,6 +8,7 @@ using UBVS.Model;
 using UBVS.ViewModels.Dialogs;
 using UBVS.WpfUtils;
 using UbvsResources;
+using VELDEREL.Model;
 
 namespace UBVS.ViewModels
 {

@@ -142,7 +142,7 @@ namespace UBVS.ViewModels
                     verifier.ForceRedraw();
                 }
                 // Each verifier is marked for redraw first, then the player is invalidated once.
-                Player.Invalidate(forceRedraw: true);
+                Player.Invalidate(true);
             }
             );
         }
@@ -215,11 +215,10 @@ namespace UBVS.ViewModels
             {
                 var fileName = MainViewModel.WindowService.ShowSaveDialog(filter: "Serialized Stock files(.ssf)|*.ssf|All Files (*.*)|*.*"
                 , title: null
-                , initialFileName: null
-                , directory: null
+                , filename: null
+                , initialDirectory: null
                 , defaultExt: null
                 , addExtension: false
-                , checkFileExists: true
                 );
                 if(fileName != null)
                 {
@@ -262,11 +261,10 @@ namespace UBVS.ViewModels
             {
                 var fileName = MainViewModel.WindowService.ShowSaveDialog(filter: "(*.mwjs)|*.mwjs"
                     , title: "Save Job Setup"
-                    , initialFileName: null
-                    , directory: null
+                    , filename: null
+                    , initialDirectory: null
                     , defaultExt: ".mwjs"
-                    , addExtension: true
-                    , checkFileExists: true);
+                    , addExtension: true);
                 // Needs Simulation to be a MachineSimulation.
                 if(fileName != null)
                 {

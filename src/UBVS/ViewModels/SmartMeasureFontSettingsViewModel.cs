@@ -8,6 +8,7 @@ using MeldeRix.Util;
 using UBVS.Model;
 using UBVS.WpfUtils;
 using UbvsResources;
+using VELDEREL.Model;
 
 namespace UBVS.ViewModels
 {

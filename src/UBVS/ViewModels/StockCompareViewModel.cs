@@ -76,7 +76,7 @@ namespace UBVS.ViewModels
         {
             // Casts to the concrete main view model, so this getter throws if a different
             // IMainViewModel implementation is passed in.
-            get { return ((UBVS.UI.UIViewModels.MainViewModel)this.MainViewModel).ShowStockCompareOptionsCommand; }
+            get { return ((MainViewModel)this.MainViewModel).ShowStockCompareOptionsCommand; }
         }
         #endregion
 

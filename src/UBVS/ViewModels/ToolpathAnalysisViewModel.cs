@@ -15,6 +15,7 @@ using System.Windows.Threading;
 using UBVS.Model;
 using UBVS.WpfUtils;
 using WpfColor = System.Windows.Media.Color;
+using UBVS.Model.SimStreamData;
 
 namespace UBVS.ViewModels
 {

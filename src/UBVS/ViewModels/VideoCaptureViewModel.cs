@@ -520,8 +520,8 @@ namespace UBVS.ViewModels
             
             if (isWindowClosing)
                 doSave = MainViewModel.WindowService.ShowConfirmation(
-                    Dialogs.DialogVideoCaptureSaveOnWindowClosing_Message,
-                    Dialogs.DialogVideoCaptureSaveOnWindowClosing_Title,
+                    UbvsResources.Dialogs.DialogVideoCaptureSaveOnWindowClosing_Message,
+                    UbvsResources.Dialogs.DialogVideoCaptureSaveOnWindowClosing_Title,
                     MessageBoxButton.YesNo);
 
             if (doSave == true)
@@ -546,11 +546,10 @@ namespace UBVS.ViewModels
                     var sourcePath = videoCaptureTmpFileName;
                     var targetPath =
                         MainViewModel.WindowService.ShowSaveDialog(
-                            Dialogs.FileDialogSaveVideo_Filter,
-                            Dialogs.FileDialogSaveVideo_Title,
+                            UbvsResources.Dialogs.FileDialogSaveVideo_Filter,
+                            UbvsResources.Dialogs.FileDialogSaveVideo_Title,
                             defaultExt: "mp4",
-                            addExt: true,
-                            checkPathExists: true);
+                            addExtension: true);
                     if (targetPath != null)
                     {
                         // An existing target is deleted first because File.Move does not
@@ -568,7 +567,7 @@ namespace UBVS.ViewModels
                     {
                         MainViewModel.WindowService.ShowError(
                             e.Message,
-                            Dialogs.FileDialogSaveVideo_Title);
+                            UbvsResources.Dialogs.FileDialogSaveVideo_Title);
                         continue;
                     }
                     throw;

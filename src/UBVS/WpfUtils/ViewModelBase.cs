@@ -17,6 +17,11 @@ namespace UBVS.WpfUtils
         /// </summary>
         protected readonly WpfContext context = new WpfContext();
 
+        private SkippingDispatcherTimer skippingDispatcherTimer;
+
+        /// <summary>Runs redraw-like work on this view model's dispatcher, dropping stale requests; made when first used.</summary>
+        protected SkippingDispatcherTimer SkippingDispatcherTimer => skippingDispatcherTimer ??= new SkippingDispatcherTimer(context.Dispatcher);
+
         public event PropertyChangedEventHandler PropertyChanged;
 
         protected virtual void OnPropertyChanged(string propertyName)

@@ -17,6 +17,8 @@ namespace UBVS.Model.Rendering
   using Graphics = MeldeRix.Graphics;
   using Simulations = MeldeRix.Simulations;
   using Util = MeldeRix.Util;
+  using UBVS.Model.SimStreamData;
+  using VELDEREL.Model;
 
   public partial class Rendering : IRendering, IDisposable, IGraphicsResource
   {

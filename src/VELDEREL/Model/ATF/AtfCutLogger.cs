@@ -5,6 +5,7 @@ using System.Text;
 using MeldeRix;
 using MeldeRix.Simulations;
 using MeldeRix.Util;
+using UBVS.Model;
 using UBVS.ViewModels;
 
 namespace VELDEREL.Model.ATF

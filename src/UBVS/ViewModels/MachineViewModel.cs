@@ -1,0 +1,63 @@
+using MeldeRix;
+using MeldeRix.Graphics;
+using MeldeRix.Streaming.Model.MachineTree;
+
+namespace UBVS.ViewModels
+{
+    /// <summary>
+    /// The machine tree of the session as node view models, and the visibilities the rendering
+    /// settings give its nodes.
+    /// </summary>
+    public class MachineViewModel : ChildViewModelBase, IMachineDisplayAttributes, IMachineVisibilities
+    {
+        public MachineViewModel(IMainViewModel mainViewModel, IRedrawRequiredBroadcaster redrawRequiredBroadcaster) : base(mainViewModel)
+        {
+            var root = mainViewModel.SimulationData.MachineTree.Root;
+            Root = new MachineNodeViewModel(root, null, redrawRequiredBroadcaster);
+            AddChildren(Root);
+            CollisionsRoot = new CollisionsRootNodeViewModel(redrawRequiredBroadcaster);
+            ResetVisibility();
+        }
+
+        public MachineNodeViewModel Root { get; }
+
+        public CollisionsRootNodeViewModel CollisionsRoot { get; }
+
+        private static void AddChildren(MachineNodeViewModel parent)
+        {
+            foreach (var node in parent.Node.Children)
+            {
+                var child = node switch
+                {
+                    HeadNode head => new HeadNodeViewModel(head, parent),
+                    ToolNode tool => new ToolNodeViewModel(tool, parent),
+                    FixtureNode fixture => new FixtureNodeViewModel(fixture, parent),
+                    TailStockNode tailStock => new TailStockNodeViewModel(tailStock, parent),
+                    WorkpieceNode workpiece => new WorkpieceNodeViewModel(workpiece, parent),
+                    StockNode stock => new StockNodeViewModel(stock, parent),
+                    _ => new MachineNodeViewModel(node, parent),
+                };
+                parent.Children.Add(child);
+                AddChildren(child);
+            }
+        }
+
+        /// <summary>Every node takes the visibility the settings give its kind.</summary>
+        public void ResetVisibility()
+        {
+            Root.ResetVisibility(this);
+            Root.DoForEachBelow<MachineNodeViewModel>(node => node.ResetVisibility(this));
+        }
+
+        private MeldeRix.SimulationSettings.RenderingSettings Rendering => MainViewModel.SimulationData.Settings.Instance.RenderingSettings;
+
+        public SimulationType CurrentSimType => MainViewModel.SimulationViewModel.data.simulation.SimType;
+        public ComponentVisibility ToolVisibility => Rendering.FluteVis ? ComponentVisibility.ShownWithMesh : ComponentVisibility.Hidden;
+        public ComponentVisibility FixtureVisibility => Rendering.FixtureVis;
+        public ComponentVisibility StockVisibility => Rendering.StockVis;
+        public ComponentVisibility InitialStockVisibility => Rendering.InitialStockVis;
+        public ComponentVisibility MachineVisibility => Rendering.MachineVis;
+        public ComponentVisibility MachineHousingVisibility => Rendering.MachineHousingVis;
+        public ComponentVisibility WorkpieceVisibility => Rendering.WorkpieceVis;
+    }
+}

@@ -1,0 +1,130 @@
+using System;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using MeldeRix;
+using MeldeRix.Simulations;
+using MeldeRix.Util;
+using UBVS.Model;
+using UBVS.WpfUtils;
+using VELDEREL.Model;
+
+namespace UBVS.ViewModels
+{
+    /// <summary>
+    /// One simulation of the session (backplot, verification, machine or IOF): builds the engine's
+    /// simulation, its parameter adapter, the regulator the settings choose and the player, and
+    /// the view models that follow the player.
+    /// </summary>
+    public class SimulationViewModel : ChildViewModelBase
+    {
+        private bool disposed;
+        private bool playingBeforeDrag;
+        private bool isSavingStockSTL;
+
+        public SimulationViewModel(IMainViewModel mainViewModel, SimulationType simType, ISimulationStreamEvents simulationStreamEvents)
+            : base(mainViewModel)
+        {
+            var dataProvider = mainViewModel.SimulationData;
+            var paramAdapter = new WelrivikSimStreamParameterAdapter(dataProvider, simType == SimulationType.Backplot, simType == SimulationType.Verify);
+            Simulation simulation;
+            IRegulator regulator;
+            if (dataProvider.IOFFlavour || simType == SimulationType.MachineSimulation)
+            {
+                var operations = dataProvider.IOFFlavour ? dataProvider.IOFData.Operations : dataProvider.MachineOperations;
+                simulation = dataProvider.IOFFlavour ? new IOFSimulation(dataProvider, paramAdapter, simType) : (Simulation)new MachineSimulation(dataProvider, paramAdapter);
+                regulator = CreateRegulator(paramAdapter, operations, new MachineMoveInterpolation(operations, () => dataProvider.MachineTree),
+                    lengths => new TimeBasedRegulator(paramAdapter, new MachineMoveInterpolation(operations, () => dataProvider.MachineTree), lengths, () => dataProvider.MachineTree, dataProvider.IOFFlavour, operations));
+            }
+            else
+            {
+                var operations = dataProvider.VerifyOperations;
+                simulation = new VerificationSimulation(dataProvider, paramAdapter, simType);
+                regulator = CreateRegulator(paramAdapter, operations, new VerifyMoveInterpolation(operations),
+                    lengths => new TimeBasedRegulator(paramAdapter, new VerifyMoveInterpolation(operations), lengths, false, operations));
+            }
+
+            var player = new SimulationPlayer(simulation, regulator, simulationStreamEvents,
+                new ExpensiveComputationHandler(mainViewModel.BusyCursorContext, () => true), ExceptionHandler.GlobalInstance);
+            data = new UbvsDataModel(player, simulation, paramAdapter);
+
+            ReportViewModel = Optional.Some(new ReportViewModel(mainViewModel, data));
+            MoveInfo = Optional.Some(new MoveInfoViewModel(data));
+            MoveListViewModel = Optional.Some(new MoveListViewModel(data));
+
+            RefreshCommand = new DelegateCommand(_ => data.player.Reset());
+            DisableStockCompareCommand = new DelegateCommand(_ => mainViewModel.ParameterViewModel.StockCompareComboBoxSelectedItem = null);
+        }
+
+        /// <summary>Monitoring steps move by move; the other modes follow machine time or length.</summary>
+        private static IRegulator CreateRegulator(ISimStreamParameterAdapter paramAdapter, IOperationList<IOperation<IMove>, IMove> operations,
+            IMoveInterpolation interpolation, Func<IMoveLengthCalculator<IOperation<IMove>, IMove>, IRegulator> timeBased)
+        {
+            return paramAdapter.GetRegulatorMode() == RegulatorModeType.Monitoring
+                ? new MoveBasedRegulator(paramAdapter, operations, interpolation)
+                : timeBased(new MoveLengthCalculator(operations));
+        }
+
+        public UbvsDataModel data { get; }
+
+        public Optional<ReportViewModel> ReportViewModel { get; }
+
+        public Optional<MoveInfoViewModel> MoveInfo { get; }
+
+        public Optional<MoveListViewModel> MoveListViewModel { get; }
+
+        public ICommand RefreshCommand { get; }
+
+        public ICommand DisableStockCompareCommand { get; }
+
+        public bool IsSavingStockSTL
+        {
+            get { return isSavingStockSTL; }
+            set
+            {
+                isSavingStockSTL = value;
+                OnPropertyChanged(nameof(IsSavingStockSTL));
+            }
+        }
+
+        /// <summary>The operation slider shows the moves there are now.</summary>
+        public void InvalidateOperationSlider()
+        {
+            OnPropertyChanged(nameof(data));
+        }
+
+        public void OperationSlider_DragStarted(object sender, DragStartedEventArgs e)
+        {
+            playingBeforeDrag = data.player.IsPlaying;
+            data.player.RequestStop();
+        }
+
+        public void OperationSlider_DragDelta(object sender, DragDeltaEventArgs e)
+        {
+            JumpToSlider(sender);
+        }
+
+        public void OperationSlider_DragCompleted(object sender, DragCompletedEventArgs e)
+        {
+            JumpToSlider(sender);
+            if (playingBeforeDrag)
+                data.player.Play();
+        }
+
+        private void JumpToSlider(object sender)
+        {
+            if (sender is RangeBase slider)
+                data.simulation.CurrentPosition?.GoTo((int)slider.Value).Match(position => data.player.JumpTo(position, true));
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (!disposed && disposing)
+            {
+                ReportViewModel.Match(x => x.Dispose());
+                data.Dispose();
+            }
+            disposed = true;
+            base.Dispose(disposing);
+        }
+    }
+}
