@@ -160,6 +160,33 @@ namespace MeldeRix.Util
         public static void FormatLine(string format, params object[] args) => WriteLine(string.Format(format, args));
     }
 
+    public static class SemaphoreExtensions
+    {
+        /// <summary>Waits for the semaphore; disposing the result releases it once.</summary>
+        public static IDisposable WaitAutoRelease(this System.Threading.SemaphoreSlim semaphore)
+        {
+            semaphore.Wait();
+            int released = 0;
+            return new Releaser(() =>
+            {
+                if (System.Threading.Interlocked.Exchange(ref released, 1) == 0)
+                    semaphore.Release();
+            });
+        }
+
+        private sealed class Releaser : IDisposable
+        {
+            private readonly Action release;
+
+            public Releaser(Action release)
+            {
+                this.release = release;
+            }
+
+            public void Dispose() => release();
+        }
+    }
+
     public static class DisposeHelper
     {
         public static void DisposeAll<T>(this IEnumerable<T> items) where T : IDisposable

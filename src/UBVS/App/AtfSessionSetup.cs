@@ -8,6 +8,8 @@ using UBVS.Model;
 using UBVS.Model.ATF;
 using UBVS.ViewModels;
 using UBVS.WpfUtils;
+using VELDEREL.Model;
+using VELDEREL.Model.ATF;
 
 /// <summary>
 /// This class is only used for debugging, (or when exernal tests are done)

@@ -1,4 +1,5 @@
 using MeldeRix.Streaming.Model;
+using MeldeRix;
 
 namespace UBVS.App
 {

@@ -13,6 +13,7 @@ using UBVS.Model;
 using UBVS.Properties;
 using UBVS.ViewModels;
 using UBVS.Views;
+using VELDEREL.Model;
 
 namespace UBVS.App
 {
@@ -200,7 +201,7 @@ namespace UBVS.App
         {
             var mwDataProvider = ((SimulationStream)sender).MwDataProvider;
             var startupInfo = WelrivikUtil.GetWelrivikStartupInfo(mwDataProvider);
-            var settingType = ((UbvsStartupInfo)startupInfo).IOFFlavour ? GlobalSettingsType.Iof : GlobalSettingsType.Ubvs;
+            var settingType = ((UbvsStartupInfo)startupInfo).IOFFlavour ? GlobalSettingsType.UBVSMT : GlobalSettingsType.UBVS;
 
             args.SettingsProvider.ExtraTypes.Add(typeof(UbvsCustomSettings));
             args.SettingsProvider.Helper = new UbvsSimulationSettingsProviderHelper(((UbvsStartupInfo)startupInfo).IOFFlavour);

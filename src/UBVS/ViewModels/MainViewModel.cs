@@ -51,6 +51,7 @@ namespace UBVS.ViewModels
             ShowStockCompareOptionsCommand = ShowOptionsCommand;
             ShowSmartMeasureFontCommand = new DelegateCommand(_ => WindowService.Show(new SmartMeasureFontSettingsViewModel(this, SimulationData)));
             ExportSupportDataCommand = new DelegateCommand(_ => RunToFile(path => new ExportSupportDataBackgroundProcess(this, SimulationData, path)));
+            CreatePresentationCommand = new DelegateCommand(_ => RunToFile(path => new CreatePresentationBackgroundProcess(this, SimulationData, path)));
         }
 
         /// <summary>Backplot and verification when the tabs allow them; machine simulation when CNC simulation is allowed.</summary>
@@ -111,6 +112,7 @@ namespace UBVS.ViewModels
         public ICommand ShowStockCompareOptionsCommand { get; }
         public ICommand ShowSmartMeasureFontCommand { get; }
         public ICommand ExportSupportDataCommand { get; }
+        public ICommand CreatePresentationCommand { get; }
 
         public bool IsMachineSimulation => SimulationViewModel.data.IsMachineSimulation;
         public bool IsVerification => SimulationViewModel.data.IsVerify;

@@ -1,5 +1,4 @@
 using System;
-using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using MeldeRix;
 using MeldeRix.Simulations;
@@ -92,28 +91,31 @@ namespace UBVS.ViewModels
             OnPropertyChanged(nameof(data));
         }
 
-        public void OperationSlider_DragStarted(object sender, DragStartedEventArgs e)
+        /// <summary>The global move index the operation slider shows.</summary>
+        public double OperationSliderValue { get; set; }
+
+        public void OperationSlider_DragStarted()
         {
             playingBeforeDrag = data.player.IsPlaying;
             data.player.RequestStop();
         }
 
-        public void OperationSlider_DragDelta(object sender, DragDeltaEventArgs e)
+        public void OperationSlider_DragDelta()
         {
-            JumpToSlider(sender);
+            SliderPosition().Match(position => data.player.PreviewPosition(position));
         }
 
-        public void OperationSlider_DragCompleted(object sender, DragCompletedEventArgs e)
+        public void OperationSlider_DragCompleted()
         {
-            JumpToSlider(sender);
+            SliderPosition().Match(position => data.player.JumpTo(position, true));
             if (playingBeforeDrag)
                 data.player.Play();
         }
 
-        private void JumpToSlider(object sender)
+        private Optional<SimulationPosition> SliderPosition()
         {
-            if (sender is RangeBase slider)
-                data.simulation.CurrentPosition?.GoTo((int)slider.Value).Match(position => data.player.JumpTo(position, true));
+            var moves = data.simulation.Operations.NumMoves;
+            return moves > 0 ? Optional.Some(SimulationPosition.FromIndex(data.simulation.Operations, Math.Max(0, Math.Min(moves - 1, (int)OperationSliderValue)))) : Optional.None<SimulationPosition>();
         }
 
         protected override void Dispose(bool disposing)

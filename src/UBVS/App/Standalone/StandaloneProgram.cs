@@ -3,6 +3,7 @@ using System.IO;
 using System.Windows;
 
 using MeldeRix;
+using MeldeRix.Util;
 using UBVS.App.Standalone;
 using UbvsResources;
 using UBVS.ViewModels.Interfaces;
@@ -13,6 +14,41 @@ namespace UBVS.App.Standalone
 {
 	public class StandaloneProgram
 	{
+		/// <summary>
+		/// The start: "-writeini" writes the default UBVS.ini, "-quiet" sends errors to the console;
+		/// otherwise the given .apilog is replayed in the viewer until its window closes. The
+		/// assembly resolver is attached before anything else loads.
+		/// </summary>
+		public static int Main(string[] args)
+		{
+			AppDomain.CurrentDomain.AssemblyResolve += UbvsAssemblyResolver.AssemblyResolve;
+			return Run(args);
+		}
+
+		private static int Run(string[] args)
+		{
+			if (Array.IndexOf(args, "-writeini") >= 0)
+			{
+				WriteDefaultIniIfNotExist();
+				return 0;
+			}
+			bool quiet = Array.IndexOf(args, "-quiet") >= 0;
+			try
+			{
+				using (var startup = new StandaloneStartup(true, !quiet))
+				{
+					startup.Launch(Array.Find(args, arg => !arg.StartsWith("-")), Optional.None<ISessionSetup>());
+					startup.AwaitWindowClosed();
+				}
+				return 0;
+			}
+			catch (Exception ex)
+			{
+				HandleException(ex, quiet, ex is FileLoadException || ex is FileNotFoundException notFound && notFound.FileName != null && notFound.FileName.Contains(", Version="));
+				return 1;
+			}
+		}
+
 		/// <summary>
 		/// In quiet mode errors go to the console instead of a dialog. The full exception is only
 		/// traced, and the user sees a generic message.

@@ -7,6 +7,7 @@ using MeldeRix.Streaming.Model;
 using MeldeRix.Util;
 using System.IO.Compression;
 using MeldeRix.Streaming;
+using UBVS.Model.SimStreamData;
 
 namespace UBVS.App.Standalone
 {

@@ -3,30 +3,15 @@ using MeldeRix.Graphics.OpenGL;
 
 namespace UBVS.WpfUtils.Collections
 {
-    /// <summary>
-    /// A mouse gesture (buttons, modifiers and keys held) and the viewer action it starts.
-    /// </summary>
-    public class ViewerMouseBinding
+    /// <summary>A mouse gesture of the viewer and the action it is bound to.</summary>
+    public class ViewerMouseBinding<TAction>
     {
-        public ViewerMouseBinding()
-        {
-        }
-
-        public ViewerMouseBinding(OpenGLViewer.MouseMoveInteraction gesture, ViewerMouseAction action)
-        {
-            Gesture = gesture;
-            Action = action;
-        }
-
         public OpenGLViewer.MouseMoveInteraction Gesture { get; set; }
 
-        public ViewerMouseAction Action { get; set; }
+        public TAction Action { get; set; }
     }
 
-    /// <summary>
-    /// The viewer's bindings for moving the mouse.
-    /// </summary>
-    public class MouseMoveBindingCollection : ObservableCollection<ViewerMouseBinding>
+    public class MouseMoveBindingCollection : ObservableCollection<ViewerMouseBinding<OpenGLViewer.MouseMoveAction>>
     {
     }
 }

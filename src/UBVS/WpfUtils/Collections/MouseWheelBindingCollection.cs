@@ -1,11 +1,9 @@
 using System.Collections.ObjectModel;
+using MeldeRix.Graphics.OpenGL;
 
 namespace UBVS.WpfUtils.Collections
 {
-    /// <summary>
-    /// The viewer's bindings for turning the mouse wheel.
-    /// </summary>
-    public class MouseWheelBindingCollection : ObservableCollection<ViewerMouseBinding>
+    public class MouseWheelBindingCollection : ObservableCollection<ViewerMouseBinding<OpenGLViewer.MouseWheelAction>>
     {
     }
 }

@@ -1,0 +1,188 @@
+using System;
+using System.ComponentModel;
+using System.Drawing;
+using System.Windows;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using MeldeRix;
+using MeldeRix.Util;
+using MeldeRix.WrappingClasses;
+using UBVS.App;
+using UBVS.Model;
+using UBVS.ViewModels;
+using UBVS.ViewModels.Interfaces;
+using UBVS.WpfUtils;
+using Size = System.Windows.Size;
+
+namespace UBVS.Views
+{
+    /// <summary>
+    /// The viewer's window: shows the OpenGL view and the playback panel of the session it was
+    /// given. It closes for real only when the closing controller allows it, and hides otherwise.
+    /// It is the busy cursor, screenshot, layout and window service of its view models.
+    /// </summary>
+    public partial class MainWindow : Window, IWindowViewModel, IBusyCursorContext, IScreenshotService, ILayoutSerializer
+    {
+        private readonly IWindowClosingController closingController;
+        private int busyCount;
+
+        public MainWindow(IWindowClosingController closingController, bool enableMessageBoxes)
+        {
+            InitializeComponent();
+            this.closingController = closingController;
+            WindowService = enableMessageBoxes ? new WindowService(this) : (IWindowService)new ConsoleOnlyWindowService();
+            MultiSessionViewModel = new MultiSessionMainViewModel();
+            DataContext = MultiSessionViewModel;
+            Closed += (sender, e) => HasClosed = true;
+            LoadDockSiteLayout();
+        }
+
+        public IWindowService WindowService { get; }
+
+        public bool HasClosed { get; private set; }
+
+        public MultiSessionMainViewModel MultiSessionViewModel { get; }
+
+        public IWelrivikUbvsEventListener EventListener { get; set; }
+
+        /// <summary>Shows the session: its main view model is built from the session's stream, then the session is set up.</summary>
+        public void StartSession(ISession session)
+        {
+            var stream = (SimulationStream)session.GetSetupStream();
+            var mainViewModel = new MainViewModel(stream, WindowService, this, this, this, this, EventListener);
+            mainViewModel.OpenGL.MainViewport.RenderingControl = RenderingControl;
+            MultiSessionViewModel.MainViewModel?.Dispose();
+            MultiSessionViewModel.MainViewModel = mainViewModel;
+            ((Session)session).Setup(mainViewModel, stream, new WpfContext(Dispatcher));
+        }
+
+        protected override void OnClosing(CancelEventArgs e)
+        {
+            if (MultiSessionViewModel.FireClosingToEventListener)
+                EventListener?.FireOnClose();
+            SaveDockSiteLayout();
+            if (!closingController.AllowClose)
+            {
+                e.Cancel = true;
+                Hide();
+            }
+            base.OnClosing(e);
+        }
+
+        #region IWindowViewModel
+
+        public void RaiseActivate() => Activate();
+
+        public void RaiseHide() => Hide();
+
+        public void RaiseShow() => Show();
+
+        public void RequestClose() => Close();
+
+        #endregion
+
+        #region IBusyCursorContext
+
+        public event EventHandler<BusyCursorChangedEventArgs> BusyCursorChanged;
+
+        public void EnterBusyArea(bool blocksUiThread)
+        {
+            if (busyCount++ == 0)
+                SetBusy(true, blocksUiThread);
+        }
+
+        public void LeaveBusyArea(bool blocksUiThread)
+        {
+            if (--busyCount == 0)
+                SetBusy(false, blocksUiThread);
+        }
+
+        /// <summary>Busy until the dispatcher is idle again.</summary>
+        public void EnterAutoLeave()
+        {
+            EnterBusyArea(true);
+            Dispatcher.BeginInvoke((Action)(() => LeaveBusyArea(true)), System.Windows.Threading.DispatcherPriority.ApplicationIdle);
+        }
+
+        private void SetBusy(bool busy, bool blocksUiThread)
+        {
+            Dispatcher.Invoke(() => Mouse.OverrideCursor = busy ? Cursors.Wait : null);
+            BusyCursorChanged?.Invoke(this, new BusyCursorChangedEventArgs(busy, blocksUiThread));
+        }
+
+        #endregion
+
+        #region IScreenshotService
+
+        public Size GetSize(bool fullWindow) => fullWindow ? new Size(ActualWidth, ActualHeight) : RenderingControl.RenderSize;
+
+        private BitmapSource Capture(bool fullWindow, Size size)
+        {
+            var bitmap = new RenderTargetBitmap((int)size.Width, (int)size.Height, 96, 96, PixelFormats.Pbgra32);
+            bitmap.Render(fullWindow ? (Visual)this : RenderingControl);
+            return bitmap;
+        }
+
+        public void GetScreenshot(IntPtr bitmap, Rect captureRect)
+        {
+            var source = Capture(false, GetSize(false));
+            var rect = new Int32Rect((int)captureRect.X, (int)captureRect.Y, (int)captureRect.Width, (int)captureRect.Height);
+            source.CopyPixels(rect, bitmap, rect.Width * rect.Height * 4, rect.Width * 4);
+        }
+
+        public void GetScreenshot(VideoSampleRequestWrapper request, Rect captureRect, bool fullWindow, bool captureMouse)
+        {
+            Capture(fullWindow, GetSize(fullWindow));
+        }
+
+        public Size GetMaximumPrintSize() => GetSize(false);
+
+        public Bitmap GetPrintScreenshot(CameraView cameraView, Size size)
+        {
+            var source = Capture(false, size);
+            var encoder = new PngBitmapEncoder();
+            encoder.Frames.Add(BitmapFrame.Create(source));
+            var stream = new System.IO.MemoryStream();
+            encoder.Save(stream);
+            return new Bitmap(stream);
+        }
+
+        #endregion
+
+        #region ILayoutSerializer
+
+        public void GetLayoutFilePath()
+        {
+        }
+
+        public void LoadDockSiteDefaultLayout()
+        {
+            WindowState = WindowState.Normal;
+        }
+
+        /// <summary>Keeps the window's place and size between sessions.</summary>
+        public void SaveDockSiteLayout()
+        {
+            PersistantSettings.WindowTop = Top;
+            PersistantSettings.WindowLeft = Left;
+            PersistantSettings.WindowHeight = Height;
+            PersistantSettings.WindowWidth = Width;
+            PersistantSettings.WindowState = WindowState;
+            PersistantSettings.SaveViewProperties();
+        }
+
+        public void LoadDockSiteLayout()
+        {
+            if (!PersistantSettings.LoadViewProperties())
+                return;
+            Top = PersistantSettings.WindowTop;
+            Left = PersistantSettings.WindowLeft;
+            Height = PersistantSettings.WindowHeight;
+            Width = PersistantSettings.WindowWidth;
+            WindowState = PersistantSettings.WindowState;
+        }
+
+        #endregion
+    }
+}
