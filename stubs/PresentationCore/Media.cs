@@ -1,5 +1,6 @@
-// Stand-in for WPF's PresentationCore (System.Windows.Media colours) so that the settings, which
-// hold WPF colours, can be made under Mono when the tests run. The build uses the real assembly.
+// Stand-in for WPF's PresentationCore (System.Windows.Media colours and colour brushes) so that the
+// settings, which hold WPF colours, and the collision groups, which hold brushes, can be made under
+// Mono when the tests run. The build uses the real assembly.
 namespace System.Windows.Media
 {
     public struct Color : IEquatable<Color>
@@ -55,5 +56,23 @@ namespace System.Windows.Media
         public static Color Transparent => Named(nameof(Transparent));
         public static Color White => Named(nameof(White));
         public static Color Yellow => Named(nameof(Yellow));
+    }
+
+    /// <summary>A brush of one colour, as the collision groups hand their node colour to the views.</summary>
+    public class SolidColorBrush
+    {
+        public SolidColorBrush(Color color)
+        {
+            Color = color;
+        }
+
+        public Color Color { get; set; }
+    }
+
+    /// <summary>The named brushes the viewer uses.</summary>
+    public static class Brushes
+    {
+        public static SolidColorBrush Blue => new SolidColorBrush(Colors.Blue);
+        public static SolidColorBrush Red => new SolidColorBrush(Colors.Red);
     }
 }

@@ -22,6 +22,8 @@ namespace UBVS.ViewModels
             : base(parent, redrawRequiredBroadcaster)
         {
             Node = node ?? throw new ArgumentNullException(nameof(node));
+            // Plain nodes (axes, geometry) are shown, found in collision groups and reset by their id too.
+            Id = node.Id;
             // New nodes start half transparent but fully shown with mesh.
             _opacity = 0.5f;
             _visibility = ComponentVisibility.ShownWithMesh;

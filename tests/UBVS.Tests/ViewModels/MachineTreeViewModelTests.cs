@@ -1,0 +1,103 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Xml;
+using System.Xml.Linq;
+using MeldeRix;
+using MeldeRix.Graphics;
+using MeldeRix.Streaming.Model.MachineTree;
+using UBVS.ViewModels;
+using Xunit;
+
+namespace UBVS.Tests.ViewModels
+{
+    /// <summary>Machine node view models built as MachineViewModel builds them: root, X axis, head, tool.</summary>
+    public class MachineTreeViewModelTests
+    {
+        private readonly RedrawRequiredBroadcaster broadcaster = new RedrawRequiredBroadcaster();
+        private readonly MachineNodeViewModel root, axis;
+        private readonly HeadNodeViewModel head;
+        private readonly ToolNodeViewModel tool;
+        private int redraws;
+
+        public MachineTreeViewModelTests()
+        {
+            broadcaster.RedrawRequired += (s, e) => redraws++;
+            root = new MachineNodeViewModel(new RootNode("root"), null, broadcaster);
+            axis = Add(root, new MachineNodeViewModel(new AxisNode("X"), root));
+            head = Add(axis, new HeadNodeViewModel(new HeadNode("head"), axis));
+            tool = Add(head, new ToolNodeViewModel(new ToolNode("tool"), head));
+        }
+
+        private static T Add<T>(MachineNodeViewModel parent, T child) where T : MachineNodeViewModel
+        {
+            parent.Children.Add(child);
+            return child;
+        }
+
+        private IMachineNodeViewModel[] Nodes => new IMachineNodeViewModel[] { root, axis, head, tool };
+
+        [Fact]
+        public void VisibilityAndOpacitySetOnANodeReachItsSubtreeWithOneRedraw()
+        {
+            var announced = new List<object>();
+            foreach (var node in Nodes)
+                node.DisplayAttributesChanged += (s, e) => announced.Add(s);
+            tool.Visibility = ComponentVisibility.Hidden;
+            announced.Clear();
+
+            axis.Visibility = ComponentVisibility.Hidden;
+            axis.Opacity = 0.8f;
+
+            Assert.Equal(new[] { ComponentVisibility.ShownWithMesh, ComponentVisibility.Hidden, ComponentVisibility.Hidden, ComponentVisibility.Hidden }, Nodes.Select(n => n.Visibility).ToArray());
+            Assert.Equal(new[] { 0.5f, 0.8f, 0.8f, 0.8f }, Nodes.Select(n => n.Opacity));
+            // The tool was hidden already: only real changes are announced.
+            Assert.Equal(new object[] { axis, head, axis, head, tool }, announced);
+            Assert.Equal(3, redraws);
+        }
+
+        private CollisionPairViewModel Pair(out CollisionPair model)
+        {
+            model = new CollisionPair("Spindle", new CollisionGroup(new[] { "head", "X" }), new CollisionGroup(new[] { "tool" }));
+            return new CollisionPairViewModel(new CollisionsRootNodeViewModel(broadcaster), model, Nodes);
+        }
+
+        private static string Save(CollisionPairViewModel pair)
+        {
+            var text = new StringWriter();
+            using (var writer = XmlWriter.Create(text, new XmlWriterSettings { ConformanceLevel = ConformanceLevel.Fragment }))
+                pair.Save(writer);
+            return text.ToString();
+        }
+
+        [Fact]
+        public void SavingACollisionPairWritesItsCheckAndItsGroupsToTheModel()
+        {
+            var pair = Pair(out var model);
+            pair.FirstCollisionObject.Nodes.Remove(axis);
+
+            var check = XElement.Parse(Save(pair));
+
+            Assert.Equal("collcheck", check.Name.LocalName);
+            Assert.Equal(new[] { "Spindle", "Spindle" }, new[] { (string)check.Attribute("id"), (string)check.Attribute("name") });
+            Assert.Equal(new[] { "head" }, model.First.Nodes);
+            Assert.Equal(new[] { "tool" }, model.Second.Nodes);
+            Assert.False(pair.IsDirty);
+        }
+
+        [Fact]
+        public void APairWhoseGroupsWereEmptiedWritesNothingButEmptiesItsModelGroups()
+        {
+            var pair = Pair(out var model);
+            foreach (var node in Nodes)
+                node.IsSelected = true;
+            pair.FirstCollisionObject.RemoveNodesCommand.Execute(null);
+            pair.SecondCollisionObject.RemoveNodesCommand.Execute(null);
+            Assert.True(pair.IsDirty);
+
+            Assert.Equal("", Save(pair));
+            Assert.Empty(model.First.Nodes);
+            Assert.Empty(model.Second.Nodes);
+        }
+    }
+}

@@ -1,0 +1,55 @@
+using System;
+using System.Linq;
+using UBVS.Model;
+using UBVS.Tests.Model;
+using UBVS.ViewModels;
+using UBVS.ViewModels.MoveList.Columns;
+using Xunit;
+
+namespace UBVS.Tests.ViewModels
+{
+    [Collection(nameof(PlaybackStream))]
+    public class MoveListTests
+    {
+        [Fact]
+        public void AVerifyMoveListOffersTheMoveColumnsInOrderAllChecked()
+        {
+            using (var playback = new PlaybackStream().Feed())
+            {
+                var list = new MoveListViewModel(new UbvsDataModel(playback.Player, playback.Simulation, playback.Parameters));
+
+                Assert.Equal(new[] { "Type", "FeedRate", "MoveLength", "MachiningTime" }, list.Columns.Select(c => c.Definition.PropertyName));
+                Assert.Equal(new[] { 0, 1, 2, 3 }, list.Columns.Select(c => c.Position));
+                Assert.All(list.Columns, c => Assert.True(c.IsChecked));
+            }
+        }
+
+        [Fact]
+        public void AColumnAnnouncesOnlyARealCheckChange()
+        {
+            var column = new SelectableMoveColumnViewModel(VerifyMoveParts.GetColumns().First(), 0);
+            int changes = 0;
+            column.IsCheckedChanged += (s, e) => changes++;
+
+            column.IsChecked = true;
+            column.IsChecked = false;
+            column.IsChecked = false;
+
+            Assert.Equal(1, changes);
+        }
+
+        [Fact]
+        public void MoveInfoShowsTheMoveThePlayerStandsOn()
+        {
+            using (var playback = new PlaybackStream().Feed())
+            {
+                var info = new MoveInfoViewModel(new UbvsDataModel(playback.Player, playback.Simulation, playback.Parameters));
+                playback.Do(player => player.JumpTo(playback.At(4), true));
+
+                info.Invalidate();
+
+                Assert.Equal(new[] { "2", "Op2", "2" }, new[] { info.Model.OperationNumber, info.Model.OperationName, info.Model.Tool });
+            }
+        }
+    }
+}
