@@ -25,6 +25,8 @@ namespace UBVS.ViewModels
         {
             _fixtureNode = fixtureNode ?? throw new ArgumentNullException(nameof(fixtureNode));
             Id = _fixtureNode.Id;
+            // A component with geometry can take part in a collision check.
+            CanBeUsedInEditCollisionChecking = true;
         }
 
         /// <summary>

@@ -26,6 +26,8 @@ namespace UBVS.ViewModels
         {
             _stockNode = stockNode ?? throw new ArgumentNullException(nameof(stockNode));
             Id = _stockNode.Id;
+            // A component with geometry can take part in a collision check.
+            CanBeUsedInEditCollisionChecking = true;
         }
 
         /// <summary>

@@ -25,6 +25,8 @@ namespace UBVS.ViewModels
         {
             _tailStockNode = tailStockNode ?? throw new ArgumentNullException(nameof(tailStockNode));
             Id = _tailStockNode.Id;
+            // A component with geometry can take part in a collision check.
+            CanBeUsedInEditCollisionChecking = true;
         }
 
         /// <summary>

@@ -25,6 +25,8 @@ namespace UBVS.ViewModels
         {
             _toolNode = toolNode ?? throw new ArgumentNullException(nameof(toolNode));
             Id = _toolNode.Id;
+            // A component with geometry can take part in a collision check.
+            CanBeUsedInEditCollisionChecking = true;
         }
 
         /// <summary>

@@ -25,6 +25,8 @@ namespace UBVS.ViewModels
         {
             _workpieceNode = workpieceNode ?? throw new ArgumentNullException(nameof(workpieceNode));
             Id = _workpieceNode.Id;
+            // A component with geometry can take part in a collision check.
+            CanBeUsedInEditCollisionChecking = true;
         }
 
         /// <summary>
