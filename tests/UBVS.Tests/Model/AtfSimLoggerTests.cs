@@ -31,6 +31,28 @@ namespace UBVS.Tests.Model
         }
 
         [Fact]
+        public void CutLoggerComparesOnlyStocksThatHaveATarget()
+        {
+            using (var session = new PlaybackStream().Feed())
+            using (var logger = new AtfCutLogger(session.Simulation.Operations))
+            {
+                session.Do(player => player.FastForward());
+                logger.LogStocks(session.Simulation);
+                Assert.Contains("No Workpiece defined - no Compare to STL performed for Stock", logger.GetLog());
+
+                session.Simulation.Verifier[LatheComponents.Stock].Target = new Meshf();
+                using (var compared = new AtfCutLogger(session.Simulation.Operations))
+                {
+                    compared.LogStocks(session.Simulation);
+                    var log = compared.GetLog();
+                    Assert.DoesNotContain("No Workpiece defined", log);
+                    Assert.Contains("GougeList", log);
+                    Assert.Contains("ExcessList", log);
+                }
+            }
+        }
+
+        [Fact]
         public void LogsTheMachineMoveKeysForAMachineSimulation()
         {
             var data = PlaybackStream.MachineData();
