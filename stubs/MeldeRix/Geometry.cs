@@ -146,27 +146,8 @@ namespace MeldeRix
         /// <summary>Inverse of the affine matrix (invertible 3x3 part plus a translation).</summary>
         public TransformationMatrixManagedD Inverted()
         {
-            double a = m[0, 0], b = m[0, 1], c = m[0, 2], d = m[1, 0], e = m[1, 1], f = m[1, 2], g = m[2, 0], h = m[2, 1], k = m[2, 2];
-            double det = a * (e * k - f * h) - b * (d * k - f * g) + c * (d * h - e * g);
-            if (det == 0)
-                throw new InvalidOperationException("The matrix cannot be inverted.");
-            var inv = new double[3, 3]
-            {
-                { (e * k - f * h) / det, (c * h - b * k) / det, (b * f - c * e) / det },
-                { (f * g - d * k) / det, (a * k - c * g) / det, (c * d - a * f) / det },
-                { (d * h - e * g) / det, (b * g - a * h) / det, (a * e - b * d) / det },
-            };
             var result = new TransformationMatrixManagedD();
-            for (int i = 0; i < 3; ++i)
-            {
-                double t = 0;
-                for (int j = 0; j < 3; ++j)
-                {
-                    result[i, j] = inv[i, j];
-                    t -= inv[i, j] * m[j, 3];
-                }
-                result[i, 3] = t;
-            }
+            MatrixMath.InvertAffine((i, j) => m[i, j], (i, j, value) => result[i, j] = value);
             return result;
         }
 

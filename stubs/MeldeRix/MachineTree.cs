@@ -580,9 +580,17 @@ namespace MeldeRix
         /// <summary>Inverse of an affine matrix (any invertible 3x3 part plus a translation).</summary>
         public static TransformationMatrixManaged InvertAffine(TransformationMatrixManaged m)
         {
-            double a = m[0, 0], b = m[0, 1], c = m[0, 2];
-            double d = m[1, 0], e = m[1, 1], f = m[1, 2];
-            double g = m[2, 0], h = m[2, 1], k = m[2, 2];
+            var r = new TransformationMatrixManaged();
+            InvertAffine((i, j) => m[i, j], (i, j, value) => r[i, j] = (float)value);
+            return r;
+        }
+
+        /// <summary>Writes the inverse of the affine matrix read through get, row by row, through set.</summary>
+        public static void InvertAffine(Func<int, int, double> get, Action<int, int, double> set)
+        {
+            double a = get(0, 0), b = get(0, 1), c = get(0, 2);
+            double d = get(1, 0), e = get(1, 1), f = get(1, 2);
+            double g = get(2, 0), h = get(2, 1), k = get(2, 2);
             double det = a * (e * k - f * h) - b * (d * k - f * g) + c * (d * h - e * g);
             if (det == 0)
                 throw new InvalidOperationException("The matrix cannot be inverted.");
@@ -592,18 +600,16 @@ namespace MeldeRix
                 { (f * g - d * k) / det, (a * k - c * g) / det, (c * d - a * f) / det },
                 { (d * h - e * g) / det, (b * g - a * h) / det, (a * e - b * d) / det },
             };
-            var r = new TransformationMatrixManaged();
             for (int i = 0; i < 3; ++i)
             {
                 double t = 0;
                 for (int j = 0; j < 3; ++j)
                 {
-                    r[i, j] = (float)inv[i, j];
-                    t -= inv[i, j] * m[j, 3];
+                    set(i, j, inv[i, j]);
+                    t -= inv[i, j] * get(j, 3);
                 }
-                r[i, 3] = (float)t;
+                set(i, 3, t);
             }
-            return r;
         }
 
         public static TransformationMatrixManaged Translation(float x, float y, float z)

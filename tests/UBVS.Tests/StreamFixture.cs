@@ -61,6 +61,17 @@ namespace UBVS.Tests
             }
         }
 
+        /// <summary>Records a fed session into an .apilog, as the stream's EndSession writes it.</summary>
+        public static void Record(string apilog)
+        {
+            using (var sessions = new MultiSessionData())
+            {
+                var stream = NewStream(sessions);
+                Feed(stream);
+                stream.EndSession(apilog);
+            }
+        }
+
         public static VerifyMoveData Move(float x) =>
             new VerifyMoveData { CNCData = new CNCData { Position = new Vectorf(x, 0, 10), FeedRate = 1000 } };
     }

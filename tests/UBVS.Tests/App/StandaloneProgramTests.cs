@@ -68,12 +68,7 @@ namespace UBVS.Tests.App
         public void ARecordedApilogIsReadIntoTheSessionWithTheFileBasedPaths()
         {
             var apilog = Path.Combine(directory, "sample.apilog");
-            using (var sessions = new MultiSessionData())
-            {
-                var recorder = StreamFixture.NewStream(sessions);
-                StreamFixture.Feed(recorder);
-                recorder.EndSession(apilog);
-            }
+            StreamFixture.Record(apilog);
 
             using (var sessions = new MultiSessionData())
             using (var file = File.OpenRead(apilog))

@@ -42,12 +42,7 @@ namespace UBVS.Tests.Model
             var path = Path.GetTempFileName();
             try
             {
-                using (var sessions = new MultiSessionData())
-                {
-                    var stream = StreamFixture.NewStream(sessions);
-                    StreamFixture.Feed(stream);
-                    stream.EndSession(path);
-                }
+                StreamFixture.Record(path);
 
                 using (var sessions = new MultiSessionData())
                 using (var file = File.OpenRead(path))
