@@ -50,9 +50,17 @@ namespace UBVS.ViewModels
             MoveInfo = Optional.Some(new MoveInfoViewModel(data));
             MoveListViewModel = Optional.Some(new MoveListViewModel(data));
 
-            RefreshCommand = new DelegateCommand(_ => data.player.Reset());
+            // Settings changes that ask for it start the simulation again or rebuild it.
+            dataProvider.Settings.SimulationResetRequired += Settings_SimulationResetRequired;
+            dataProvider.Settings.SimulationReinstantiationRequired += Settings_SimulationReinstantiationRequired;
+
+            RefreshCommand = new DelegateCommand(_ => data.player.Invalidate(true));
             DisableStockCompareCommand = new DelegateCommand(_ => mainViewModel.ParameterViewModel.StockCompareComboBoxSelectedItem = null);
         }
+
+        private void Settings_SimulationResetRequired(object sender, SettingsCategoryEventArgs e) => data.player.Reset();
+
+        private void Settings_SimulationReinstantiationRequired(object sender, SettingsCategoryEventArgs e) => data.player.Reinstantiate();
 
         /// <summary>Monitoring steps move by move; the other modes follow machine time or length.</summary>
         private static IRegulator CreateRegulator(ISimStreamParameterAdapter paramAdapter, IOperationList<IOperation<IMove>, IMove> operations,
@@ -122,6 +130,8 @@ namespace UBVS.ViewModels
         {
             if (!disposed && disposing)
             {
+                MainViewModel.SimulationData.Settings.SimulationResetRequired -= Settings_SimulationResetRequired;
+                MainViewModel.SimulationData.Settings.SimulationReinstantiationRequired -= Settings_SimulationReinstantiationRequired;
                 ReportViewModel.Match(x => x.Dispose());
                 data.Dispose();
             }

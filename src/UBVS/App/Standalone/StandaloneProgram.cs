@@ -16,8 +16,9 @@ namespace UBVS.App.Standalone
 	{
 		/// <summary>
 		/// The start: "-writeini" writes the default UBVS.ini, "-quiet" sends errors to the console;
-		/// otherwise the given .apilog is replayed in the viewer until its window closes. The
-		/// assembly resolver is attached before anything else loads.
+		/// otherwise the given .apilog is replayed in the viewer until its window closes, and
+		/// "-performance" fast-forwards it and closes the window. The assembly resolver is attached
+		/// before anything else loads.
 		/// </summary>
 		public static int Main(string[] args)
 		{
@@ -33,11 +34,12 @@ namespace UBVS.App.Standalone
 				return 0;
 			}
 			bool quiet = Array.IndexOf(args, "-quiet") >= 0;
+			var setup = Array.IndexOf(args, "-performance") >= 0 ? Optional.Some<ISessionSetup>(new PerformanceTestingSessionSetup()) : Optional.None<ISessionSetup>();
 			try
 			{
 				using (var startup = new StandaloneStartup(true, !quiet))
 				{
-					startup.Launch(Array.Find(args, arg => !arg.StartsWith("-")), Optional.None<ISessionSetup>());
+					startup.Launch(Array.Find(args, arg => !arg.StartsWith("-")), setup);
 					startup.AwaitWindowClosed();
 				}
 				return 0;
