@@ -5,6 +5,7 @@ using System.Windows.Input;
 using MeldeRix;
 using MeldeRix.Util;
 using UBVS.Model;
+using UBVS.Model.Rendering;
 using UBVS.Model.SimStreamData;
 using UBVS.ViewModels.Interfaces;
 using UBVS.WpfUtils;
@@ -46,6 +47,11 @@ namespace UBVS.ViewModels
             VideoCapture = new VideoCaptureViewModel(this);
             Debug = new DebugViewModel(this);
             KeyBindings = new KeyBindingsViewModel(this, WelrivikUtil.GetWelrivikStartupInfo(SimulationData).KeyBindings);
+
+            // The rendering draws each simulation once it is initialised, coloured by the machine
+            // tree and the toolpath analysis.
+            foreach (var simulation in AllSimulations)
+                ((Rendering)OpenGL.Rendering).Register(simulation.data.simulation, MachineViewModel, Optional.Some<IToolpathAnalysisChangedNotifier>(ToolpathAnalysis));
 
             ShowOptionsCommand = new DelegateCommand(_ => WindowService.Show(new OptionsViewModel(this, SimulationData)));
             ShowStockCompareOptionsCommand = ShowOptionsCommand;
