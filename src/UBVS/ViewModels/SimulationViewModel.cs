@@ -49,6 +49,7 @@ namespace UBVS.ViewModels
             ReportViewModel = Optional.Some(new ReportViewModel(mainViewModel, data));
             MoveInfo = Optional.Some(new MoveInfoViewModel(data));
             MoveListViewModel = Optional.Some(new MoveListViewModel(data));
+            SimulationDebug = new SimulationDebugViewModel(mainViewModel, data);
 
             // Settings changes that ask for it start the simulation again or rebuild it.
             dataProvider.Settings.SimulationResetRequired += Settings_SimulationResetRequired;
@@ -78,6 +79,8 @@ namespace UBVS.ViewModels
         public Optional<MoveInfoViewModel> MoveInfo { get; }
 
         public Optional<MoveListViewModel> MoveListViewModel { get; }
+
+        public SimulationDebugViewModel SimulationDebug { get; }
 
         public ICommand RefreshCommand { get; }
 
