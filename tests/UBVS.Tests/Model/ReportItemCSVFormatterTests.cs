@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using MeldeRix;
@@ -54,6 +55,15 @@ namespace UBVS.Tests.Model
             var group = new ReportItemGroup { RangeFrom = 1, RangeTo = 1, Items = new List<ReportItem> { new CollisionReportItem(MachinePart.TailStock, MachinePart.Workpiece) } };
 
             Assert.Equal("1,1," + MainWindowXaml.CollisionReportCSVFormatterCollision_Name + ",,", ReportItemCSVFormatter.GetCSVLine(group).Single());
+        }
+
+        [Fact]
+        public void OperationLinesRoundTimesBeforeSplittingThemAndShowOnlyTheUnitsNeeded()
+        {
+            Assert.Equal(string.Format(TypeFormat.TimeSpanFormatSecondsMinutes, 0.0, 1L), TypeToText.TimeToText(TimeSpan.FromSeconds(59.996)));
+            Assert.Equal(string.Format(TypeFormat.TimeSpanFormatSecondsMinutesHours, 5.46, 2L, 1L), TypeToText.TimeToText(TimeSpan.FromSeconds(3725.456)));
+            Assert.Equal(string.Format("2,{0:F3},{1},{2:F3},{3}\n", 1.5, string.Format(TypeFormat.TimeSpanFormatSeconds, 3.0), 0.25, string.Format(TypeFormat.TimeSpanFormatSeconds, 0.0)),
+                OperationInfoCSVFormatter.GetOperationInfoCSVLine(2, 1.5, TimeSpan.FromSeconds(3), 0.25, TimeSpan.Zero));
         }
     }
 }
