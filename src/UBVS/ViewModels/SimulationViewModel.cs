@@ -118,7 +118,7 @@ namespace UBVS.ViewModels
 
         public void OperationSlider_DragCompleted()
         {
-            SliderPosition().Match(position => data.player.JumpTo(position, true));
+            data.player.JumpToPreviewPosition();
             if (playingBeforeDrag)
                 data.player.Play();
         }

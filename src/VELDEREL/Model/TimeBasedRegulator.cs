@@ -278,7 +278,7 @@ namespace VELDEREL.Model
             }
             else
             {
-                realSpeedForDuration = Speed * Speed * 8f;
+                realSpeedForDuration = Speed * Speed * Speed * 8f;
             }
             return TimeSpan.FromSeconds(timeSpan.TotalSeconds / realSpeedForDuration);
         }

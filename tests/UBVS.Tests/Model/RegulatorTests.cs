@@ -53,6 +53,24 @@ namespace UBVS.Tests.Model
         }
 
         [Fact]
+        public void TheMachineTimeSpeedCurveHasNoJumpAtItsMiddle()
+        {
+            using (var session = new PlaybackStream().Feed())
+            {
+                WelrivikUtil.GetCustomSettings(session.Data).RegulatorMode = RegulatorModeType.Machine;
+                var below = session.CreateRegulator();
+                var above = session.CreateRegulator();
+                below.Speed = 0.49f;
+                above.Speed = 0.51f;
+
+                var belowStep = FirstStep(below, session.At(0)).InterpolationFactor;
+                var aboveStep = FirstStep(above, session.At(0)).InterpolationFactor;
+
+                Assert.True(belowStep < aboveStep && aboveStep < 1.5f * belowStep, belowStep + " " + aboveStep);
+            }
+        }
+
+        [Fact]
         public void MachineMoveInterpolationStepsFollowTheInterpolationSettings()
         {
             var data = PlaybackStream.MachineData();

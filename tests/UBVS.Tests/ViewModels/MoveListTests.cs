@@ -48,7 +48,7 @@ namespace UBVS.Tests.ViewModels
 
                 info.Invalidate();
 
-                Assert.Equal(new[] { "2", "Op2", "2" }, new[] { info.Model.OperationNumber, info.Model.OperationName, info.Model.Tool });
+                Assert.Equal(new[] { "2", "Op2", "2", "40.000, 0.000, 10.000" }, new[] { info.Model.OperationNumber, info.Model.OperationName, info.Model.Tool, info.Model.ToolPosition });
             }
         }
     }
