@@ -1,9 +1,7 @@
 using System.Collections.ObjectModel;
 using MeldeRix.Graphics.OpenGL;
 
-namespace UBVS.WpfUtils.Collections
-{
-    public class MouseWheelBindingCollection : ObservableCollection<ViewerMouseBinding<OpenGLViewer.MouseWheelAction>>
-    {
-    }
+namespace UBVS.WpfUtils.Collections {
+  public class MouseWheelBindingCollection : ObservableCollection<ViewerMouseBinding<OpenGLViewer.MouseWheelAction>> {
+  }
 }
