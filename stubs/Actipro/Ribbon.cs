@@ -67,9 +67,53 @@ namespace ActiproSoftware.Windows.Controls.Ribbon.Controls
     {
     }
 
-    /// <summary>Ribbon check box: a plain WPF check box.</summary>
+    /// <summary>
+    /// Ribbon check box: a WPF check box that, like the ribbon's, toggles when clicked besides
+    /// toggling through OnToggle; a derived box that toggles in one place only empties OnToggle.
+    /// </summary>
     public class CheckBox : System.Windows.Controls.CheckBox
     {
+        protected override void OnClick()
+        {
+            IsChecked = IsChecked != true;
+            base.OnClick();
+        }
+    }
+
+    /// <summary>Ribbon tab: its header above its groups, which sit in a row.</summary>
+    public class Tab : HeaderedItemsControl
+    {
+        static Tab()
+        {
+            DefaultStyleKeyProperty.OverrideMetadata(typeof(Tab), new FrameworkPropertyMetadata(typeof(Tab)));
+            HeaderedLayout.Apply(typeof(Tab), Dock.Top);
+        }
+    }
+
+    /// <summary>Ribbon group: its controls in a row, its header beneath them.</summary>
+    public class Group : HeaderedItemsControl
+    {
+        static Group()
+        {
+            DefaultStyleKeyProperty.OverrideMetadata(typeof(Group), new FrameworkPropertyMetadata(typeof(Group)));
+            HeaderedLayout.Apply(typeof(Group), Dock.Bottom);
+        }
+    }
+
+    /// <summary>The template of tabs and groups: the header docked to one side, the items wrapping in a row.</summary>
+    internal static class HeaderedLayout
+    {
+        public static void Apply(Type type, Dock headerDock)
+        {
+            var panel = new FrameworkElementFactory(typeof(DockPanel));
+            var header = new FrameworkElementFactory(typeof(ContentPresenter));
+            header.SetBinding(ContentPresenter.ContentProperty, new System.Windows.Data.Binding("Header") { RelativeSource = System.Windows.Data.RelativeSource.TemplatedParent });
+            header.SetValue(DockPanel.DockProperty, headerDock);
+            panel.AppendChild(header);
+            panel.AppendChild(new FrameworkElementFactory(typeof(ItemsPresenter)));
+            Control.TemplateProperty.OverrideMetadata(type, new FrameworkPropertyMetadata(new ControlTemplate(type) { VisualTree = panel }));
+            ItemsControl.ItemsPanelProperty.OverrideMetadata(type, new FrameworkPropertyMetadata(new ItemsPanelTemplate(new FrameworkElementFactory(typeof(WrapPanel)))));
+        }
     }
 }
 

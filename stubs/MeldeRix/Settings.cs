@@ -428,9 +428,12 @@ namespace MeldeRix
         ShownWithMesh = Shaded,
     }
 
+    /// <summary>What the view follows: nothing, the tool (leader) or the stock (follower).</summary>
     public enum ComponentFocus
     {
         None,
+        Tool,
+        Stock,
     }
 
     public enum OperationShowMode

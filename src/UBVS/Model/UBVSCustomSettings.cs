@@ -121,7 +121,7 @@ namespace UBVS.Model
         /// Default quick-access toolbar in the ribbon's customization XML, holding the Backplot,
         /// Verify and Simulation buttons.
         /// </summary>
-        public string QuickAccessToolbarItems = @"<RibbonControlPathList Capacity=""4""  xmlns=""clr-namespace:ActiproSoftware.Windows.Controls.Ribbon.Customization;assembly=ActiproSoftware.Ribbon.Wpf"" xmlns:ribbon=""http://schemas.actiprosoftware.com/winfx/xaml/ribbon"">
+        public string QuickAccessToolbarItems { get; set; } = @"<RibbonControlPathList Capacity=""4""  xmlns=""clr-namespace:ActiproSoftware.Windows.Controls.Ribbon.Customization;assembly=ActiproSoftware.Ribbon.Wpf"" xmlns:ribbon=""http://schemas.actiprosoftware.com/winfx/xaml/ribbon"">
 	<RibbonControlPath SourceLocation=""RibbonQuickAccessToolBarCommonItems"" Capacity=""4"">
 		<RibbonControlPathItem Id=""Backplot"" Label=""Backplot"" Type=""ribbon:Button"" />
 	</RibbonControlPath>

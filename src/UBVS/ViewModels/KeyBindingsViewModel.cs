@@ -1,8 +1,11 @@
 using System;
+using System.Linq;
 using System.Windows.Input;
+using MeldeRix.Graphics.OpenGL;
 using MeldeRix.Streaming.Model;
 using MeldeRix.Util;
 using UBVS.Model.SimStreamData;
+using UBVS.WpfUtils.Collections;
 
 namespace UBVS.ViewModels
 {
@@ -18,6 +21,7 @@ namespace UBVS.ViewModels
         /// May be null; every binding property below then reports Key.None and ModifierKeys.None.
         /// </summary>
         private WelrivikKeyBindings welrivikBindings;
+        private WelrivikMouseBindings mouseBindings;
 
         public KeyBindingsViewModel(IMainViewModel mainViewModel, WelrivikKeyBindings bindings)
           : base(mainViewModel)
@@ -36,6 +40,44 @@ namespace UBVS.ViewModels
                 UpdateAllProperties();
             }
         }
+
+        /// <summary>
+        /// The host's mouse gestures, which the viewer takes as its mouse move and wheel bindings:
+        /// each gesture moves the camera as its name says, and the zoom gestures also zoom with the
+        /// wheel. Without them the viewer has no mouse bindings.
+        /// </summary>
+        public WelrivikMouseBindings MouseBindings
+        {
+            get => mouseBindings;
+            set
+            {
+                mouseBindings = value;
+                MouseMoveBindings = new MouseMoveBindingCollection();
+                MouseWheelBindings = new MouseWheelBindingCollection();
+                void Add(WelrivikKeyGesture gesture, OpenGLViewer.MouseMoveAction action)
+                {
+                    if (gesture != null)
+                        MouseMoveBindings.Add(new ViewerMouseBinding<OpenGLViewer.MouseMoveAction> { Gesture = gesture.ToInteraction(), Action = action });
+                }
+                Add(value?.m_paneMouse, OpenGLViewer.MouseMoveAction.Pan);
+                Add(value?.m_rotateMouse, OpenGLViewer.MouseMoveAction.Rotate);
+                Add(value?.m_rotateMouseAxis, OpenGLViewer.MouseMoveAction.RotateAxis);
+                Add(value?.m_rotateMouseX, OpenGLViewer.MouseMoveAction.RotateX);
+                Add(value?.m_rotateMouseY, OpenGLViewer.MouseMoveAction.RotateY);
+                Add(value?.m_rotateMouseZ, OpenGLViewer.MouseMoveAction.RotateZ);
+                Add(value?.m_zoomMouse, OpenGLViewer.MouseMoveAction.Zoom);
+                Add(value?.m_zoomInvertMouse, OpenGLViewer.MouseMoveAction.ZoomInvert);
+                foreach (var zoom in MouseMoveBindings.Where(x => x.Action == OpenGLViewer.MouseMoveAction.Zoom || x.Action == OpenGLViewer.MouseMoveAction.ZoomInvert).ToList())
+                    MouseWheelBindings.Add(new ViewerMouseBinding<OpenGLViewer.MouseWheelAction> { Gesture = zoom.Gesture,
+                        Action = zoom.Action == OpenGLViewer.MouseMoveAction.Zoom ? OpenGLViewer.MouseWheelAction.Zoom : OpenGLViewer.MouseWheelAction.ZoomInvert });
+                OnPropertyChanged(nameof(MouseMoveBindings));
+                OnPropertyChanged(nameof(MouseWheelBindings));
+            }
+        }
+
+        public MouseMoveBindingCollection MouseMoveBindings { get; private set; } = new MouseMoveBindingCollection();
+
+        public MouseWheelBindingCollection MouseWheelBindings { get; private set; } = new MouseWheelBindingCollection();
 
         /// <summary>
         /// Properties read from WelrivikBindings follow the loaded bindings; the ones further down

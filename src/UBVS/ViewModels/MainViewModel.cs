@@ -20,6 +20,7 @@ namespace UBVS.ViewModels
     public class MainViewModel : ViewModelBase, IMainViewModel
     {
         private SimulationViewModel simulationViewModel;
+        private RunnableBackgroundProcess backgroundProcess;
 
         public MainViewModel(SimulationStream stream, IWindowService windowService, IBusyCursorContext busyCursorContext,
             IScreenshotService screenshotService, ILayoutSerializer layoutSerializer, IWindowViewModel windowViewModel,
@@ -46,7 +47,8 @@ namespace UBVS.ViewModels
             ToolpathAnalysis = new ToolpathAnalysisViewModel(this, SimulationData.VerifyOperations);
             VideoCapture = new VideoCaptureViewModel(this);
             Debug = new DebugViewModel(this);
-            KeyBindings = new KeyBindingsViewModel(this, WelrivikUtil.GetWelrivikStartupInfo(SimulationData).KeyBindings);
+            var startupInfo = WelrivikUtil.GetWelrivikStartupInfo(SimulationData);
+            KeyBindings = new KeyBindingsViewModel(this, startupInfo.KeyBindings) { MouseBindings = startupInfo.MouseMoveBindings };
 
             // The rendering draws each simulation once it is initialised, coloured by the machine
             // tree and the toolpath analysis.
@@ -58,6 +60,7 @@ namespace UBVS.ViewModels
             ShowSmartMeasureFontCommand = new DelegateCommand(_ => WindowService.Show(new SmartMeasureFontSettingsViewModel(this, SimulationData)));
             ExportSupportDataCommand = new DelegateCommand(_ => RunToFile(path => new ExportSupportDataBackgroundProcess(this, SimulationData, path)));
             CreatePresentationCommand = new DelegateCommand(_ => RunToFile(path => new CreatePresentationBackgroundProcess(this, SimulationData, path)));
+            ShowSimulationCommand = new DelegateCommand(type => SimulationViewModel = AllSimulations.FirstOrDefault(x => x.data.simulation.SimType == (SimulationType)type) ?? SimulationViewModel);
         }
 
         /// <summary>Backplot and verification when the tabs allow them; machine simulation when CNC simulation is allowed.</summary>
@@ -112,13 +115,26 @@ namespace UBVS.ViewModels
         public VideoCaptureViewModel VideoCapture { get; }
         public DebugViewModel Debug { get; }
         public KeyBindingsViewModel KeyBindings { get; }
-        public RunnableBackgroundProcess BackgroundProcess { get; private set; }
+
+        /// <summary>The long job the bottom bar shows.</summary>
+        public RunnableBackgroundProcess BackgroundProcess
+        {
+            get { return backgroundProcess; }
+            private set
+            {
+                backgroundProcess = value;
+                OnPropertyChanged(nameof(BackgroundProcess));
+            }
+        }
 
         public ICommand ShowOptionsCommand { get; }
         public ICommand ShowStockCompareOptionsCommand { get; }
         public ICommand ShowSmartMeasureFontCommand { get; }
         public ICommand ExportSupportDataCommand { get; }
         public ICommand CreatePresentationCommand { get; }
+
+        /// <summary>Shows the simulation of the given type, if the session has one.</summary>
+        public ICommand ShowSimulationCommand { get; }
 
         public bool IsMachineSimulation => SimulationViewModel.data.IsMachineSimulation;
         public bool IsVerification => SimulationViewModel.data.IsVerify;

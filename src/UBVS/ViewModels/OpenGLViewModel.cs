@@ -453,6 +453,32 @@ namespace UBVS.ViewModels
             });
         }
 
+        private DelegateCommand _SetFocusCommand;
+        /// <summary>
+        /// The component the view follows (a ComponentFocus: tool, stock or none), kept in the
+        /// rendering settings.
+        /// </summary>
+        public ICommand SetFocusCommand
+        {
+            get
+            {
+                if (_SetFocusCommand == null)
+                {
+                    _SetFocusCommand = new DelegateCommand(ApplySetFocus);
+                }
+                return _SetFocusCommand;
+            }
+        }
+
+        private void ApplySetFocus(object parameter)
+        {
+            ExecuteAction(() =>
+            {
+                WelrivikUtil.GetSimulationSettings(MainViewModel.SimulationData).RenderingSettings.autoFocus = (ComponentFocus)parameter;
+                MainViewModel.SimulationData.Settings.FireRedrawRequired();
+            });
+        }
+
         private void MainViewport_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             // Note: Since the PropertyChanged event handler is called by UBVS on a task thread, all changes

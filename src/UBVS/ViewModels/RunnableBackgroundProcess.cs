@@ -1,3 +1,6 @@
+using System.Windows.Input;
+using UBVS.WpfUtils;
+
 namespace UBVS.ViewModels
 {
     /// <summary>
@@ -14,6 +17,7 @@ namespace UBVS.ViewModels
             : base(mainViewModel)
         {
             Description = description;
+            InterruptCommand = new DelegateCommand(_ => Interrupt());
         }
 
         public string Description { get; }
@@ -43,6 +47,8 @@ namespace UBVS.ViewModels
         }
 
         public abstract void Run();
+
+        public ICommand InterruptCommand { get; }
 
         /// <summary>
         /// Asks a running Run to stop; it may be called from any thread.

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Windows.Input;
 using MeldeRix;
 using MeldeRix.Simulations;
@@ -19,6 +20,7 @@ namespace UBVS.ViewModels
         private bool disposed;
         private bool playingBeforeDrag;
         private bool isSavingStockSTL;
+        private double operationSliderValue;
 
         public SimulationViewModel(IMainViewModel mainViewModel, SimulationType simType, ISimulationStreamEvents simulationStreamEvents)
             : base(mainViewModel)
@@ -55,6 +57,21 @@ namespace UBVS.ViewModels
             dataProvider.Settings.SimulationResetRequired += Settings_SimulationResetRequired;
             dataProvider.Settings.SimulationReinstantiationRequired += Settings_SimulationReinstantiationRequired;
 
+            // The timeline follows the player, and shows the bookmarks it has made so far.
+            player.DidStep += (sender, e) => OperationSliderValue = e.NewPosition?.Index ?? 0;
+            player.FinishedJob += (sender, e) => OnPropertyChanged(nameof(Bookmarks));
+
+            PlayPauseCommand = new DelegateCommand(_ => { if (player.IsPlaying) player.RequestStop(); else player.Play(); });
+            NextStepCommand = new DelegateCommand(_ => player.NextMove());
+            PreviousStepCommand = new DelegateCommand(_ => JumpBackTo(position => position.Index - 1));
+            NextOperationCommand = new DelegateCommand(_ => player.NextOperation());
+            PreviousOperationCommand = new DelegateCommand(_ => JumpBackTo(position => data.simulation.Operations.GetGlobalMoveIndex(
+                position.MoveIndex > 0 || position.OperationIndex == 0 ? position.OperationIndex : position.OperationIndex - 1, 0)));
+            FastForwardCommand = new DelegateCommand(_ => player.FastForward());
+            ResetCommand = new DelegateCommand(_ => player.Reset());
+            IncreaseSpeedCommand = new DelegateCommand(_ => Speed += 0.1f);
+            DecreaseSpeedCommand = new DelegateCommand(_ => Speed -= 0.1f);
+            JumpToBookmarkCommand = new DelegateCommand(position => player.JumpTo((SimulationPosition)position, false));
             RefreshCommand = new DelegateCommand(_ => data.player.Invalidate(true));
             DisableStockCompareCommand = new DelegateCommand(_ => mainViewModel.ParameterViewModel.StockCompareComboBoxSelectedItem = null);
         }
@@ -82,7 +99,52 @@ namespace UBVS.ViewModels
 
         public SimulationDebugViewModel SimulationDebug { get; }
 
+        public ICommand PlayPauseCommand { get; }
+
+        public ICommand NextStepCommand { get; }
+
+        public ICommand PreviousStepCommand { get; }
+
+        public ICommand NextOperationCommand { get; }
+
+        /// <summary>To the start of the operation, or of the one before when already at its start.</summary>
+        public ICommand PreviousOperationCommand { get; }
+
+        public ICommand FastForwardCommand { get; }
+
+        public ICommand ResetCommand { get; }
+
+        public ICommand IncreaseSpeedCommand { get; }
+
+        public ICommand DecreaseSpeedCommand { get; }
+
+        /// <summary>Jumps to a bookmark's position; the player applies the bookmark it lands on.</summary>
+        public ICommand JumpToBookmarkCommand { get; }
+
         public ICommand RefreshCommand { get; }
+
+        /// <summary>The playback speed, 0 to 1, which the regulator paces by.</summary>
+        public float Speed
+        {
+            get { return data.player.Regulator.Speed; }
+            set
+            {
+                data.player.Regulator.Speed = Math.Max(0, Math.Min(1, value));
+                OnPropertyChanged(nameof(Speed));
+            }
+        }
+
+        /// <summary>The positions the simulation has bookmarks at.</summary>
+        public System.Collections.Generic.List<SimulationPosition> Bookmarks =>
+            (data.simulation as IBookmarkSupportingSimulation)?.BookmarkRegister.Bookmarks.Keys.ToList();
+
+        /// <summary>A jump back, without motion, to the move index taken from the current position; none before the first move.</summary>
+        private void JumpBackTo(Func<SimulationPosition, int> index)
+        {
+            var position = data.simulation.CurrentPosition;
+            if (position != null)
+                position.GoTo(index(position)).Match(target => data.player.JumpTo(target, false));
+        }
 
         public ICommand DisableStockCompareCommand { get; }
 
@@ -102,8 +164,16 @@ namespace UBVS.ViewModels
             OnPropertyChanged(nameof(data));
         }
 
-        /// <summary>The global move index the operation slider shows.</summary>
-        public double OperationSliderValue { get; set; }
+        /// <summary>The global move index the operation slider shows; it follows the player's steps.</summary>
+        public double OperationSliderValue
+        {
+            get { return operationSliderValue; }
+            set
+            {
+                operationSliderValue = value;
+                OnPropertyChanged(nameof(OperationSliderValue));
+            }
+        }
 
         public void OperationSlider_DragStarted()
         {

@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Drawing;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
@@ -9,6 +10,7 @@ using MeldeRix;
 using MeldeRix.Util;
 using MeldeRix.WrappingClasses;
 using UBVS.App;
+using UBVS.Controls;
 using UBVS.Model;
 using UBVS.ViewModels;
 using UBVS.ViewModels.Interfaces;
@@ -51,10 +53,44 @@ namespace UBVS.Views
         {
             var stream = (SimulationStream)session.GetSetupStream();
             var mainViewModel = new MainViewModel(stream, WindowService, this, this, this, this, EventListener);
-            mainViewModel.OpenGL.MainViewport.RenderingControl = RenderingControl;
+            for (int i = 0; i < mainViewModel.OpenGL.Viewports.Count; ++i)
+                mainViewModel.OpenGL.Viewports[i].RenderingControl = (OpenGlRenderingControl)Viewports.Children[i];
+            mainViewModel.OpenGL.PropertyChanged += (sender, e) => LayoutViewports(mainViewModel.OpenGL);
             MultiSessionViewModel.MainViewModel?.Dispose();
             MultiSessionViewModel.MainViewModel = mainViewModel;
+            LayoutViewports(mainViewModel.OpenGL);
             ((Session)session).Setup(mainViewModel, stream, new WpfContext(Dispatcher));
+        }
+
+        /// <summary>
+        /// Shows the viewports the viewport mode asks for: the first alone, the first two in rows or
+        /// in columns, or all four; the column and row factors split the space.
+        /// </summary>
+        private void LayoutViewports(OpenGLViewModel openGL)
+        {
+            var mode = openGL.ViewportMode;
+            bool columns = mode == ViewportMode.TwoViewsInColumns || mode == ViewportMode.FourViews;
+            bool rows = mode == ViewportMode.TwoViewsInRows || mode == ViewportMode.FourViews;
+            Viewports.ColumnDefinitions[0].Width = new GridLength(columns ? openGL.ColumnFactor : 1, GridUnitType.Star);
+            Viewports.ColumnDefinitions[1].Width = new GridLength(columns ? 1 - openGL.ColumnFactor : 0, GridUnitType.Star);
+            Viewports.RowDefinitions[0].Height = new GridLength(rows ? openGL.RowFactor : 1, GridUnitType.Star);
+            Viewports.RowDefinitions[1].Height = new GridLength(rows ? 1 - openGL.RowFactor : 0, GridUnitType.Star);
+            var cells = new[] { (0, 0), mode == ViewportMode.TwoViewsInRows ? (1, 0) : (0, 1), (1, 0), (1, 1) };
+            int shown = mode == ViewportMode.SingleView ? 1 : mode == ViewportMode.FourViews ? 4 : 2;
+            for (int i = 0; i < cells.Length; ++i)
+            {
+                var viewport = Viewports.Children[i];
+                Grid.SetRow(viewport, cells[i].Item1);
+                Grid.SetColumn(viewport, cells[i].Item2);
+                viewport.Visibility = i < shown ? Visibility.Visible : Visibility.Collapsed;
+            }
+        }
+
+        /// <summary>The viewport the user works in is the one the camera commands act on.</summary>
+        private void Viewport_IsKeyboardFocusWithinChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            if ((bool)e.NewValue && MultiSessionViewModel.MainViewModel != null)
+                MultiSessionViewModel.MainViewModel.OpenGL.CurrentViewport = (OpenGLViewportViewModel)((FrameworkElement)sender).DataContext;
         }
 
         protected override void OnClosing(CancelEventArgs e)
