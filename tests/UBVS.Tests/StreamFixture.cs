@@ -33,11 +33,11 @@ namespace UBVS.Tests
             provider.Instance = provider.Helper.CreateDefaults(provider.Units);
         }
 
-        public static void Feed(ISimulationStream stream, int operations = 2, int moves = 3, bool end = true)
+        public static void Feed(ISimulationStream stream, int operations = 2, int moves = 3, bool end = true, bool launch = true)
         {
             stream.StartSession(Unit.Millimeter, new WelrivikStartupInfo { PathInfo = new WelrivikPathInfo() });
             stream.SetUsageMode(SimulationType.Verify, SimulationTypes.None);
-            stream.SetTolerances(0.01f, 0.01f, "", true, false);
+            stream.SetTolerances(0.01f, 0.01f, "", launch, false);
             var stock = new Meshf();
             stock.AddVertex(0, 0, 0);
             stock.AddVertex(100, 100, 50);

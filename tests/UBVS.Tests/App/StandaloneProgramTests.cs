@@ -9,6 +9,7 @@ using UBVS.Model;
 using UBVS.App;
 using UBVS.App.Standalone;
 using UBVS.Tests.Model;
+using UBVS.Views;
 using Xunit;
 
 namespace UBVS.Tests.App
@@ -42,27 +43,31 @@ namespace UBVS.Tests.App
             Assert.Equal("AllowProcessing=False", File.ReadAllText("UBVS.ini"));
         }
 
+        /// <summary>
+        /// The quiet mode's window service. Main's other paths start the launcher's window thread,
+        /// which Mono cannot compile (WPF), and its failure ends the test run.
+        /// </summary>
         [Fact]
-        public void TheQuietOptionReportsAMissingFileOnTheConsoleAndFails()
+        public void TheQuietWindowServiceWritesErrorsToTheConsole()
         {
             var error = new StringWriter();
             var previousError = Console.Error;
             Console.SetError(error);
             try
             {
-                Assert.NotEqual(0, StandaloneProgram.Main(new[] { "-quiet", "missing.apilog" }));
+                new ConsoleOnlyWindowService().ShowError("Message", "Title");
             }
             finally
             {
                 Console.SetError(previousError);
             }
-            Assert.Contains(UbvsResources.Dialogs.ErrorUnexpected_Message, error.ToString());
+            Assert.Equal("Title: Message", error.ToString().Trim());
         }
     
 
         /// <summary>
         /// The reading path of StandaloneStartup.Launch, up to where the window is needed (under
-        /// Mono the launcher, which holds the WPF window, cannot be made).
+        /// Mono the launcher's Init, which starts the WPF window, cannot run).
         /// </summary>
         [Fact]
         public void ARecordedApilogIsReadIntoTheSessionWithTheFileBasedPaths()

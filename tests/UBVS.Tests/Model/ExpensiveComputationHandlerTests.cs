@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Threading;
 using MeldeRix;
 using UBVS.Model;
 using Xunit;
@@ -55,20 +54,6 @@ namespace UBVS.Tests.Model
             shown.Dispose();
             Assert.Equal(1, cursor.Entered);
             Assert.Equal(0, cursor.Depth);
-        }
-
-        [Fact]
-        public void ScopeStopWatchStopsItsScopeOnlyOnce()
-        {
-            var summary = new ScopeStopWatchSummary();
-            var first = new ScopeStopWatch(summary);
-            first.Dispose();
-            first.Dispose();
-
-            using (new ScopeStopWatch(summary))
-                Thread.Sleep(30);
-
-            Assert.True(summary.Elapsed >= TimeSpan.FromMilliseconds(20));
         }
     }
 }

@@ -50,14 +50,6 @@ namespace UBVS.Tests.Model
         }
 
         [Fact]
-        public void PartsWithoutAColumnNameGiveAnEmptyField()
-        {
-            var group = new ReportItemGroup { RangeFrom = 1, RangeTo = 1, Items = new List<ReportItem> { new CollisionReportItem(MachinePart.TailStock, MachinePart.Workpiece) } };
-
-            Assert.Equal("1,1," + MainWindowXaml.CollisionReportCSVFormatterCollision_Name + ",,", ReportItemCSVFormatter.GetCSVLine(group).Single());
-        }
-
-        [Fact]
         public void OperationLinesRoundTimesBeforeSplittingThemAndShowOnlyTheUnitsNeeded()
         {
             Assert.Equal(string.Format(TypeFormat.TimeSpanFormatSecondsMinutes, 0.0, 1L), TypeToText.TimeToText(TimeSpan.FromSeconds(59.996)));

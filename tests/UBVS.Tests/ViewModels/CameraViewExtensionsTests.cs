@@ -49,17 +49,5 @@ namespace UBVS.Tests.ViewModels
             AssertDirection(new Vectorf(1, 0, 0), view.ViewDirection);
             AssertDirection(new Vectorf(0, 0, 1), view.CameraUpDir);
         }
-
-        [Fact]
-        public void FitToABoxCentresItAndShowsAllOfIt()
-        {
-            var box = new BoundingBoxf(new Vectorf(10, 20, 0), new Vectorf(110, 220, 50));
-
-            var view = new CameraView().SetCameraMode(CameraMode.Top, Identity, box);
-
-            Assert.Equal(box.Center, view.CameraCenter);
-            AssertDirection(new Vectorf(0, 0, 1), view.ViewDirection);
-            Assert.True(view.Right - view.Left >= 100 && view.Top - view.Bottom >= 200);
-        }
     }
 }

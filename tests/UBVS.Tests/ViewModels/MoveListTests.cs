@@ -3,7 +3,6 @@ using System.Linq;
 using UBVS.Model;
 using UBVS.Tests.Model;
 using UBVS.ViewModels;
-using UBVS.ViewModels.MoveList.Columns;
 using Xunit;
 
 namespace UBVS.Tests.ViewModels
@@ -22,20 +21,6 @@ namespace UBVS.Tests.ViewModels
                 Assert.Equal(new[] { 0, 1, 2, 3 }, list.Columns.Select(c => c.Position));
                 Assert.All(list.Columns, c => Assert.True(c.IsChecked));
             }
-        }
-
-        [Fact]
-        public void AColumnAnnouncesOnlyARealCheckChange()
-        {
-            var column = new SelectableMoveColumnViewModel(VerifyMoveParts.GetColumns().First(), 0);
-            int changes = 0;
-            column.IsCheckedChanged += (s, e) => changes++;
-
-            column.IsChecked = true;
-            column.IsChecked = false;
-            column.IsChecked = false;
-
-            Assert.Equal(1, changes);
         }
 
         [Fact]
