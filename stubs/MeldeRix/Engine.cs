@@ -183,7 +183,7 @@ namespace MeldeRix.Simulations
             Initialized?.Invoke(this, EventArgs.Empty);
         }
 
-        public void InitializeTargets()
+        public virtual void InitializeTargets()
         {
         }
 
@@ -205,13 +205,14 @@ namespace MeldeRix.Simulations
                 currentPosition = position;
         }
 
-        /// <summary>Back to before the first move.</summary>
+        /// <summary>Back to before the first move; no position counts as reached any more.</summary>
         public SimulationStepResult ResetSimulation()
         {
             lock (sync)
             {
                 var previous = currentPosition;
                 currentPosition = null;
+                maxPosition = null;
                 ResetReport?.Invoke(this, EventArgs.Empty);
                 return new SimulationStepResult(previous, null, SimulationConditions.None, null);
             }
@@ -271,7 +272,7 @@ namespace MeldeRix.Simulations
             return conditions;
         }
 
-        private static int? ToolNumber(IOperation<IMove> operation) =>
+        internal static int? ToolNumber(IOperation<IMove> operation) =>
             operation.Tool.HasValue ? operation.Tool.Value.ToolInfo?.ToolNumber ?? operation.Tool.Value.ToolId : (int?)null;
     }
 
@@ -305,6 +306,13 @@ namespace MeldeRix.Simulations
         }
 
         public Verifiers Verifier { get; } = new Verifiers();
+
+        /// <summary>One verifier per stock, with the streamed workpiece of that stock as its target.</summary>
+        public override void InitializeTargets()
+        {
+            foreach (var stock in SimulationData.Kinematics.Stocks.Keys)
+                Verifier[stock].Target = SimulationData.Kinematics.Workpieces.TryGetValue(stock, out var target) ? target : null;
+        }
 
         /// <summary>One stock per streamed lathe component stock.</summary>
         public IEnumerable<StockId> StockIds => SimulationData.Kinematics.Stocks.Keys.Select(x => new StockId(x.ToString()));

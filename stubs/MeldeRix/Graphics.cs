@@ -714,8 +714,8 @@ namespace MeldeRix.Graphics.OpenGL
     /// <summary>
     /// The 3D viewer control. The stand-in is a plain WinForms control without an OpenGL context:
     /// it keeps the camera and the display settings, moves the camera with the bound mouse
-    /// gestures and the wheel, and raises the picking and camera events; the draw callbacks are
-    /// never raised, since nothing can be drawn.
+    /// gestures and the wheel, and raises the picking and camera events. A paint raises the draw
+    /// callbacks (BeginDrawCustom, then DrawCustom); what they draw goes nowhere.
     /// </summary>
     public class OpenGLViewer : UserControl
     {
@@ -933,6 +933,13 @@ namespace MeldeRix.Graphics.OpenGL
         {
             cameraView.UpdateSize(ClientSize.Width, ClientSize.Height);
             base.OnSizeChanged(e);
+        }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            base.OnPaint(e);
+            BeginDrawCustom?.Invoke(this, EventArgs.Empty);
+            DrawCustom?.Invoke(this, new DrawHandlerEventArgs(DrawInPickingMode, null));
         }
 
         protected override void OnMouseDown(MouseEventArgs e)

@@ -23,6 +23,7 @@ namespace MeldeRix
         }
 
         public int Index { get; }
+        internal IOperationList<IOperation<IMove>, IMove> Operations => operations;
         public int OperationIndex { get; }
         public int MoveIndex { get; }
         public float InterpolationFactor { get; }

@@ -582,13 +582,63 @@ namespace MeldeRix
         public double YValue { get; set; }
         public double ZValue { get; set; }
 
-        /// <summary>The conditions asked for here that the step met (none without a position).</summary>
+        /// <summary>
+        /// The conditions asked for here that the step met (none without a position): the step's
+        /// warnings and the values, with the bits WelrivikSimStreamParameterAdapter gives them.
+        /// Entering an operation: its number in OperationNumbers (0x1000), or its tool ToolNumber
+        /// after another tool (0x2000). A done move: the one-based step StepNumber (0x800), and a
+        /// move that ends on X/Y/ZValue (0x100 << axis) or reaches or crosses it (0x8000 << axis).
+        /// </summary>
         public SimulationConditions CheckStep(SimulationPosition position, Simulations.SimulationStepResult stepResult)
         {
             if (position == null || stepResult == null)
                 return SimulationConditions.None;
             var met = stepResult.Conditions | (stepResult.IsInCollision ? SimulationConditions.WarnCollision : SimulationConditions.None);
+            var operations = position.Operations;
+            var previous = stepResult.PreviousPosition;
+            if (previous == null || previous.OperationIndex != position.OperationIndex)
+            {
+                var operation = operations[position.OperationIndex];
+                var number = operation.OperationInfo.OperationNo;
+                if (OperationNumbers != null && OperationNumbers.Any(x => x.Minimum <= number && number <= x.Maximum))
+                    met |= (SimulationConditions)0x1000;
+                var tool = Simulations.Simulation.ToolNumber(operation);
+                if (tool == ToolNumber && (previous == null || Simulations.Simulation.ToolNumber(operations[previous.OperationIndex]) != tool))
+                    met |= (SimulationConditions)0x2000;
+            }
+            if (position.InterpolationFactor == 1)
+            {
+                if (position.Index + 1 == StepNumber)
+                    met |= (SimulationConditions)0x800;
+                float?[] from = EndPoint(operations, position.Index - 1), to = EndPoint(operations, position.Index);
+                var values = new[] { (float)XValue, (float)YValue, (float)ZValue };
+                for (int axis = 0; axis < 3; ++axis)
+                {
+                    if (to[axis] == null || from[axis] == values[axis])
+                        continue;
+                    if (to[axis] == values[axis])
+                        met |= (SimulationConditions)((0x100L | 0x8000L) << axis);
+                    else if ((from[axis] - values[axis]) * (to[axis] - values[axis]) < 0)
+                        met |= (SimulationConditions)(0x8000L << axis);
+                }
+            }
             return met & Conditions;
+        }
+
+        /// <summary>X, Y and Z where the move at index ends: a verify move's tool position, a machine move's last X, Y and Z axis values.</summary>
+        private static float?[] EndPoint(IOperationList<IOperation<IMove>, IMove> operations, int index)
+        {
+            var (operation, move) = index < 0 ? (-1, -1) : operations.GetOperationAndMoveIndex(index);
+            switch (operation < 0 ? null : operations[operation][move])
+            {
+                case VerifyMove verify when verify.MoveData.HasValue && verify.MoveData.Value.CNCData != null:
+                    var position = verify.MoveData.Value.CNCData.Position;
+                    return new float?[] { position.X, position.Y, position.Z };
+                case MachineMove machine when machine.Segments.Count > 0:
+                    return new[] { "X", "Y", "Z" }.Select(axis => machine.Segments.Last().AxisValues.FirstOrDefault(x => x.Name == axis)?.Value).ToArray();
+                default:
+                    return new float?[3];
+            }
         }
     }
 

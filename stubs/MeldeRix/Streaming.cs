@@ -284,12 +284,13 @@ namespace MeldeRix
 
         /// <summary>
         /// Appends the calls that followed source's AddOperation of the given operation (same
-        /// sub-operation and modification time), up to its next AddOperation, EndOfToolpath or EndSession.
+        /// sub-operation and modification time), up to its next AddOperation, the posted data
+        /// (SetMachineSimulationOperation, EndOfPostedData), EndOfToolpath or EndSession.
         /// </summary>
         public void AppendVerifyMovesFrom(CachedSimulation source, OperationInfo operation)
         {
             Append(source.Segment(call => call.Method == nameof(AddOperation) && call.Arguments[0] is OperationInfo info && IsSameOperation(info, operation), false,
-                                  nameof(AddOperation), nameof(EndOfToolpath), nameof(EndSession)));
+                                  nameof(AddOperation), nameof(SetMachineSimulationOperation), nameof(EndOfPostedData), nameof(EndOfToolpath), nameof(EndSession)));
         }
 
         /// <summary>
@@ -361,6 +362,11 @@ namespace MeldeRix.Streaming
         }
 
         protected internal override void Record(string method, params object[] arguments) => apiLog.Record(method, arguments);
+
+        /// <summary>Two recorders of the same apilog are one listener.</summary>
+        public override bool Equals(object obj) => obj is CachedSimulationStream other && other.apiLog == apiLog;
+
+        public override int GetHashCode() => apiLog.GetHashCode();
     }
 
     /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.Linq;
 using MeldeRix;
 using MeldeRix.Simulations;
@@ -31,7 +32,7 @@ namespace UBVS.Tests.Model
         }
 
         [Fact]
-        public void CutLoggerComparesOnlyStocksThatHaveATarget()
+        public void CutLoggerComparesOnlyStocksThatHaveAStreamedWorkpiece()
         {
             using (var session = new PlaybackStream().Feed())
             using (var logger = new AtfCutLogger(session.Simulation.Operations))
@@ -39,8 +40,15 @@ namespace UBVS.Tests.Model
                 session.Do(player => player.FastForward());
                 logger.LogStocks(session.Simulation);
                 Assert.Contains("No Workpiece defined - no Compare to STL performed for Stock", logger.GetLog());
+            }
 
-                session.Simulation.Verifier[LatheComponents.Stock].Target = new Meshf();
+            using (var session = new PlaybackStream())
+            {
+                StreamFixture.Feed(session.Stream, 2, PlaybackStream.MovesPerOperation, false);
+                session.Stream.AddWorkpiece(LatheComponents.Stock, new Meshf(), Color.Green);
+                session.Stream.EndOfToolpath();
+                session.Stream.EndOfWelrivikData();
+                session.Do(player => player.FastForward());
                 using (var compared = new AtfCutLogger(session.Simulation.Operations))
                 {
                     compared.LogStocks(session.Simulation);

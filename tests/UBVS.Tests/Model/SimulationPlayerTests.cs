@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using MeldeRix;
+using MeldeRix.SimulationSettings;
 using Xunit;
 
 namespace UBVS.Tests.Model
@@ -58,6 +59,46 @@ namespace UBVS.Tests.Model
 
                 Assert.Equal((1, 0), (session.Position.OperationIndex, session.Position.MoveIndex));
                 Assert.Contains(SimulationConditions.WarnOperationChange, conditions);
+            }
+        }
+
+        [Fact]
+        public void ValueStopConditionsStopPlayAtTheStepToolOperationOrXValueTheyName()
+        {
+            using (var session = new PlaybackStream().Feed())
+            {
+                session.Do(player => player.Regulator.Speed = 1);
+                // Moves end at X 0, 10, 20 (operation 1, tool 1), then 30, 40, 50 (operation 2, tool 2).
+                foreach (var (conditions, stop) in new[]
+                {
+                    (new SimulationConditionsType { ChangeStep = true, ChangeStepOneBasedValue = 2 }, 1),
+                    (new SimulationConditionsType { CheckToolNoValue = true, ToolNoValue = 2 }, 3),
+                    (new SimulationConditionsType { CheckOpNoValue = true, OpNoValue = "2-4" }, 3),
+                    (new SimulationConditionsType { CheckChangeXValue = true, ChangeXValue = 40 }, 4),
+                    (new SimulationConditionsType { CheckChangeXValue = true, XValueExactMatchOnly = false, ChangeXValue = 25 }, 3),
+                })
+                {
+                    conditions.Enabled = true;
+                    session.Settings.StopConditions = conditions;
+                    session.Do(player => player.Reset());
+                    session.Do(player => player.Play());
+                    Assert.Equal(stop, session.Position.Index);
+                }
+            }
+        }
+
+        [Fact]
+        public void AfterAResetPlayingOnMakesTheAutomaticBookmarksAgain()
+        {
+            using (var session = new PlaybackStream().Feed())
+            {
+                session.Do(player => player.FastForward());
+                session.Do(player => player.Reset());
+                session.Settings.AutoBookmarkConditions.Enabled = true;
+                session.Settings.AutoBookmarkConditions.OperationChange = true;
+                session.Do(player => player.FastForward());
+
+                Assert.Equal(new[] { session.At(3) }, session.Simulation.BookmarkRegister.Bookmarks.Keys);
             }
         }
     }

@@ -1,14 +1,18 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using MeldeRix;
 using MeldeRix.Streaming;
 using MeldeRix.Streaming.Model;
+using MeldeRix.Streaming.Model.Enums;
 using MeldeRix.Util;
 using UBVS.App;
 using UBVS.Model;
+using UBVS.Model.SimStreamData;
 using Xunit;
+using MachineTree = MeldeRix.Streaming.Model.MachineTree.MachineTree;
 
 namespace UBVS.Tests.Model
 {
@@ -76,6 +80,58 @@ namespace UBVS.Tests.Model
                 Assert.Equal(new[] { 3, 3 }, MovesPerOperation(second.MwDataProvider));
                 Assert.Same(first.MwDataProvider.VerifyOperations[0], second.MwDataProvider.VerifyOperations[0]);
                 Assert.Same(first.MwDataProvider.VerifyOperations[1], second.MwDataProvider.VerifyOperations[1]);
+            }
+        }
+
+        [Fact]
+        public void AStreamAppendingToAnEndedSessionRecordsEachCallOnce()
+        {
+            using (var sessions = new MultiSessionData())
+            {
+                var stream = StreamFixture.NewStream(sessions);
+                StreamFixture.Feed(stream);
+                var data = stream.MwDataProvider;
+
+                // What Session.GetOperationsAppendingStream does before it hands the stream out.
+                data.VerifyOperations.Incopmlete();
+                data.ApiLog.CachedApiCalls.Clear();
+                var appending = new SimulationStream(data, sessions);
+                stream.TransferData(appending);
+                appending.AddOperation(new WelrivikOperationInfo { OperationNo = 3, OperationId = new OperationId(3), lastModificationTime = StreamFixture.Modified }, Optional.None<IColumnId[]>());
+                appending.AddMove(StreamFixture.Move(60), new WelrivikMoveInfo());
+                appending.EndOfToolpath();
+
+                Assert.Equal(new[] { "AddOperation", "AddMove", "EndOfToolpath" }, data.ApiLog.CachedApiCalls.Select(call => call.Method));
+                Assert.Equal(new[] { 3, 3, 1 }, MovesPerOperation(data));
+            }
+        }
+
+        [Fact]
+        public void ReusedOperationsCopyTheirPostedDataOnceWhenItCameBeforeEndOfToolpath()
+        {
+            using (var sessions = new MultiSessionData())
+            {
+                SimulationStream Session(int postedOperations)
+                {
+                    var stream = StreamFixture.NewStream(sessions);
+                    StreamFixture.Feed(stream, end: false);
+                    stream.SetClonings(new SerializableDictionary<string, string>());
+                    stream.SetIOFMachineDefinition(new MachineTree());
+                    for (int op = 1; op <= postedOperations; ++op)
+                    {
+                        stream.SetMachineSimulationOperation(new OperationId(op), MachType.Mill, new List<string>(), new List<ToolJobInfo>(), new SerializableDictionary<string, Serializable<Meshf>>(), Optional.None<IColumnId[]>());
+                        stream.AddPostedMove(new List<MachineMoveSegment>(), 0, new PostedMoveInfo(), new IOFMoveAttributes(), new ExtMoveAttributes());
+                    }
+                    stream.EndOfPostedData();
+                    stream.EndOfToolpath();
+                    return stream;
+                }
+                Session(2);
+                var reused = Session(0);
+
+                var replay = StreamFixture.NewStream(new MultiSessionData());
+                reused.MwDataProvider.ApiLog.Process(replay);
+                Assert.Equal(new[] { 1, 1 }, replay.MwDataProvider.MachineOperations.Select(op => op.Count));
             }
         }
     }
