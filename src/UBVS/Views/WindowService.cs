@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
@@ -17,6 +18,7 @@ namespace UBVS.Views
     {
         private readonly DependencyObject ownerWindow;
         private readonly List<DependencyObject> windows = new List<DependencyObject>();
+        private bool forceClosing;
 
         public WindowService(DependencyObject owner)
         {
@@ -27,18 +29,45 @@ namespace UBVS.Views
 
         public void ForceCloseAllWindows()
         {
+            forceClosing = true;
             foreach (Window window in windows.ToList())
                 window.Close();
+            forceClosing = false;
         }
 
         public void Show(IDialogViewModel viewModel)
         {
             viewModel.WindowService = this;
-            var window = new Window { Owner = owner, Content = viewModel, DataContext = viewModel, SizeToContent = SizeToContent.WidthAndHeight };
-            viewModel.DialogClosing += (sender, e) => window.Close();
+            // The dialog is not in the owner's element tree: its template (DialogTemplates.xaml) is
+            // looked up from the owner, which also reaches the application's resources.
+            var window = new Window { Owner = owner, Content = viewModel, DataContext = viewModel, SizeToContent = SizeToContent.WidthAndHeight,
+                ContentTemplate = owner?.TryFindResource(new DataTemplateKey(viewModel.GetType())) as DataTemplate };
+            window.SetBinding(Window.TitleProperty, "Title");
+            // The window's close button goes through the view model's RequestClose, which may keep
+            // the dialog open; once it closes, the view model is disposed.
+            bool closeRequested = false, asking = false;
+            viewModel.DialogClosing += (sender, e) =>
+            {
+                closeRequested = true;
+                if (!asking)
+                    window.Close();
+            };
+            window.Closing += (sender, e) =>
+            {
+                if (closeRequested || forceClosing)
+                    return;
+                asking = true;
+                viewModel.RequestClose();
+                asking = false;
+                e.Cancel = !closeRequested;
+            };
             window.Activated += (sender, e) => viewModel.GotFocus();
             window.Deactivated += (sender, e) => viewModel.LostFocus();
-            window.Closed += (sender, e) => windows.Remove(window);
+            window.Closed += (sender, e) =>
+            {
+                windows.Remove(window);
+                (viewModel as IDisposable)?.Dispose();
+            };
             windows.Add(window);
             window.Show();
         }

@@ -18,7 +18,7 @@ namespace UBVS.Tests.Model
             return provider;
         }
 
-        private static UbvsCustomSettings ReadBack(string path)
+        internal static UbvsCustomSettings ReadBack(string path)
         {
             var provider = NewProvider();
             using (var reader = new StreamReader(path))
