@@ -1,6 +1,7 @@
 // Stand-in for WPF's PresentationFramework (the message box enums the window services name in
-// their signatures, and a bare Window, the main window's base) so that the quiet-mode window
-// service and the launcher load under Mono when the tests run. The build uses the real assembly.
+// their signatures, a bare Window, the main window's base, and the list view of the report) so
+// that the quiet-mode window service, the launcher and the simulation view models load under Mono
+// when the tests run. The build uses the real assembly.
 namespace System.Windows
 {
     public enum MessageBoxButton
@@ -13,5 +14,20 @@ namespace System.Windows
 
     public class Window
     {
+    }
+}
+
+namespace System.Windows.Data
+{
+    /// <summary>A view of a list; the stand-in has no view to refresh.</summary>
+    public class ListCollectionView
+    {
+        public ListCollectionView(System.Collections.IList list)
+        {
+        }
+
+        public void Refresh()
+        {
+        }
     }
 }

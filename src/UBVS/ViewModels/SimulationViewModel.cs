@@ -57,9 +57,13 @@ namespace UBVS.ViewModels
             dataProvider.Settings.SimulationResetRequired += Settings_SimulationResetRequired;
             dataProvider.Settings.SimulationReinstantiationRequired += Settings_SimulationReinstantiationRequired;
 
-            // The timeline follows the player, and shows the bookmarks it has made so far.
+            // The timeline follows the player's steps and jumps, and shows the bookmarks it has made so far.
             player.DidStep += (sender, e) => OperationSliderValue = e.NewPosition?.Index ?? 0;
-            player.FinishedJob += (sender, e) => OnPropertyChanged(nameof(Bookmarks));
+            player.FinishedJob += (sender, e) =>
+            {
+                OperationSliderValue = simulation.CurrentPosition?.Index ?? 0;
+                OnPropertyChanged(nameof(Bookmarks));
+            };
 
             PlayPauseCommand = new DelegateCommand(_ => { if (player.IsPlaying) player.RequestStop(); else player.Play(); });
             NextStepCommand = new DelegateCommand(_ => player.NextMove());

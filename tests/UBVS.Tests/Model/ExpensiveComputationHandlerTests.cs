@@ -8,7 +8,7 @@ namespace UBVS.Tests.Model
 {
     public class ExpensiveComputationHandlerTests
     {
-        private class CountingBusyCursor : IBusyCursorContext
+        internal class CountingBusyCursor : IBusyCursorContext
         {
             public int Depth;
             public int Entered;

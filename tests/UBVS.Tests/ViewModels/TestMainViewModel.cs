@@ -11,7 +11,7 @@ namespace UBVS.Tests.ViewModels
     {
         public DataProvider SimulationData { get; set; }
         public IWindowService WindowService { get; set; }
-        public IBusyCursorContext BusyCursorContext => throw new NotSupportedException();
+        public IBusyCursorContext BusyCursorContext { get; set; }
         public IScreenshotService ScreenshotService => throw new NotSupportedException();
         public ILayoutSerializer LayoutSerializer => throw new NotSupportedException();
         public IWindowViewModel WindowViewModel => throw new NotSupportedException();
