@@ -75,7 +75,7 @@ namespace ActiproSoftware.Windows.Controls.Ribbon.Controls
     {
         protected override void OnClick()
         {
-            IsChecked = IsChecked != true;
+            SetCurrentValue(IsCheckedProperty, IsChecked != true);
             base.OnClick();
         }
     }
