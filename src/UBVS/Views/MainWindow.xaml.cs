@@ -87,9 +87,9 @@ namespace UBVS.Views
         }
 
         /// <summary>The viewport the user works in is the one the camera commands act on.</summary>
-        private void Viewport_IsKeyboardFocusWithinChanged(object sender, DependencyPropertyChangedEventArgs e)
+        private void Viewport_GotKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
         {
-            if ((bool)e.NewValue && MultiSessionViewModel.MainViewModel != null)
+            if (MultiSessionViewModel.MainViewModel != null)
                 MultiSessionViewModel.MainViewModel.OpenGL.CurrentViewport = (OpenGLViewportViewModel)((FrameworkElement)sender).DataContext;
         }
 
