@@ -20,8 +20,8 @@ using Size = System.Windows.Size;
 namespace UBVS.Views
 {
     /// <summary>
-    /// The viewer's window: shows the OpenGL view and the playback panel of the session it was
-    /// given. It closes for real only when the closing controller allows it, and hides otherwise.
+    /// The viewer's window: shows the ribbon, the viewports, the tool windows and the playback
+    /// panel of the session it was given. It closes for real only when the closing controller allows it, and hides otherwise.
     /// It is the busy cursor, screenshot, layout and window service of its view models.
     /// </summary>
     public partial class MainWindow : Window, IWindowViewModel, IBusyCursorContext, IScreenshotService, ILayoutSerializer
