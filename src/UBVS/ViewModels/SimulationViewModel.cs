@@ -52,6 +52,8 @@ namespace UBVS.ViewModels
             MoveInfo = Optional.Some(new MoveInfoViewModel(data));
             MoveListViewModel = Optional.Some(new MoveListViewModel(data));
             SimulationDebug = new SimulationDebugViewModel(mainViewModel, data);
+            AxisGroup = new AxisGroupViewModel(dataProvider, simulationStreamEvents, data.IsJogMachine);
+            player.RegisterAxesStateProvider(AxisGroup);
 
             // Settings changes that ask for it start the simulation again or rebuild it.
             dataProvider.Settings.SimulationResetRequired += Settings_SimulationResetRequired;
@@ -102,6 +104,9 @@ namespace UBVS.ViewModels
         public Optional<MoveListViewModel> MoveListViewModel { get; }
 
         public SimulationDebugViewModel SimulationDebug { get; }
+
+        /// <summary>The axes a user moves by hand; the player reads their values.</summary>
+        public AxisGroupViewModel AxisGroup { get; }
 
         public ICommand PlayPauseCommand { get; }
 
@@ -210,6 +215,7 @@ namespace UBVS.ViewModels
                 MainViewModel.SimulationData.Settings.SimulationResetRequired -= Settings_SimulationResetRequired;
                 MainViewModel.SimulationData.Settings.SimulationReinstantiationRequired -= Settings_SimulationReinstantiationRequired;
                 ReportViewModel.Match(x => x.Dispose());
+                AxisGroup.Dispose();
                 data.Dispose();
             }
             disposed = true;

@@ -1,4 +1,6 @@
+using System.Windows;
 using System.Windows.Controls;
+using UBVS.ViewModels;
 
 namespace UBVS.Views.ToolWindows
 {
@@ -7,6 +9,11 @@ namespace UBVS.Views.ToolWindows
         public AxesToolWindow()
         {
             InitializeComponent();
+        }
+
+        private void RelativeMode_Click(object sender, RoutedEventArgs e)
+        {
+            (AxisSwitch.SelectedItem as IAxisInfoViewModel)?.SwitchRelativeMode();
         }
     }
 }

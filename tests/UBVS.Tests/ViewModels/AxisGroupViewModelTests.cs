@@ -1,0 +1,41 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using MeldeRix;
+using MeldeRix.Simulations;
+using UBVS.App;
+using UBVS.Model;
+using UBVS.Tests.Model;
+using UBVS.ViewModels;
+using Xunit;
+
+namespace UBVS.Tests.ViewModels
+{
+    [Collection(nameof(PlaybackStream))]
+    public class AxisGroupViewModelTests
+    {
+        /// <summary>A machine simulation view model over a machine with an X and a B axis, whose stream names B a manual control axis.</summary>
+        [Fact]
+        public void MovingAManualControlAxisMovesThatAxisOfTheSimulationThePlayerRuns()
+        {
+            var data = PlaybackStream.MachineData();
+            using (var sessions = new MultiSessionData())
+            using (var stream = new SimulationStream(data, sessions))
+            using (var simulation = new SimulationViewModel(new TestMainViewModel { SimulationData = data, BusyCursorContext = new ExpensiveComputationHandlerTests.CountingBusyCursor() }, SimulationType.MachineSimulation, stream))
+            {
+                stream.SetManualControlAxes(new List<string> { "B" });
+                var axis = simulation.AxisGroup.CompleteSetAxisViewModels.Single();
+                axis.AbsoluteValue = 1;
+                axis.SwitchRelativeMode();
+                axis.RelativeValue = 2;
+                using (var done = new ManualResetEventSlim())
+                {
+                    simulation.data.player.PerformAction(true, done.Set);
+                    Assert.True(done.Wait(TimeSpan.FromSeconds(30)));
+                }
+                Assert.Equal(new Dictionary<string, float> { ["B"] = 3 }, ((MachineSimulation)simulation.data.simulation).AxisValues);
+            }
+        }
+    }
+}
