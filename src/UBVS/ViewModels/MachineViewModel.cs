@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using MeldeRix;
 using MeldeRix.Graphics;
 using MeldeRix.Streaming.Model.MachineTree;
@@ -16,6 +17,11 @@ namespace UBVS.ViewModels
             Root = new MachineNodeViewModel(root, null, redrawRequiredBroadcaster);
             AddChildren(Root);
             CollisionsRoot = new CollisionsRootNodeViewModel(redrawRequiredBroadcaster);
+            // One pair per collision check of the tree; its groups choose from every machine node.
+            var nodes = new List<IMachineNodeViewModel> { Root };
+            Root.DoForEachBelow<IMachineNodeViewModel>(nodes.Add);
+            foreach (var pair in mainViewModel.SimulationData.MachineTree.Collisions)
+                CollisionsRoot.Children.Add(new CollisionPairViewModel(CollisionsRoot, pair, nodes));
             ResetVisibility();
         }
 

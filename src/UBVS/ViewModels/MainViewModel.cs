@@ -7,6 +7,7 @@ using MeldeRix.Util;
 using UBVS.Model;
 using UBVS.Model.Rendering;
 using UBVS.Model.SimStreamData;
+using UBVS.Utils;
 using UBVS.ViewModels.Interfaces;
 using UBVS.WpfUtils;
 
@@ -36,12 +37,16 @@ namespace UBVS.ViewModels
 
             ParameterViewModel = new ParameterViewModel(this);
             OpenGL = new OpenGLViewModel(this);
+            // Before the players subscribe, so a machine simulation that initialises on the tree
+            // finds its machine view model.
+            SimulationData.MachineTreeSet += SimulationData_MachineTreeSet;
             var types = new[] { stream.StartupModel, SimulationType.Backplot, SimulationType.Verify, SimulationType.MachineSimulation }
                 .Where(type => type == stream.StartupModel || IsAllowed(type, stream.AllowedTabs, SimulationData.IOFFlavour)).Distinct();
             AllSimulations = types.Select(type => new SimulationViewModel(this, type, stream)).ToList();
+            SimulationViewModel = AllSimulations[0];
+            // After the shown simulation, whose type the machine nodes' visibilities read.
             if (SimulationData.MachineTree != null)
                 MachineViewModel = Optional.Some(new MachineViewModel(this, OpenGL.Rendering.Broadcaster));
-            SimulationViewModel = AllSimulations[0];
 
             StockCompare = new StockCompareViewModel(this);
             ToolpathAnalysis = new ToolpathAnalysisViewModel(this, SimulationData.VerifyOperations);
@@ -51,9 +56,9 @@ namespace UBVS.ViewModels
             KeyBindings = new KeyBindingsViewModel(this, startupInfo.KeyBindings) { MouseBindings = startupInfo.MouseMoveBindings };
 
             // The rendering draws each simulation once it is initialised, coloured by the machine
-            // tree and the toolpath analysis.
+            // tree (the machine view model of that moment) and the toolpath analysis.
             foreach (var simulation in AllSimulations)
-                ((Rendering)OpenGL.Rendering).Register(simulation.data.simulation, MachineViewModel, Optional.Some<IToolpathAnalysisChangedNotifier>(ToolpathAnalysis));
+                ((Rendering)OpenGL.Rendering).Register(simulation.data.simulation, new LiveOptional<MachineViewModel>(() => MachineViewModel), Optional.Some<IToolpathAnalysisChangedNotifier>(ToolpathAnalysis));
 
             ShowOptionsCommand = new DelegateCommand(_ => WindowService.Show(new OptionsViewModel(this, SimulationData)));
             ShowStockCompareOptionsCommand = ShowOptionsCommand;
@@ -61,6 +66,14 @@ namespace UBVS.ViewModels
             ExportSupportDataCommand = new DelegateCommand(_ => RunToFile(path => new ExportSupportDataBackgroundProcess(this, SimulationData, path)));
             CreatePresentationCommand = new DelegateCommand(_ => RunToFile(path => new CreatePresentationBackgroundProcess(this, SimulationData, path)));
             ShowSimulationCommand = new DelegateCommand(type => SimulationViewModel = AllSimulations.FirstOrDefault(x => x.data.simulation.SimType == (SimulationType)type) ?? SimulationViewModel);
+        }
+
+        /// <summary>A machine tree that arrives after the window started gets its machine view model.</summary>
+        private void SimulationData_MachineTreeSet(object sender, System.EventArgs e)
+        {
+            MachineViewModel = Optional.Some(new MachineViewModel(this, OpenGL.Rendering.Broadcaster));
+            OnPropertyChanged(nameof(MachineViewModel));
+            OnPropertyChanged(nameof(Machine));
         }
 
         /// <summary>Backplot and verification when the tabs allow them; machine simulation when CNC simulation is allowed.</summary>
@@ -107,7 +120,11 @@ namespace UBVS.ViewModels
             }
         }
 
-        public Optional<MachineViewModel> MachineViewModel { get; }
+        public Optional<MachineViewModel> MachineViewModel { get; private set; }
+
+        /// <summary>The machine view model for the view's bindings; null while there is no machine tree.</summary>
+        public MachineViewModel Machine => MachineViewModel.GetValueOrDefault();
+
         public ParameterViewModel ParameterViewModel { get; }
         public OpenGLViewModel OpenGL { get; }
         public StockCompareViewModel StockCompare { get; }
@@ -155,6 +172,7 @@ namespace UBVS.ViewModels
         {
             if (disposing)
             {
+                SimulationData.MachineTreeSet -= SimulationData_MachineTreeSet;
                 foreach (var simulation in AllSimulations)
                     simulation.Dispose();
                 OpenGL.Dispose();

@@ -12,6 +12,7 @@ using Xunit;
 namespace UBVS.Tests.ViewModels
 {
     /// <summary>Machine node view models built as MachineViewModel builds them: root, X axis, head, tool.</summary>
+    [Collection(nameof(Model.PlaybackStream))]
     public class MachineTreeViewModelTests
     {
         private readonly RedrawRequiredBroadcaster broadcaster = new RedrawRequiredBroadcaster();
@@ -98,6 +99,34 @@ namespace UBVS.Tests.ViewModels
             Assert.Equal("", Save(pair));
             Assert.Empty(model.First.Nodes);
             Assert.Empty(model.Second.Nodes);
+        }
+
+        [Fact]
+        public void EachCollisionCheckOfTheMachineTreeBecomesAPairWhoseEditReachesTheModel()
+        {
+            SimulationViewModelTests.Verify(simulation =>
+            {
+                var main = (TestMainViewModel)simulation.MainViewModel;
+                main.SimulationViewModel = simulation;
+                var tree = new MachineTree();
+                tree.Root.AddChild(new ToolNode("tool"));
+                tree.Root.AddChild(new FixtureNode("fixture"));
+                tree.Collisions.Add(new CollisionPair("Tool", new CollisionGroup(new[] { "tool" }), new CollisionGroup()));
+                tree.Collisions.Add(new CollisionPair("Fixture", new CollisionGroup(new[] { "fixture" }), new CollisionGroup()));
+                main.SimulationData.SetMachineTree(tree, null);
+
+                // As the main view model makes it when the tree arrives.
+                var pairs = new MachineViewModel(main, broadcaster).CollisionsRoot.Children.Cast<CollisionPairViewModel>().ToList();
+                Assert.Equal(new[] { "Tool", "Fixture" }, pairs.Select(pair => pair.Id));
+                var group = pairs[0].SecondCollisionObject;
+                group.AddNodesCommand.Execute(null);
+                Assert.Equal(new[] { "fixture" }, group.EditCollisionViewModel.Nodes.Select(node => node.Id));
+                group.EditCollisionViewModel.Nodes[0].IsSelected = true;
+                group.DoneCommand.Execute(null);
+                Save(pairs[0]);
+
+                Assert.Equal(new[] { "fixture" }, tree.Collisions[0].Second.Nodes);
+            });
         }
     }
 }

@@ -46,7 +46,7 @@ namespace UBVS.Tests.ViewModels
         }
 
         /// <summary>A verify simulation view model, built as the window builds it once the stream can be launched, over a fed session.</summary>
-        private static void Verify(Action<SimulationViewModel> test)
+        internal static void Verify(Action<SimulationViewModel> test)
         {
             using (var sessions = new MultiSessionData())
             {

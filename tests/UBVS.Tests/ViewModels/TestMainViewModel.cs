@@ -16,7 +16,7 @@ namespace UBVS.Tests.ViewModels
         public ILayoutSerializer LayoutSerializer => throw new NotSupportedException();
         public IWindowViewModel WindowViewModel => throw new NotSupportedException();
         public IWelrivikUbvsEventListener EventListener => throw new NotSupportedException();
-        public SimulationViewModel SimulationViewModel => throw new NotSupportedException();
+        public SimulationViewModel SimulationViewModel { get; set; }
         public Optional<MachineViewModel> MachineViewModel => throw new NotSupportedException();
         public ParameterViewModel ParameterViewModel => throw new NotSupportedException();
         public OpenGLViewModel OpenGL => throw new NotSupportedException();
