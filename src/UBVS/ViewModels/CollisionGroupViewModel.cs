@@ -281,10 +281,10 @@ namespace UBVS.ViewModels
             IEnumerable<IMachineNodeViewModel> selectedNodes = EditCollisionViewModel.Nodes.Where(node => node.IsSelected);
             if (selectedNodes.Any())
             {
-                IsDirty = true;
-
                 Nodes.AddRange(selectedNodes);
                 _alreadyAddedNodes.AddRange(selectedNodes);
+
+                IsDirty = true;
 
                 _redrawRequiredBroadcaster.TriggerRedrawRequired();
             }

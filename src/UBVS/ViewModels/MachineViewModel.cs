@@ -1,4 +1,7 @@
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Xml;
 using MeldeRix;
 using MeldeRix.Graphics;
 using MeldeRix.Streaming.Model.MachineTree;
@@ -21,8 +24,27 @@ namespace UBVS.ViewModels
             var nodes = new List<IMachineNodeViewModel> { Root };
             Root.DoForEachBelow<IMachineNodeViewModel>(nodes.Add);
             foreach (var pair in mainViewModel.SimulationData.MachineTree.Collisions)
-                CollisionsRoot.Children.Add(new CollisionPairViewModel(CollisionsRoot, pair, nodes));
+            {
+                var pairViewModel = new CollisionPairViewModel(CollisionsRoot, pair, nodes);
+                pairViewModel.DataChanged += (sender, e) => SaveCollisionPairs();
+                CollisionsRoot.Children.Add(pairViewModel);
+            }
             ResetVisibility();
+        }
+
+        /// <summary>
+        /// An edited pair is saved with the others: their groups go into the model, and their
+        /// collision checks to the file the host named for them, if it named one.
+        /// </summary>
+        private void SaveCollisionPairs()
+        {
+            var path = MainViewModel.SimulationData.MachineCollisionPairsDestPath;
+            var settings = new XmlWriterSettings { ConformanceLevel = ConformanceLevel.Fragment, Indent = true };
+            using (var writer = string.IsNullOrEmpty(path) ? XmlWriter.Create(TextWriter.Null, settings) : XmlWriter.Create(path, settings))
+            {
+                foreach (var pair in CollisionsRoot.Children.OfType<CollisionPairViewModel>())
+                    pair.Save(writer);
+            }
         }
 
         public MachineNodeViewModel Root { get; }

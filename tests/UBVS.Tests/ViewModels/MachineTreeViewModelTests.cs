@@ -114,6 +114,7 @@ namespace UBVS.Tests.ViewModels
                 tree.Collisions.Add(new CollisionPair("Tool", new CollisionGroup(new[] { "tool" }), new CollisionGroup()));
                 tree.Collisions.Add(new CollisionPair("Fixture", new CollisionGroup(new[] { "fixture" }), new CollisionGroup()));
                 main.SimulationData.SetMachineTree(tree, null);
+                main.SimulationData.MachineCollisionPairsDestPath = Path.GetTempFileName();
 
                 // As the main view model makes it when the tree arrives.
                 var pairs = new MachineViewModel(main, broadcaster).CollisionsRoot.Children.Cast<CollisionPairViewModel>().ToList();
@@ -123,9 +124,10 @@ namespace UBVS.Tests.ViewModels
                 Assert.Equal(new[] { "fixture" }, group.EditCollisionViewModel.Nodes.Select(node => node.Id));
                 group.EditCollisionViewModel.Nodes[0].IsSelected = true;
                 group.DoneCommand.Execute(null);
-                Save(pairs[0]);
 
                 Assert.Equal(new[] { "fixture" }, tree.Collisions[0].Second.Nodes);
+                Assert.Contains("group2=\"fixture\"", File.ReadAllText(main.SimulationData.MachineCollisionPairsDestPath));
+                File.Delete(main.SimulationData.MachineCollisionPairsDestPath);
             });
         }
     }
