@@ -1,7 +1,55 @@
-// Stand-in for Actipro's property grid primitives: the factory lists an object's browsable properties.
+// Stand-in for Actipro's property grid and its primitives: the factory lists an object's browsable
+// properties, and the grid shows those of its selected object, each as its name and a text box.
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Data;
+using System.Windows.Markup;
+using ActiproSoftware.Windows.Controls.PropertyGrid.Primitives;
+
+[assembly: XmlnsDefinition("http://schemas.actiprosoftware.com/winfx/xaml/propgrid", "ActiproSoftware.Windows.Controls.PropertyGrid")]
+
+namespace ActiproSoftware.Windows.Controls.PropertyGrid
+{
+    /// <summary>
+    /// The property grid: one row per property its data factory lists for the selected object, the
+    /// property's name beside a text box bound to it. There are no categories or other editors.
+    /// </summary>
+    public class PropertyGrid : ItemsControl
+    {
+        public static readonly DependencyProperty SelectedObjectProperty = DependencyProperty.Register(
+            nameof(SelectedObject), typeof(object), typeof(PropertyGrid), new PropertyMetadata(null, OnListChanged));
+
+        public static readonly DependencyProperty DataFactoryProperty = DependencyProperty.Register(
+            nameof(DataFactory), typeof(TypeDescriptorFactory), typeof(PropertyGrid), new PropertyMetadata(null, OnListChanged));
+
+        public object SelectedObject
+        {
+            get => GetValue(SelectedObjectProperty);
+            set => SetValue(SelectedObjectProperty, value);
+        }
+
+        public TypeDescriptorFactory DataFactory
+        {
+            get => (TypeDescriptorFactory)GetValue(DataFactoryProperty);
+            set => SetValue(DataFactoryProperty, value);
+        }
+
+        private static void OnListChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            var grid = (PropertyGrid)d;
+            grid.Items.Clear();
+            foreach (var property in grid.DataFactory?.ListProperties(grid.SelectedObject) ?? new List<IPropertyDataAccessor>())
+            {
+                var editor = new TextBox();
+                editor.SetBinding(TextBox.TextProperty, new Binding(property.ValueName) { Source = property.Target });
+                grid.Items.Add(new DockPanel { Children = { new TextBlock { Text = property.ValueName }, editor } });
+            }
+        }
+    }
+}
 
 namespace ActiproSoftware.Windows.Controls.PropertyGrid.Primitives
 {
@@ -23,6 +71,9 @@ namespace ActiproSoftware.Windows.Controls.PropertyGrid.Primitives
     /// <summary>Builds the property list of an object from its type descriptor.</summary>
     public class TypeDescriptorFactory
     {
+        /// <summary>The properties the grid shows for the value.</summary>
+        internal IList<IPropertyDataAccessor> ListProperties(object value) => GetProperties(value, new DataFactoryOptions());
+
         /// <summary>
         /// The browsable properties of the value, in type descriptor order; null for no value.
         /// </summary>

@@ -19,14 +19,18 @@ namespace System.Windows
 
 namespace System.Windows.Data
 {
-    /// <summary>A view of a list; the stand-in has no view to refresh.</summary>
-    public class ListCollectionView
+    /// <summary>A view of a collection; the stand-in has no view to refresh.</summary>
+    public class CollectionView
     {
-        public ListCollectionView(System.Collections.IList list)
+        public virtual void Refresh()
         {
         }
+    }
 
-        public void Refresh()
+    /// <summary>A view of a list.</summary>
+    public class ListCollectionView : CollectionView
+    {
+        public ListCollectionView(System.Collections.IList list)
         {
         }
     }

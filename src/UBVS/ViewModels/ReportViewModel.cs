@@ -8,8 +8,10 @@ using System.Text;
 using System.Threading;
 using System.Windows.Data;
 using System.Windows.Input;
+using System.Windows.Threading;
 using UBVS.Model;
 using UBVS.WpfUtils;
+using VELDEREL.Model;
 using CSV = UBVS.Model.ReportItemCSVFormatter;
 
 namespace UBVS.ViewModels
@@ -60,6 +62,11 @@ namespace UBVS.ViewModels
         private readonly MeldeRix.Util.AsyncUpdateQueue reportItemsUpdateQueue = new MeldeRix.Util.AsyncUpdateQueue();
 
         /// <summary>
+        /// UpdateListView calls queued on the UI thread: at most one waits at a time.
+        /// </summary>
+        private readonly SkippingDispatcherTimer.IDomain updateListViewDomain;
+
+        /// <summary>
         /// Initializes a new instance of the <see cref="ReportViewModel" /> class.
         /// </summary>
         /// <param name="mainViewModel"></param>
@@ -74,6 +81,8 @@ namespace UBVS.ViewModels
             ReportItemGroupsView = new ListCollectionView(_reportItemGroups);
             data.simulation.Report += Simulation_Report;
             data.simulation.ResetReport += Simulation_ResetReport;
+            updateListViewDomain = SkippingDispatcherTimer.CreateNewDomain();
+            data.player.DidStep += Player_DidStep;
         }
 
         private readonly List<ReportItemGroup> _reportItemGroups;
@@ -98,6 +107,8 @@ namespace UBVS.ViewModels
                     // after disposal.
                     Data.simulation.Report -= Simulation_Report;
                     Data.simulation.ResetReport -= Simulation_ResetReport;
+                    Data.player.DidStep -= Player_DidStep;
+                    updateListViewDomain.Dispose();
                 }
 
                 disposed = true;
@@ -117,6 +128,20 @@ namespace UBVS.ViewModels
             {
                 pendingReportItems.Push((e.SimulationPosition, e.ReportItem));
             }
+        }
+
+        /// <summary>
+        /// The list follows the simulation: after each step, on the player's thread or another,
+        /// UpdateListView is queued on the UI thread, where it must run.
+        /// </summary>
+        void Player_DidStep(object sender, SimulationStepEventArgs e)
+        {
+            QueueUpdateListView();
+        }
+
+        private void QueueUpdateListView()
+        {
+            SkippingDispatcherTimer.InvokeAsync(updateListViewDomain, UpdateListView, DispatcherPriority.Background);
         }
 
         /// <summary>
@@ -292,12 +317,13 @@ namespace UBVS.ViewModels
                         }
 
                         // The result is not applied here; it waits until a later UpdateListView
-                        // call picks it up.
+                        // call picks it up, such as the one queued here.
                         groupsUpdate = new ReportItemGroupsUpdate()
                         {
                             Groups = groups,
                             Selected = selectedItem
                         };
+                        QueueUpdateListView();
                     });
                 }
             }

@@ -1,10 +1,14 @@
 using System;
+using System.Linq;
 using System.Threading;
 using System.Windows.Input;
+using System.Windows.Threading;
 using MeldeRix;
 using UBVS.App;
 using UBVS.Tests.Model;
 using UBVS.ViewModels;
+using UBVS.ViewModels.MoveList.Columns;
+using UbvsResources;
 using Xunit;
 
 namespace UBVS.Tests.ViewModels
@@ -45,6 +49,36 @@ namespace UBVS.Tests.ViewModels
             });
         }
 
+        [Fact]
+        public void TheMoveListRowsAreTheOperationsWithThePartsOfEachMove()
+        {
+            Verify(simulation =>
+            {
+                var rows = simulation.MoveListViewModel.Value.Operations;
+                Assert.Equal(new[] { "Op1", "Op2" }, rows.Select(x => x.OperationName));
+                Assert.Equal(Enumerable.Range(0, 6).Select(i => (i / 3, i + 1, TypeFormat.MoveTypeFeedLinear, (float?)(10 * i), (float?)10, (float?)1000, i == 0 ? 0 : 10f, TimeSpan.FromSeconds(i == 0 ? 0 : 0.6))),
+                    rows.SelectMany(x => x.Moves).Select(x => (x.OperationId, x.Number, x.MoveParts.Type, ((VerifyMoveParts)x.MoveParts).X, ((VerifyMoveParts)x.MoveParts).Z, x.MoveParts.FeedRate, x.MoveParts.MoveLength, x.MoveParts.MachiningTime)));
+            });
+        }
+
+        /// <summary>A reset empties the report; the list is regrouped on the UI thread with no call but the player's steps.</summary>
+        [Fact]
+        public void TheReportListFollowsTheSimulationOnTheUiThread()
+        {
+            Verify(simulation =>
+            {
+                var report = simulation.ReportViewModel.Value;
+                Run(simulation, simulation.ResetCommand.Execute);
+                for (var until = DateTime.Now.AddSeconds(30); report.ReportItemGroupsVersionId == 0 && DateTime.Now < until;)
+                {
+                    var frame = new DispatcherFrame();
+                    Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => frame.Continue = false));
+                    Dispatcher.PushFrame(frame);
+                }
+                Assert.Equal(1, report.ReportItemGroupsVersionId);
+            });
+        }
+
         /// <summary>A verify simulation view model, built as the window builds it once the stream can be launched, over a fed session.</summary>
         private static void Verify(Action<SimulationViewModel> test)
         {
@@ -56,7 +90,11 @@ namespace UBVS.Tests.ViewModels
                 stream.CanBeLaunched += (s, e) => simulation = new SimulationViewModel(main, SimulationType.Verify, stream);
                 StreamFixture.Feed(stream);
                 using (simulation)
+                {
+                    // The first step, which the first move starts, is over before the test begins.
+                    Run(simulation, _ => { });
                     test(simulation);
+                }
             }
         }
 

@@ -1,4 +1,7 @@
+using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
+using UBVS.ViewModels;
 
 namespace UBVS.Views.ToolWindows
 {
@@ -7,6 +10,21 @@ namespace UBVS.Views.ToolWindows
         public MoveListToolWindow()
         {
             InitializeComponent();
+        }
+
+        /// <summary>
+        /// An operation's move grid gets a column per column of the move list, bound to that part of
+        /// each move and shown while the column is checked.
+        /// </summary>
+        private void Moves_Initialized(object sender, System.EventArgs e)
+        {
+            foreach (var column in ((MoveListViewModel)MoveList.DataContext).Columns)
+            {
+                var gridColumn = new DataGridTextColumn { Header = column.Definition.Header, Binding = new Binding(nameof(IMoveViewModel.MoveParts) + "." + column.Definition.PropertyName) };
+                gridColumn.Visibility = column.IsChecked ? Visibility.Visible : Visibility.Collapsed;
+                column.IsCheckedChanged += (s, a) => gridColumn.Visibility = column.IsChecked ? Visibility.Visible : Visibility.Collapsed;
+                ((DataGrid)sender).Columns.Add(gridColumn);
+            }
         }
     }
 }
