@@ -54,6 +54,10 @@ namespace UBVS.ViewModels
             // tree and the toolpath analysis.
             foreach (var simulation in AllSimulations)
                 ((Rendering)OpenGL.Rendering).Register(simulation.data.simulation, MachineViewModel, Optional.Some<IToolpathAnalysisChangedNotifier>(ToolpathAnalysis));
+            // Once the stream is complete the toolpath analysis reads the toolpath with the rendering's line creators, on
+            // the UI thread, where the creator provider is used.
+            stream.DataStreamCompleted += (sender, e) => ExceptionHandler.GlobalInstance.HandleExceptionWithContinuation(context.InvokeAsync(() =>
+                ToolpathAnalysis.InitializeTPLineCreator(new[] { (IToolpathLineCreator)((Rendering)OpenGL.Rendering).TPCreatorProvider.GetVerifyTPCreator() })));
 
             ShowOptionsCommand = new DelegateCommand(_ => WindowService.Show(new OptionsViewModel(this, SimulationData)));
             ShowStockCompareOptionsCommand = ShowOptionsCommand;
