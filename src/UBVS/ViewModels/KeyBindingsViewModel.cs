@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Windows.Input;
 using MeldeRix.Graphics.OpenGL;
 using MeldeRix.Streaming.Model;
@@ -54,10 +53,14 @@ namespace UBVS.ViewModels
                 mouseBindings = value;
                 MouseMoveBindings = new MouseMoveBindingCollection();
                 MouseWheelBindings = new MouseWheelBindingCollection();
-                void Add(WelrivikKeyGesture gesture, OpenGLViewer.MouseMoveAction action)
+                void Add(WelrivikKeyGesture gesture, OpenGLViewer.MouseMoveAction action, OpenGLViewer.MouseWheelAction? wheel = null)
                 {
-                    if (gesture != null)
-                        MouseMoveBindings.Add(new ViewerMouseBinding<OpenGLViewer.MouseMoveAction> { Gesture = gesture.ToInteraction(), Action = action });
+                    if (gesture == null)
+                        return;
+                    var interaction = gesture.ToInteraction();
+                    MouseMoveBindings.Add(new ViewerMouseBinding<OpenGLViewer.MouseMoveAction> { Gesture = interaction, Action = action });
+                    if (wheel.HasValue)
+                        MouseWheelBindings.Add(new ViewerMouseBinding<OpenGLViewer.MouseWheelAction> { Gesture = interaction, Action = wheel.Value });
                 }
                 Add(value?.m_paneMouse, OpenGLViewer.MouseMoveAction.Pan);
                 Add(value?.m_rotateMouse, OpenGLViewer.MouseMoveAction.Rotate);
@@ -65,11 +68,8 @@ namespace UBVS.ViewModels
                 Add(value?.m_rotateMouseX, OpenGLViewer.MouseMoveAction.RotateX);
                 Add(value?.m_rotateMouseY, OpenGLViewer.MouseMoveAction.RotateY);
                 Add(value?.m_rotateMouseZ, OpenGLViewer.MouseMoveAction.RotateZ);
-                Add(value?.m_zoomMouse, OpenGLViewer.MouseMoveAction.Zoom);
-                Add(value?.m_zoomInvertMouse, OpenGLViewer.MouseMoveAction.ZoomInvert);
-                foreach (var zoom in MouseMoveBindings.Where(x => x.Action == OpenGLViewer.MouseMoveAction.Zoom || x.Action == OpenGLViewer.MouseMoveAction.ZoomInvert).ToList())
-                    MouseWheelBindings.Add(new ViewerMouseBinding<OpenGLViewer.MouseWheelAction> { Gesture = zoom.Gesture,
-                        Action = zoom.Action == OpenGLViewer.MouseMoveAction.Zoom ? OpenGLViewer.MouseWheelAction.Zoom : OpenGLViewer.MouseWheelAction.ZoomInvert });
+                Add(value?.m_zoomMouse, OpenGLViewer.MouseMoveAction.Zoom, OpenGLViewer.MouseWheelAction.Zoom);
+                Add(value?.m_zoomInvertMouse, OpenGLViewer.MouseMoveAction.ZoomInvert, OpenGLViewer.MouseWheelAction.ZoomInvert);
                 OnPropertyChanged(nameof(MouseMoveBindings));
                 OnPropertyChanged(nameof(MouseWheelBindings));
             }
