@@ -296,14 +296,15 @@ namespace MeldeRix
         /// <summary>
         /// Appends, for each operation, source's SetMachineSimulationOperation call of that
         /// operation and the calls that followed it, up to the next SetMachineSimulationOperation,
-        /// EndOfPostedData or EndSession.
+        /// the next operation's verify data (AddOperation, EndOfToolpath), EndOfPostedData or
+        /// EndSession.
         /// </summary>
         public void AppendPostedMovesFrom(CachedSimulation source, IEnumerable<OperationInfo> operations)
         {
             foreach (var operation in operations)
             {
                 Append(source.Segment(call => call.Method == nameof(SetMachineSimulationOperation) && call.Arguments[0] is OperationId id && id.IsSameSubOperation(operation.OperationId), true,
-                                      nameof(SetMachineSimulationOperation), nameof(EndOfPostedData), nameof(EndSession)));
+                                      nameof(SetMachineSimulationOperation), nameof(AddOperation), nameof(EndOfToolpath), nameof(EndOfPostedData), nameof(EndSession)));
             }
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using MeldeRix;
 using MeldeRix.Streaming.Model;
+using MeldeRix.Streaming.Model.MachineTree;
 using MeldeRix.SimulationSettings;
 using MeldeRix.Util;
 using UBVS.App;
@@ -33,7 +34,11 @@ namespace UBVS.Tests
             provider.Instance = provider.Helper.CreateDefaults(provider.Units);
         }
 
-        public static void Feed(ISimulationStream stream, int operations = 2, int moves = 3, bool end = true, bool launch = true)
+        /// <summary>
+        /// posted, when given, sends an operation's posted data right after its verify moves, for
+        /// a machine.
+        /// </summary>
+        public static void Feed(ISimulationStream stream, int operations = 2, int moves = 3, bool end = true, bool launch = true, Action<int> posted = null)
         {
             stream.StartSession(Unit.Millimeter, new WelrivikStartupInfo { PathInfo = new WelrivikPathInfo() });
             stream.SetUsageMode(SimulationType.Verify, SimulationTypes.None);
@@ -43,6 +48,12 @@ namespace UBVS.Tests
             stock.AddVertex(100, 100, 50);
             stream.AddStock(LatheComponents.Stock, stock, Color.Gray);
             stream.PositionStock(new TransformationMatrixManagedD());
+            // A host that sends posted data sends its machine first.
+            if (posted != null)
+            {
+                stream.SetClonings(new SerializableDictionary<string, string>());
+                stream.SetIOFMachineDefinition(new MachineTree());
+            }
             for (int op = 0; op < operations; ++op)
             {
                 // A host skips an operation the viewer took from its cache.
@@ -53,6 +64,7 @@ namespace UBVS.Tests
                 stream.SetOperationWCSMatrix(new TransformationMatrixManagedD(), "Top");
                 for (int m = 0; m < moves; ++m)
                     stream.AddMove(Move(10 * (op * moves + m)), new WelrivikMoveInfo { type = MeldeRix.Streaming.Model.Enums.MoveType.Line });
+                posted?.Invoke(op + 1);
             }
             if (end)
             {

@@ -1,4 +1,5 @@
 using System;
+using System.Windows.Input;
 using MeldeRix.Streaming.Model;
 using MeldeRix.Streaming.Model.MachineTree;
 using UBVS.WpfUtils;
@@ -21,6 +22,8 @@ namespace UBVS.ViewModels
             IsRotation = node is RotationAxisNode;
             InitialValue = absoluteValue = node.Value;
             Group = group;
+            IncrementCommand = new DelegateCommand(increment => AbsoluteValue += GetIncrementValue((Increment)(int)increment));
+            DecrementCommand = new DelegateCommand(increment => AbsoluteValue -= GetIncrementValue((Increment)(int)increment));
         }
 
         public int ChannelId { get; }
@@ -82,5 +85,19 @@ namespace UBVS.ViewModels
         public float MediumIncrementValue => 0.1f;
 
         public float LargeIncrementValue => 1f;
+
+        /// <summary>
+        /// Moves the axis up by the jog increment whose Increment index is the parameter: one tick
+        /// of the jog wheel.
+        /// </summary>
+        public ICommand IncrementCommand { get; }
+
+        /// <summary>Moves the axis down by the jog increment whose Increment index is the parameter.</summary>
+        public ICommand DecrementCommand { get; }
+
+        private float GetIncrementValue(Increment increment)
+        {
+            return increment == Increment.Small ? SmallIncrementValue : increment == Increment.Medium ? MediumIncrementValue : LargeIncrementValue;
+        }
     }
 }

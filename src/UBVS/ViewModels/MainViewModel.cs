@@ -59,10 +59,15 @@ namespace UBVS.ViewModels
             // tree (the machine view model of that moment) and the toolpath analysis.
             foreach (var simulation in AllSimulations)
                 ((Rendering)OpenGL.Rendering).Register(simulation.data.simulation, new LiveOptional<MachineViewModel>(() => MachineViewModel), Optional.Some<IToolpathAnalysisChangedNotifier>(ToolpathAnalysis));
-            // Once the stream is complete the toolpath analysis reads the toolpath with the rendering's line creators, on
-            // the UI thread, where the creator provider is used.
+            // Once the stream is complete the timelines take the moves there are, and the toolpath
+            // analysis reads the toolpath with the rendering's line creators, on the UI thread, where
+            // the creator provider is used.
             stream.DataStreamCompleted += (sender, e) => ExceptionHandler.GlobalInstance.HandleExceptionWithContinuation(context.InvokeAsync(() =>
-                ToolpathAnalysis.InitializeTPLineCreator(new[] { (IToolpathLineCreator)((Rendering)OpenGL.Rendering).TPCreatorProvider.GetVerifyTPCreator() })));
+            {
+                foreach (var simulation in AllSimulations)
+                    simulation.InvalidateOperationSlider();
+                ToolpathAnalysis.InitializeTPLineCreator(new[] { (IToolpathLineCreator)((Rendering)OpenGL.Rendering).TPCreatorProvider.GetVerifyTPCreator() });
+            }));
 
             ShowOptionsCommand = new DelegateCommand(_ => WindowService.Show(new OptionsViewModel(this, SimulationData)));
             ShowStockCompareOptionsCommand = ShowOptionsCommand;
@@ -91,7 +96,10 @@ namespace UBVS.ViewModels
             }
         }
 
-        /// <summary>Asks for the file, then runs the process off the UI thread.</summary>
+        /// <summary>
+        /// Asks for the file, then runs the process off the UI thread; the bottom bar shows it until
+        /// it returns.
+        /// </summary>
         private void RunToFile(System.Func<string, RunnableBackgroundProcess> create)
         {
             var path = WindowService.ShowSaveDialog();
@@ -99,7 +107,17 @@ namespace UBVS.ViewModels
                 return;
             var process = create(path);
             BackgroundProcess = process;
-            Task.Run(() => process.Run());
+            Task.Run(() =>
+            {
+                try
+                {
+                    process.Run();
+                }
+                finally
+                {
+                    BackgroundProcess = null;
+                }
+            });
         }
 
         public DataProvider SimulationData { get; }

@@ -52,8 +52,12 @@ namespace UBVS.ViewModels
             MoveInfo = Optional.Some(new MoveInfoViewModel(data));
             MoveListViewModel = Optional.Some(new MoveListViewModel(data));
             SimulationDebug = new SimulationDebugViewModel(mainViewModel, data);
-            AxisGroup = new AxisGroupViewModel(dataProvider, simulationStreamEvents, data.IsJogMachine);
-            player.RegisterAxesStateProvider(AxisGroup);
+            // Only a machine or IOF simulation takes axis values.
+            if (simulation is CNCSimSimulation)
+            {
+                AxisGroup = new AxisGroupViewModel(dataProvider, simulationStreamEvents, data.IsJogMachine);
+                player.RegisterAxesStateProvider(AxisGroup);
+            }
 
             // Settings changes that ask for it start the simulation again or rebuild it.
             dataProvider.Settings.SimulationResetRequired += Settings_SimulationResetRequired;
@@ -105,7 +109,10 @@ namespace UBVS.ViewModels
 
         public SimulationDebugViewModel SimulationDebug { get; }
 
-        /// <summary>The axes a user moves by hand; the player reads their values.</summary>
+        /// <summary>
+        /// The axes a user moves by hand; the player reads their values. None for a backplot or a
+        /// verification.
+        /// </summary>
         public AxisGroupViewModel AxisGroup { get; }
 
         public ICommand PlayPauseCommand { get; }
@@ -215,7 +222,7 @@ namespace UBVS.ViewModels
                 MainViewModel.SimulationData.Settings.SimulationResetRequired -= Settings_SimulationResetRequired;
                 MainViewModel.SimulationData.Settings.SimulationReinstantiationRequired -= Settings_SimulationReinstantiationRequired;
                 ReportViewModel.Match(x => x.Dispose());
-                AxisGroup.Dispose();
+                AxisGroup?.Dispose();
                 data.Dispose();
             }
             disposed = true;

@@ -1,8 +1,10 @@
 using System;
 using System.ComponentModel;
 using System.Drawing;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
@@ -28,6 +30,7 @@ namespace UBVS.Views
     {
         private readonly IWindowClosingController closingController;
         private int busyCount;
+        private InputBinding[] keyBindings;
 
         public MainWindow(IWindowClosingController closingController, bool enableMessageBoxes)
         {
@@ -91,6 +94,21 @@ namespace UBVS.Views
         {
             if (MultiSessionViewModel.MainViewModel != null)
                 MultiSessionViewModel.MainViewModel.OpenGL.CurrentViewport = (OpenGLViewportViewModel)((FrameworkElement)sender).DataContext;
+        }
+
+        /// <summary>
+        /// A text box takes the keys typed into it: the window's key bindings, which would mark
+        /// them handled on their way up, are set aside while one has the focus and act again once
+        /// it leaves.
+        /// </summary>
+        protected override void OnPreviewGotKeyboardFocus(KeyboardFocusChangedEventArgs e)
+        {
+            base.OnPreviewGotKeyboardFocus(e);
+            keyBindings = keyBindings ?? InputBindings.Cast<InputBinding>().ToArray();
+            if (e.NewFocus is TextBoxBase)
+                InputBindings.Clear();
+            else if (InputBindings.Count == 0)
+                InputBindings.AddRange(keyBindings);
         }
 
         protected override void OnClosing(CancelEventArgs e)

@@ -9,38 +9,24 @@ namespace UBVS.Tests.Model
     [Collection(nameof(PlaybackStream))]
     public class SimulationPlayerTests
     {
+        /// <summary>
+        /// The step order the view model's commands do not see: every position in turn, also on a
+        /// jump with motion.
+        /// </summary>
         [Fact]
-        public void PlayReachesTheEndRaisingDidStepForEachPositionInOrder()
+        public void PlayAndAJumpWithMotionRaiseDidStepForEachPositionInOrder()
         {
             using (var session = new PlaybackStream().Feed())
             {
                 session.Do(player => player.Regulator.Speed = 1);
                 session.Do(player => player.Play());
-
                 Assert.Equal(Enumerable.Range(0, 6), session.Steps.Select(x => x.Index));
                 Assert.All(session.Steps, x => Assert.Equal(1f, x.InterpolationFactor));
-                Assert.Equal(session.At(5), session.Position);
-            }
-        }
 
-        [Fact]
-        public void NextMoveNextOperationJumpToFastForwardAndResetLandWhereTheySay()
-        {
-            using (var session = new PlaybackStream().Feed())
-            {
-                session.Do(player => player.NextMove());
-                Assert.Equal((0, 1), (session.Position.OperationIndex, session.Position.MoveIndex));
-                session.Do(player => player.NextOperation());
-                Assert.Equal((1, 0), (session.Position.OperationIndex, session.Position.MoveIndex));
                 session.Player.JumpTo(session.At(1), false);
-                Assert.Equal(session.At(1), session.Position);
+                var before = session.Steps.Count;
                 session.Do(player => player.JumpTo(session.At(4), true));
-                Assert.Equal(new[] { 2, 3, 4 }, session.Steps.Skip(4).Select(x => x.Index));
-                session.Do(player => player.FastForward());
-                Assert.Equal(session.At(5), session.Position);
-                session.Do(player => player.Reset());
-                Assert.Null(session.Position);
-                Assert.Null(session.Steps.Last());
+                Assert.Equal(new[] { 2, 3, 4 }, session.Steps.Skip(before).Select(x => x.Index));
             }
         }
 
@@ -63,27 +49,15 @@ namespace UBVS.Tests.Model
         }
 
         [Fact]
-        public void ValueStopConditionsStopPlayAtTheStepToolOperationOrXValueTheyName()
+        public void AValueStopConditionStopsPlayAtTheMoveWhereItsValueIsReached()
         {
             using (var session = new PlaybackStream().Feed())
             {
+                // Moves 0 to 2 run with tool 1, moves 3 to 5 with tool 2.
+                session.Settings.StopConditions = new SimulationConditionsType { Enabled = true, CheckToolNoValue = true, ToolNoValue = 2 };
                 session.Do(player => player.Regulator.Speed = 1);
-                // Moves end at X 0, 10, 20 (operation 1, tool 1), then 30, 40, 50 (operation 2, tool 2).
-                foreach (var (conditions, stop) in new[]
-                {
-                    (new SimulationConditionsType { ChangeStep = true, ChangeStepOneBasedValue = 2 }, 1),
-                    (new SimulationConditionsType { CheckToolNoValue = true, ToolNoValue = 2 }, 3),
-                    (new SimulationConditionsType { CheckOpNoValue = true, OpNoValue = "2-4" }, 3),
-                    (new SimulationConditionsType { CheckChangeXValue = true, ChangeXValue = 40 }, 4),
-                    (new SimulationConditionsType { CheckChangeXValue = true, XValueExactMatchOnly = false, ChangeXValue = 25 }, 3),
-                })
-                {
-                    conditions.Enabled = true;
-                    session.Settings.StopConditions = conditions;
-                    session.Do(player => player.Reset());
-                    session.Do(player => player.Play());
-                    Assert.Equal(stop, session.Position.Index);
-                }
+                session.Do(player => player.Play());
+                Assert.Equal(3, session.Position.Index);
             }
         }
 

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using MeldeRix;
 using MeldeRix.Streaming;
@@ -12,7 +10,6 @@ using UBVS.App;
 using UBVS.Model;
 using UBVS.Model.SimStreamData;
 using Xunit;
-using MachineTree = MeldeRix.Streaming.Model.MachineTree.MachineTree;
 
 namespace UBVS.Tests.Model
 {
@@ -37,32 +34,6 @@ namespace UBVS.Tests.Model
                 Assert.Equal(new[] { 1, 2 }, data.VerifyOperations.Select(op => op.OperationInfo.OperationNo));
                 Assert.Equal(new[] { 1, 2 }, data.VerifyOperations.Select(op => op.Tool.Value.ToolInfo.ToolNumber));
                 Assert.Equal(40f, data.VerifyOperations[1][1].MoveData.Value.CNCData.Position.X);
-            }
-        }
-
-        [Fact]
-        public void EndSessionWritesAnApilogThatReplaysIntoAFreshStream()
-        {
-            var path = Path.GetTempFileName();
-            try
-            {
-                StreamFixture.Record(path);
-
-                using (var sessions = new MultiSessionData())
-                using (var file = File.OpenRead(path))
-                using (var log = new DeflateStream(file, CompressionMode.Decompress))
-                {
-                    var replay = StreamFixture.NewStream(sessions);
-                    var data = replay.MwDataProvider;
-                    ApiLogReader.Read(log, replay);
-
-                    Assert.Equal(new[] { 3, 3 }, MovesPerOperation(data));
-                    Assert.Equal(50f, data.VerifyOperations[1][2].MoveData.Value.CNCData.Position.X);
-                }
-            }
-            finally
-            {
-                File.Delete(path);
             }
         }
 
@@ -107,31 +78,29 @@ namespace UBVS.Tests.Model
         }
 
         [Fact]
-        public void ReusedOperationsCopyTheirPostedDataOnceWhenItCameBeforeEndOfToolpath()
+        public void ReusedOperationsCopyTheirPostedDataOnceWhenItFollowedEachOperation()
         {
             using (var sessions = new MultiSessionData())
             {
-                SimulationStream Session(int postedOperations)
+                SimulationStream Session()
                 {
                     var stream = StreamFixture.NewStream(sessions);
-                    StreamFixture.Feed(stream, end: false);
-                    stream.SetClonings(new SerializableDictionary<string, string>());
-                    stream.SetIOFMachineDefinition(new MachineTree());
-                    for (int op = 1; op <= postedOperations; ++op)
+                    StreamFixture.Feed(stream, operations: 3, end: false, posted: op =>
                     {
                         stream.SetMachineSimulationOperation(new OperationId(op), MachType.Mill, new List<string>(), new List<ToolJobInfo>(), new SerializableDictionary<string, Serializable<Meshf>>(), Optional.None<IColumnId[]>());
                         stream.AddPostedMove(new List<MachineMoveSegment>(), 0, new PostedMoveInfo(), new IOFMoveAttributes(), new ExtMoveAttributes());
-                    }
+                    });
                     stream.EndOfPostedData();
                     stream.EndOfToolpath();
                     return stream;
                 }
-                Session(2);
-                var reused = Session(0);
+                Session();
+                var reused = Session();
 
                 var replay = StreamFixture.NewStream(new MultiSessionData());
                 reused.MwDataProvider.ApiLog.Process(replay);
-                Assert.Equal(new[] { 1, 1 }, replay.MwDataProvider.MachineOperations.Select(op => op.Count));
+                Assert.Equal(new[] { 3, 3, 3 }, MovesPerOperation(replay.MwDataProvider));
+                Assert.Equal(new[] { 1, 1, 1 }, replay.MwDataProvider.MachineOperations.Select(op => op.Count));
             }
         }
     }

@@ -15,26 +15,35 @@ namespace UBVS.Tests.ViewModels
     [Collection(nameof(PlaybackStream))]
     public class AxisGroupViewModelTests
     {
-        /// <summary>A machine simulation view model over a machine with an X and a B axis, whose stream names B a manual control axis.</summary>
+        /// <summary>
+        /// A machine simulation view model over a machine with an X and a B axis, whose stream
+        /// names B a manual control axis; the verification beside it, which takes no axis values,
+        /// has no axes.
+        /// </summary>
         [Fact]
         public void MovingAManualControlAxisMovesThatAxisOfTheSimulationThePlayerRuns()
         {
             var data = PlaybackStream.MachineData();
+            var main = new TestMainViewModel { SimulationData = data, BusyCursorContext = new ExpensiveComputationHandlerTests.CountingBusyCursor() };
             using (var sessions = new MultiSessionData())
             using (var stream = new SimulationStream(data, sessions))
-            using (var simulation = new SimulationViewModel(new TestMainViewModel { SimulationData = data, BusyCursorContext = new ExpensiveComputationHandlerTests.CountingBusyCursor() }, SimulationType.MachineSimulation, stream))
+            using (var simulation = new SimulationViewModel(main, SimulationType.MachineSimulation, stream))
+            using (var verification = new SimulationViewModel(main, SimulationType.Verify, stream))
             {
                 stream.SetManualControlAxes(new List<string> { "B" });
-                var axis = simulation.AxisGroup.CompleteSetAxisViewModels.Single();
+                Assert.Null(verification.AxisGroup);
+                var axis = (AxisInfoViewModel)simulation.AxisGroup.CompleteSetAxisViewModels.Single();
                 axis.AbsoluteValue = 1;
                 axis.SwitchRelativeMode();
                 axis.RelativeValue = 2;
+                // A tick of the jog wheel with the large increment chosen.
+                axis.IncrementCommand.Execute((int)Increment.Large);
                 using (var done = new ManualResetEventSlim())
                 {
                     simulation.data.player.PerformAction(true, done.Set);
                     Assert.True(done.Wait(TimeSpan.FromSeconds(30)));
                 }
-                Assert.Equal(new Dictionary<string, float> { ["B"] = 3 }, ((MachineSimulation)simulation.data.simulation).AxisValues);
+                Assert.Equal(new Dictionary<string, float> { ["B"] = 4 }, ((MachineSimulation)simulation.data.simulation).AxisValues);
             }
         }
     }

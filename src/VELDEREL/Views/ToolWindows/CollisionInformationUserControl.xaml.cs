@@ -9,7 +9,7 @@ namespace VELDEREL.Views.ToolWindows
   public partial class CollisionInformationUserControl : UserControl
   {
     /// <summary>
-    /// Shows collision information; the XAML defines no content.
+    /// Shows one collision pair: its name and its two node groups.
     /// </summary>
     public CollisionInformationUserControl()
     { 

@@ -8,7 +8,8 @@ namespace VELDEREL.Views.ToolWindows
   public partial class CollisionObjectsUserControl : UserControl
   {
     /// <summary>
-    /// Hosts the button and list of collision nodes.
+    /// Hosts one collision group: its add and remove buttons, its list of nodes, and while adding,
+    /// the machine nodes still free with Done and Cancel.
     /// </summary>
     public CollisionObjectsUserControl()
     {

@@ -9,7 +9,7 @@ namespace VELDEREL.Views.ToolWindows
   public partial class CollisionsInformationUserControl : UserControl
   {
     /// <summary>
-    /// Shows collisions information; the XAML defines no content.
+    /// Shows the collisions root node: its title and the collision pairs under it.
     /// </summary>
     public CollisionsInformationUserControl()
     {
