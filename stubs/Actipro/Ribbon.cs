@@ -100,7 +100,9 @@ namespace ActiproSoftware.Windows.Controls.Ribbon.Controls
         }
     }
 
-    /// <summary>The template of tabs and groups: the header docked to one side, the items wrapping in a row.</summary>
+    /// <summary>
+    /// The template of tabs and groups: the header docked to one side, the items wrapping in a row.
+    /// </summary>
     internal static class HeaderedLayout
     {
         public static void Apply(Type type, Dock headerDock)

@@ -205,7 +205,9 @@ namespace MeldeRix.Simulations
                 currentPosition = position;
         }
 
-        /// <summary>Back to before the first move; no position counts as reached any more.</summary>
+        /// <summary>
+        /// Back to before the first move; no position counts as reached any more.
+        /// </summary>
         public SimulationStepResult ResetSimulation()
         {
             lock (sync)
@@ -307,7 +309,9 @@ namespace MeldeRix.Simulations
 
         public Verifiers Verifier { get; } = new Verifiers();
 
-        /// <summary>One verifier per stock, with the streamed workpiece of that stock as its target.</summary>
+        /// <summary>
+        /// One verifier per stock, with the streamed workpiece of that stock as its target.
+        /// </summary>
         public override void InitializeTargets()
         {
             foreach (var stock in SimulationData.Kinematics.Stocks.Keys)

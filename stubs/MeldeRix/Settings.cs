@@ -428,7 +428,9 @@ namespace MeldeRix
         ShownWithMesh = Shaded,
     }
 
-    /// <summary>What the view follows: nothing, the tool (leader) or the stock (follower).</summary>
+    /// <summary>
+    /// What the view follows: nothing, the tool (leader) or the stock (follower).
+    /// </summary>
     public enum ComponentFocus
     {
         None,
@@ -628,7 +630,10 @@ namespace MeldeRix
             return met & Conditions;
         }
 
-        /// <summary>X, Y and Z where the move at index ends: a verify move's tool position, a machine move's last X, Y and Z axis values.</summary>
+        /// <summary>
+        /// X, Y and Z where the move at index ends: a verify move's tool position, a machine move's
+        /// last X, Y and Z axis values.
+        /// </summary>
         private static float?[] EndPoint(IOperationList<IOperation<IMove>, IMove> operations, int index)
         {
             var (operation, move) = index < 0 ? (-1, -1) : operations.GetOperationAndMoveIndex(index);

@@ -61,7 +61,9 @@ namespace UBVS.ViewModels
                 return state.Select(x => new AxisValue(x.Key, x.Value)).ToArray();
         }
 
-        /// <summary>Makes the axis view models again from the machine tree there is now, on the UI thread.</summary>
+        /// <summary>
+        /// Makes the axis view models again from the machine tree there is now, on the UI thread.
+        /// </summary>
         private void Update(object sender, EventArgs e)
         {
             var tree = dataProvider.MachineTree;

@@ -92,7 +92,9 @@ namespace UBVS.ViewModels
         /// </summary>
         public ICommand IncrementCommand { get; }
 
-        /// <summary>Moves the axis down by the jog increment whose Increment index is the parameter.</summary>
+        /// <summary>
+        /// Moves the axis down by the jog increment whose Increment index is the parameter.
+        /// </summary>
         public ICommand DecrementCommand { get; }
 
         private float GetIncrementValue(Increment increment)

@@ -4,7 +4,9 @@ using System.Linq;
 
 namespace UBVS.ViewModels
 {
-    /// <summary>A comment of the move list: its first line as the title, the lines after it as details.</summary>
+    /// <summary>
+    /// A comment of the move list: its first line as the title, the lines after it as details.
+    /// </summary>
     public class CommentViewModel : ICommentViewModel
     {
         public CommentViewModel(IEnumerable<string> lines)

@@ -60,8 +60,8 @@ namespace UBVS.ViewModels
             foreach (var simulation in AllSimulations)
                 ((Rendering)OpenGL.Rendering).Register(simulation.data.simulation, new LiveOptional<MachineViewModel>(() => MachineViewModel), Optional.Some<IToolpathAnalysisChangedNotifier>(ToolpathAnalysis));
             // Once the stream is complete the timelines take the moves there are, and the toolpath
-            // analysis reads the toolpath with the rendering's line creators, on the UI thread, where
-            // the creator provider is used.
+            // analysis reads the toolpath with the rendering's line creators, on the UI thread,
+            // where the creator provider is used.
             stream.DataStreamCompleted += (sender, e) => ExceptionHandler.GlobalInstance.HandleExceptionWithContinuation(context.InvokeAsync(() =>
             {
                 foreach (var simulation in AllSimulations)
@@ -77,7 +77,9 @@ namespace UBVS.ViewModels
             ShowSimulationCommand = new DelegateCommand(type => SimulationViewModel = AllSimulations.FirstOrDefault(x => x.data.simulation.SimType == (SimulationType)type) ?? SimulationViewModel);
         }
 
-        /// <summary>A machine tree that arrives after the window started gets its machine view model.</summary>
+        /// <summary>
+        /// A machine tree that arrives after the window started gets its machine view model.
+        /// </summary>
         private void SimulationData_MachineTreeSet(object sender, System.EventArgs e)
         {
             MachineViewModel = Optional.Some(new MachineViewModel(this, OpenGL.Rendering.Broadcaster));
@@ -97,8 +99,8 @@ namespace UBVS.ViewModels
         }
 
         /// <summary>
-        /// Asks for the file, then runs the process off the UI thread; the bottom bar shows it until
-        /// it returns.
+        /// Asks for the file, then runs the process off the UI thread; the bottom bar shows it
+        /// until it returns.
         /// </summary>
         private void RunToFile(System.Func<string, RunnableBackgroundProcess> create)
         {
@@ -144,7 +146,9 @@ namespace UBVS.ViewModels
 
         public Optional<MachineViewModel> MachineViewModel { get; private set; }
 
-        /// <summary>The machine view model for the view's bindings; null while there is no machine tree.</summary>
+        /// <summary>
+        /// The machine view model for the view's bindings; null while there is no machine tree.
+        /// </summary>
         public MachineViewModel Machine => MachineViewModel.GetValueOrDefault();
 
         public ParameterViewModel ParameterViewModel { get; }

@@ -11,7 +11,10 @@ using UBVS.WpfUtils;
 
 namespace UBVS.ViewModels
 {
-    /// <summary>The move list: its selectable columns for the kind of simulation, rebuilt on Invalidate, and its rows.</summary>
+    /// <summary>
+    /// The move list: its selectable columns for the kind of simulation, rebuilt on Invalidate, and
+    /// its rows.
+    /// </summary>
     public class MoveListViewModel : ViewModelBase
     {
         private readonly UbvsDataModel data;
@@ -38,7 +41,10 @@ namespace UBVS.ViewModels
             OnPropertyChanged(nameof(Operations));
         }
 
-        /// <summary>The rows: the operations the stream has sent when read, each with its moves, whose parts are made when the moves are read.</summary>
+        /// <summary>
+        /// The rows: the operations the stream has sent when read, each with its moves, whose parts
+        /// are made when the moves are read.
+        /// </summary>
         public IReadOnlyList<IOperationViewModel> Operations
         {
             get
@@ -54,9 +60,10 @@ namespace UBVS.ViewModels
         }
 
         /// <summary>
-        /// The parts of a move as the kind of simulation says: the axis values a machine (or IOF) move reaches, the upper
-        /// and lower wire positions of a wire operation's move, else the tool position in the WCS; with the move's type,
-        /// feed rate, and its length and machining time from the end of the move before it.
+        /// The parts of a move as the kind of simulation says: the axis values a machine (or IOF)
+        /// move reaches, the upper and lower wire positions of a wire operation's move, else the
+        /// tool position in the WCS; with the move's type, feed rate, and its length and machining
+        /// time from the end of the move before it.
         /// </summary>
         private MovePartsBase GetMoveParts(IOperation<IMove> operation, IMove move, SimulationPosition position, MoveLengthResults lengths)
         {

@@ -2,7 +2,9 @@ using UBVS.ViewModels.MoveList.Columns;
 
 namespace UBVS.ViewModels
 {
-    /// <summary>A move of the move list: its index over all operations, its operation's index and its parts.</summary>
+    /// <summary>
+    /// A move of the move list: its index over all operations, its operation's index and its parts.
+    /// </summary>
     public class MoveViewModel : IMoveViewModel
     {
         public MoveViewModel(int id, int operationId, MovePartsBase moveParts)

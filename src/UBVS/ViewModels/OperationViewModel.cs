@@ -5,7 +5,9 @@ using UBVS.Model.SimStreamData;
 
 namespace UBVS.ViewModels
 {
-    /// <summary>An operation of the move list, from the information the stream sent for it, with its moves.</summary>
+    /// <summary>
+    /// An operation of the move list, from the information the stream sent for it, with its moves.
+    /// </summary>
     public class OperationViewModel : IOperationViewModel
     {
         public OperationViewModel(int idx, OperationInfo operationInfo, IEnumerable<IMoveViewModel> moves)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Input;
 using MeldeRix;
@@ -63,7 +64,8 @@ namespace UBVS.ViewModels
             dataProvider.Settings.SimulationResetRequired += Settings_SimulationResetRequired;
             dataProvider.Settings.SimulationReinstantiationRequired += Settings_SimulationReinstantiationRequired;
 
-            // The timeline follows the player's steps and jumps, and shows the bookmarks it has made so far.
+            // The timeline follows the player's steps and jumps, and shows the bookmarks it has
+            // made so far.
             player.DidStep += (sender, e) => OperationSliderValue = e.NewPosition?.Index ?? 0;
             player.FinishedJob += (sender, e) =>
             {
@@ -123,7 +125,9 @@ namespace UBVS.ViewModels
 
         public ICommand NextOperationCommand { get; }
 
-        /// <summary>To the start of the operation, or of the one before when already at its start.</summary>
+        /// <summary>
+        /// To the start of the operation, or of the one before when already at its start.
+        /// </summary>
         public ICommand PreviousOperationCommand { get; }
 
         public ICommand FastForwardCommand { get; }
@@ -134,7 +138,9 @@ namespace UBVS.ViewModels
 
         public ICommand DecreaseSpeedCommand { get; }
 
-        /// <summary>Jumps to a bookmark's position; the player applies the bookmark it lands on.</summary>
+        /// <summary>
+        /// Jumps to a bookmark's position; the player applies the bookmark it lands on.
+        /// </summary>
         public ICommand JumpToBookmarkCommand { get; }
 
         public ICommand RefreshCommand { get; }
@@ -151,10 +157,13 @@ namespace UBVS.ViewModels
         }
 
         /// <summary>The positions the simulation has bookmarks at.</summary>
-        public System.Collections.Generic.List<SimulationPosition> Bookmarks =>
+        public List<SimulationPosition> Bookmarks =>
             (data.simulation as IBookmarkSupportingSimulation)?.BookmarkRegister.Bookmarks.Keys.ToList();
 
-        /// <summary>A jump back, without motion, to the move index taken from the current position; none before the first move.</summary>
+        /// <summary>
+        /// A jump back, without motion, to the move index taken from the current position; none
+        /// before the first move.
+        /// </summary>
         private void JumpBackTo(Func<SimulationPosition, int> index)
         {
             var position = data.simulation.CurrentPosition;
@@ -180,7 +189,9 @@ namespace UBVS.ViewModels
             OnPropertyChanged(nameof(data));
         }
 
-        /// <summary>The global move index the operation slider shows; it follows the player's steps.</summary>
+        /// <summary>
+        /// The global move index the operation slider shows; it follows the player's steps.
+        /// </summary>
         public double OperationSliderValue
         {
             get { return operationSliderValue; }

@@ -23,8 +23,9 @@ namespace UBVS.Views
 {
     /// <summary>
     /// The viewer's window: shows the ribbon, the viewports, the tool windows and the playback
-    /// panel of the session it was given. It closes for real only when the closing controller allows it, and hides otherwise.
-    /// It is the busy cursor, screenshot, layout and window service of its view models.
+    /// panel of the session it was given. It closes for real only when the closing controller
+    /// allows it, and hides otherwise. It is the busy cursor, screenshot, layout and window service
+    /// of its view models.
     /// </summary>
     public partial class MainWindow : Window, IWindowViewModel, IBusyCursorContext, IScreenshotService, ILayoutSerializer
     {
@@ -66,8 +67,8 @@ namespace UBVS.Views
         }
 
         /// <summary>
-        /// Shows the viewports the viewport mode asks for: the first alone, the first two in rows or
-        /// in columns, or all four; the column and row factors split the space.
+        /// Shows the viewports the viewport mode asks for: the first alone, the first two in rows
+        /// or in columns, or all four; the column and row factors split the space.
         /// </summary>
         private void LayoutViewports(OpenGLViewModel openGL)
         {

@@ -17,7 +17,10 @@ namespace UBVS.WpfUtils {
 
     private SkippingDispatcherTimer skippingDispatcherTimer;
 
-    /// <summary>Runs redraw-like work on this view model's dispatcher, dropping stale requests; made when first used.</summary>
+    /// <summary>
+    /// Runs redraw-like work on this view model's dispatcher, dropping stale requests; made when
+    /// first used.
+    /// </summary>
     protected SkippingDispatcherTimer SkippingDispatcherTimer => skippingDispatcherTimer ??= new SkippingDispatcherTimer(context.Dispatcher);
 
     public event PropertyChangedEventHandler PropertyChanged;

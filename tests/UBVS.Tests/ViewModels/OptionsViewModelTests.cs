@@ -47,7 +47,8 @@ namespace UBVS.Tests.ViewModels
 
         /// <summary>
         /// Answers Yes to saving the defaults and picks the given file for them. A proxy, because
-        /// the tests compile against the message box enum's stand-in, not the one IWindowService names.
+        /// the tests compile against the message box enum's stand-in, not the one IWindowService
+        /// names.
         /// </summary>
         private sealed class SavingWindowService : RealProxy
         {

@@ -61,7 +61,10 @@ namespace UBVS.Tests.ViewModels
             });
         }
 
-        /// <summary>A reset empties the report; the list is regrouped on the UI thread with no call but the player's steps.</summary>
+        /// <summary>
+        /// A reset empties the report; the list is regrouped on the UI thread with no call but the
+        /// player's steps.
+        /// </summary>
         [Fact]
         public void TheReportListFollowsTheSimulationOnTheUiThread()
         {
@@ -79,7 +82,10 @@ namespace UBVS.Tests.ViewModels
             });
         }
 
-        /// <summary>A verify simulation view model, built as the window builds it once the stream can be launched, over a fed session.</summary>
+        /// <summary>
+        /// A verify simulation view model, built as the window builds it once the stream can be
+        /// launched, over a fed session.
+        /// </summary>
         internal static void Verify(Action<SimulationViewModel> test)
         {
             using (var sessions = new MultiSessionData())
@@ -98,7 +104,10 @@ namespace UBVS.Tests.ViewModels
             }
         }
 
-        /// <summary>Runs the action, waits for the player's jobs, and gives the operation and move reached and the timeline's value.</summary>
+        /// <summary>
+        /// Runs the action, waits for the player's jobs, and gives the operation and move reached
+        /// and the timeline's value.
+        /// </summary>
         private static (int, int, double) Run(SimulationViewModel simulation, Action<object> action)
         {
             action(null);

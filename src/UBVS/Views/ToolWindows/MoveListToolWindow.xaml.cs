@@ -13,8 +13,8 @@ namespace UBVS.Views.ToolWindows
         }
 
         /// <summary>
-        /// An operation's move grid gets a column per column of the move list, bound to that part of
-        /// each move and shown while the column is checked.
+        /// An operation's move grid gets a column per column of the move list, bound to that part
+        /// of each move and shown while the column is checked.
         /// </summary>
         private void Moves_Initialized(object sender, System.EventArgs e)
         {
