@@ -147,8 +147,13 @@ namespace UBVS.Controls
                 // boundary, so rounding errors do not build up over a long drag.
                 part_rotatable.Angle = appliedAngle;
 
+                // A move that stays on the same tick keeps the old position, so a slow drag adds up
+                // until it crosses half an increment.
+                if (currTick != prevTick)
+                {
+                    prevPos = currPos;
+                }
                 prevTick = currTick;
-                prevPos = currPos;
             }
         }
 

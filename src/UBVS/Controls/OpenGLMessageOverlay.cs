@@ -139,7 +139,15 @@ namespace UBVS.Controls
                 for (int i = 0; i < messages.Count(); i++)
                 {
                     string message = messages.ElementAt(i);
-                    if (!preprocessedMessages.Any(x => x.Text.Equals(message)))
+                    // Looking from i on, a kept text moves up to i and a repeated text gets an entry
+                    // of its own, so the cache follows the order and count of messages.
+                    int cached = preprocessedMessages.FindIndex(i, x => x.Text.Equals(message));
+                    if (cached > i)
+                    {
+                        preprocessedMessages.Insert(i, preprocessedMessages[cached]);
+                        preprocessedMessages.RemoveAt(cached + 1);
+                    }
+                    else if (cached < 0)
                     {
                         // With no known screen size yet, messages are measured unwrapped; the size
                         // check in Overlay wraps them later.
@@ -156,6 +164,8 @@ namespace UBVS.Controls
                     }
 
                 }
+                // Extra entries of a text that was repeated more often before are left at the end.
+                preprocessedMessages.RemoveRange(messages.Count(), preprocessedMessages.Count - messages.Count());
             }
             else
             {

@@ -896,7 +896,10 @@ namespace UBVS.Controls
             System.IO.Directory.CreateDirectory(dirPath);
           }
           String filePath = System.IO.Path.Combine(dirPath, "pickimage - " + DateTime.Now.Ticks + ".png");
-          viewer.GrabScreenshotUsingReadPixels().Save(filePath);
+          using (var screenshot = viewer.GrabScreenshotUsingReadPixels())
+          {
+            screenshot.Save(filePath);
+          }
         }
       }
     }

@@ -242,9 +242,25 @@ namespace UBVS.Controls
 		{
 			var overlayHost = d as OverlayHost;
 			var newOwner = e.NewValue as Window;
-			// The overlay is only owned and shown once the owner's native handle exists; a null
-			// owner or a second assignment is not guarded here.
-			newOwner.SourceInitialized += overlayHost.Owner_SourceInitialized;
+			// The overlay is only owned and shown once the owner's native handle exists: at once
+			// for an owner already shown, else when its handle is made. A replaced owner no longer
+			// takes it.
+			if (e.OldValue is Window oldOwner)
+			{
+				oldOwner.SourceInitialized -= overlayHost.Owner_SourceInitialized;
+			}
+			if (newOwner == null)
+			{
+				return;
+			}
+			if (new WindowInteropHelper(newOwner).Handle != IntPtr.Zero)
+			{
+				overlayHost.Owner_SourceInitialized(newOwner, EventArgs.Empty);
+			}
+			else
+			{
+				newOwner.SourceInitialized += overlayHost.Owner_SourceInitialized;
+			}
 		}
 
 		private void Owner_SourceInitialized(object sender, System.EventArgs e)

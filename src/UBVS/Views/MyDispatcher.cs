@@ -45,7 +45,7 @@ namespace UBVS.Views
 
     public void InvokeIfRequired(Action<object> action, object param)
     {
-      InvokeIfRequired(() => action.DynamicInvoke(param));
+      InvokeIfRequired(() => action(param));
     }
   }
 }

@@ -204,15 +204,15 @@ namespace VELDEREL.ViewModels
     }
 
     /// <summary>
-    /// Hidden only when both are hidden, colored when either is colored, otherwise transparent; for
-    /// example HIDDEN and TRANSPARENT gives TRANSPARENT.
+    /// Hidden when either is hidden, colored only when both are colored, otherwise transparent; for
+    /// example HIDDEN and TRANSPARENT gives HIDDEN.
     /// </summary>
     private static ComponentVisibility MinVisibility(ComponentVisibility v1, ComponentVisibility v2)
     {
-      if (v1 == ComponentVisibility.HIDDEN && v2 == ComponentVisibility.HIDDEN)
+      if (v1 == ComponentVisibility.HIDDEN || v2 == ComponentVisibility.HIDDEN)
         return ComponentVisibility.HIDDEN;
 
-      if (v1 == ComponentVisibility.COLORED || v2 == ComponentVisibility.COLORED)
+      if (v1 == ComponentVisibility.COLORED && v2 == ComponentVisibility.COLORED)
         return ComponentVisibility.COLORED;
 
       return ComponentVisibility.TRANSPARENT;
