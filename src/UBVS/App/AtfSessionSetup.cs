@@ -146,18 +146,23 @@ namespace UBVS.App
                     player.DataStreamFinished -= Player_DataStreamFinished;
 
 
-                    simLogger.Match(x =>
+                    try
                     {
-                        File.WriteAllText(pathToSimulationDumpFile, x.GetLog());
-                    });
+                        simLogger.Match(x =>
+                        {
+                            File.WriteAllText(pathToSimulationDumpFile, x.GetLog());
+                        });
 
-                    cutLogger.Match(x =>
+                        cutLogger.Match(x =>
+                        {
+                            File.WriteAllText(pathToCutResultsDumpFile, x.GetLog());
+                        });
+                    }
+                    finally
                     {
-                        File.WriteAllText(pathToCutResultsDumpFile, x.GetLog());
-                    });
-
-                    simLogger.Match(x=>x.Dispose());
-                    cutLogger.Match(x => x.Dispose());
+                        simLogger.Match(x=>x.Dispose());
+                        cutLogger.Match(x => x.Dispose());
+                    }
 
                 });
 

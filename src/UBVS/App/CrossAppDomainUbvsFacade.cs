@@ -20,8 +20,8 @@ namespace UBVS.App {
       this.proxy = proxy;
     }
 
-    public void Init(bool singleSession) {
-      proxy.Init(singleSession);
+    public void Init(bool singleSession, string localeName, bool enableMessageBoxes) {
+      proxy.Init(singleSession, localeName, enableMessageBoxes);
     }
 
     public void Close() {
@@ -37,7 +37,7 @@ namespace UBVS.App {
     }
 
     public void SetEventListener(IWelrivikUbvsEventListener eventListener) {
-      proxy.SetEventListener(eventListener);
+      proxy.MultiSessionData.EventListener = eventListener;
     }
 
     public void RegisterStartup(EventProxy evtProxy) {

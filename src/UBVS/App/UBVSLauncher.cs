@@ -22,7 +22,7 @@ public class UBVSLauncher : IUbvsLauncher, UBVS.ViewModels.Interfaces.IWindowClo
     /// acquired it, which CloseWindow relies on when it releases from a task continuation.
     /// </summary>
     readonly SemaphoreSlim semaphore = new SemaphoreSlim(1);
-    readonly MultiSessionData multiSessionData;
+    MultiSessionData multiSessionData;
     public bool AllowClose { get; private set; }
     public event EventHandler WindowClosed;
     public UBVSLauncher()
@@ -121,8 +121,8 @@ public class UBVSLauncher : IUbvsLauncher, UBVS.ViewModels.Interfaces.IWindowClo
     public void CloseWindow()
     {
         // The semaphore is held until the queued close has run on the window thread, not merely
-        // until this method returns. It is released in the continuation, or in the catch if
-        // queuing failed.
+        // until this method returns. It is released in the continuation, at once if there is no
+        // window, or in the catch if queuing failed.
         IDisposable release = semaphore.WaitAutoRelease();
         try
         {
@@ -135,9 +135,14 @@ public class UBVSLauncher : IUbvsLauncher, UBVS.ViewModels.Interfaces.IWindowClo
                 }
             }
 
-            // If no window was created (launch failed or Init was never called), nothing is queued
-            // and the release in the continuation never happens.
-            MainWindow?.Dispatcher.BeginInvoke((Action)(() =>
+            // If no window was created (launch failed or Init was never called), nothing is queued,
+            // so the semaphore is released here.
+            if (MainWindow == null)
+            {
+                release.Dispose();
+                return;
+            }
+            MainWindow.Dispatcher.BeginInvoke((Action)(() =>
             {
                 try
                 {
@@ -161,8 +166,9 @@ public class UBVSLauncher : IUbvsLauncher, UBVS.ViewModels.Interfaces.IWindowClo
     public void Close()
     {
         // Disposed before the semaphore is taken, so it is released even while another operation
-        // holds the lock.
+        // holds the lock. A later Init and StartSession get new data with the same event listener.
         multiSessionData.Dispose();
+        multiSessionData = new MultiSessionData { EventListener = multiSessionData.EventListener };
         DebugWin.WriteLine("ubvs launcher close");
         using (semaphore.WaitAutoRelease())
         {
@@ -251,6 +257,14 @@ public class UBVSLauncher : IUbvsLauncher, UBVS.ViewModels.Interfaces.IWindowClo
                     DebugWin.WriteLine("ubvs launcher join end");
                 }
             }
+
+            // Also after a failed launch, which leaves no window: a later Init then starts a new
+            // thread with its handlers subscribed once, and Launch does not report the old failure.
+            applicationThread = null;
+            launchedException = null;
+            MeldeRix.Util.ExceptionHandler.GlobalInstance.ExceptionCaught -= ExceptionHandler_ExceptionCaught;
+            AppDomain.CurrentDomain.UnhandledException -= CurrentDomain_UnhandledException;
+            AppDomain.CurrentDomain.DomainUnload -= CurrentDomain_DomainUnload;
         }
 
         // give it some time to close by itself. (if the app is closed by the Dispatcher.Shutdown code, the wpf internal cleanup takes some time 
@@ -442,9 +456,15 @@ internal class UbvsApplication : System.Windows.Application
         if (!String.IsNullOrEmpty(ubvsCulture))
         {
             // DefaultThreadCurrentUICulture also covers threads created later, not only the
-            // current one.
-            System.Threading.Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo(ubvsCulture);
-            System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = new System.Globalization.CultureInfo(ubvsCulture);
+            // current one. A subfolder whose name is no culture leaves the UI culture unchanged.
+            try
+            {
+                System.Threading.Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo(ubvsCulture);
+                System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = new System.Globalization.CultureInfo(ubvsCulture);
+            }
+            catch (System.Globalization.CultureNotFoundException) when (String.IsNullOrEmpty(localeName))
+            {
+            }
         }
 
         // AS-281 Set the default culture via the DefaultCulture app.config key

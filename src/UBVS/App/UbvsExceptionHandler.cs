@@ -203,9 +203,10 @@ namespace UBVS.App
 			}
 
 			var errorMessage = new StringBuilder();
-			// Without the debug UI only the first leaf exception's message is shown. With it,
-			// every leaf is listed, separated by a blank line and "- ".
-			foreach (var exceptionItem in decoratedException.AllExceptions)
+			// Simulation errors come first, so without the debug UI, which shows only the first
+			// message, a wrapper does not hide one. With it, every exception is listed, separated by
+			// a blank line and "- ".
+			foreach (var exceptionItem in decoratedException.AllExceptions.OrderBy(x => !(x is SimStreamException)))
 			{
 				if (errorMessage.Length != 0)
 				{

@@ -79,9 +79,14 @@ namespace UBVS.App.Standalone
                 progDlg.Show( ProgDlgFlags.NoMinimize | ProgDlgFlags.NoCancel | ProgDlgFlags.NoTime );
 
                 // Process incoming streamed operations
-                ApiLogReader.Read( gzipApilog, op, () => { return !canStopStream; });
-
-                progDlg.Close();
+                try
+                {
+                    ApiLogReader.Read( gzipApilog, op, () => { return !canStopStream; });
+                }
+                finally
+                {
+                    progDlg.Close();
+                }
             }
         }
 
@@ -126,9 +131,14 @@ namespace UBVS.App.Standalone
                 progDlg.Show( ProgDlgFlags.NoMinimize | ProgDlgFlags.NoCancel | ProgDlgFlags.NoTime );
 
                 // Process incoming streamed operations
-                ApiLogReader.Read( gzipApilog, op, () => { return !canStopStream; } );
-
-                progDlg.Close();
+                try
+                {
+                    ApiLogReader.Read( gzipApilog, op, () => { return !canStopStream; } );
+                }
+                finally
+                {
+                    progDlg.Close();
+                }
             }
         }
 
