@@ -60,8 +60,8 @@ namespace UBVS.ViewModels
             set
             {
                 base.Id = value;
-                // Every Id change, including the initial one from GetNodeData, marks the pair
-                // dirty.
+                // Every Id change marks the pair dirty; GetNodeData's initial one from the model
+                // does not pass here.
                 ChangeData(EventArgs.Empty);
             }
         }
@@ -130,9 +130,9 @@ namespace UBVS.ViewModels
 
         private void GetNodeData()
         {
-            // Set first, which already raises DataChanged before any group exists or has
-            // subscribers.
-            Id = _collisionPair.Name;
+            // The loaded name is set through the base, so a pair fresh from the model is not
+            // dirty and raises no DataChanged.
+            base.Id = _collisionPair.Name;
 
             FirstCollisionObject = new CollisionGroupViewModel(_collisionPair.First, RedrawRequiredBroadcaster, _nodes, _alreadyAddedNodes)
             {

@@ -151,11 +151,10 @@ namespace UBVS.ViewModels
                     // give 3,000,000,000 steps, which is more than int can hold.
                     long writingApiLogSteps = ((long) dataProvider.VerifyOperations.NumMoves
                                                + (long) dataProvider.MachineOperations.NumMoves)*1000;
-                    // These terms are added and multiplied as they are, before being stored in
-                    // long. This estimate is only used to advance progress after the log has been
-                    // written.
+                    // Widened the same way. This estimate is only used to advance progress after
+                    // the log has been written.
                     long writingApiLogIndexSteps =
-                        (dataProvider.VerifyOperations.NumMoves + dataProvider.MachineOperations.NumMoves)*50;
+                        ((long) dataProvider.VerifyOperations.NumMoves + (long) dataProvider.MachineOperations.NumMoves)*50;
                     const long createUBVSExecutableSteps = 5000;
                     long packingUBVSExecutableSteps = PresentationDependencies.Dependencies.Sum(
                         file => file.Data.Length);
@@ -195,6 +194,9 @@ namespace UBVS.ViewModels
                     {
                         try
                         {
+                            // The temp archive is registered before the pack is constructed, so
+                            // a constructor that throws leaves no file behind either.
+                            tempFiles.RegisterFile(tempArchiveFilePath);
                             // The pack must be disposed before the copy below, because the archive
                             // is finalized on dispose. Copying inside this block would copy an
                             // incomplete file.
@@ -204,12 +206,10 @@ namespace UBVS.ViewModels
                                                                                        UbvsIniParams.BuildDebugPresentations)
                                 )
                             {
-                                // The temp archive is registered only after the pack is
-                                // constructed. If the constructor throws, this path is not
-                                // scheduled for deletion by tempFiles.
-                                tempFiles.RegisterFile(tempArchiveFilePath);
-
                                 string tempApilogFileName = TempFileRegister.GetRandomTempFileName(".apilog");
+                                // Registered before it is written, so a failed write leaves no
+                                // file behind; tempFiles deletes it only when this block is left.
+                                tempFiles.RegisterFile(tempApilogFileName);
                                 using (
                                     FileStream fs = File.Open(tempApilogFileName, FileMode.Create))
                                 using (Stream zipFileStream = new DeflateStream(fs, CompressionMode.Compress))
@@ -231,9 +231,6 @@ namespace UBVS.ViewModels
                                             return !IsInterrupted;
                                         });
                                 }
-                                // Registration happens after the streams close, so the file is
-                                // deleted at the end and not while it is still being written.
-                                tempFiles.RegisterFile(tempApilogFileName);
 
                                 pack.AddFile(tempApilogFileName, apilogFile);
                                 NumProcessStepsCompleted += writingApiLogIndexSteps;
@@ -245,18 +242,18 @@ namespace UBVS.ViewModels
 
                                 //Create exe that can open presentation
                                 string tempUBvsExecutableFile = TempFileRegister.GetRandomTempFileName(".exe");
-                                CreateUBVSExecutable(tempUBvsExecutableFile);
                                 tempFiles.RegisterFile(tempUBvsExecutableFile);
+                                CreateUBVSExecutable(tempUBvsExecutableFile);
                                 pack.AddFile(tempUBvsExecutableFile, uBvsExecutableFile);
                                 NumProcessStepsCompleted += createUBVSExecutableSteps;
 
                                 if (IsInterrupted) return;
 
                                 string tempTrajectoryFile = TempFileRegister.GetRandomTempFileName(".xml");
+                                tempFiles.RegisterFile(tempTrajectoryFile);
 
                                 SimulationSettingsSaveInteraction.WriteSimulationParameters(dataProvider,
                                                                                             tempTrajectoryFile);
-                                tempFiles.RegisterFile(tempTrajectoryFile);
                                 pack.AddFile(tempTrajectoryFile, WelrivikPathInfo.XmlSettingsFileName);
                                 NumProcessStepsCompleted += creatingInputFileSteps;
 

@@ -505,13 +505,14 @@ namespace UBVS.ViewModels
                 && UbvsIniParams.EnableSyncViewToWelrivik
                 && MainViewModel.EventListener != null)
             {
+                // Stopping the timer before the view is read means each burst of camera changes
+                // goes to the host once, not every 30 ms. A CameraView change from here on restarts
+                // it, so a change made while this view is being sent goes on the next tick.
+                welrivikViewUpdater.Enabled = false;
                 // All four values are read from one Clone() result, so center, eye, up and width
                 // describe the same camera state.
                 CameraView cameraCopy = MainViewport.CameraView.Clone();
                 MainViewModel.EventListener.UpdateViewToWelrivik(cameraCopy.CameraCenter, cameraCopy.CameraEye, cameraCopy.CameraUpDir, cameraCopy.GetVirtualWidth());
-                // Stopping the timer after one send means each burst of camera changes goes to the
-                // host once, not every 30 ms. The next CameraView change restarts it.
-                welrivikViewUpdater.Enabled = false;
             }
         }
 

@@ -148,7 +148,7 @@ namespace UBVS.ViewModels
         }
 
         private DelegateCommand _ShowGougeExcessPointsCommand = null;    //ShowGougeExcessPointsCommand 
-        public ICommand ShowGougeExcessPointsCommand => _ShowGougeExcessPointsCommand ?? (_ShowGougeExcessPointsCommand = new DelegateCommand(ApplyShowGougeExcessPoints));
+        public ICommand ShowGougeExcessPointsCommand => _ShowGougeExcessPointsCommand ?? (_ShowGougeExcessPointsCommand = new DelegateCommand(ApplyShowGougeExcessPoints, ApplyCanShowGougeList));
         private void ApplyShowGougeExcessPoints(object parameter)
         {
             // Goes through the property setter so the labels and the redraw follow the new value.

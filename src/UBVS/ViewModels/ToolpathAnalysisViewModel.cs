@@ -94,7 +94,7 @@ namespace UBVS.ViewModels
 				public override async Task SetUpAsync(CancellationToken token)
 				{
 					// These start inverted so that the first measured polyline sets both bounds.
-					// If no polyline is ever measured, they reach Complete unchanged.
+					// If no polyline is ever measured, Complete publishes zero for both.
 					minMoveLength = double.MaxValue;
 					maxMoveLength = double.MinValue;
 					// The view model collections are touched only on the UI thread, so every
@@ -225,8 +225,8 @@ namespace UBVS.ViewModels
 				public override void Complete()
 				{
 					Settings.UiContext.Invoke(() => {
-                        Settings.Vm.TPMinMoveLength = minMoveLength;
-                        Settings.Vm.TPMaxMoveLength = maxMoveLength;
+                        Settings.Vm.TPMinMoveLength = minMoveLength <= maxMoveLength ? minMoveLength : 0;
+                        Settings.Vm.TPMaxMoveLength = minMoveLength <= maxMoveLength ? maxMoveLength : 0;
 
                         Settings.Vm.CreateDefaultSegmentLengthItems();
                         Settings.Vm.UpdateToolpathVisualsForMode(ToolpathAnalysisMode.SegmentLength);
@@ -877,9 +877,9 @@ namespace UBVS.ViewModels
 					// The bands split into two halves. The first half ramps from COLOR1 to COLOR2
 					// and the second from COLOR3 to COLOR4. With N = 9 the middle is 4, so items
 					// 0..3 use factors 0, 1/3, 2/3 and 1, and items 4..8 use 0, 0.25, ..., 1. A
-					// list with fewer than two items per half divides by zero here.
-					var col = i < middle ? InterpolateColor(COLOR1, COLOR2, ((float)i / (middle - 1)))
-						: InterpolateColor(COLOR3, COLOR4, ((float)(i - middle) / (N - middle - 1)));
+					// half with a single item takes the first colour of its ramp.
+					var col = i < middle ? InterpolateColor(COLOR1, COLOR2, ((float)i / Math.Max(middle - 1, 1)))
+						: InterpolateColor(COLOR3, COLOR4, ((float)(i - middle) / Math.Max(N - middle - 1, 1)));
 					SegmentLengths[i].Color = col;
 				}
 			}

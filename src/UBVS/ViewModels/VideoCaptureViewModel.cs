@@ -370,8 +370,8 @@ namespace UBVS.ViewModels
         private void StartVideoCaptureDelay()
         {
             VideoCaptureState = ProcessState.Starting;
-            // The microphone choice is captured once, so the overlay shows the setting as it was
-            // when the countdown began.
+            // The microphone choice is read again on each pass of the countdown, so the overlay
+            // shows the setting the recording will start with.
             var captureRestoreMode = IsMicrophoneCaptured;
             ExceptionHandler.GlobalInstance.HandleExceptionWithContinuation(Task.Run(() =>
             {
@@ -388,6 +388,7 @@ namespace UBVS.ViewModels
                 double elapsedMs = (DateTime.Now - startTime).TotalMilliseconds;
                 while (VideoCaptureState == ProcessState.Starting && elapsedMs < cutOffTimeMs)
                 {
+                    captureRestoreMode = IsMicrophoneCaptured;
                     // Remaining whole seconds are rounded up: 2.95 s left shows 3, 0.3 s left
                     // shows 1. The overlay text is rebuilt only when this number changes.
                     var newSeconds = (int)Math.Ceiling((totalTimeMs - elapsedMs) / 1000);
@@ -498,7 +499,17 @@ namespace UBVS.ViewModels
             // soon as the wrapper asks for them.
             VideoCaptureState = ProcessState.Running;
 
-            videoStream.Value.Start(tmpPath, this, IsMicrophoneCaptured);
+            try
+            {
+                videoStream.Value.Start(tmpPath, this, IsMicrophoneCaptured);
+            }
+            catch
+            {
+                // Nothing records when Start throws: the capture ends here as a stop ends it.
+                BlocksWindowMoveAndResize = false;
+                VideoCaptureState = ProcessState.Ended;
+                throw;
+            }
 
             // The temp path is saved only after Start returns, so it is not set if Start throws.
             videoCaptureTmpFileName = tmpPath;

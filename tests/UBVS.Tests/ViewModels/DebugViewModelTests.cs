@@ -1,6 +1,8 @@
 using System.IO;
 using System.Linq;
+using MeldeRix;
 using UBVS.App;
+using UBVS.Model;
 using UBVS.Tests.Model;
 using UBVS.ViewModels;
 using Xunit;
@@ -29,6 +31,24 @@ namespace UBVS.Tests.ViewModels
                     Assert.True(log.IndexOf("Op1") < log.IndexOf("Op2") && log.IndexOf("Op2") < log.IndexOf("EndOfWelrivikData"));
                 }
                 Assert.False(File.Exists(dumps[0]));
+            }
+        }
+
+        /// <summary>
+        /// Gouge and excess points are labels of the verifiers, which a machine simulation has not.
+        /// </summary>
+        [Fact]
+        public void GougeAndExcessPointsAreOfferedInAVerificationOnly()
+        {
+            var data = PlaybackStream.MachineData();
+            var main = new TestMainViewModel { SimulationData = data, BusyCursorContext = new ExpensiveComputationHandlerTests.CountingBusyCursor() };
+            using (var sessions = new MultiSessionData())
+            using (var stream = new SimulationStream(data, sessions))
+            using (var machine = new SimulationViewModel(main, SimulationType.MachineSimulation, stream))
+            using (var verification = new SimulationViewModel(main, SimulationType.Verify, stream))
+            {
+                Assert.False(machine.SimulationDebug.ShowGougeExcessPointsCommand.CanExecute(null));
+                Assert.True(verification.SimulationDebug.ShowGougeExcessPointsCommand.CanExecute(null));
             }
         }
     }
