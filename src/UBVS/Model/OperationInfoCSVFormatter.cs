@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using UBVS.ViewModels;
 using UbvsResources;
@@ -19,15 +20,15 @@ namespace UBVS.Model
         }
 
         /// <summary>
-        /// Lengths use three decimals; values are not quoted, so a comma from a culture-specific
-        /// format would shift columns.
+        /// Lengths use three decimals with a decimal point in every culture. The times are written
+        /// in the culture's format, which may hold a comma, so they are quoted.
         /// </summary>
         public static string GetOperationInfoCSVLine(int operationIndex,
             double FeedLength, TimeSpan FeedTime,
             double RapidLength, TimeSpan RapidTime)
         {
             return String.Concat(
-                operationIndex.ToString(), ",", String.Format("{0:F3}",FeedLength),",",TypeToText.TimeToText(FeedTime),",",String.Format("{0:F3}",RapidLength),",",TypeToText.TimeToText(RapidTime), "\n");
+                operationIndex.ToString(), ",", String.Format(CultureInfo.InvariantCulture, "{0:F3}",FeedLength),",\"",TypeToText.TimeToText(FeedTime),"\",",String.Format(CultureInfo.InvariantCulture, "{0:F3}",RapidLength),",\"",TypeToText.TimeToText(RapidTime), "\"\n");
         }
     }
 }

@@ -1,6 +1,7 @@
 using MeldeRix;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using UBVS.ViewModels;
 using UbvsResources;
@@ -71,7 +72,7 @@ namespace UBVS.Model
                 MainWindowXaml.CollisionReportCSVFormatterProximityAlert_Name + "," +
                 MachinePartToCSVFormat(proximityAlertItem.CollisionPair.Item1) + "," +
                 MachinePartToCSVFormat(proximityAlertItem.CollisionPair.Item2) + "," +
-                "," + String.Format("{0}", proximityAlertItem.SafetyDistance);
+                "," + String.Format(CultureInfo.InvariantCulture, "{0}", proximityAlertItem.SafetyDistance);
         }
 
         private static string GetCSVLine(ToolOrientationReportItem toolOrientationItem)

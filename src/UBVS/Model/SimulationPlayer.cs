@@ -438,8 +438,13 @@ namespace UBVS.Model
             {
                 // Waits until the player thread has found the queue empty, so jobs queued earlier
                 // run first. The lock then keeps this job from overlapping one still inside
-                // RunJob. This job runs on the calling thread, not on the player thread.
-                FinishJobs();
+                // RunJob. This job runs on the calling thread, not on the player thread. Called
+                // from a job on the player thread, it runs at once: the queue cannot drain before
+                // that job ends.
+                if (Thread.CurrentThread != playerThread)
+                {
+                    FinishJobs();
+                }
                 // Is immediate, just run it
                 lock (lockRunJob)
                 {
@@ -484,6 +489,9 @@ namespace UBVS.Model
                         lock (playerThreadLock)
                         {
                             playerThread = null;
+                            // No thread runs the jobs left in the queue until the next queued job
+                            // starts one, so IMMEDIATE jobs no longer wait for them.
+                            jobsInQueue = false;
                             break;
                         }
                     }
@@ -604,6 +612,9 @@ namespace UBVS.Model
         int RunPopinJobs()
         {
             int runJobs = 0;
+            // RunJob stamps each popin job's queue time; the play job's own is put back after
+            // them, so a stop requested before a later popin job still ends the play.
+            long playJobTimeStamp = Interlocked.Read(ref jobCreationTimeStamp);
             while (true)
             {
                 var nextJob = GetNextJob(true);
@@ -617,6 +628,7 @@ namespace UBVS.Model
                 RunJob(nextJob.Item2, nextJob.Item3);
                 ++runJobs;
             }
+            Interlocked.Exchange(ref jobCreationTimeStamp, playJobTimeStamp);
             return runJobs;
         }
         /// <summary>
@@ -642,13 +654,15 @@ namespace UBVS.Model
                         break;
                     }
                 }
-            }
 
-            // Only a full scan by the player thread that finds nothing clears jobsInQueue, which
-            // is what releases FinishJobs. Popin scans made from inside a play run never clear it.
-            if (!popinJobsOnly && nextJob == null)
-            {
-                jobsInQueue = false;
+                // Only a full scan by the player thread that finds nothing clears jobsInQueue,
+                // which is what releases FinishJobs. Popin scans made from inside a play run never
+                // clear it. It is cleared under the queue lock, so a job queued after the scan
+                // sets it again.
+                if (!popinJobsOnly && nextJob == null)
+                {
+                    jobsInQueue = false;
+                }
             }
 
             return nextJob;
@@ -1127,21 +1141,27 @@ namespace UBVS.Model
 
         void SimulationThread_SaveStockAsStl(string filePath, StockId stock, float meshTolerance, TransformationMatrixManaged matrix)
         {
-            SimulationStateChanged?.Invoke(this, new SimulationStateEventArgs(SimulationStateEventArgs.SimulationState.Busy));
-            using (expensiveComputationHandler.EnterExpensiveArea(isUiThread: false, job: ExpensiveComputationJobType.Stock_Save, id: this))
+            try
             {
-                //Stock.SaveAsAsciiSTLFile is not thread-safe, therefore it is locked by a dedicated locking object.
-                lock (Simulation.SavingStockLock)
+                SimulationStateChanged?.Invoke(this, new SimulationStateEventArgs(SimulationStateEventArgs.SimulationState.Busy));
+                using (expensiveComputationHandler.EnterExpensiveArea(isUiThread: false, job: ExpensiveComputationJobType.Stock_Save, id: this))
                 {
-                    using (var mesh = Simulation.GetStock(stock).GetMesh(meshTolerance))
+                    //Stock.SaveAsAsciiSTLFile is not thread-safe, therefore it is locked by a dedicated locking object.
+                    lock (Simulation.SavingStockLock)
                     {
-                        // The mesh is transformed before writing and disposed afterwards.
-                        mesh.Transform(matrix);
-                        Meshf.WriteSTL(filePath, mesh);
+                        using (var mesh = Simulation.GetStock(stock).GetMesh(meshTolerance))
+                        {
+                            // The mesh is transformed before writing and disposed afterwards.
+                            mesh.Transform(matrix);
+                            Meshf.WriteSTL(filePath, mesh);
+                        }
                     }
                 }
             }
-            SimulationStateChanged?.Invoke(this, new SimulationStateEventArgs(SimulationStateEventArgs.SimulationState.Idle));
+            finally
+            {
+                SimulationStateChanged?.Invoke(this, new SimulationStateEventArgs(SimulationStateEventArgs.SimulationState.Idle));
+            }
         }
 
         void SimulationThread_ZoomStock(StockId stock, BoundingBoxf boundingBox)
@@ -1408,6 +1428,11 @@ namespace UBVS.Model
                 }
 
             });
+            // A stopped queue dropped the job, which would have cleared the flag.
+            if (isQueueStopped)
+            {
+                axisUpdateScheduled = false;
+            }
         }
 
         /// <summary>

@@ -1381,7 +1381,9 @@ namespace UBVS.Model
                     base.CheckForLatheCutoff(cutoffInfo);
                     FlushPendingVerifyOperation();
                     // At cutoff the stock takes over the workpiece position. From then on the
-                    // right chuck's rotations are applied to the stock as well.
+                    // right chuck's rotations are applied to the stock as well. The moves made so
+                    // far share the current positions, so the change goes into a copy.
+                    m_currentMachinePosition = m_currentMachinePosition.ToDictionary(x => x.Key, x => x.Value);
                     m_currentMachinePosition[LatheComponents.Stock] = m_currentMachinePosition[LatheComponents.Workpiece];
                     var verifyMove = CreateNewVerifyMove(null, null, true);
                     verifyMove.PerformCutoffCheck = true;
@@ -1999,6 +2001,8 @@ namespace UBVS.Model
                     machineMove.ShortestPathRotationCommands = attributes.ShortestPathRotationCommands;
                     machineMove.IgnoredCollisionPairsCommands = attributes.IgnoredCollisionPairsCommands;
                     machineMove.ThreadCommands = attributes.ThreadCommands;
+                    machineMove.ArcCommands = attributes.ArcCommands;
+                    machineMove.AdditiveCommands = attributes.AdditiveCommands;
 
                     MwDataProvider.IOFData.Operations.Last.AddMove(machineMove);
                     MoveAdded?.Invoke(this, EventArgs.Empty);

@@ -284,6 +284,7 @@ namespace UBVS.Model
             Optional<IColumnId[]> moveListFormat)
         {
             AssertSessionOpen();
+            TrackMethod(nameof(SetMachineSimulationOperation));
         }
 
         /// <summary>
@@ -487,6 +488,7 @@ namespace UBVS.Model
         public void FinishAddingGlobalTools()
         {
             AssertSessionOpen();
+            TrackMethod(nameof(FinishAddingGlobalTools));
         }
 
         public void AddIOFMove(MoveInfo moveInfo, IOFMoveAttributes attributes,
@@ -545,6 +547,7 @@ namespace UBVS.Model
             AssertSessionOpen();
 
             AssertNotCalled(nameof(SetMachineSimulationStartAt));
+            TrackMethod(nameof(SetMachineSimulationStartAt));
         }
 
         public void SetMachineSimulationStopAt(List<int> moveIdx)
@@ -558,6 +561,7 @@ namespace UBVS.Model
         {
             AssertSessionOpen();
             AssertNotCalled(nameof(EnableMachineSimulationStart));
+            TrackMethod(nameof(EnableMachineSimulationStart));
         }
 
         public void FlushAllPostedMoves(List<List<MachineMoveSegment>> segments,

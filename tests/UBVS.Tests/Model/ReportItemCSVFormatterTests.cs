@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
+using System.Threading;
 using MeldeRix;
 using UBVS.Model;
 using UBVS.ViewModels;
@@ -54,8 +56,27 @@ namespace UBVS.Tests.Model
         {
             Assert.Equal(string.Format(TypeFormat.TimeSpanFormatSecondsMinutes, 0.0, 1L), TypeToText.TimeToText(TimeSpan.FromSeconds(59.996)));
             Assert.Equal(string.Format(TypeFormat.TimeSpanFormatSecondsMinutesHours, 5.46, 2L, 1L), TypeToText.TimeToText(TimeSpan.FromSeconds(3725.456)));
-            Assert.Equal(string.Format("2,{0:F3},{1},{2:F3},{3}\n", 1.5, string.Format(TypeFormat.TimeSpanFormatSeconds, 3.0), 0.25, string.Format(TypeFormat.TimeSpanFormatSeconds, 0.0)),
+            Assert.Equal(string.Format("2,{0:F3},\"{1}\",{2:F3},\"{3}\"\n", 1.5, string.Format(TypeFormat.TimeSpanFormatSeconds, 3.0), 0.25, string.Format(TypeFormat.TimeSpanFormatSeconds, 0.0)),
                 OperationInfoCSVFormatter.GetOperationInfoCSVLine(2, 1.5, TimeSpan.FromSeconds(3), 0.25, TimeSpan.Zero));
+        }
+
+        [Fact]
+        public void LinesKeepTheirColumnsWhereTheCultureWritesADecimalComma()
+        {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var group = new ReportItemGroup { RangeFrom = 1, RangeTo = 2, Items = new List<ReportItem> { new ProximityAlertReportItem(MachinePart.Cutter, MachinePart.Fixture, 2.5) } };
+                Assert.EndsWith(",2.5", ReportItemCSVFormatter.GetCSVLines(new[] { group }).Single());
+                // The times, which the culture writes, are quoted.
+                Assert.Equal(string.Format("2,1.500,\"{0}\",0.250,\"{1}\"\n", TypeToText.TimeToText(TimeSpan.FromSeconds(3)), TypeToText.TimeToText(TimeSpan.Zero)),
+                    OperationInfoCSVFormatter.GetOperationInfoCSVLine(2, 1.5, TimeSpan.FromSeconds(3), 0.25, TimeSpan.Zero));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
     }
 }

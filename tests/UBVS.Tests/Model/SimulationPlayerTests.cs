@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using MeldeRix;
 using MeldeRix.SimulationSettings;
 using Xunit;
@@ -73,6 +75,51 @@ namespace UBVS.Tests.Model
                 session.Do(player => player.FastForward());
 
                 Assert.Equal(new[] { session.At(3) }, session.Simulation.BookmarkRegister.Bookmarks.Keys);
+            }
+        }
+
+        /// <summary>
+        /// A stop asked for by a popin job that runs inside the play ends the play, also when a
+        /// later popin job runs after it.
+        /// </summary>
+        [Fact]
+        public void AStopBeforeALaterPopinJobStillEndsThePlay()
+        {
+            using (var session = new PlaybackStream().Feed())
+            using (var gate = new ManualResetEventSlim())
+            {
+                var before = session.Steps.Count;
+                // The first job holds the player thread until the play and its popin job are
+                // queued.
+                session.Player.PerformAction(true, () => gate.Wait());
+                session.Player.Play();
+                session.Player.PerformPopInActionIfRequired(() =>
+                {
+                    session.Player.RequestStop();
+                    session.Player.ChangeRegulator(session.Player.Regulator);
+                });
+                gate.Set();
+                session.Do(player => { });
+                Assert.Equal(before, session.Steps.Count);
+            }
+        }
+
+        [Fact]
+        public void AJumpAfterTheQueueWasStoppedAndResumedDoesNotWaitForTheThreadThatLeft()
+        {
+            using (var session = new PlaybackStream().Feed())
+            using (var stopped = new ManualResetEventSlim())
+            {
+                Thread playerThread = null;
+                session.Player.PerformAction(true, () => { playerThread = Thread.CurrentThread; session.Player.StopQueue(); stopped.Set(); });
+                Assert.True(stopped.Wait(TimeSpan.FromSeconds(30)));
+                playerThread.Join();
+                session.Player.ResumeQueue();
+
+                var jump = new Thread(() => session.Player.JumpTo(session.At(4), false)) { IsBackground = true };
+                jump.Start();
+                Assert.True(jump.Join(TimeSpan.FromSeconds(30)));
+                Assert.Equal(session.At(4), session.Position);
             }
         }
     }

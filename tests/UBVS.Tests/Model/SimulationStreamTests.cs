@@ -55,6 +55,42 @@ namespace UBVS.Tests.Model
         }
 
         [Fact]
+        public void ALatheCutoffMovesTheStockToTheWorkpieceOnlyFromItsOwnMoveOn()
+        {
+            using (var sessions = new MultiSessionData())
+            {
+                var stream = StreamFixture.NewStream(sessions);
+                StreamFixture.Feed(stream, operations: 1, end: false);
+                stream.ModifyComponentPosition(LatheComponents.Workpiece, new TransformationMatrixManagedD { [0, 3] = 5 });
+                stream.EndMoveComponentGroup();
+                stream.CheckForLatheCutoff(LatheCutOffKeepPartStock.KeepPart);
+
+                // Moves 0 to 2 are streamed, 3 ends the component group and 4 is the cutoff.
+                var moves = stream.MwDataProvider.VerifyOperations[0];
+                Assert.Equal(moves[0].MachinePosition[LatheComponents.Stock], moves[3].MachinePosition[LatheComponents.Stock]);
+                Assert.NotEqual(moves[3].MachinePosition[LatheComponents.Workpiece], moves[3].MachinePosition[LatheComponents.Stock]);
+                Assert.Equal(moves[3].MachinePosition[LatheComponents.Workpiece], moves[4].MachinePosition[LatheComponents.Stock]);
+            }
+        }
+
+        [Fact]
+        public void AnIOFMoveKeepsItsArcAndAdditiveCommands()
+        {
+            using (var sessions = new MultiSessionData())
+            {
+                var stream = StreamFixture.NewStream(sessions);
+                StreamFixture.Feed(stream, operations: 0, end: false);
+                var attributes = new IOFMoveAttributes { ArcCommands = { new ArcCommand() }, AdditiveCommands = { new AdditiveCommand() } };
+                stream.AddIOFOperation(new WelrivikOperationInfo { OperationNo = 1, OperationId = new OperationId(1) }, Optional.None<IColumnId[]>());
+                stream.AddIOFMove(new WelrivikMoveInfo(), attributes, new List<MachineMoveSegment>());
+
+                var move = stream.MwDataProvider.IOFData.Operations.Last[0];
+                Assert.Equal(attributes.ArcCommands, move.ArcCommands);
+                Assert.Equal(attributes.AdditiveCommands, move.AdditiveCommands);
+            }
+        }
+
+        [Fact]
         public void AStreamAppendingToAnEndedSessionRecordsEachCallOnce()
         {
             using (var sessions = new MultiSessionData())

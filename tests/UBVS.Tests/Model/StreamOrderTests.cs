@@ -1,5 +1,9 @@
 using System;
+using System.Collections.Generic;
 using MeldeRix;
+using MeldeRix.Streaming.Model;
+using MeldeRix.Streaming.Model.Enums;
+using MeldeRix.Util;
 using UBVS.App;
 using UBVS.Model;
 using UBVS.Model.SimStreamData;
@@ -36,6 +40,10 @@ namespace UBVS.Tests.Model
             checker.AddMove(StreamFixture.Move(0), null);
             checker.EndOfToolpath();
             Assert.Throws<InvalidOperationException>(() => checker.AddMove(StreamFixture.Move(0), null));
+
+            Assert.Throws<InvalidOperationException>(() => checker.SetMachineSimulationStopAt(new List<int> { 1 }));
+            checker.SetMachineSimulationOperation(new OperationId(1), MachType.Mill, new List<string>(), new List<ToolJobInfo>(), new SerializableDictionary<string, Serializable<Meshf>>(), Optional.None<IColumnId[]>());
+            checker.SetMachineSimulationStopAt(new List<int> { 1 });
         }
 
         [Fact]

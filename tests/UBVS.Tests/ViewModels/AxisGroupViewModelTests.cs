@@ -44,6 +44,19 @@ namespace UBVS.Tests.ViewModels
                     Assert.True(done.Wait(TimeSpan.FromSeconds(30)));
                 }
                 Assert.Equal(new Dictionary<string, float> { ["B"] = 4 }, ((MachineSimulation)simulation.data.simulation).AxisValues);
+
+                // A tick while the player's queue is stopped is dropped; the next one after the
+                // resume takes the axis to where both ticks lead.
+                simulation.data.player.StopQueue();
+                axis.IncrementCommand.Execute((int)Increment.Large);
+                simulation.data.player.ResumeQueue();
+                axis.IncrementCommand.Execute((int)Increment.Large);
+                using (var done = new ManualResetEventSlim())
+                {
+                    simulation.data.player.PerformAction(true, done.Set);
+                    Assert.True(done.Wait(TimeSpan.FromSeconds(30)));
+                }
+                Assert.Equal(new Dictionary<string, float> { ["B"] = 6 }, ((MachineSimulation)simulation.data.simulation).AxisValues);
             }
         }
     }

@@ -183,7 +183,7 @@ namespace UBVS.Model.Rendering
       {
         foreach (var mesh in additionalMeshes)
         {
-          Broadcaster.Register(mesh);
+          Broadcaster.Unregister(mesh);
           mesh.FreeResources();
           mesh.Dispose();
         }
