@@ -95,7 +95,7 @@ namespace UBVS.Controls
 
         private void Part_Rotatable_MouseMove(object sender, System.Windows.Input.MouseEventArgs e)
         {
-            if (isDragging)
+            if (isDragging && e.LeftButton == MouseButtonState.Pressed)
             {
                 e.Handled = true;
 
@@ -170,7 +170,7 @@ namespace UBVS.Controls
         private void Part_Rotatable_MouseLeftButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             // Releasing capture here is the only place the drag ends; a release missed elsewhere
-            // leaves isDragging set.
+            // leaves isDragging set, but moves without the button pressed turn nothing.
             Mouse.Capture(part_rotatable, CaptureMode.None);
             isDragging = false;
             e.Handled = true;

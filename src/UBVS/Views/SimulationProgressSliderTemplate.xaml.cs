@@ -53,7 +53,9 @@ namespace UBVS.Views
 		/// </summary>
 		private void TimelineSliderSelectionRange_MouseMove(object sender, System.Windows.Input.MouseEventArgs e)
 		{
-			if (isDragging)
+			// A release missed while the capture was lost leaves isDragging set; moves without the
+			// button pressed drag nothing.
+			if (isDragging && e.LeftButton == MouseButtonState.Pressed)
 			{
 				//Mouse pointer
 				FrameworkElement mousePointer = (sender as FrameworkElement);
