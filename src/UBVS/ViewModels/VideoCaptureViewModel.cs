@@ -370,9 +370,6 @@ namespace UBVS.ViewModels
         private void StartVideoCaptureDelay()
         {
             VideoCaptureState = ProcessState.Starting;
-            // The microphone choice is read again on each pass of the countdown, so the overlay
-            // shows the setting the recording will start with.
-            var captureRestoreMode = IsMicrophoneCaptured;
             ExceptionHandler.GlobalInstance.HandleExceptionWithContinuation(Task.Run(() =>
             {
                 DateTime startTime = DateTime.Now;
@@ -388,7 +385,9 @@ namespace UBVS.ViewModels
                 double elapsedMs = (DateTime.Now - startTime).TotalMilliseconds;
                 while (VideoCaptureState == ProcessState.Starting && elapsedMs < cutOffTimeMs)
                 {
-                    captureRestoreMode = IsMicrophoneCaptured;
+                    // The microphone choice is read on each pass of the countdown, so the overlay
+                    // shows the setting the recording will start with.
+                    var captureRestoreMode = IsMicrophoneCaptured;
                     // Remaining whole seconds are rounded up: 2.95 s left shows 3, 0.3 s left
                     // shows 1. The overlay text is rebuilt only when this number changes.
                     var newSeconds = (int)Math.Ceiling((totalTimeMs - elapsedMs) / 1000);
