@@ -235,10 +235,10 @@ namespace UBVS.Model {
             }
         }
 
-        public virtual void SetUpfrontData(bool allowvarAdjustPrecision) {
+        public virtual void SetUpfrontData(bool allowAutoAdjustPrecision) {
             lock (containerLock) {
                 foreach (var s in container) {
-                    s.SetUpfrontData(allowvarAdjustPrecision);
+                    s.SetUpfrontData(allowAutoAdjustPrecision);
                 }
             }
         }
@@ -877,8 +877,8 @@ namespace UBVS.Model {
     /// the base. Disposing the proxy disposes the wrapped stream if it implements IDisposable.
     /// </summary>
     public class SimulationStreamProxy : SimulationStreamContainer {
-        public SimulationStreamProxy(ISimulationStream proxy) {
-            this.AddOperationHandler(proxy);
+        public SimulationStreamProxy(ISimulationStream wrappedStream) {
+            this.AddOperationHandler(wrappedStream);
         }
     }
 }
