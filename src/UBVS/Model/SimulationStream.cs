@@ -801,7 +801,7 @@ namespace UBVS.Model
                 using (new ScopeStopWatch(MwDataProvider.StreamingStopWatch))
                 {
                     base.SetLatheMatrix(matrix);
-                    m_currentLatheMatrix = ((TransformationMatrixManagedD)(matrix.Value)).Cast();
+                    m_currentLatheMatrix = matrix.Value.Cast();
                 }
             }
         }
@@ -843,7 +843,7 @@ namespace UBVS.Model
                     var verifyOpFromCache = default(VerifyOperation);
                     var machOpFromCache = default(MachineOperation);
 
-                    var allowCNCSim = ((SimulationTypes)(AllowedTabs)).HasFlag(SimulationTypes.Mcsim);
+                    var allowCNCSim = AllowedTabs.HasFlag(SimulationTypes.Mcsim);
                     var canOpBeReused = false;
                     // When the base class could generate its own operation id, the id did not come
                     // from the cache, so no lookup is attempted and the operation is always
@@ -1033,11 +1033,11 @@ namespace UBVS.Model
                     }
                     // The new rotation is multiplied on the left of the existing matrix, so
                     // successive modifications are applied after earlier ones.
-                    m_nextMachinePosition[compType] = ((TransformationMatrixManagedD)rotationMatrix.Value).Cast() * m_nextMachinePosition[compType];
+                    m_nextMachinePosition[compType] = rotationMatrix.Value.Cast() * m_nextMachinePosition[compType];
                     // After a cutoff the stock is carried along with the right chuck.
                     if (m_cutoffPartFollowsRightChuck && compType == LatheComponents.RightChuck)
                     {
-                        m_nextMachinePosition[LatheComponents.Stock] = ((TransformationMatrixManagedD)rotationMatrix.Value).Cast() * m_nextMachinePosition[LatheComponents.Stock];
+                        m_nextMachinePosition[LatheComponents.Stock] = rotationMatrix.Value.Cast() * m_nextMachinePosition[LatheComponents.Stock];
                     }
                 }
             }
@@ -1050,7 +1050,7 @@ namespace UBVS.Model
                 using (new ScopeStopWatch(MwDataProvider.StreamingStopWatch))
                 {
                     base.SetStockComplete(fromMasterModel);
-                    var defaultStockPosition = (TransformationMatrixManagedD) MwDataProvider.DefaultStockPosition;
+                    var defaultStockPosition = MwDataProvider.DefaultStockPosition;
                     // A different default stock position makes every cached operation unusable, so
                     // the cache is dropped for the rest of the session. An absent cache also
                     // compares unequal.
@@ -1716,7 +1716,7 @@ namespace UBVS.Model
                 using (new ScopeStopWatch(MwDataProvider.StreamingStopWatch))
                 {
                     base.SetIOFToolpathExportTransforms(transforms);
-                    MwDataProvider.IOFData.ToolpathExportTransforms = transforms.ToDictionary(x => x.Key, x => (TransformationMatrixManaged)(x.Value.Value));
+                    MwDataProvider.IOFData.ToolpathExportTransforms = transforms.ToDictionary(x => x.Key, x => x.Value.Value);
                 }
             }
         }
@@ -1989,7 +1989,7 @@ namespace UBVS.Model
 
                     FlushPendingIOFOperation();
 
-                    var flags = (MeldeRix.Streaming.Model.Enums.MoveFlags)0;
+                    var flags = MeldeRix.Streaming.Model.Enums.MoveFlags.None;
                     var machineMove = MachineMove.CreateForIOF(moveInfo, segments, flags);
 
                     machineMove.ClampCommands = attributes.ClampCommands;
@@ -2017,7 +2017,7 @@ namespace UBVS.Model
                 using (new ScopeStopWatch(MwDataProvider.StreamingStopWatch))
                 {
                     base.SetIOFWCSOffset(iofWcsMatrix);
-                    MwDataProvider.IOFData.WCSOffset = ((TransformationMatrixManagedD)iofWcsMatrix.Value).Cast();
+                    MwDataProvider.IOFData.WCSOffset = iofWcsMatrix.Value.Cast();
                 }
             }
         }
@@ -2368,7 +2368,7 @@ namespace UBVS.Model
                 {
                     // The replacements are copied so that later AddFixture calls do not change the
                     // set already attached to this operation.
-                    mr.Add(meshReplacement.Key, meshReplacement.Value as mw.Meshf);
+                    mr.Add(meshReplacement.Key, meshReplacement.Value);
                 }
                 verifyOperation.MeshReplacements = mr;
 
