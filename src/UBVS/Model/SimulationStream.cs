@@ -402,16 +402,11 @@ namespace UBVS.Model
                 {
                     base.SetUpfrontData(allowAutoAdjustPrecision);
 
-                    var setVerifyAndBackplotToCnc = new Action(() =>
-                    {
-                        var settings = Settings;
+                    var settings = Settings;
 
-                        CheckDebugPlayModePrecisionAdjustmentConflict(MwDataProvider.IsDebugPlayModeEnabled, allowAutoAdjustPrecision);
+                    CheckDebugPlayModePrecisionAdjustmentConflict(MwDataProvider.IsDebugPlayModeEnabled, allowAutoAdjustPrecision);
 
-                        settings.VerifySettings.AllowAutoAdjustPrecision = allowAutoAdjustPrecision;
-                    });
-
-                    setVerifyAndBackplotToCnc();
+                    settings.VerifySettings.AllowAutoAdjustPrecision = allowAutoAdjustPrecision;
                 }
             }
         }
@@ -644,16 +639,11 @@ namespace UBVS.Model
                 throw new InvalidOperationException(string.Format("MW_SIMULATION_START already set to: OperationIndex={0}, MoveIndex={1} !", MwDataProvider.StartPosition.Value.Item1, MwDataProvider.StartPosition.Value.Item2));
             }
 
-            var setSimulationStartAtCurrentMove = new Action(() =>
-            {
-                var operationIdx = MwDataProvider.MachineOperations.Count - 1;
-                // The start refers to the move about to be added, because its index equals the
-                // current count.
-                var moveIdx = MwDataProvider.MachineOperations.Last.Count;
-                MwDataProvider.StartPosition = (operationIdx, moveIdx);
-            });
-
-            setSimulationStartAtCurrentMove();
+            var operationIdx = MwDataProvider.MachineOperations.Count - 1;
+            // The start refers to the move about to be added, because its index equals the
+            // current count.
+            var moveIdx = MwDataProvider.MachineOperations.Last.Count;
+            MwDataProvider.StartPosition = (operationIdx, moveIdx);
         }
 
         public override void SetTolerances(float poligonizationTolerance, float meshTolerance, string thirdTabMsg, bool isAllowedToLaunch, bool externalPost)
@@ -2363,14 +2353,14 @@ namespace UBVS.Model
                     StockSpindleMode = m_newOperationLatheSpinState
                 };
                 
-                Dictionary<LatheComponents, MeldeRix.Meshf> mr = new Dictionary<LatheComponents, MeldeRix.Meshf>();
+                Dictionary<LatheComponents, MeldeRix.Meshf> meshReplacements = new Dictionary<LatheComponents, MeldeRix.Meshf>();
                 foreach (var meshReplacement in m_newMeshReplacements)
                 {
                     // The replacements are copied so that later AddFixture calls do not change the
                     // set already attached to this operation.
-                    mr.Add(meshReplacement.Key, meshReplacement.Value);
+                    meshReplacements.Add(meshReplacement.Key, meshReplacement.Value);
                 }
-                verifyOperation.MeshReplacements = mr;
+                verifyOperation.MeshReplacements = meshReplacements;
 
                 if (m_newOperationTool != null)
                 {
@@ -2494,16 +2484,16 @@ namespace UBVS.Model
         {
             if (m_newIofOperation != null)
             {
-                Optional<MeldeRix.Streaming.Model.ToolChangeInfo> isToolChange;
+                Optional<MeldeRix.Streaming.Model.ToolChangeInfo> toolChange;
                 if (DetectToolChange(MwDataProvider.IOFData.Operations, m_newIofOperationTools))
                 {
-                    isToolChange = Optional.Some(new MeldeRix.Streaming.Model.ToolChangeInfo());
-                    isToolChange.Value.ToolChangeState = true;
-                    isToolChange.Value.ToolChangeDelay = new TimeSpan(0);
+                    toolChange = Optional.Some(new MeldeRix.Streaming.Model.ToolChangeInfo());
+                    toolChange.Value.ToolChangeState = true;
+                    toolChange.Value.ToolChangeDelay = new TimeSpan(0);
                 }
                 else
                 {
-                    isToolChange = Optional.None<MeldeRix.Streaming.Model.ToolChangeInfo>();
+                    toolChange = Optional.None<MeldeRix.Streaming.Model.ToolChangeInfo>();
                 }
 
                 // The format is keyed by the index the new IOF operation is about to get, then
@@ -2514,8 +2504,7 @@ namespace UBVS.Model
                     moveListFormat = null;
                 }
 
-                MeldeRix.Util.Optional<List<string>> optVal = Optional.None<List<string>>();
-                var iofOperation = new MachineOperation(m_newIofOperation, Optional.None<MachType>(), optVal, m_newIofOperationTools, isToolChange, m_newIofMeshReplacements)
+                var iofOperation = new MachineOperation(m_newIofOperation, Optional.None<MachType>(), Optional.None<List<string>>(), m_newIofOperationTools, toolChange, m_newIofMeshReplacements)
                 {
                     Mounts = m_newIofOperationMounts,
                     Transforms = m_newIofOperationTransforms,
