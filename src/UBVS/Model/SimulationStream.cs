@@ -2302,8 +2302,8 @@ namespace UBVS.Model
                 verifyMove.ActiveBlockDrills = m_currentActiveDrills;
             }
 
-            // The counter is decremented and clamped so it never goes below zero. In the shown
-            // code nothing sets it above zero.
+            // The counter is decremented and clamped so it never goes below zero. Nothing in this
+            // class sets it above zero.
             --m_nMovesWithOutCuttingAndCollisionChecking;
             
             if (m_nMovesWithOutCuttingAndCollisionChecking < 0)
