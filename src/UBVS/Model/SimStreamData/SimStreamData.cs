@@ -166,7 +166,7 @@ namespace UBVS.Model.SimStreamData
 			{
 				return false;
 			}
-			WelrivikToolInfo welrivikToolInfo = (WelrivikToolInfo)(object)t1;
+			WelrivikToolInfo welrivikToolInfo = (WelrivikToolInfo)t1;
 			// Slot equality is checked first, so the base comparison runs only when the slots
 			// match.
 			return ToolSlotNo == welrivikToolInfo.ToolSlotNo && base.IsTheSameTool(t1);
