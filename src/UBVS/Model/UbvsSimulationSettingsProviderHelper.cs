@@ -19,9 +19,9 @@ namespace UBVS.Model
         private const double MW_MM2INCH = 0.03937007874015748;
         private const double MW_INCH2MM = 25.4;
 
-        public UbvsSimulationSettingsProviderHelper(bool l_IOFFlavour)
+        public UbvsSimulationSettingsProviderHelper(bool iofFlavour)
         {
-            isIOFFlavour = l_IOFFlavour;
+            isIOFFlavour = iofFlavour;
         }
 
         /// <summary>
@@ -32,17 +32,17 @@ namespace UBVS.Model
         {
             var settings = new SimulationSettings(new UbvsCustomSettings());
 
-            UbvsCustomSettings u_settings = (UbvsCustomSettings)settings.CustomSettings;
+            UbvsCustomSettings customSettings = (UbvsCustomSettings)settings.CustomSettings;
 
-            u_settings.SyncViews = !isIOFFlavour;
-            u_settings.CollCheckStockFixture = isIOFFlavour ? true : false;
-            u_settings.MwSimCollCheckAgainstFixture = isIOFFlavour ? true : false;
-            u_settings.MwSimCollCheckAgainstWorkpiece = false;
-            u_settings.MwSimCollCheckAgainstStock = true;
-            u_settings.RegulatorMode = isIOFFlavour ? RegulatorModeType.Hardware : RegulatorModeType.Monitoring;
-            u_settings.MachineSimulationOverlayPermanent = null;
-            u_settings.UseMasterModelMesh = true;
-            u_settings.UseScreenModelMesh = true;
+            customSettings.SyncViews = !isIOFFlavour;
+            customSettings.CollCheckStockFixture = isIOFFlavour;
+            customSettings.MwSimCollCheckAgainstFixture = isIOFFlavour;
+            customSettings.MwSimCollCheckAgainstWorkpiece = false;
+            customSettings.MwSimCollCheckAgainstStock = true;
+            customSettings.RegulatorMode = isIOFFlavour ? RegulatorModeType.Hardware : RegulatorModeType.Monitoring;
+            customSettings.MachineSimulationOverlayPermanent = null;
+            customSettings.UseMasterModelMesh = true;
+            customSettings.UseScreenModelMesh = true;
 
             if (isIOFFlavour)
             {
@@ -50,7 +50,7 @@ namespace UBVS.Model
                 settings.RenderingSettings.WorkpieceVis = ComponentVisibility.Hidden;
             }
 
-            settings.VerifySettings.ShowEdges = isIOFFlavour ? true : false;
+            settings.VerifySettings.ShowEdges = isIOFFlavour;
 
             UpdateUnits(settings, unit);
 
