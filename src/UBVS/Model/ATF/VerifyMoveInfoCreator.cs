@@ -106,11 +106,11 @@ namespace UBVS.Model.ATF
                         {
                             if (CurrentTool.UseWireLowerHolder)
                             {
-                                var frame2 = nativeVerifyMoveFunctions.GetWireHolderFrame(move, comp, false);
-                                stringBuilder.Append($"LH: Pos: {frame2.Position}; Ori: ({frame2.Orientation.W}; {frame2.Orientation.X}; {frame2.Orientation.Y}; {frame2.Orientation.Z})");
+                                var lowerHolderFrame = nativeVerifyMoveFunctions.GetWireHolderFrame(move, comp, false);
+                                stringBuilder.Append($"LH: Pos: {lowerHolderFrame.Position}; Ori: ({lowerHolderFrame.Orientation.W}; {lowerHolderFrame.Orientation.X}; {lowerHolderFrame.Orientation.Y}; {lowerHolderFrame.Orientation.Z})");
                             }
-                            var frame3 = nativeVerifyMoveFunctions.GetWireHolderFrame(move, comp, true);
-                            stringBuilder.Append($"UH: Pos: {frame3.Position}; Ori: ({frame3.Orientation.W}; {frame3.Orientation.X}; {frame3.Orientation.Y}; {frame3.Orientation.Z})");
+                            var upperHolderFrame = nativeVerifyMoveFunctions.GetWireHolderFrame(move, comp, true);
+                            stringBuilder.Append($"UH: Pos: {upperHolderFrame.Position}; Ori: ({upperHolderFrame.Orientation.W}; {upperHolderFrame.Orientation.X}; {upperHolderFrame.Orientation.Y}; {upperHolderFrame.Orientation.Z})");
                         }
                         // The StringBuilder itself is yielded as the value; its text is produced
                         // only when the consumer converts it to a string.
