@@ -999,8 +999,8 @@ namespace UBVS.Model
                         && parameters.GoToPosition == null
                         && !simulationResetDone
                         && Simulation is MachineSimulation
-                        && options.StartPosition.HasValue && options.StartPosition.Value.Item1 == Simulation.CurrentPosition.OperationIndex
-                        ? options.StartPosition.Value.Item2 == Simulation.CurrentPosition.MoveIndex
+                        && options.StartPosition.HasValue && options.StartPosition.Value.OperationIndex == Simulation.CurrentPosition.OperationIndex
+                        ? options.StartPosition.Value.MoveIndex == Simulation.CurrentPosition.MoveIndex
                         : false;
 
                     // The run goes on unless one of these holds: a single step, an operation
@@ -1382,8 +1382,8 @@ namespace UBVS.Model
 
                 if (Simulation.SimulationData.StartPosition.HasValue)
                 {
-                    var (item1, item2) = Simulation.SimulationData.StartPosition.Value;
-                    if (item1 != 0 || item2 != 0)
+                    var (operationIndex, moveIndex) = Simulation.SimulationData.StartPosition.Value;
+                    if (operationIndex != 0 || moveIndex != 0)
                     {
                         FastForward();
                     }
