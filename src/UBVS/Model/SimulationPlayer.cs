@@ -778,7 +778,7 @@ namespace UBVS.Model
             Simulation.OnSimulationStarting();
             IsPlaying = true;
 
-            SimulationConditions stopCondition = 0;
+            SimulationConditions stopCondition = SimulationConditions.None;
             bool useGPU = false;
             // Single-operation and fast-forward runs step over several moves, and only they may
             // use the GPU.
@@ -1032,7 +1032,6 @@ namespace UBVS.Model
             try
             {
                 Simulation.Flush();
-                var originalParams = Simulation.SimulationParameters;
                 Simulation.OnSimulationStopped();
                 IsPlaying = false;
             }
@@ -1047,7 +1046,7 @@ namespace UBVS.Model
             finally
             {
                 // The regulator always learns how the run ended. stopCondition is the mask from a
-                // break through the check above, otherwise 0.
+                // break through the check above, otherwise None.
                 Regulator.Stop(stopCondition);
 
                 if (Simulation is VerificationSimulation)
@@ -1413,11 +1412,11 @@ namespace UBVS.Model
             {
                 axisUpdateScheduled = false;
                 var axesStateSnapshot = axesStateProvider.GetState();
-                if (Simulation is CNCSimSimulation cNCSimSimulation)
+                if (Simulation is CNCSimSimulation cncSimSimulation)
                 {
                     foreach (var axis in axesStateSnapshot)
                     {
-                        cNCSimSimulation.UpdateAxisValue(axis.Name, axis.Value);
+                        cncSimSimulation.UpdateAxisValue(axis.Name, axis.Value);
                     }
                 }
                 else
