@@ -349,14 +349,14 @@ namespace UBVS.Model
             // once, at the end. For example, index 2 with a dexel model, precision factor 1 and an
             // ini factor of 1 gives (222.22223 * 2 + 177.77777) * 0.75 = 466.67, which becomes
             // 466.
-            int num = (int)(((222.22223f * (int)precision) + 177.77777f) * factor * (float)precfactor / UbvsIniParams.StockPrecisionFactor);
+            int numSamples = (int)(((222.22223f * (int)precision) + 177.77777f) * factor * (float)precfactor / UbvsIniParams.StockPrecisionFactor);
             if (((UbvsStartupInfo)WelrivikUtil.GetWelrivikStartupInfo(dataProvider)).IOFFlavour)
             {
                 // This divides the already truncated count and truncates it again. For example,
                 // 466 / 1.4 = 332.86, which becomes 332.
-                num = (int)(num / 1.4);
+                numSamples = (int)(numSamples / 1.4);
             }
-            return num;
+            return numSamples;
         }
 
         /// <summary>
