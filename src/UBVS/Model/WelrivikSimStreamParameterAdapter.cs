@@ -350,7 +350,7 @@ namespace UBVS.Model
             // ini factor of 1 gives (222.22223 * 2 + 177.77777) * 0.75 = 466.67, which becomes
             // 466.
             int numSamples = (int)(((222.22223f * (int)precision) + 177.77777f) * factor * (float)precfactor / UbvsIniParams.StockPrecisionFactor);
-            if (((UbvsStartupInfo)WelrivikUtil.GetWelrivikStartupInfo(dataProvider)).IOFFlavour)
+            if (WelrivikUtil.GetWelrivikStartupInfo(dataProvider).IOFFlavour)
             {
                 // This divides the already truncated count and truncates it again. For example,
                 // 466 / 1.4 = 332.86, which becomes 332.
@@ -700,7 +700,7 @@ namespace UBVS.Model
                             {
                                 // For the IOF flavour, WCS colouring adds no entries, so the
                                 // scheme is left empty apart from the collision colour.
-                                if (((UbvsStartupInfo)WelrivikUtil.GetWelrivikStartupInfo(dataProvider)).IOFFlavour)
+                                if (WelrivikUtil.GetWelrivikStartupInfo(dataProvider).IOFFlavour)
                                 {
                                     break;
                                 }
