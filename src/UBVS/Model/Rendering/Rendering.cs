@@ -264,9 +264,9 @@ namespace UBVS.Model.Rendering
       cleanedUp = true;
       ToolMeshContainer.FreeResources();
 
-      foreach (var obj in nodeVboSet.Values)
+      foreach (var meshRenderer in nodeVboSet.Values)
       {
-        obj.FreeResources();
+        meshRenderer.FreeResources();
       }
 
       foreach (var rendering in simulationRenderingMap.Values)
@@ -468,23 +468,23 @@ namespace UBVS.Model.Rendering
 
           switch (simulation)
           {
-            case Simulations.MachineSimulation simulation1:
+            case Simulations.MachineSimulation machineSimulation:
               // Machine and IOF simulations need machine display attributes; Value is read on the
               // optional without a check.
-              rendering = new MachineSimulationRendering(simulation1, this, args.MachineDisplayAttributes.Value, args.ToolpathAnalysisChangedNotifier.Value);
+              rendering = new MachineSimulationRendering(machineSimulation, this, args.MachineDisplayAttributes.Value, args.ToolpathAnalysisChangedNotifier.Value);
               break;
 
-            case Simulations.VerificationSimulation simulation1:
-              rendering = new VerificationSimulationRendering(simulation1, this, args.ToolpathAnalysisChangedNotifier.Value);
+            case Simulations.VerificationSimulation verificationSimulation:
+              rendering = new VerificationSimulationRendering(verificationSimulation, this, args.ToolpathAnalysisChangedNotifier.Value);
               break;
 
-            case Simulations.CollisionCheckingSimulation simulation1:
-              rendering = new BackplotSimulationRendering(simulation1, this, args.ToolpathAnalysisChangedNotifier.Value);
+            case Simulations.CollisionCheckingSimulation collisionCheckingSimulation:
+              rendering = new BackplotSimulationRendering(collisionCheckingSimulation, this, args.ToolpathAnalysisChangedNotifier.Value);
               break;
 
 
-            case Simulations.IOFSimulation simulation1:
-              rendering = new IOFSimulationRendering(simulation1, this, args.MachineDisplayAttributes.Value, args.ToolpathAnalysisChangedNotifier);
+            case Simulations.IOFSimulation iofSimulation:
+              rendering = new IOFSimulationRendering(iofSimulation, this, args.MachineDisplayAttributes.Value, args.ToolpathAnalysisChangedNotifier);
               break;
 
             default:
