@@ -48,18 +48,18 @@ namespace UBVS.Model
       deviationText = UbvsResources.MainWindowXaml.VerifierLabelsDeviationText;
 
       //Align strings to longest
-      var i = System.Math.Max(distanceXYZText.Length, System.Math.Max(distance3DText.Length, distanceRelativeToText.Length));
-      distanceXYZText += new string(' ', i - distanceXYZText.Length);
-      distance3DText += new string(' ', i - distance3DText.Length);
-      distanceRelativeToText += new string(' ', i - distanceRelativeToText.Length);
-      i = System.Math.Max(pointPositionText.Length, System.Math.Max(pointToolNumberText.Length, pointRelativeToText.Length));
-      i = System.Math.Max(i, moveNumberText.Length);
-      i = System.Math.Max(i, deviationText.Length);
-      pointPositionText += new string(' ', i - pointPositionText.Length);
-      pointToolNumberText += new string(' ', i - pointToolNumberText.Length);
-      pointRelativeToText += new string(' ', i - pointRelativeToText.Length);
-      moveNumberText += new string(' ', i - moveNumberText.Length);
-      deviationText += new string(' ', i - deviationText.Length);
+      var width = System.Math.Max(distanceXYZText.Length, System.Math.Max(distance3DText.Length, distanceRelativeToText.Length));
+      distanceXYZText += new string(' ', width - distanceXYZText.Length);
+      distance3DText += new string(' ', width - distance3DText.Length);
+      distanceRelativeToText += new string(' ', width - distanceRelativeToText.Length);
+      width = System.Math.Max(pointPositionText.Length, System.Math.Max(pointToolNumberText.Length, pointRelativeToText.Length));
+      width = System.Math.Max(width, moveNumberText.Length);
+      width = System.Math.Max(width, deviationText.Length);
+      pointPositionText += new string(' ', width - pointPositionText.Length);
+      pointToolNumberText += new string(' ', width - pointToolNumberText.Length);
+      pointRelativeToText += new string(' ', width - pointRelativeToText.Length);
+      moveNumberText += new string(' ', width - moveNumberText.Length);
+      deviationText += new string(' ', width - deviationText.Length);
     }
 
     protected override string GetGougeText(GougeReport gouge) {
@@ -135,7 +135,7 @@ namespace UBVS.Model
       {
         res +=  moveNumberText + "-" + LineDelimiter;
       }
-      if (point.DeviationValid && point.DeviationValid)
+      if (point.DeviationValid)
       {
         res +=  deviationText + point.Devi.ToString();
         if (stockToLeave != 0)
