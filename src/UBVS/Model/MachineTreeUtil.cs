@@ -53,9 +53,9 @@ namespace UBVS.Model
         /// Derives the view speed from workpiece and machine sizes, so larger scenes move faster;
         /// returns 1 when no workpiece geometry exists or the factor would be negligible.
         /// </summary>
-        public static float CalculateSpeedFactorForLengthBased(MachineTree _machineTree)
+        public static float CalculateSpeedFactorForLengthBased(MachineTree machineTree)
         {
-            var geometryNodes = _machineTree.Root.FindAll<GeometryNode>();
+            var geometryNodes = machineTree.Root.FindAll<GeometryNode>();
             var workpieceCalc = new BoundingBoxCalculator();
             float workpieceDiag;
             foreach (var geometryNode in geometryNodes)
@@ -69,19 +69,19 @@ namespace UBVS.Model
             }
             workpieceDiag = workpieceCalc.BoundingBox.Diagonal;
 
-            var fixtureNodes = _machineTree.Root.FindAll<FixtureNode>();
+            var fixtureNodes = machineTree.Root.FindAll<FixtureNode>();
             var machineCalc = new BoundingBoxCalculator();
-            foreach (var geometryNode in fixtureNodes)
+            foreach (var fixtureNode in fixtureNodes)
             {
                 // Infinite diagonals are excluded so that unbounded meshes do not make the machine
                 // size infinite.
-                if (geometryNode.Mesh.Value?.BoundingBox != null && !float.IsInfinity(geometryNode.Mesh.Value.BoundingBox.Diagonal))
+                if (fixtureNode.Mesh.Value?.BoundingBox != null && !float.IsInfinity(fixtureNode.Mesh.Value.BoundingBox.Diagonal))
                 {
-                    machineCalc.Add(geometryNode.Mesh.Value.BoundingBox);
+                    machineCalc.Add(fixtureNode.Mesh.Value.BoundingBox);
                 }
             }
 
-            var tailstocks = _machineTree.Root.FindAll<TailStockNode>();
+            var tailstocks = machineTree.Root.FindAll<TailStockNode>();
             foreach (var tailstock in tailstocks)
             {
                 // Climbs to the direct child of the root, then collects every geometry under that
@@ -91,7 +91,7 @@ namespace UBVS.Model
                 //machinestructure; we need to find the geometries of this
                 while (head != null)
                 {
-                    if (head.Parent == _machineTree.Root)
+                    if (head.Parent == machineTree.Root)
                     {
                         break;
                     }
