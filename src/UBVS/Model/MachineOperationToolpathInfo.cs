@@ -40,17 +40,17 @@ namespace UBVS.Model {
           var length = 0.0f;
           // Polylines span from the previous move to this one, so each creator contributes only
           // the path traversed by this move.
-          foreach (var o in await tpLineCreator.Item2.GetPolylinesAsync(opIdx, moveIdx - 1, moveIdx, false, token)) {
-            if (o.HasValue) {
+          foreach (var polyline in await tpLineCreator.Item2.GetPolylinesAsync(opIdx, moveIdx - 1, moveIdx, false, token)) {
+            if (polyline.HasValue) {
               Vectorf last = null;
-              foreach (var t in o.Value) {
+              foreach (var point in polyline.Value) {
                 if (last != null) {
                   // The ~ operator on the difference gives the segment length; summing consecutive
                   // differences gives polyline length, e.g. points 0, 3, 7 on one axis give 3 + 4
                   // = 7.
-                  length += ~(t - last);
+                  length += ~(point - last);
                 }
-                last = t;
+                last = point;
               }
             }
           }
