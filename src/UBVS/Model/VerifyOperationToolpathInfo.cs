@@ -102,19 +102,19 @@ namespace UBVS.Model
                         {
                             var length = ToolpathGeometry.GetLength(previous, move, operation.OperationInfo, false);
                             var feed = move.MoveData.Value.CNCData.FeedRate;
-                            TimeSpan t;
+                            TimeSpan duration;
                             // A zero feed would divide by zero; such moves count as taking no time
                             // and are flagged instead.
                             if (feed == 0)
                             {
-                                t = TimeSpan.FromMinutes(0);
+                                duration = TimeSpan.FromMinutes(0);
                                 ContainsMoveWithZeroFeedLength = true;
                             }
                             else
                             {
                                 // Feed is taken as length per minute: 300 units at feed 600 give
                                 // 0.5 minutes.
-                                t = TimeSpan.FromMinutes(length / feed);
+                                duration = TimeSpan.FromMinutes(length / feed);
                             }
 
                             // Rapid-flagged moves are timed with their own feed value too, then
@@ -122,20 +122,20 @@ namespace UBVS.Model
                             if (move.Flags.HasFlag(MoveFlags.Rapid))
                             {
                                 RapidLength += length;
-                                RapidTime += t;
+                                RapidTime += duration;
                                 OpRapidLength[opIdx] += length;
-                                OpRapidTime[opIdx] += t;
+                                OpRapidTime[opIdx] += duration;
                             }
                             else
                             {
                                 FeedLength += length;
-                                FeedTime += t;
+                                FeedTime += duration;
                                 OpFeedLength[opIdx] += length;
-                                OpFeedTime[opIdx] += t;
+                                OpFeedTime[opIdx] += duration;
                             }
 
                             TotalLength += length;
-                            TotalTime += t;
+                            TotalTime += duration;
 
                             if (!ContainsAnyToolContactPoint && move.MoveData.Value.CNCData.ToolContactPoint.HasValue)
                             {
@@ -160,8 +160,7 @@ namespace UBVS.Model
                 var position = VerifyMoveUtil.GetPositionInWCS(operation, move);
                 if (position.HasValue)
                 {
-                    var pos = position.Value;
-                    boundingBoxCalculator.Add(pos);
+                    boundingBoxCalculator.Add(position.Value);
                 }
                 return Task.CompletedTask;
             }
