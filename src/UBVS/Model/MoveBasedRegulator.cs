@@ -237,13 +237,12 @@ namespace UBVS.Model
         {
             setValues = false;
 
-            var factor1 = 1;
             // Toolpaths under 1500 moves scale speed limits down proportionally, e.g. 750 moves
             // halves both limits.
-            var factor2 = Math.Min(operationList.NumMoves / MOVES_PER_SECOND_REGULATION_LOWER_LIMIT, 1);
+            var moveCountFactor = Math.Min(operationList.NumMoves / MOVES_PER_SECOND_REGULATION_LOWER_LIMIT, 1);
 
-            var moveMinLimit = UbvsIniParams.MinSpeedMovesPerSecond * factor2;
-            var moveMaxLimit = UbvsIniParams.MaxSpeedMovesPerSecond * factor2 * factor1;
+            var moveMinLimit = UbvsIniParams.MinSpeedMovesPerSecond * moveCountFactor;
+            var moveMaxLimit = UbvsIniParams.MaxSpeedMovesPerSecond * moveCountFactor;
 
             var triangulationMinLimit = UbvsIniParams.MinSpeedTriangulationRate;
             var triangulationMaxLimit = UbvsIniParams.MaxSpeedTriangulationRate;
