@@ -41,10 +41,10 @@ namespace UBVS.Model
 		///<param name="obj">the object to test</param>
 		public override bool Equals(Object obj)
 		{
-			StockCompareColor tmp = obj as StockCompareColor;
+			StockCompareColor other = obj as StockCompareColor;
 			if
 			(
-				tmp == null
+				other == null
 			)
 			{
 				return false;
@@ -55,8 +55,8 @@ namespace UBVS.Model
 				// equal colors compare equal.
 				return
 					(
-						EndValue.Equals(tmp.EndValue) &&
-						col.Equals(tmp.col)
+						EndValue.Equals(other.EndValue) &&
+						col.Equals(other.col)
 					);
 			}
 		}
