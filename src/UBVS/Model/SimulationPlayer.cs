@@ -778,7 +778,7 @@ namespace UBVS.Model
             Simulation.OnSimulationStarting();
             IsPlaying = true;
 
-            SimulationConditions stopCondition = 0;
+            SimulationConditions stopCondition = SimulationConditions.None;
             bool useGPU = false;
             // Single-operation and fast-forward runs step over several moves, and only they may
             // use the GPU.
@@ -999,8 +999,8 @@ namespace UBVS.Model
                         && parameters.GoToPosition == null
                         && !simulationResetDone
                         && Simulation is MachineSimulation
-                        && options.StartPosition.HasValue && options.StartPosition.Value.Item1 == Simulation.CurrentPosition.OperationIndex
-                        ? options.StartPosition.Value.Item2 == Simulation.CurrentPosition.MoveIndex
+                        && options.StartPosition.HasValue && options.StartPosition.Value.OperationIndex == Simulation.CurrentPosition.OperationIndex
+                        ? options.StartPosition.Value.MoveIndex == Simulation.CurrentPosition.MoveIndex
                         : false;
 
                     // The run goes on unless one of these holds: a single step, an operation
@@ -1032,7 +1032,6 @@ namespace UBVS.Model
             try
             {
                 Simulation.Flush();
-                var originalParams = Simulation.SimulationParameters;
                 Simulation.OnSimulationStopped();
                 IsPlaying = false;
             }
@@ -1047,7 +1046,7 @@ namespace UBVS.Model
             finally
             {
                 // The regulator always learns how the run ended. stopCondition is the mask from a
-                // break through the check above, otherwise 0.
+                // break through the check above, otherwise None.
                 Regulator.Stop(stopCondition);
 
                 if (Simulation is VerificationSimulation)
@@ -1382,8 +1381,8 @@ namespace UBVS.Model
 
                 if (Simulation.SimulationData.StartPosition.HasValue)
                 {
-                    var (item1, item2) = Simulation.SimulationData.StartPosition.Value;
-                    if (item1 != 0 || item2 != 0)
+                    var (operationIndex, moveIndex) = Simulation.SimulationData.StartPosition.Value;
+                    if (operationIndex != 0 || moveIndex != 0)
                     {
                         FastForward();
                     }
@@ -1413,11 +1412,11 @@ namespace UBVS.Model
             {
                 axisUpdateScheduled = false;
                 var axesStateSnapshot = axesStateProvider.GetState();
-                if (Simulation is CNCSimSimulation cNCSimSimulation)
+                if (Simulation is CNCSimSimulation cncSimSimulation)
                 {
                     foreach (var axis in axesStateSnapshot)
                     {
-                        cNCSimSimulation.UpdateAxisValue(axis.Name, axis.Value);
+                        cncSimSimulation.UpdateAxisValue(axis.Name, axis.Value);
                     }
                 }
                 else
