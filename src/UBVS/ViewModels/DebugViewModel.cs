@@ -246,7 +246,6 @@ namespace UBVS.ViewModels
         {
             ExecuteAction(() =>
             {
-                object sim = MainViewModel.SimulationViewModel.data.simulation;
                 string report;
                 MW.Simulations.CNCSimSimulation cncSimSimulation = MainViewModel.SimulationViewModel.data.simulation as MW.Simulations.CNCSimSimulation;
                 if (cncSimSimulation != null)
@@ -345,7 +344,7 @@ namespace UBVS.ViewModels
                 // fraction of a tick.
                 var records = vs.Verifier.AllInstances
                     .First().InternalVerifier.ExperimentalMethods.GetBenchmarks()
-                    .Select(x => new MW.Util.Profiling.ScopeInfo(x.Name, x.CallCount, (long)(x.TotalTime * 10000000), (long)(x.MaxTime * 10000000)))
+                    .Select(x => new MW.Util.Profiling.ScopeInfo(x.Name, x.CallCount, (long)(x.TotalTime * TimeSpan.TicksPerSecond), (long)(x.MaxTime * TimeSpan.TicksPerSecond)))
                     .Where(x => !x.Name.StartsWith("IntersectMove_") && !x.Name.StartsWith("TriangulateStock") && !x.Name.StartsWith("MillTurnConversion") && !x.Name.Contains("Heal"))
                     .ToArray();
 
@@ -452,7 +451,7 @@ namespace UBVS.ViewModels
         {
             ExecuteAction(() =>
             {
-                (MainViewModel as MainViewModel).OpenGL.MainViewport.SetDefaultCameraView(true);
+                MainViewModel.OpenGL.MainViewport.SetDefaultCameraView(true);
             });
         }
         #endregion
@@ -668,7 +667,7 @@ namespace UBVS.ViewModels
                 {
                     // Write is used instead of WriteLine, so the file holds the camera view text
                     // with no trailing newline.
-                    sw.Write((MainViewModel as MainViewModel).OpenGL.CurrentViewport.CameraView.ToString());
+                    sw.Write(MainViewModel.OpenGL.CurrentViewport.CameraView.ToString());
                 }
                 tmpFileRegister.RegisterFile(filename);
                 Process.Start(filename);
