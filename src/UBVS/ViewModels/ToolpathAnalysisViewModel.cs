@@ -176,7 +176,7 @@ namespace UBVS.ViewModels
 							foreach (var tool in tools)
 							{
 								// if we found a tool job with target stock we assume this is an imported operation and no tool needs to be added
-								if (((MachineOperation)operation).Tools.FirstOrDefault(x => x.Value.Tool.ToolInfo.ToolNumber == tool.ToolInfo.ToolNumber).Value.TargetStockId != null)
+								if (op.Tools.FirstOrDefault(x => x.Value.Tool.ToolInfo.ToolNumber == tool.ToolInfo.ToolNumber).Value.TargetStockId != null)
 								{
 									found = true;
 									CreateToolpathAnalysisToolItem(tool, operation);
@@ -694,7 +694,7 @@ namespace UBVS.ViewModels
 			}
 		}
 
-        public MeldeRix.Unit Units => ((MainViewModel)MainViewModel).ParameterViewModel.Units;
+        public MeldeRix.Unit Units => MainViewModel.ParameterViewModel.Units;
 
 		/// <summary>
 		/// Wait for async streaming of tool paths and its verify data and update of GUI components with a timeout duration
