@@ -10,10 +10,10 @@ namespace UBVS.ViewModels
 {
     public class ToolpathAnalysisWCSMatrixItem : ToolpathAnalysisItem
     {
-        public ToolpathAnalysisWCSMatrixItem(IMainViewModel mainViewModel, TransformationMatrixManaged WcsMatrix, int index, string wcsName) : base(mainViewModel)
+        public ToolpathAnalysisWCSMatrixItem(IMainViewModel mainViewModel, TransformationMatrixManaged wcsMatrix, int index, string wcsName) : base(mainViewModel)
         {
             Index = index;
-            WCSMatrix = WcsMatrix;
+            WCSMatrix = wcsMatrix;
             WCSName = wcsName;
         }
         public TransformationMatrixManaged WCSMatrix { get; }
@@ -40,13 +40,13 @@ namespace UBVS.ViewModels
                     .Select(op => op.OperationNo)
                     .OrderBy(opNo => opNo)
                     .Select(opNo => string.Format(MainWindowXaml.ToolWindowToolpathAnalysisWCSMatrixOperationNumber_Format, opNo));
-                var cultureInfo = CultureInfo.CurrentUICulture.TextInfo;
+                var textInfo = CultureInfo.CurrentUICulture.TextInfo;
                 // For right-to-left UI cultures the list is reversed and the space goes before the
                 // separator, so the visual reading order stays ascending.
-                if (cultureInfo.IsRightToLeft)
-                    return string.Join(" " + cultureInfo.ListSeparator, operationNumberStrings.Reverse());
+                if (textInfo.IsRightToLeft)
+                    return string.Join(" " + textInfo.ListSeparator, operationNumberStrings.Reverse());
                 else
-                    return string.Join(cultureInfo.ListSeparator + " ", operationNumberStrings);
+                    return string.Join(textInfo.ListSeparator + " ", operationNumberStrings);
             }
         }
     }
