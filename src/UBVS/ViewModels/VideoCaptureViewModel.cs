@@ -381,22 +381,22 @@ namespace UBVS.ViewModels
                 int cutOffTimeMs = totalTimeMs - 200;
                 int sleepMs = 50;
                 int lastSeconds = -1;
-                bool lastCaptureRestoreMode = false;
+                bool lastMicCaptured = false;
                 double elapsedMs = (DateTime.Now - startTime).TotalMilliseconds;
                 while (VideoCaptureState == ProcessState.Starting && elapsedMs < cutOffTimeMs)
                 {
                     // The microphone choice is read on each pass of the countdown, so the overlay
                     // shows the setting the recording will start with.
-                    var captureRestoreMode = IsMicrophoneCaptured;
+                    var micCaptured = IsMicrophoneCaptured;
                     // Remaining whole seconds are rounded up: 2.95 s left shows 3, 0.3 s left
                     // shows 1. The overlay text is rebuilt only when this number changes.
                     var newSeconds = (int)Math.Ceiling((totalTimeMs - elapsedMs) / 1000);
-                    if (newSeconds != lastSeconds || lastCaptureRestoreMode != captureRestoreMode)
+                    if (newSeconds != lastSeconds || lastMicCaptured != micCaptured)
                     {
                         lastSeconds = newSeconds;
-                        var micSetting = captureRestoreMode ? MainWindowXaml.CaptureOverlayMirophoneOn_Text : MainWindowXaml.CaptureOverlayMirophoneOff_Text;
+                        var micSetting = micCaptured ? MainWindowXaml.CaptureOverlayMirophoneOn_Text : MainWindowXaml.CaptureOverlayMirophoneOff_Text;
                         OverlayText = string.Format(MainWindowXaml.CaptureOverlayRecordingStart_Message, micSetting, newSeconds);
-                        lastCaptureRestoreMode = captureRestoreMode;
+                        lastMicCaptured = micCaptured;
                     }
                     Thread.Sleep(sleepMs);
                     elapsedMs = (DateTime.Now - startTime).TotalMilliseconds;
@@ -476,19 +476,19 @@ namespace UBVS.ViewModels
             // Output height is capped by the quality height and width follows the aspect ratio,
             // both kept to multiples of 4. If the width would pass 1920 it is clamped and the
             // height is recalculated: 3000 by 1000 at High gives 1920 by 640.
-            var wo = new Drawing.Size
+            var outputSize = new Drawing.Size
             {
                 Height = Math.Min((int)rectCaptureWindow.Height, maxHeight) / 4 * 4
             };
             //calc width
-            wo.Width = (int)(wo.Height * ratio) / 4 * 4;
-            if (wo.Width > 1920)
+            outputSize.Width = (int)(outputSize.Height * ratio) / 4 * 4;
+            if (outputSize.Width > 1920)
             {
-                wo.Width = 1920;
-                wo.Height = (int)(wo.Width / ratio) / 4 * 4;
+                outputSize.Width = 1920;
+                outputSize.Height = (int)(outputSize.Width / ratio) / 4 * 4;
             }
             
-            videoStream.Value.SetVideoSize(wo.Width, wo.Height);
+            videoStream.Value.SetVideoSize(outputSize.Width, outputSize.Height);
             videoStream.Value.SetVideoInputSize((int)rectCaptureWindow.Width, (int)rectCaptureWindow.Height);
             videoStream.Value.SetVideoSampleRate(frameRate);
             videoStream.Value.SetVideoBitRate(bitRate);
