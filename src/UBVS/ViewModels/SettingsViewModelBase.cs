@@ -101,7 +101,7 @@ namespace UBVS.ViewModels
             // Tracking pauses while the dialog is unfocused, so edits made elsewhere are not
             // recorded as this dialog's changes. If the tracker already failed or StopTracking
             // fails, the dialog closes instead.
-            if (!settingsTrackerError && ExecuteAction((Action)(() => versionizedSettings.StopTracking())))
+            if (!settingsTrackerError && ExecuteAction(() => versionizedSettings.StopTracking()))
                 return;
             settingsTrackerError = true;
             RequestClose();
@@ -115,7 +115,7 @@ namespace UBVS.ViewModels
         {
             // Tracking resumes on focus; a previous failure or a failing StartTracking closes the
             // dialog instead of editing untracked values.
-            if (!settingsTrackerError && ExecuteAction((Action)(() => versionizedSettings.StartTracking())))
+            if (!settingsTrackerError && ExecuteAction(() => versionizedSettings.StartTracking()))
                 return;
             settingsTrackerError = true;
             RequestClose();
