@@ -97,12 +97,12 @@ namespace UBVS.ViewModels
 
         #region BackPlotSettings
         /// <summary>
-        /// The stored count may be a wider type; the getter narrows it to int for the binding. A
-        /// redraw follows because the visible segment count changes.
+        /// The getter reads the stored count's int value for the binding. A redraw follows
+        /// because the visible segment count changes.
         /// </summary>
         public int SegmentFollow
         {
-            get { return (int)settings.BackplotSettings.numFollow; }
+            get { return settings.BackplotSettings.numFollow; }
             set
             {
                 settings.BackplotSettings.numFollow = value;
@@ -113,7 +113,7 @@ namespace UBVS.ViewModels
 
         public int SegmentTrace
         {
-            get { return (int)settings.BackplotSettings.numTrace; }
+            get { return settings.BackplotSettings.numTrace; }
             set
             {
                 settings.BackplotSettings.numTrace = value;
@@ -142,8 +142,8 @@ namespace UBVS.ViewModels
                     // A null result means no simulation needs a reset, so the change applies
                     // without a prompt. Otherwise the user must press OK. On Cancel the setting
                     // stays as it was and no change notification is raised.
-                    var bErrorMessage = MainViewModel.GetSimulationsThatRequireReset(changeFlags);
-                    if (!bErrorMessage.HasValue || WindowService.ShowConfirmation(String.Format(DialogSimulationReset_Message, bErrorMessage.Value), DialogSimulationResetCollisionToleranceChange_Title, MessageBoxButton.OKCancel) == true)
+                    var simulationsToReset = MainViewModel.GetSimulationsThatRequireReset(changeFlags);
+                    if (!simulationsToReset.HasValue || WindowService.ShowConfirmation(String.Format(DialogSimulationReset_Message, simulationsToReset.Value), DialogSimulationResetCollisionToleranceChange_Title, MessageBoxButton.OKCancel) == true)
                     {
                         // One entered value drives collision, cutting and holder collision
                         // tolerance alike, so the three never differ after this setter runs.
@@ -217,8 +217,8 @@ namespace UBVS.ViewModels
 
                 // Uses the Cutting category, so the same set of simulations is reported as for a
                 // collision tolerance change.
-                var bErrorMessage = MainViewModel.GetSimulationsThatRequireReset(changeFlags);
-                if (!bErrorMessage.HasValue || WindowService.ShowConfirmation(String.Format(DialogSimulationReset_Message, bErrorMessage.Value), DialogSimulationResetCollisionToleranceChange_Title, MessageBoxButton.OKCancel) == true)
+                var simulationsToReset = MainViewModel.GetSimulationsThatRequireReset(changeFlags);
+                if (!simulationsToReset.HasValue || WindowService.ShowConfirmation(String.Format(DialogSimulationReset_Message, simulationsToReset.Value), DialogSimulationResetCollisionToleranceChange_Title, MessageBoxButton.OKCancel) == true)
                 {
                     settings.Tolerances.ProximityAlertTolerance = value;
                     settingsProvider.FireSimulationReinstantiationRequired(changeFlags);
@@ -644,7 +644,7 @@ namespace UBVS.ViewModels
         /// </summary>
         public bool MillingTextureVisibility
         {
-            get { return (bool)settings.RenderingSettings.MillingTextureVis; }
+            get { return settings.RenderingSettings.MillingTextureVis; }
             set
             {
                 settings.RenderingSettings.MillingTextureVis = value;
@@ -736,7 +736,7 @@ namespace UBVS.ViewModels
         /// </summary>
         public bool StockTextureVisibility
         {
-            get { return (bool)settings.RenderingSettings.StockTextureVis; }
+            get { return settings.RenderingSettings.StockTextureVis; }
             set
             {
                 settings.RenderingSettings.StockTextureVis = value;
@@ -794,7 +794,7 @@ namespace UBVS.ViewModels
         /// </summary>
         public bool WorkpieceTextureVisibility
         {
-            get { return (bool)settings.RenderingSettings.WorkpieceTextureVis; }
+            get { return settings.RenderingSettings.WorkpieceTextureVis; }
             set
             {
                 settings.RenderingSettings.WorkpieceTextureVis = value;
@@ -963,7 +963,7 @@ namespace UBVS.ViewModels
         /// </summary>
         public bool IsForce5AxisEngineChecked
         {
-            get { return (bool)settings.VerifySettings.Force5Axis; }
+            get { return settings.VerifySettings.Force5Axis; }
             set
             {
                 settings.VerifySettings.Force5Axis = value;
@@ -1014,8 +1014,8 @@ namespace UBVS.ViewModels
 
                 var changeFlags = SettingsCategoryFlags.SimulationModel;
 
-                var bErrorMessage = MainViewModel.GetSimulationsThatRequireReset(changeFlags);
-                if (!bErrorMessage.HasValue || WindowService.ShowConfirmation(String.Format(DialogSimulationReset_Message, bErrorMessage.Value), DialogSimulationResetEngineChange_Title, MessageBoxButton.OKCancel) == true)
+                var simulationsToReset = MainViewModel.GetSimulationsThatRequireReset(changeFlags);
+                if (!simulationsToReset.HasValue || WindowService.ShowConfirmation(String.Format(DialogSimulationReset_Message, simulationsToReset.Value), DialogSimulationResetEngineChange_Title, MessageBoxButton.OKCancel) == true)
                 {
                     settings.VerifySettings.DataModel = selectedEngine;
                     OnPropertyChanged("IsThreeAxisChecked");
