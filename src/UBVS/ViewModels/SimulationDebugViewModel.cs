@@ -64,9 +64,9 @@ namespace UBVS.ViewModels
                 string fileName = TempFileRegister.GetRandomTempFileName(".txt");
                 // The writer is closed before Process.Start, so the application associated with
                 // .txt opens the complete file.
-                using (var sr = new StreamWriter(fileName))
+                using (var sw = new StreamWriter(fileName))
                 {
-                    sr.WriteLine(Simulation.CurrentPosition.ToString());
+                    sw.WriteLine(Simulation.CurrentPosition.ToString());
                 }
                 tmpFileRegister.RegisterFile(fileName);
                 Process.Start(fileName);
@@ -89,14 +89,14 @@ namespace UBVS.ViewModels
             ExecuteAction(() =>
             {
                 string fileName = TempFileRegister.GetRandomTempFileName(".txt");
-                using (var sr = new StreamWriter(fileName))
+                using (var sw = new StreamWriter(fileName))
                 {
                     // When Simulation is not a CNCSimSimulation, the file is left empty but still
                     // opened.
                     var machine = Simulation as Simulations.CNCSimSimulation;
                     if (machine != null)
                     {
-                        machine.DumpEngine(sr);
+                        machine.DumpEngine(sw);
                     }
                 }
                 tmpFileRegister.RegisterFile(fileName);
@@ -172,26 +172,26 @@ namespace UBVS.ViewModels
                     var gougeReports = verifier.GetGougeList();
                     // Numbering restarts at 0 for each list of each verifier, so numbers repeat
                     // when there are several verifiers. A null Position leaves "Pos:" empty.
-                    for (int cnt1 = 0; cnt1 != gougeReports.Count; cnt1++)
+                    for (int i = 0; i != gougeReports.Count; i++)
                     {
-                        messageBuilder.AppendLine("Gouge: #" + cnt1.ToString()
-                                            + "; Size: " + gougeReports[cnt1].GougeSize.ToString()
-                                            + "; Pos: " + gougeReports[cnt1].Position?.ToString()
-                                            + "; Block: #" + gougeReports[cnt1].BlockNumber.ToString() + " - " + gougeReports[cnt1].BlockDescription
-                                            + "; Tool: " + gougeReports[cnt1].ToolNumber.ToString()
+                        messageBuilder.AppendLine("Gouge: #" + i.ToString()
+                                            + "; Size: " + gougeReports[i].GougeSize.ToString()
+                                            + "; Pos: " + gougeReports[i].Position?.ToString()
+                                            + "; Block: #" + gougeReports[i].BlockNumber.ToString() + " - " + gougeReports[i].BlockDescription
+                                            + "; Tool: " + gougeReports[i].ToolNumber.ToString()
                                             );
                     }
 
                     // Excess entries are formatted with the same fields as gouges, GougeSize
                     // included.
                     var excessReports = verifier.GetExcessList();
-                    for (int cnt1 = 0; cnt1 != excessReports.Count; cnt1++)
+                    for (int i = 0; i != excessReports.Count; i++)
                     {
-                        messageBuilder.AppendLine("Excess: #" + cnt1.ToString()
-                                            + "; Size: " + excessReports[cnt1].GougeSize.ToString()
-                                            + "; Pos: " + excessReports[cnt1].Position?.ToString()
-                                            + "; Block: #" + excessReports[cnt1].BlockNumber.ToString() + " - " + excessReports[cnt1].BlockDescription
-                                            + "; Tool: " + excessReports[cnt1].ToolNumber.ToString()
+                        messageBuilder.AppendLine("Excess: #" + i.ToString()
+                                            + "; Size: " + excessReports[i].GougeSize.ToString()
+                                            + "; Pos: " + excessReports[i].Position?.ToString()
+                                            + "; Block: #" + excessReports[i].BlockNumber.ToString() + " - " + excessReports[i].BlockDescription
+                                            + "; Tool: " + excessReports[i].ToolNumber.ToString()
                                             );
                     }
                 }
