@@ -279,10 +279,10 @@ namespace UBVS.ViewModels
                         // scheduled. Keys are one-based (Index + 1) to match RangeFrom, so several
                         // positions at one index share a key.
                         foreach (var group in copiedReportItems
-                            .Where(x => (!(x.Item2 is CollisionReportItem) || IsCollisionFilterChecked) 
-                                && (!(x.Item2 is AxisOverrunReportItem) || IsAxisOverrunFilterChecked) 
-                                && (!(x.Item2 is ProximityAlertReportItem) || IsProximityAlertFilterChecked) 
-                                && (!(x.Item2 is ToolOrientationReportItem) || IsToolOrientationFilterChecked))
+                            .Where(x => (!(x.Item is CollisionReportItem) || IsCollisionFilterChecked) 
+                                && (!(x.Item is AxisOverrunReportItem) || IsAxisOverrunFilterChecked) 
+                                && (!(x.Item is ProximityAlertReportItem) || IsProximityAlertFilterChecked) 
+                                && (!(x.Item is ToolOrientationReportItem) || IsToolOrientationFilterChecked))
                             .GroupBy(x => x.Position.Index + 1, x => x))
                         {
                             // A cancelled rebuild throws here and never assigns groupsUpdate.
@@ -290,15 +290,15 @@ namespace UBVS.ViewModels
                             // Distinct drops an item reported at several positions of one index.
                             // Sorting gives a fixed order, so the element-wise comparison below
                             // does not depend on arrival order.
-                            var reportItems = group.Select(x => x.Item2).Distinct().ToList();
-                            reportItems.Sort();
+                            var items = group.Select(x => x.Item).Distinct().ToList();
+                            items.Sort();
                             // A key extends the current group only when it is adjacent to RangeTo
                             // and has exactly the same items. Example: group 3-4 holding {A} and
                             // key 5 holding {A} give 3-5, but key 7 holding {A} starts a new group
                             // because 4 < 6. Positions removed by a filter therefore split runs.
-                            if (currentGroup != null && currentGroup.RangeTo >= group.Key - 1 && currentGroup.Items.Count == reportItems.Count())
+                            if (currentGroup != null && currentGroup.RangeTo >= group.Key - 1 && currentGroup.Items.Count == items.Count())
                             {
-                                if (currentGroup.Items.Zip(reportItems, (a, b) => a.CompareTo(b) == 0).All(x => x))
+                                if (currentGroup.Items.Zip(items, (a, b) => a.CompareTo(b) == 0).All(x => x))
                                 {
                                     currentGroup.RangeTo = group.Key;
                                     continue;
@@ -311,7 +311,7 @@ namespace UBVS.ViewModels
                                 RangeFrom = group.Key,
                                 RangeTo = group.Key,
                                 InterpolationFactorFrom = group.First().Position.InterpolationFactor,
-                                Items = reportItems
+                                Items = items
                             };
                             groups.Add(currentGroup);
                         }
@@ -367,7 +367,7 @@ namespace UBVS.ViewModels
 
         private ICommand toggleCollisionFilterCommand = null;
         /// <summary>
-        /// Toggles the CunnerCollisions Filter chechBox on and off
+        /// Toggles the collisions filter check box on and off
         /// </summary>
         /// <value>The toggle collision filter command.</value>
         public ICommand ToggleCollisionFilterCommand => toggleCollisionFilterCommand ??
