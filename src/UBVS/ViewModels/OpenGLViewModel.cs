@@ -283,13 +283,11 @@ namespace UBVS.ViewModels
         {
             get
             {
-                UbvsCustomSettings u = WelrivikUtil.GetCustomSettings(MainViewModel.SimulationData);
-                return u.Viewports;
+                return WelrivikUtil.GetCustomSettings(MainViewModel.SimulationData).Viewports;
             }
             set
             {
-                UbvsCustomSettings u = WelrivikUtil.GetCustomSettings(MainViewModel.SimulationData);
-                u.Viewports = value;
+                WelrivikUtil.GetCustomSettings(MainViewModel.SimulationData).Viewports = value;
                 OnPropertyChanged("ViewportMode");
             }
         }
@@ -311,8 +309,7 @@ namespace UBVS.ViewModels
         {
             ExecuteAction(() =>
             {
-                ViewportMode mode = (ViewportMode)parameter;
-                this.ViewportMode = mode;
+                this.ViewportMode = (ViewportMode)parameter;
             });
         }
 
@@ -354,13 +351,11 @@ namespace UBVS.ViewModels
         {
             get
             {
-                UbvsCustomSettings u = WelrivikUtil.GetCustomSettings(MainViewModel.SimulationData);
-                return u.SyncViews;
+                return WelrivikUtil.GetCustomSettings(MainViewModel.SimulationData).SyncViews;
             }
             set
             {
-                UbvsCustomSettings u = WelrivikUtil.GetCustomSettings(MainViewModel.SimulationData);
-                u.SyncViews = value;
+                WelrivikUtil.GetCustomSettings(MainViewModel.SimulationData).SyncViews = value;
                 OnPropertyChanged("SynchronizeViews");
             }
         }
