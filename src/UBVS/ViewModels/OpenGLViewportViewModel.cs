@@ -511,8 +511,7 @@ namespace UBVS.ViewModels
             this.AnimateCameraView = false;
             this.OnPropertyChanged("BoundingBox");
             CameraView currentView = CameraView ?? new CameraView();
-            var newView = GetWelrivikCameraView(currentView, BoundingBox);
-            CameraView = newView;
+            CameraView = GetWelrivikCameraView(currentView, BoundingBox);
         }
 
         /// <summary>

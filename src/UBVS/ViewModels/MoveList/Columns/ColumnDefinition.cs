@@ -23,13 +23,11 @@ namespace UBVS.ViewModels.MoveList.Columns
         /// </summary>
         public static ColumnDefinition Create(IColumnId id, string header, string property)
         {
-            var def = new ColumnDefinition(Optional.Some(id), header, property, false);
-            return def;
+            return new ColumnDefinition(Optional.Some(id), header, property, false);
         }
         internal static ColumnDefinition CreateId(string header, string property)
         {
-            var def = new ColumnDefinition(Optional.None<IColumnId>(), header, property, true);
-            return def;
+            return new ColumnDefinition(Optional.None<IColumnId>(), header, property, true);
         }
 
         /// <summary>
