@@ -79,8 +79,8 @@ namespace UBVS.ViewModels
             }
             else
             {
-                var tool = VerifyMoveUtil.GetPositionInWCS((VerifyOperation)operation, (VerifyMove)move).GetValueOrDefault();
-                parts = new VerifyMoveParts { X = tool?.X, Y = tool?.Y, Z = tool?.Z };
+                var toolPosition = VerifyMoveUtil.GetPositionInWCS((VerifyOperation)operation, (VerifyMove)move).GetValueOrDefault();
+                parts = new VerifyMoveParts { X = toolPosition?.X, Y = toolPosition?.Y, Z = toolPosition?.Z };
             }
             var start = lengths.GetResult(position.GoToInterpolationFactor(0));
             var end = lengths.GetResult(position);
