@@ -124,7 +124,7 @@ namespace UBVS.ViewModels
 
         CollisionReportListItem selectedListItem = CollisionListSelectedItem;
         int index = 0;
-        bool selectionReported = false;
+        bool selectionRemoved = false;
         // Merge of two sorted sequences: the report and _collisions are both walked in CompareTo
         // order, so each step removes, keeps or inserts an entry at index.
         foreach (var item in simulation.CollisionReport)
@@ -144,7 +144,7 @@ namespace UBVS.ViewModels
             {
               //This collision is not in the simulation anymore
               if (selectedListItem != null && itemInList == selectedListItem.Value)
-                selectionReported = true;
+                selectionRemoved = true;
               _collisions.RemoveAt(index);
               continue;
             }
@@ -182,7 +182,7 @@ namespace UBVS.ViewModels
         // Moves the selection to the first entry whose move range covers the removed one and that
         // holds all of its collision pairs, e.g. a removed 5..7 with pair A can go to 4..9 holding
         // A and B. If none fits, the selection is left unchanged.
-        if (selectionReported == true)
+        if (selectionRemoved == true)
         {
           foreach (var col in _collisions)
           {
