@@ -15,12 +15,12 @@ namespace UBVS.Controls
                  "Value",
                  typeof(float),
                  typeof(OpacityEditor),
-                 new FrameworkPropertyMetadata((object)0.0f, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
+                 new FrameworkPropertyMetadata(0.0f, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
 
         public float Value
         {
             get { return (float)this.GetValue(OpacityEditor.ValueProperty); }
-            set { this.SetValue(OpacityEditor.ValueProperty, (object)value); }
+            set { this.SetValue(OpacityEditor.ValueProperty, value); }
         }
 
         public OpacityEditor()
