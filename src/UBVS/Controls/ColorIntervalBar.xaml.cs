@@ -161,15 +161,15 @@ namespace UBVS.Controls
         private Brush GetBrush(int columnIdx)
         {
             // Black is the fallback when no brushes are given or the collection is empty.
-            Brush enumBrush = new SolidColorBrush(Colors.Black);
+            Brush brush = new SolidColorBrush(Colors.Black);
             if (Brushes != null && Brushes.Count() > 0)
             {
                 // Brushes repeat cyclically when there are more intervals than brushes, e.g. with
                 // 2 brushes column 3 uses brush 1.
-                enumBrush = Brushes[columnIdx % Brushes.Count];
+                brush = Brushes[columnIdx % Brushes.Count];
             }
 
-            return enumBrush;
+            return brush;
         }
 
         private double GetRelativeIntervalWidth(int columnIdx)
