@@ -840,12 +840,12 @@ namespace UBVS.Controls
     {
       // Same as the focus callback, but for the double precision WCS matrix, which is cast before
       // conversion to an OpenTK matrix.
-      TransformationMatrixManagedD focusMatrix = this.wpfContext.InvokeIfRequired<TransformationMatrixManagedD>(() => this.WCSMatrix);
+      TransformationMatrixManagedD boundWcsMatrix = this.wpfContext.InvokeIfRequired<TransformationMatrixManagedD>(() => this.WCSMatrix);
 
-      if (focusMatrix != null)
+      if (boundWcsMatrix != null)
       {
         wcsMatrix =
-          ManagedConverters.ConvertToOpenGL(TransformationMatrixManagedExtensions.Cast(focusMatrix));
+          ManagedConverters.ConvertToOpenGL(TransformationMatrixManagedExtensions.Cast(boundWcsMatrix));
       }
     }
 
