@@ -214,24 +214,24 @@ namespace UBVS.Controls
             var numWords = 0;
             // Every word, the last included, keeps a trailing space in the result.
             var returnString = "";
-            var firstWord = words[numWords++] + " ";
+            var currentLine = words[numWords++] + " ";
             var spaceWidth = MeasureString(" ", textFont);
             while (numWords < words.Length)
             {
-                var firstWordWidth = MeasureString(firstWord, textFont);
-                var secondWordWidth = MeasureString(words[numWords], textFont);
+                var lineWidth = MeasureString(currentLine, textFont);
+                var nextWordWidth = MeasureString(words[numWords], textFont);
 
-                if (firstWordWidth.Width + secondWordWidth.Width + spaceWidth.Width > openGlScreenSize.Width)
+                if (lineWidth.Width + nextWordWidth.Width + spaceWidth.Width > openGlScreenSize.Width)
                 {
-                    firstWord += "\n";
-                    returnString += firstWord;
-                    firstWord = "";
+                    currentLine += "\n";
+                    returnString += currentLine;
+                    currentLine = "";
                 }
 
-                firstWord += words[numWords]+ " ";
+                currentLine += words[numWords]+ " ";
                 numWords++;
             }
-            returnString += firstWord;
+            returnString += currentLine;
 
             return returnString;
         }
