@@ -25,14 +25,14 @@ namespace UBVS.Views
 		/// </summary>
 		private void TimelineSliderSelectionRange_MouseDown(object sender, MouseButtonEventArgs e)
 		{
-			//Mouse pointer
-			FrameworkElement mousePointer = (sender as FrameworkElement);
+			//Dragged selection range
+			FrameworkElement rangeElement = sender as FrameworkElement;
 
 			//Slider instance
-			Slider slider = WpfUtils.WPFTreeUtil.FindVisualParent<Slider>(mousePointer);
+			Slider slider = WpfUtils.WPFTreeUtil.FindVisualParent<Slider>(rangeElement);
 
 			isDragging = true;
-			Mouse.Capture(mousePointer);
+			Mouse.Capture(rangeElement);
 
 			dragStartMousePos = e.GetPosition(slider);
 			dragStartSelectionStart = slider.SelectionStart;
@@ -57,11 +57,11 @@ namespace UBVS.Views
 			// button pressed drag nothing.
 			if (isDragging && e.LeftButton == MouseButtonState.Pressed)
 			{
-				//Mouse pointer
-				FrameworkElement mousePointer = (sender as FrameworkElement);
+				//Dragged selection range
+				FrameworkElement rangeElement = sender as FrameworkElement;
 
 				//Slider instance
-				Slider slider = WpfUtils.WPFTreeUtil.FindVisualParent<Slider>(mousePointer);
+				Slider slider = WpfUtils.WPFTreeUtil.FindVisualParent<Slider>(rangeElement);
 
 				Point pos = e.GetPosition(slider);
 
@@ -70,7 +70,7 @@ namespace UBVS.Views
 				// The dragged element's width spans selectionRange units. For example, 100 px over
 				// a range of 20 is 5 px per unit, so a 23 px move gives 4 units, truncated toward
 				// zero.
-				int ticks = (int)(movedDistance / (mousePointer.ActualWidth / selectionRange));
+				int ticks = (int)(movedDistance / (rangeElement.ActualWidth / selectionRange));
 
 				double endIndex = dragStartSelectionEnd + ticks;
 				double startIndex = dragStartSelectionStart + ticks;
