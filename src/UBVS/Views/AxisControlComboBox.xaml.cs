@@ -44,27 +44,27 @@ namespace UBVS.Views
 
 		private void ComboBox_PreviewKeyDown(object sender, KeyEventArgs e)
 		{
-			ComboBox c = sender as ComboBox;
+			ComboBox comboBox = sender as ComboBox;
 			if (e.Key == Key.Return)
 			{
-				UpdateSource(c);
-				UpdateMostRecentlyUsedItems(c);
+				UpdateSource(comboBox);
+				UpdateMostRecentlyUsedItems(comboBox);
 				e.Handled = true;
 			}
 			else
 			{
 				// Any key other than Return marks the text as typed. Only marked text is added to
 				// the recent list, and that resets the mark.
-				c.Tag = true;
+				comboBox.Tag = true;
 			}
 		}
 
 		private void PART_Popup_Closed(object sender, EventArgs e)
 		{
 			Popup popup = sender as Popup;
-			ComboBox c = WpfUtils.WPFTreeUtil.FindVisualParent<ComboBox>(LogicalTreeHelper.GetParent(popup) as FrameworkElement);
+			ComboBox comboBox = WpfUtils.WPFTreeUtil.FindVisualParent<ComboBox>(LogicalTreeHelper.GetParent(popup) as FrameworkElement);
 
-			UpdateSource(c);
+			UpdateSource(comboBox);
 		}
 
 		private void UpdateSource(ComboBox cmbBox)
@@ -72,10 +72,10 @@ namespace UBVS.Views
 			// The combo box must sit in a TextBox template. Its Text binding is pushed to the
 			// source explicitly.
 			TextBox textBox = cmbBox.TemplatedParent as TextBox;
-			BindingExpression b = textBox.GetBindingExpression(TextBox.TextProperty);
-			if (b != null)
+			BindingExpression binding = textBox.GetBindingExpression(TextBox.TextProperty);
+			if (binding != null)
 			{
-				b.UpdateSource();
+				binding.UpdateSource();
 			}
 		}
 
