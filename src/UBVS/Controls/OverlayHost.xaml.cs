@@ -15,11 +15,11 @@ namespace UBVS.Controls
 	/// </summary>
 	public partial class OverlayHost : UserControl
 	{
+		private readonly Window _overlayWindow;
 		/// <summary>
 		/// Screen rect last applied to the overlay window; used to skip repositioning when the
 		/// host's layout pass yields the same rect.
 		/// </summary>
-		private readonly Window _overlayWindow;
 		private Rect _currentOverlayWindowRect;
 		private readonly ScreenMeasurements _measurements;
 
