@@ -176,7 +176,7 @@ namespace UBVS.App
             // The custom type must be registered before Deserialize or the custom settings cannot
             // be read.
             args.SettingsProvider.ExtraTypes.Add(typeof(UbvsCustomSettings));
-            args.SettingsProvider.Helper = new UbvsSimulationSettingsProviderHelper(((UbvsStartupInfo)startupInfo).IOFFlavour);
+            args.SettingsProvider.Helper = new UbvsSimulationSettingsProviderHelper(startupInfo.IOFFlavour);
             if (!File.Exists(pathToSettingsXml))
             {
                 mwDataProvider.NotifierInfo.AddDebugInfo($"SettingsFile {pathToSettingsXml} was not found");
@@ -201,10 +201,10 @@ namespace UBVS.App
         {
             var mwDataProvider = ((SimulationStream)sender).MwDataProvider;
             var startupInfo = WelrivikUtil.GetWelrivikStartupInfo(mwDataProvider);
-            var settingType = ((UbvsStartupInfo)startupInfo).IOFFlavour ? GlobalSettingsType.UBVSMT : GlobalSettingsType.UBVS;
+            var settingType = startupInfo.IOFFlavour ? GlobalSettingsType.UBVSMT : GlobalSettingsType.UBVS;
 
             args.SettingsProvider.ExtraTypes.Add(typeof(UbvsCustomSettings));
-            args.SettingsProvider.Helper = new UbvsSimulationSettingsProviderHelper(((UbvsStartupInfo)startupInfo).IOFFlavour);
+            args.SettingsProvider.Helper = new UbvsSimulationSettingsProviderHelper(startupInfo.IOFFlavour);
 
             if (!launcher.MultiSessionData.Settings.ContainsKey(settingType))
             {
