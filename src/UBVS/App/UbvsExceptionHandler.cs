@@ -304,18 +304,18 @@ namespace UBVS.App
 		static IEnumerable<Exception> GetExceptions(Exception exceptionToSplit)
 		{
 			var retVal = new List<Exception>();
-			var exceptionQueue = new Stack<Exception>();
-			exceptionQueue.Push(exceptionToSplit);
+			var pendingExceptions = new Stack<Exception>();
+			pendingExceptions.Push(exceptionToSplit);
 
-			while (exceptionQueue.Count > 0)
+			while (pendingExceptions.Count > 0)
 			{
-				var currentException = exceptionQueue.Pop();
+				var currentException = pendingExceptions.Pop();
 				var aggregate = currentException as AggregateException;
 				if (aggregate != null)
 				{
 					foreach (var innerException in aggregate.InnerExceptions)
 					{
-						exceptionQueue.Push(innerException);
+						pendingExceptions.Push(innerException);
 					}
 				}
 				else
@@ -324,7 +324,7 @@ namespace UBVS.App
 				}
 
 				if (currentException.InnerException != null)
-					exceptionQueue.Push(currentException.InnerException);
+					pendingExceptions.Push(currentException.InnerException);
 			}
 
 			return retVal;
