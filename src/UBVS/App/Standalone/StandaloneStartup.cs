@@ -63,13 +63,13 @@ namespace UBVS.App.Standalone
             UbvsIniParams.Reload();
             progDlg = new WindowsProgressDialog(IntPtr.Zero);
             using (ObservableStream observableApilog = new ObservableStream( apilog ))
-            using (DeflateStream gzipApilog = new DeflateStream( observableApilog, CompressionMode.Decompress ) )
+            using (DeflateStream decompressedApilog = new DeflateStream( observableApilog, CompressionMode.Decompress ) )
             {
                 Launcher.MultiSessionData.EventListener = new StandaloneListener();
                 // The setter is private and the constructor always assigns a UBVSLauncher, so this
                 // cast holds until Dispose clears Launcher.
                 session = ((UBVSLauncher)Launcher).StartSession( sessionSetup, externalPostSettingsXml );                
-                StandaloneSimulationStream op = new StandaloneSimulationStream( session.GetSetupStream(), xmlPath, sampleName );
+                StandaloneSimulationStream setupStream = new StandaloneSimulationStream( session.GetSetupStream(), xmlPath, sampleName );
 
                 this.streamLength = observableApilog.Length;
                 observableApilog.PositionChanged += ObservableStream_PositionChanged;
@@ -81,7 +81,7 @@ namespace UBVS.App.Standalone
                 // Process incoming streamed operations
                 try
                 {
-                    ApiLogReader.Read( gzipApilog, op, () => { return !canStopStream; });
+                    ApiLogReader.Read( decompressedApilog, setupStream, () => { return !canStopStream; });
                 }
                 finally
                 {
@@ -119,9 +119,9 @@ namespace UBVS.App.Standalone
             // report progress at a time.
             progDlg = new WindowsProgressDialog(IntPtr.Zero);
             using( ObservableStream observableApilog = new ObservableStream( apilog ) )
-            using( DeflateStream gzipApilog = new DeflateStream( observableApilog, CompressionMode.Decompress ) )
+            using( DeflateStream decompressedApilog = new DeflateStream( observableApilog, CompressionMode.Decompress ) )
             {
-                ISimulationStream op = session.GetOperationsAppendingStream();
+                ISimulationStream appendingStream = session.GetOperationsAppendingStream();
 
                 this.streamLength = observableApilog.Length;
                 observableApilog.PositionChanged += ObservableStream_PositionChanged;
@@ -133,7 +133,7 @@ namespace UBVS.App.Standalone
                 // Process incoming streamed operations
                 try
                 {
-                    ApiLogReader.Read( gzipApilog, op, () => { return !canStopStream; } );
+                    ApiLogReader.Read( decompressedApilog, appendingStream, () => { return !canStopStream; } );
                 }
                 finally
                 {
@@ -147,13 +147,13 @@ namespace UBVS.App.Standalone
             // Percent of the compressed input read so far, since the observed stream sits beneath
             // the DeflateStream. Example: position 512 of a 2048-byte stream gives 25, shown as
             // "25 %" because the format multiplies 0.25 by 100.
-            var newPos = (int)(100.0 * e.NewPosition / streamLength);
+            var percent = (int)(100.0 * e.NewPosition / streamLength);
 
             // Redraws only when the whole percent changes, not on every read.
-            if (newPos != progDlg.Progress)
+            if (percent != progDlg.Progress)
             {
-                progDlg.Progress = newPos;
-                progDlg.FirstLine = string.Format(UbvsResources.Dialogs.DialogPresentationNCIProgress_Message + " {0:##0 %}", newPos / 100.0);
+                progDlg.Progress = percent;
+                progDlg.FirstLine = string.Format(UbvsResources.Dialogs.DialogPresentationNCIProgress_Message + " {0:##0 %}", percent / 100.0);
             }
         }
 
