@@ -62,10 +62,10 @@ namespace UBVS.App
 			filePath = null;
 			foreach (var dir in lookupDirs)
 			{
-				var retval = Path.Combine(dir, fileName);
-				if (File.Exists(retval))
+				var candidatePath = Path.Combine(dir, fileName);
+				if (File.Exists(candidatePath))
 				{
-					filePath = retval;
+					filePath = candidatePath;
 					return true;
 				}
 			}
