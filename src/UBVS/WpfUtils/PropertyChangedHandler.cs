@@ -10,8 +10,8 @@ namespace UBVS.WpfUtils {
   /// property without spelling the name as a string.
   /// </summary>
   static class PropertyChangedExtension {
-    public static bool IsProperty<TResult>(this PropertyChangedEventArgs obj, params System.Linq.Expressions.Expression<Func<TResult>>[] exprs) {
-      return exprs.Any(expr => MemberName.For(expr).Equals(obj.PropertyName));
+    public static bool IsProperty<TResult>(this PropertyChangedEventArgs args, params System.Linq.Expressions.Expression<Func<TResult>>[] exprs) {
+      return exprs.Any(expr => MemberName.For(expr).Equals(args.PropertyName));
     }
   }
 
