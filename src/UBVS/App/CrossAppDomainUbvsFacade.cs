@@ -15,33 +15,33 @@ namespace UBVS.App {
   /// launcher in this domain while the host calls it across the boundary.
   /// </summary>
   internal class CrossAppDomainUbvsLauncher : System.MarshalByRefObject, IUbvsLauncher {
-    private IUbvsLauncher proxy;
-    public CrossAppDomainUbvsLauncher(IUbvsLauncher proxy) {
-      this.proxy = proxy;
+    private IUbvsLauncher launcher;
+    public CrossAppDomainUbvsLauncher(IUbvsLauncher launcher) {
+      this.launcher = launcher;
     }
 
     public void Init(bool singleSession, string localeName, bool enableMessageBoxes) {
-      proxy.Init(singleSession, localeName, enableMessageBoxes);
+      launcher.Init(singleSession, localeName, enableMessageBoxes);
     }
 
     public void Close() {
-      proxy.Close();
+      launcher.Close();
     }
 
     public void CloseWindow() {
-      proxy.CloseWindow();
+      launcher.CloseWindow();
     }
 
     public void Activate() {
-      proxy.Activate();
+      launcher.Activate();
     }
 
     public void SetEventListener(IWelrivikUbvsEventListener eventListener) {
-      proxy.MultiSessionData.EventListener = eventListener;
+      launcher.MultiSessionData.EventListener = eventListener;
     }
 
     public void RegisterStartup(EventProxy evtProxy) {
-      proxy.RegisterStartup(evtProxy);
+      launcher.RegisterStartup(evtProxy);
     }
   }
 }
