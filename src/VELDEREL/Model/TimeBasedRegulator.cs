@@ -351,9 +351,7 @@ namespace VELDEREL.Model
             }
             // A speed of 0 in non-IOF mode still divides by at least 1, so this never divides by
             // zero from the curve itself.
-            TimeSpan x = TimeSpan.FromSeconds(timeSpan.TotalSeconds / realSpeedForDuration);
-
-            return x;
+            return TimeSpan.FromSeconds(timeSpan.TotalSeconds / realSpeedForDuration);
         }
 
         private void FlushAndWait(TimeSpan timeToSpend)
@@ -479,21 +477,21 @@ namespace VELDEREL.Model
             {
                 boundingBoxCalculator.Add(kinematicNode.Mesh.BoundingBox);
             }
-            float num1;
+            float speedFactor;
             bool multipleStocks = kinematicTree.Stocks.Count > 1
                                || kinematicTree.Fixtures.Count > 1
                                || kinematicTree.Workpieces.Count > 1;
-            num1 = 10f / boundingBoxCalculator.BoundingBox.Diagonal;
+            speedFactor = 10f / boundingBoxCalculator.BoundingBox.Diagonal;
             if (!multipleStocks)
             {
-                num1 = 2f / boundingBoxCalculator.BoundingBox.Diagonal;
+                speedFactor = 2f / boundingBoxCalculator.BoundingBox.Diagonal;
             }
             // Very large machines would give a near-zero factor; 1 is used instead.
-            if ((double)num1 < 0.000001)
+            if (speedFactor < 0.000001)
             {
                 return 1f;
             }
-            return num1;
+            return speedFactor;
         }
 
         protected override void Flush()
