@@ -39,7 +39,7 @@ namespace VELDEREL.Model
 
         public bool IsComplete { get; private set; }
 
-        public int TotalOperationCount => ((IReadOnlyCollection<TOperation>) this.Settings.OperationList).Count;
+        public int TotalOperationCount => this.Settings.OperationList.Count;
 
         /// <summary>
         /// When NumMoves reports 0 or 1, the count is summed from each operation's selected motions
@@ -52,7 +52,7 @@ namespace VELDEREL.Model
         public Optional<ToolColorInfo> GetToolColorIndex(int operationIdx)
         {
             // Empty when the operation has no tool; the tool id must exist in ToolColorIndex.
-            return ((IReadOnlyList<TOperation>) this.Settings.OperationList)[operationIdx].Tool.Select<ToolColorInfo>((Func<ITool, ToolColorInfo>) (tool => new ToolColorInfo(tool.ToolId, this.Settings.OperationList.ToolColorIndex[tool.ToolId])));
+            return this.Settings.OperationList[operationIdx].Tool.Select<ToolColorInfo>(tool => new ToolColorInfo(tool.ToolId, this.Settings.OperationList.ToolColorIndex[tool.ToolId]));
         }
 
         public TimeSpan GetElapsedTime(int operationIdx, int moveIdx)
