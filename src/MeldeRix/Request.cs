@@ -7,10 +7,10 @@ namespace MeldeRix {
     /// The three indices are stored exactly as given, with no range or order check.
     /// </summary>
     class Request {
-        public Request(int opIdx, int fromMoveIdx, int toMoveIndxex) {
+        public Request(int opIdx, int fromMoveIdx, int toMoveIdx) {
             OperationIndex = opIdx;
             FromMoveIndex = fromMoveIdx;
-            ToMoveIndex = toMoveIndxex;
+            ToMoveIndex = toMoveIdx;
         }
 
         public int OperationIndex { get; set; }
