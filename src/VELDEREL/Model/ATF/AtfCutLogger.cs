@@ -156,8 +156,6 @@ namespace VELDEREL.Model.ATF
 				}
 				else
 				{
-					var precision = stock.StockPrecision;
-
 					var gougeList = stock.Node.GetGougeList();
 					this.Log(gougeList, stock.Node.Id, true);
 					DisposeHelper.DisposeAll(gougeList);
