@@ -66,7 +66,7 @@ namespace VELDEREL.Model
 			Vectorf normal;
 			Vectorf uVector;
 			#region MeshModel flavour
-			if (((UbvsStartupInfo)WelrivikUtil.GetWelrivikStartupInfo(dataProvider)).IOFFlavour)
+			if (WelrivikUtil.GetWelrivikStartupInfo(dataProvider).IOFFlavour)
 			{
 				switch (key.SectionPlaneView)
 				{
