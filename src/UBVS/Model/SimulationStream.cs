@@ -636,7 +636,7 @@ namespace UBVS.Model
 
             if (MwDataProvider.StartPosition.HasValue)
             {
-                throw new InvalidOperationException(string.Format("MW_SIMULATION_START already set to: OperationIndex={0}, MoveIndex={1} !", MwDataProvider.StartPosition.Value.Item1, MwDataProvider.StartPosition.Value.Item2));
+                throw new InvalidOperationException(string.Format("MW_SIMULATION_START already set to: OperationIndex={0}, MoveIndex={1} !", MwDataProvider.StartPosition.Value.OperationIndex, MwDataProvider.StartPosition.Value.MoveIndex));
             }
 
             var operationIdx = MwDataProvider.MachineOperations.Count - 1;
