@@ -86,8 +86,8 @@ namespace UBVS.ViewModels
                     viewDir = new Vectorf(-1, -1, 1);
                     upDir = new Vectorf(1, 1, 2);
                     break;
-                // Up (-0.75, 2, 3) is nearly perpendicular to view (1.5, -4, 3): -1.125 - 8 + 9 = -0.125
-                // is not zero, so SetViewDirUp receives a slightly non-orthogonal pair.
+                // Up (-0.75, 2, 3) is nearly perpendicular to view (1.5, -4, 3): -1.125 - 8 + 9 =
+                // -0.125 is not zero, so SetViewDirUp receives a slightly non-orthogonal pair.
                 case CameraMode.ViewLatheTurnSpindle:
                     viewDir = new Vectorf(1.5f, -4, 3);
                     upDir = new Vectorf(-.75f, 2, 3);
